@@ -9,6 +9,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
 
         protected void Application_Start(object sender, EventArgs e)
         {
+            log4net.Config.XmlConfigurator.Configure();
 
         }
 

@@ -1,0 +1,7 @@
+namespace SoldeVex.PriveBex.Data.Access
+{
+    public enum DataType
+    {
+        String
+    }
+}

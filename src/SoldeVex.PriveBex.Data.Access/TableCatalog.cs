@@ -1,0 +1,10 @@
+namespace SoldeVex.PriveBex.Data.Access
+{
+    /// <summary>A table of the database.</summary>
+    public class TableCatalog
+    {
+        public string TableName { get; set; }
+
+        public string TableType { get; set; }
+    }
+}

@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using SoldeVex.PriveBex.Core.Util;
+using SoldeVex.PriveBex.Data.Access;
+
+namespace SoldeVex.PriveBex.Data.Element
+{
+    /// <summary>The user of a login session (table SSESSION).</summary>
+    public class UserData
+    {
+        public string UserName { get; private set; }
+
+        public string LangId { get; private set; }
+
+        public string EmployeeID { get; private set; }
+
+        public string ClientID { get; private set; }
+
+        /// <summary>The user of the live session with this token; throws when there is none.</summary>
+        public static UserData GetByToken(string token)
+        {
+            IDatabase db = DatabaseFactory.Create();
+            var row = db.GetData("SSESSION", new List<WhereClause>
+            {
+                new WhereClause { FieldName = "Token", Operator = WhereClauseOperator.Equal, TargetValue = token }
+            }).FirstOrDefault();
+            if (row == null || !IsLive(row))
+                throw new UnauthorizedAccessException("The session has ended or does not exist. Please log in again.");
+            return new UserData
+            {
+                UserName = row["UserName"].ToString(),
+                LangId = row["LangId"].ToString(),
+                EmployeeID = row["EmployeeID"].ToString(),
+                ClientID = row["ClientID"].ToString()
+            };
+        }
+
+        /// <summary>
+        /// A session lives while its last access is less than appSettings SessionTimeout minutes
+        /// (60 when not set) ago.
+        /// </summary>
+        public static bool IsLive(Dictionary<string, object> session)
+        {
+            int minutes;
+            if (!int.TryParse(SystUtility.GetAppSet("SessionTimeout"), out minutes)) minutes = 60;
+            string since = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now.AddMinutes(-minutes));
+            return string.CompareOrdinal(session["LastAccess"].ToString(), since) >= 0;
+        }
+    }
+}
