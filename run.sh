@@ -8,8 +8,6 @@ RUN="$ROOT/.run"
 WEB="$ROOT/006_SoldeVexPriveBexWebApiV1"
 TESTS="$ROOT/tests/SoldeVex.PriveBex.Tests"
 PORT="${PORT:-8080}"
-DBPORT=33306
-FCGIPORT=9123
 export MONO_IOMAP=all DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 
 install_packages() {
@@ -34,7 +32,7 @@ db_start() {
     mariadb-install-db --no-defaults --datadir="$RUN/mysql" --user="$(id -un)" >"$RUN/log/mysql-install.log" 2>&1
   fi
   mariadbd --no-defaults --datadir="$RUN/mysql" --socket="$RUN/mysql.sock" --pid-file="$RUN/mysql.pid" \
-    --port=$DBPORT --bind-address=127.0.0.1 --user="$(id -un)" --lower-case-table-names=1 \
+    --skip-networking --user="$(id -un)" --lower-case-table-names=1 \
     --sql-mode=ANSI_QUOTES,NO_BACKSLASH_ESCAPES,STRICT_TRANS_TABLES,ERROR_FOR_DIVISION_BY_ZERO,NO_ENGINE_SUBSTITUTION \
     --innodb-lock-wait-timeout=10 --log-error="$RUN/log/mysql.log" &
   for _ in $(seq 60); do
@@ -62,10 +60,11 @@ db_load() {
 web_start() {
   mkdir -p "$RUN/log" "$RUN/upload" "$RUN/mail" "$RUN/nginx"
   cd "$ROOT"
-  nohup fastcgi-mono-server4 --applications=/:"$WEB" --socket=tcp:127.0.0.1:$FCGIPORT \
+  nohup fastcgi-mono-server4 --applications=/:"$WEB" --socket=unix:"$RUN/fastcgi.sock" \
     >"$RUN/log/fastcgi.log" 2>&1 &
   echo $! >"$RUN/fastcgi.pid"
   cat >"$RUN/nginx.conf" <<EOF
+user $(id -un);
 worker_processes 1;
 pid $RUN/nginx.pid;
 error_log $RUN/log/nginx-error.log;
@@ -86,7 +85,7 @@ http {
       fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
       fastcgi_param PATH_INFO \$fastcgi_path_info;
       fastcgi_read_timeout 300;
-      fastcgi_pass 127.0.0.1:$FCGIPORT;
+      fastcgi_pass unix:$RUN/fastcgi.sock;
     }
   }
 }
@@ -97,7 +96,7 @@ EOF
 web_stop() {
   [ -f "$RUN/nginx.pid" ] && nginx -c "$RUN/nginx.conf" -p "$RUN" -s stop 2>/dev/null || true
   [ -f "$RUN/fastcgi.pid" ] && kill "$(cat "$RUN/fastcgi.pid")" 2>/dev/null || true
-  rm -f "$RUN/fastcgi.pid"
+  rm -f "$RUN/fastcgi.pid" "$RUN/fastcgi.sock"
 }
 
 case "${1:-}" in

@@ -1,6 +1,8 @@
 // Stand-in for Microsoft SQL Server: a connection that opens a MariaDB connection. The SQL Server
-// form "Server=host,port" is turned into MariaDB's Server and Port.
+// form "Server=host,port" is turned into MariaDB's Server and Port; a Server ending in ".sock" is
+// the server's Unix socket (a relative path starts from the current directory).
 using System.Data;
+using System.IO;
 using System.Data.Common;
 using MySqlConnector;
 
@@ -30,6 +32,11 @@ namespace SqlServerStub
                             string[] hostPort = text.Split(',');
                             target.Server = hostPort[0];
                             if (hostPort.Length > 1) target.Port = uint.Parse(hostPort[1]);
+                            if (text.EndsWith(".sock"))
+                            {
+                                target.Server = Path.GetFullPath(text);
+                                target.ConnectionProtocol = MySqlConnectionProtocol.UnixSocket;
+                            }
                             break;
                         case "database":
                         case "initial catalog":

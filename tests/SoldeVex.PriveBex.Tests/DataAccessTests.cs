@@ -113,7 +113,8 @@ namespace SoldeVex.PriveBex.Tests
         {
             string id = TestDb.Unique("D");
             TestDb.Sql("INSERT INTO TDATAACCESS (ID, Amount) VALUES ('" + id + "', 1)");
-            var access = new DbAccess("SqlServer", "127.0.0.1,33306", "privebex_test", "privebex", "privebex");
+            var cfg = (DataConfigSection)System.Configuration.ConfigurationManager.GetSection("SolreraDataAccess");
+            var access = new DbAccess(cfg.DatabaseType, cfg.Server, cfg.Database, cfg.User, cfg.Password);
             DbParameter[] none = new DbParameter[0];
             string message = "";
 
