@@ -36,3 +36,14 @@ CREATE TABLE SSESSION (
   LastAccess VARCHAR(14),
   KEY (UserName)
 );
+
+-- Running numbers: the row of a table names its numbering field and the last number issued
+-- (zero-padded digits that keep their width).
+CREATE TABLE PCMBSENTERPRISENUMBERDOC (
+  TableName VARCHAR(50) NOT NULL,
+  FieldName VARCHAR(50) NOT NULL,
+  CurrentID VARCHAR(20) NOT NULL,
+  ChangeBy VARCHAR(50),
+  ChangeDate VARCHAR(14),
+  PRIMARY KEY (TableName, FieldName)
+);

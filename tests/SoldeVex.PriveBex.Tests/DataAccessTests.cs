@@ -131,5 +131,36 @@ namespace SoldeVex.PriveBex.Tests
             access.ExecuteToDictionary(none, out outNone, "SELECT * FROM NOSUCHTABLE WITH (NOLOCK)", out outMessage);
             Assert.Contains("nosuchtable", outMessage.ToLowerInvariant());
         }
+
+        [Fact]
+        public void InsertData_NumbersNewRows_UpdatesExistingOnes_AndSimulates()
+        {
+            string token = AuthenticationTests.Login();
+            string table = "TNUMBERED";
+            TestDb.Sql("CREATE TABLE IF NOT EXISTS TNUMBERED (DocNo VARCHAR(10) NOT NULL PRIMARY KEY, Name VARCHAR(50), CreateBy VARCHAR(50), CreateDate VARCHAR(14), ChangeBy VARCHAR(50), ChangeDate VARCHAR(14))");
+            TestDb.Sql("DELETE FROM TNUMBERED");
+            TestDb.Sql("REPLACE INTO PCMBSENTERPRISENUMBERDOC (TableName, FieldName, CurrentID) VALUES ('TNUMBERED', 'DocNo', '0099')");
+            var message = new Core.Application.Message.SolreraMessage();
+
+            var saved = Data.Element.InsertData.Instance.SaveTableData(table, new[] { new Dictionary<string, object> { { "DocNo", "" }, { "Name", "a" } } }, ActionSave.Insert, false, false, token, ref message).ToList();
+            Assert.Equal("0100", saved.Single().First().Value);
+            Assert.Equal("0100", TestDb.Sql("SELECT CurrentID FROM PCMBSENTERPRISENUMBERDOC WHERE TableName = 'TNUMBERED'")[0]["CurrentID"]);
+
+            Data.Element.InsertData.Instance.SaveTableData(table, new[]
+            {
+                new Dictionary<string, object> { { "DocNo", "0100" }, { "Name", "changed" }, { "CreateBy", "" } },
+                new Dictionary<string, object> { { "Name", "b" } }
+            }, ActionSave.Default, token, ref message);
+            var rows = TestDb.Sql("SELECT * FROM TNUMBERED ORDER BY DocNo");
+            Assert.Equal(new[] { "changed", "b" }, rows.Select(r => r["Name"].ToString()));
+            Assert.NotEqual("", rows[0]["CreateBy"].ToString());
+            Assert.Equal("0101", rows[1]["DocNo"]);
+
+            Data.Element.InsertData.Instance.SaveTableData(table, new[] { new Dictionary<string, object> { { "Name", "c" } } }, ActionSave.Insert, false, true, token, ref message);
+            Assert.Equal(2, TestDb.Sql("SELECT * FROM TNUMBERED").Count);
+
+            Data.Element.InsertData.Instance.SaveTableData(table, new[] { new Dictionary<string, object> { { "DocNo", "0100" } } }, ActionSave.Insert, false, false, token, ref message);
+            Assert.Equal(Core.Application.Message.MessageType.Error, message.type);
+        }
     }
 }
