@@ -17,6 +17,11 @@ namespace SoldeVex.PriveBex.Data.Element
 
         public string ClientID { get; private set; }
 
+        [ThreadStatic] private static UserData current;
+
+        /// <summary>The user GetByToken last found on this thread: the user of the job being served.</summary>
+        public static UserData Current { get { return current; } }
+
         /// <summary>The user of the live session with this token; throws when there is none.</summary>
         public static UserData GetByToken(string token)
         {
@@ -27,7 +32,7 @@ namespace SoldeVex.PriveBex.Data.Element
             }).FirstOrDefault();
             if (row == null || !IsLive(row))
                 throw new UnauthorizedAccessException("The session has ended or does not exist. Please log in again.");
-            return new UserData
+            return current = new UserData
             {
                 UserName = row["UserName"].ToString(),
                 LangId = row["LangId"].ToString(),
