@@ -18,12 +18,18 @@ CREATE TABLE SCLIENT (
   ClientName VARCHAR(100)
 );
 
--- Password: SHA-256 hex digest of the password.
+-- Password: SHA-256 hex digest of the password. IsLocked 1: the user cannot log in.
 CREATE TABLE SUSER (
   UserName VARCHAR(50) NOT NULL PRIMARY KEY,
   ClientID VARCHAR(50) NOT NULL,
   Password VARCHAR(64) NOT NULL,
-  EmployeeID VARCHAR(20)
+  EmployeeID VARCHAR(20),
+  Email VARCHAR(100),
+  IsLocked CHAR(1) NOT NULL DEFAULT '0',
+  CreateBy VARCHAR(50),
+  CreateDate VARCHAR(14),
+  ChangeBy VARCHAR(50),
+  ChangeDate VARCHAR(14)
 );
 
 CREATE TABLE SSESSION (

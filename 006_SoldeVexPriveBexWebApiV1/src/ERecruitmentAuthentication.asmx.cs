@@ -6,7 +6,6 @@ using SoldeVex.PriveBex.Business.ORM;
 using SoldeVex.PriveBex.Common;
 using SoldeVex.PriveBex.Core.Application.Message;
 using SoldeVex.PriveBex.Service.Core;
-using SoldeVex.PriveBex.Service.Core.Authentication.Factory;
 using System.Web;
 using System.Web.Services;
 

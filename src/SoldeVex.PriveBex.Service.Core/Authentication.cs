@@ -39,7 +39,7 @@ namespace SoldeVex.PriveBex.Service.Core
 
         /// <summary>
         /// Checks the client's secret and the user's password, opens a session and returns its
-        /// token in data.
+        /// token in data. A locked user (SUSER.IsLocked = 1) is refused.
         /// </summary>
         public SolreraResult CheckAuth(string clientID, string clientSecret, string userName, string password, string language)
         {
@@ -57,6 +57,11 @@ namespace SoldeVex.PriveBex.Service.Core
             if (user == null || !Matches(user["Password"], password))
             {
                 result.message = new SolreraMessage { type = MessageType.Error, text = "Wrong user name or password." };
+                return result;
+            }
+            if (user["IsLocked"].ToString() == "1")
+            {
+                result.message = new SolreraMessage { type = MessageType.Error, text = "User " + userName + " is locked." };
                 return result;
             }
 
@@ -123,12 +128,17 @@ namespace SoldeVex.PriveBex.Service.Core
             return new List<WhereClause> { new WhereClause { FieldName = field, Operator = WhereClauseOperator.Equal, TargetValue = value } };
         }
 
-        private static bool Matches(object storedHash, string given)
+        internal static bool Matches(object storedHash, string given)
+        {
+            return string.Equals(storedHash.ToString(), Hash(given), StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>The SHA-256 hex digest under which secrets and passwords are stored.</summary>
+        public static string Hash(string given)
         {
             byte[] hash;
             using (var sha = SHA256.Create()) hash = sha.ComputeHash(Encoding.UTF8.GetBytes(given ?? ""));
-            string hex = string.Concat(hash.Select(b => b.ToString("x2")));
-            return string.Equals(storedHash.ToString(), hex, StringComparison.OrdinalIgnoreCase);
+            return string.Concat(hash.Select(b => b.ToString("x2")));
         }
     }
 }
