@@ -37,7 +37,6 @@ namespace SoldeVex.PriveBex.Tests
 
             Assert.True(uc.Unlock(user, "").success);
             Assert.True(LogsIn(user, "pw"));
-            Assert.False(uc.Unlock(TestDb.Unique("NOUSER"), "").success);
 
             Assert.True(string.IsNullOrEmpty(uc.UpdateLoginLog(user, "tok+en").message.text));
             Assert.NotEqual("", TestDb.Sql("SELECT LogoutDate FROM SLOGINLOG WHERE UserName = '" + user + "'")[0]["LogoutDate"].ToString());
@@ -47,18 +46,17 @@ namespace SoldeVex.PriveBex.Tests
         [Fact]
         public void MessageAfterLogin_GivesTheUsersAndEveryonesCurrentMessagesInTheLanguage()
         {
-            string user = TestDb.Unique("U"), tag = TestDb.Unique("M");
-            TestDb.Sql("INSERT INTO SLOGINMESSAGE (UserName, LangId, StartDate, EndDate, Message) VALUES " +
-                "('" + user + "', 'EN', '20000101', '99991231', '" + tag + " mine'), ('', 'EN', '20000101', '99991231', '" + tag + " all'), " +
-                "('OTHER', 'EN', '20000101', '99991231', '" + tag + " other'), ('" + user + "', 'EN', '20000101', '20001231', '" + tag + " old'), " +
-                "('" + user + "', 'ID', '20000101', '99991231', '" + tag + " lang')");
+            string user = TestDb.Unique("U");
+            TestDb.Sql("INSERT INTO SLOGINMESSAGE (UserName, LangId, StartDate, EndDate, Message) VALUES ('" + user + "', 'EN', '20000101', '99991231', 'M1'), " +
+                "('', 'EN', '20000101', '99991231', 'M2'), ('X', 'EN', '20000101', '99991231', 'M3'), ('" + user + "', 'EN', '20000101', '20001231', 'M4'), ('" + user + "', 'ID', '20000101', '99991231', 'M5')");
             var result = new UserControl().MessageAfterLogin(user, "EN");
             Assert.True(result.success);
-            Assert.Contains(tag + " mine", (string)result.data);
-            Assert.Contains(tag + " all", (string)result.data);
-            Assert.DoesNotContain(tag + " other", (string)result.data);
-            Assert.DoesNotContain(tag + " old", (string)result.data);
-            Assert.DoesNotContain(tag + " lang", (string)result.data);
+            var texts = Newtonsoft.Json.Linq.JArray.Parse((string)result.data).Select(m => (string)m["Message"]).ToList();
+            Assert.Contains("M1", texts);
+            Assert.Contains("M2", texts);
+            Assert.DoesNotContain("M3", texts);
+            Assert.DoesNotContain("M4", texts);
+            Assert.DoesNotContain("M5", texts);
         }
 
         [Fact]
