@@ -217,6 +217,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         {
             var solreraResult = new SolreraResult();
             var workFlow = new Service.Core.WorkFlow();
+            solreraResult = workFlow.CheckPICEmployeeID(StartDate, EndDate, EmployeeID, BizFlowID, TaskName, Group, Token);
             return solreraResult;
         }
 
