@@ -7,6 +7,7 @@ namespace SoldeVex.PriveBex.Core.Exsception { }
 namespace SoldeVex.PriveBex.Core.Audit { }
 namespace SoldeVex.PriveBex.Core.Upload { }
 namespace SoldeVex.PriveBex.Common.IoT { }
+namespace SoldeVex.PriveBex.Business.Development { }
 namespace SoldeVex.PriveBex.Data.Builder { }
 namespace SoldeVex.PriveBex.Data.Core { }
 namespace SoldeVex.PriveBex.Data.Access.Data { }

@@ -137,7 +137,7 @@ namespace SoldeVex.PriveBex.Business.Budget
         /// deleted, so a rerun replaces rows instead of duplicating them. Errors are not thrown;
         /// they are reported through errorMessage.
         /// </summary>
-        public void SaveBudget(string version, string start_date, string end_date, SoldeVex.PriveBex.HR.SysData.ObjectType CostObjectID, List<V_BudgetResult> data, List<Dictionary<string, object>> dataList, ref string errorMessage)
+        public void SaveBudget(string version, string start_date, string end_date, ObjectType CostObjectID, List<V_BudgetResult> data, List<Dictionary<string, object>> dataList, ref string errorMessage)
         {
             try
             {

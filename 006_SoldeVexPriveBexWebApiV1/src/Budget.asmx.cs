@@ -24,7 +24,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         [WebMethod]
         public SolreraResult MPPHeadCount(string now,string ObjectClass,string ObjectID)
         {
-            SoldeVex.PriveBex.Business.Budget.MPP mpp = new MPP();
+            SoldeVex.PriveBex.Business.Budget.MPP mpp = new SoldeVex.PriveBex.Business.Budget.MPP();
             SolreraResult result_ = new SolreraResult();
             SolreraMessage message_ = new SolreraMessage();
             result_.success = true;
@@ -44,7 +44,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         [WebMethod]
         public SoldeVex.PriveBex.Core.Application.Message.SolreraResult MPPVacant(string now, string ObjectClass, string ObjectID)
         {
-            SoldeVex.PriveBex.Business.Budget.MPP mpp = new MPP();
+            SoldeVex.PriveBex.Business.Budget.MPP mpp = new SoldeVex.PriveBex.Business.Budget.MPP();
             SolreraResult result_ = new SolreraResult();
             SolreraMessage message_ = new SolreraMessage();
             result_.success = true;

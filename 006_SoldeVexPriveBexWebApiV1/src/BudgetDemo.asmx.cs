@@ -4,7 +4,7 @@ using System.Linq;
 using System.Web;
 using System.Web.Services;
 using SoldeVex.PriveBex.Core.Application.Message;
-using SoldeVex.PriveBex.Business.Budget.Demo; // contoh implementasi
+using SoldeVex.PriveBex.Business.Budget; // contoh implementasi
 using Newtonsoft.Json;
 
 namespace SoldeVex.PriveBex.Web.Api.V._1
@@ -41,20 +41,20 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             string CostObjectID2 = paramOnJSON["CostObjectID2"].ToString();
 
             // Pass Parameter from client to Business component
-            BudgetCalculationImplementation calculate = new BudgetCalculationImplementation(logUser, Scenario, StartDate, EndDate);
+            BudgetCalculation calculate = new BudgetCalculation(logUser, Scenario, StartDate, EndDate);
 
-            ObjectType objecttype = SoldeVex.PriveBex.Business.Budget.Demo.ObjectType.NONE;
+            ObjectType objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.NONE;
             if (ObjectType == "CC")
             {
-                objecttype = SoldeVex.PriveBex.Business.Budget.Demo.ObjectType.COST;
+                objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.COST;
             }
             else if (ObjectType == "O")
             {
-                objecttype = SoldeVex.PriveBex.Business.Budget.Demo.ObjectType.OUTPUT;
+                objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.OUTPUT;
             }
             else if (ObjectType == "P")
             {
-                objecttype = SoldeVex.PriveBex.Business.Budget.Demo.ObjectType.POSITION;
+                objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.POSITION;
             }
 
             string error = string.Empty;
@@ -90,21 +90,21 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             string EndDate = paramOnJSON["EndDate"].ToString();
             string ObjectType = paramOnJSON["ObjectType"].ToString();
 
-            ObjectType objecttype = SoldeVex.PriveBex.Business.Budget.Demo.ObjectType.NONE;
+            ObjectType objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.NONE;
             if (ObjectType == "CC")
             {
-                objecttype = SoldeVex.PriveBex.Business.Budget.Demo.ObjectType.COST;
+                objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.COST;
             }
             else if (ObjectType == "O")
             {
-                objecttype = SoldeVex.PriveBex.Business.Budget.Demo.ObjectType.OUTPUT;
+                objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.OUTPUT;
             }
             else if (ObjectType == "P")
             {
-                objecttype = SoldeVex.PriveBex.Business.Budget.Demo.ObjectType.POSITION;
+                objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.POSITION;
             }
 
-            BudgetCalculationImplementation calculate = new BudgetCalculationImplementation();
+            BudgetCalculation calculate = new BudgetCalculation("", Scenario, StartDate, EndDate);
             calculate.SaveBudget(Scenario, StartDate, EndDate, objecttype, null, jsonData, ref Error);
 
         return result;

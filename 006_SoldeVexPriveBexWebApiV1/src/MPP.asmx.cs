@@ -27,13 +27,13 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         [WebMethod]
         public SolreraResult MPPHeadCount(string now, string ObjectClass, string ObjectID)
         {
-            MPP MP = new MPP();
+            var MP = new SoldeVex.PriveBex.Business.Budget.MPP();
             SolreraResult result = new SolreraResult();
             SolreraMessage msg = new SolreraMessage();
             result.success = true;
 
 
-            SolreraResult HeadCount = MP.MPPHeadCount(now, ObjectClass, ObjectID);
+            var HeadCount = MP.MPPHeadCount(now, ObjectClass, ObjectID);
 
 
                 if (!string.IsNullOrWhiteSpace(msg.text))
@@ -54,13 +54,13 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         [WebMethod]
         public SolreraResult MPPVacant(string now, string ObjectClass, string ObjectID)
         {
-            MPP MP = new MPP();
+            var MP = new SoldeVex.PriveBex.Business.Budget.MPP();
             SolreraResult result = new SolreraResult();
             SolreraMessage msg = new SolreraMessage();
             result.success = true;
 
 
-            SolreraResult Vacant = MP.MPPVacant(now, ObjectClass, ObjectID);
+            var Vacant = MP.MPPVacant(now, ObjectClass, ObjectID);
 
 
             if (!string.IsNullOrWhiteSpace(msg.text))
