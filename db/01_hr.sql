@@ -77,7 +77,7 @@ CREATE TABLE PHRPA0002 (
   PRIMARY KEY (EmployeeID, StartDate)
 );
 
--- Payroll settings.
+-- Payroll settings. TaxStatus: the income tax status (TK/0 ... K/3, PHRPYPTKP; blank = TK/0).
 CREATE TABLE PHRPA0003 (
   EmployeeID VARCHAR(20) NOT NULL,
   StartDate VARCHAR(8) NOT NULL,
@@ -86,6 +86,7 @@ CREATE TABLE PHRPA0003 (
   PayrollArea VARCHAR(10),
   PayrollClass VARCHAR(10),
   PayrollGrade VARCHAR(10),
+  TaxStatus VARCHAR(5),
   CreateBy VARCHAR(50),
   CreateDate VARCHAR(14),
   ChangeBy VARCHAR(50),
@@ -133,7 +134,8 @@ CREATE TABLE PHRPA0005 (
   PRIMARY KEY (EmployeeID, WageType, StartDate, Sequence)
 );
 
--- Wage type definitions. Valuation: D direct, I1/I2/I3 indirect (tariff), ...
+-- Wage type definitions. Valuation: D direct, I1/I2/I3 indirect (tariff), ... ProcessingClass (payroll):
+-- E taxable earning (also when blank), N earning not taxed, D deduction from the pay.
 CREATE TABLE PHRPYCU0300 (
   WageTypeDefinition VARCHAR(10) NOT NULL,
   StartDate VARCHAR(8) NOT NULL,
@@ -142,6 +144,7 @@ CREATE TABLE PHRPYCU0300 (
   BudgetAcc VARCHAR(20),
   Valuation VARCHAR(5),
   Overwrite VARCHAR(5),
+  ProcessingClass VARCHAR(1),
   PRIMARY KEY (WageTypeDefinition, StartDate)
 );
 
