@@ -10,7 +10,6 @@ using SoldeVex.PriveBex.Service.Data.Contract.DataDictionary;
 using SoldeVex.PriveBex.Service.Data.Contract.Lines;
 using SoldeVex.PriveBex.Service.Data.Contract.POStandardize;
 using Newtonsoft.Json;
-using Simple.Data;
 using System;
 using System.Collections.Generic;
 using System.Data;

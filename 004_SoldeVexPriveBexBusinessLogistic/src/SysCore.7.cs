@@ -13,7 +13,6 @@ namespace SoldeVex.PriveBex.Business.Logistic
     public partial class SysCore
     {
         #region Instance
-        private static SysCore instance = null;
         #endregion
 
         /// <summary>

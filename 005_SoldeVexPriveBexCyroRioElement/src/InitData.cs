@@ -84,6 +84,27 @@ namespace SoldeVex.PriveBex.CyroRio.Element
             }
         }
 
+        /// <summary>
+        /// Maintains the company's accounting period control row in PTRACCCONTROL (the open
+        /// FiscalYear and FiscalPeriod and their Status, which mass posting checks) as the action
+        /// number says: 1 adds it, 2 changes it, 3 removes it, 4 adds or changes it.
+        /// </summary>
+        public void AccountingPeriodControl(string company, string period, string year, string action, string status, string Token, ref SolreraMessage errorMessage)
+        {
+            if (string.IsNullOrWhiteSpace(action))
+            {
+                errorMessage.type = MessageType.Error;
+                errorMessage.text = "Action not assign";
+                return;
+            }
+            var row = new Dictionary<string, object>
+            {
+                { "CompanyID", company }, { "FiscalYear", year }, { "FiscalPeriod", period }, { "Status", status }
+            };
+            string IDNo = string.Empty;
+            SaveTableMaster("PTRACCCONTROL", new List<Dictionary<string, object>> { row }, (ActionSave)Convert.ToInt32(action), false, false, Token, ref IDNo, ref errorMessage);
+        }
+
         private static object objIDSeq = new object();
         public int GetLastIDSequence(string tableName, string keyField, string keyValue)
         {

@@ -7,7 +7,7 @@ using SoldeVex.PriveBex.Business.Cyrorio;
 using SoldeVex.PriveBex.Common;
 using Newtonsoft.Json;
 using SoldeVex.PriveBex.Core.Application.Message;
-using SoldeVex.PriveBex.Logistic.Element;
+using SoldeVex.PriveBex.CyroRio.Element;
 using SoldeVex.PriveBex.Core.Application.Server;
 
 namespace SoldeVex.PriveBex.Web.Api.V._1

@@ -6,8 +6,8 @@ using System.Web.UI;
 using SoldeVex.PriveBex.Common;
 using Newtonsoft.Json;
 using SoldeVex.PriveBex.Core.Application.Message;
-using SoldeVex.PriveBex.Business.Finance;
-using SoldeVex.PriveBex.Finance.Element;
+using SoldeVex.PriveBex.Business.Cyrorio;
+using SoldeVex.PriveBex.CyroRio.Element;
 using SoldeVex.PriveBex.Core.Application.Server;
 
 
