@@ -32,13 +32,12 @@ namespace SoldeVex.PriveBex.Business.PMS
                 .OrderBy(r => Num(r["KPISequence"])).ToList();
         }
 
-        /// <summary>The sub-KPI rows of one KPI row of the appraisal (of KPIID too when given).</summary>
+        /// <summary>The sub-KPI rows of the appraisal's KPI row KPISeq (KPIID names that row's KPI).</summary>
         public object getSubKPI(string empID, string HeaderSeq, string appType, string KPIID, string KPISeq, string Token, out SolreraMessage message)
         {
             message = new SolreraMessage { type = MessageType.Success };
             var key = Key(empID, appType, HeaderSeq);
             key["KPISequence"] = KPISeq;
-            if (!string.IsNullOrWhiteSpace(KPIID)) key["KPIID"] = KPIID;
             return DatabaseFactory.Create().GetData("PHRPA0049A", Where(key))
                 .OrderBy(r => Num(r["SubKPISequence"])).ToList();
         }

@@ -46,9 +46,10 @@ namespace SoldeVex.PriveBex.Service.Core
         /// <summary>
         /// Saves one appraisal in one transaction. The header (EmployeeID, AppraisalType, StartDate,
         /// EndDate, HeaderSequence: blank for a new appraisal, which gets the next one) fills every
-        /// PA0048 row (the header alone is the row when none is given); the KPI, sub-KPI and
-        /// qualification rows given replace those saved, with the header's key and period and
-        /// blank sequences numbered on. data = {table: saved rows}.
+        /// PA0048 row (the header alone is the row when none is given), which updates the saved
+        /// header (fields not given stay) or adds it; the KPI, sub-KPI and qualification rows given
+        /// replace those saved, with the header's key and period and blank sequences numbered on.
+        /// data = {table: saved rows}.
         /// </summary>
         public SolreraResult saveData(Dictionary<string, object> header, IEnumerable<Dictionary<string, object>> PA0048, IEnumerable<Dictionary<string, object>> PA0049, IEnumerable<Dictionary<string, object>> PA0049A, IEnumerable<Dictionary<string, object>> PA0051, string Token)
         {
@@ -63,6 +64,7 @@ namespace SoldeVex.PriveBex.Service.Core
                 if (Performance.Blank(head, "HeaderSequence"))
                     head["HeaderSequence"] = Performance.MaxOf(db, "PHRPA0048", "HeaderSequence", Performance.Row(null, "EmployeeID", Performance.Value(head, "EmployeeID"), "AppraisalType", Performance.Value(head, "AppraisalType"))) + 1;
                 var key = Performance.AppraisalKeyOf(head);
+                bool exists = db.GetData("PHRPA0048", Performance.Where(key)).Any();
                 var period = Performance.Row(key, "StartDate", Performance.Value(head, "StartDate"), "EndDate", Performance.Value(head, "EndDate"));
 
                 var rows48 = Performance.Rows(PA0048);
@@ -77,17 +79,23 @@ namespace SoldeVex.PriveBex.Service.Core
                     {
                         foreach (var field in table.Key == "PHRPA0048" ? head : period)
                             row[field.Key] = field.Value;
-                        row["CreateBy"] = row["ChangeBy"] = user.UserName;
-                        row["CreateDate"] = row["ChangeDate"] = now;
+                        row["ChangeBy"] = user.UserName;
+                        row["ChangeDate"] = now;
+                        if (exists && table.Key == "PHRPA0048") continue;
+                        row["CreateBy"] = user.UserName;
+                        row["CreateDate"] = now;
                     }
-                    new SolreraDataTable(db, table.Key) { DeleteDataRows = db.GetData(table.Key, Performance.Where(key)).ToList() }.SaveNonCommit(Token);
+                    if (table.Key != "PHRPA0048") new SolreraDataTable(db, table.Key) { DeleteDataRows = db.GetData(table.Key, Performance.Where(key)).ToList() }.SaveNonCommit(Token);
                 }
                 Performance.Number(tables["PHRPA0049"], "KPISequence", r => 0);
                 foreach (var kpi in tables["PHRPA0049A"].GroupBy(r => Performance.Value(r, "KPISequence").ToString()))
                     Performance.Number(kpi.ToList(), "SubKPISequence", r => 0);
                 Performance.Number(tables["PHRPA0051"], "QualSequence", r => 0);
                 foreach (var table in tables)
-                    new SolreraDataTable(db, table.Key) { NewDataRows = table.Value }.SaveNonCommit(Token);
+                {
+                    bool update = exists && table.Key == "PHRPA0048";
+                    new SolreraDataTable(db, table.Key) { NewDataRows = update ? null : table.Value, UpdateDataRows = update ? table.Value : null }.SaveNonCommit(Token);
+                }
                 db.Database.CommitTransaction();
                 result.data = JSONHelper.objectToJson(tables);
                 result.success = true;
