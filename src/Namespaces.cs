@@ -24,3 +24,5 @@ namespace Solrera.Data { }
 namespace Solrera.Business.ORM.Factory { }
 namespace Solrera.Business.ORM.JoinData { }
 namespace Solrera.Business.ORM.Result { }
+namespace SoldeVex.PriveBex.Business.Cyrorio { }
+namespace SoldeVex.PriveBex.Business.ORM { }
