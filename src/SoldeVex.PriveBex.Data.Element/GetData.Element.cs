@@ -68,7 +68,7 @@ namespace SoldeVex.PriveBex.Data.Element
                 {
                     sheet.Cell(1, c + 1).SetValue(table.Columns[c].ColumnName);
                     for (int r = 0; r < table.Rows.Count; r++)
-                        if (!(table.Rows[r][c] is DBNull)) sheet.Cell(r + 2, c + 1).SetValue((string)table.Rows[r][c]);
+                        if (!string.IsNullOrEmpty(table.Rows[r][c] as string)) sheet.Cell(r + 2, c + 1).SetValue((string)table.Rows[r][c]);
                 }
                 book.SaveAs(path);
             }
@@ -81,7 +81,8 @@ namespace SoldeVex.PriveBex.Data.Element
         /// The rows of tableName valid in periodSt..periodEnd (StartDate/EndDate), with rangeField in
         /// from..to, created by createBy in createSt..createEnd and changed by changeBy in
         /// changeSt..changeEnd (yyyyMMdd days); a blank value, or a column the table lacks, filters
-        /// nothing. content=false: the columns only. Values as text. Errors go to message.
+        /// nothing. content=false: the columns only (one blank row, so that JSON and XML name them).
+        /// Values as text. Errors go to message.
         /// </summary>
         private DataTable ExportTable(string tableName, string rangeField, string periodSt, string periodEnd, string from, string to, string createBy, string createSt, string createEnd,
             string changeBy, string changeSt, string changeEnd, bool content, ref SolreraMessage message, string Token)
@@ -94,7 +95,11 @@ namespace SoldeVex.PriveBex.Data.Element
                 var columns = db.GetTableStructure(tableName).Select(c => c.FieldName).ToList();
                 if (columns.Count == 0) throw new ArgumentException("There is no table " + tableName + ".");
                 foreach (string column in columns) table.Columns.Add(column, typeof(string));
-                if (!content) return table;
+                if (!content)
+                {
+                    table.Rows.Add(columns.Select(c => (object)"").ToArray());
+                    return table;
+                }
 
                 var where = new List<WhereClause>();
                 Func<string, string> dayEnd = d => string.IsNullOrWhiteSpace(d) ? d : d.Trim().PadRight(14, '9');

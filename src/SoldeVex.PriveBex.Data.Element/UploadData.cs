@@ -187,8 +187,9 @@ namespace SoldeVex.PriveBex.Data.Element
         }
 
         /// <summary>
-        /// Writes the checked rows of every table in one transaction: the rows matching clear are
-        /// deleted first, then a row whose key exists is updated and any other inserted.
+        /// Writes the checked rows of every table in one transaction (none when there is nothing to
+        /// write): the rows matching clear are deleted first, then a row whose key exists is updated
+        /// and any other inserted.
         /// </summary>
         private static void Save(List<(string Table, List<(int Row, Dictionary<string, object> Values)> Rows)> batches, List<WhereClause> clear, UserData user,
             bool forceAction, bool simulate, UploadResult result, ref SolreraMessage message)
@@ -198,6 +199,7 @@ namespace SoldeVex.PriveBex.Data.Element
                 Fail(result, "Nothing saved: " + result.ErrorRows + " row(s) have errors.", ref message);
                 return;
             }
+            if (clear == null && batches.All(b => b.Rows.Count == 0)) return;
             var db = (DatabaseBase)DatabaseFactory.Create();
             string now = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
             try

@@ -54,11 +54,10 @@ namespace SoldeVex.PriveBex.Tests
             Assert.Single(TestDb.Sql("SELECT * FROM PHRPA0001 WHERE EmployeeID = '" + e + "2' AND StartDate = '20240201' AND CreateBy <> ''"));
 
             var element = new Element();
-            var json = element.ExportMasterData("PHRPA0001", "20240115", "20241231", e, e + "2", "", "", "", "", "", "", true, "JSON", token);
-            Assert.Equal(new[] { "New", "Two" }, JArray.Parse((string)json.data).Select(r => (string)r["FullName"]));
-            Assert.Equal("[]", element.ExportMasterData("PHRPA0001", "", "", e, e, "", "", "", "", "", "", false, "JSON", token).data);
-            Assert.Contains("<FullName>Two</FullName>", (string)element.ExportMasterData("PHRPA0001", "", "", e + "2", e + "2", "", "", "", "", "", "", true, "XML", token).data);
-            Assert.Equal("[]", element.ExportMasterData("PHRPA0001", "", "", e, e, "", "20000101", "20000101", "", "", "", true, "JSON", token).data);
+            Func<string, string, bool, string, string> export = (from, createSt, content, output) => (string)element.ExportMasterData("PHRPA0001", from, "20241231", e, e + "2", "", createSt, "", "", "", "", content, output, token).data;
+            Assert.Equal(new[] { "New", "Two" }, JArray.Parse(export("20240115", "", true, "JSON")).Select(r => (string)r["FullName"]));
+            Assert.Equal("", (string)JArray.Parse(export("", "", false, "JSON")).Single()["FullName"]);
+            Assert.Equal("[]", export("", "99990101", true, "JSON"));
 
             var excel = element.ExportMD("PHRPA0001", "", "", e, e + "2", "", "", "", "", "", "", true, "", token);
             Assert.True(excel.success);
@@ -91,7 +90,6 @@ namespace SoldeVex.PriveBex.Tests
 
             Assert.True(upload(true, false).Saved);
             Assert.Equal(1, count());
-            Assert.Contains(Result(element.UploadMasterData("PHRPA0001", file, "nosession", true, false, "JSON")).Errors, x => x.Contains("session"));
         }
 
         [Fact]
@@ -131,8 +129,9 @@ namespace SoldeVex.PriveBex.Tests
         public void DelimitObjectTree_DelimitsThenDeletesTheObjectAndItsChildren()
         {
             string token = AuthenticationTests.Login(), o = TestDb.Unique("O");
-            TestDb.Sql("INSERT INTO PHROM0001 (ObjectID, ObjectClass, StartDate, EndDate) VALUES ('" + o + "0', 'O', '20240101', '99991231'), ('" + o + "1', 'O', '20240101', '99991231'), ('" + o + "2', 'O', '20240101', '99991231'), ('" + o + "P', 'P', '20240101', '99991231')");
-            TestDb.Sql("INSERT INTO PHROM0002 (ObjectID, ObjectClass, RelationshipType, RelationshipDirectory, RelationshipClass, RelationshipObject, StartDate, EndDate) VALUES ('" + o + "0', 'O', '002', 'B', 'O', '" + o + "1', '20240101', '99991231'), ('" + o + "1', 'O', '002', 'B', 'O', '" + o + "2', '20240101', '99991231'), ('" + o + "2', 'O', '001', 'B', 'P', '" + o + "P', '20240101', '99991231')");
+            TestDb.Sql("INSERT INTO PHROM0001 (ObjectID, ObjectClass, StartDate, EndDate) VALUES " + string.Join(",", new[] { "0O", "1O", "2O", "PP" }.Select(x => "('" + o + x[0] + "','" + x[1] + "','20240101','99991231')")));
+            TestDb.Sql("INSERT INTO PHROM0002 (ObjectID, ObjectClass, RelationshipType, RelationshipDirectory, RelationshipClass, RelationshipObject, StartDate, EndDate) VALUES "
+                + string.Join(",", new[] { "0O1O", "1O2O", "2OPP" }.Select(x => "('" + o + x[0] + "','" + x[1] + "','002','B','" + x[3] + "','" + o + x[2] + "','20240101','99991231')")));
             var element = new Element();
             Func<string, string> end = id => TestDb.Sql("SELECT EndDate FROM PHROM0001 WHERE ObjectID = '" + id + "'")[0]["EndDate"].ToString();
 

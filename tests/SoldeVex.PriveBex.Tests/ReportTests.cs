@@ -28,7 +28,6 @@ namespace SoldeVex.PriveBex.Tests
             string e = TestDb.Unique("E");
             TestDb.Sql("INSERT INTO PHRPYSLIPPASSWORD (EmployeeID, Kode, Password) VALUES ('" + e + "', 'SLIP', 'secret1')");
             var report = new Report();
-
             var found = report.GetPaySlipPassword(e, "SLIP");
             Assert.True(found.success);
             Assert.Equal("secret1", (string)JObject.Parse((string)found.data)["Hasil"]);
