@@ -53,9 +53,16 @@ CREATE TABLE PHRPA0029 (
   EmployeeID VARCHAR(20) NOT NULL,
   AppraisalType VARCHAR(10) NOT NULL,
   Period VARCHAR(10) NOT NULL,
+  StartDate VARCHAR(8),
+  EndDate VARCHAR(8),
   FinalScore DECIMAL(18,2),
   KPIScore DECIMAL(18,2),
   QualScore DECIMAL(18,2),
+  Grade VARCHAR(10),
+  CreateBy VARCHAR(50),
+  CreateDate VARCHAR(14),
+  ChangeBy VARCHAR(50),
+  ChangeDate VARCHAR(14),
   PRIMARY KEY (EmployeeID, AppraisalType, Period)
 );
 

@@ -136,21 +136,3 @@ CREATE TABLE PHRPMSGRADE (
   GradeDescription VARCHAR(100),
   PRIMARY KEY (AppraisalType, Grade, StartDate)
 );
-
--- Appraisal results in the employee master data (read by Compensation). SaveToMD writes them.
-CREATE TABLE IF NOT EXISTS PHRPA0029 (
-  EmployeeID VARCHAR(20) NOT NULL,
-  AppraisalType VARCHAR(10) NOT NULL,
-  Period VARCHAR(10) NOT NULL,
-  StartDate VARCHAR(8),
-  EndDate VARCHAR(8),
-  KPIScore DECIMAL(9,2),
-  QualScore DECIMAL(9,2),
-  FinalScore DECIMAL(9,2),
-  Grade VARCHAR(10),
-  CreateBy VARCHAR(50),
-  CreateDate VARCHAR(14),
-  ChangeBy VARCHAR(50),
-  ChangeDate VARCHAR(14),
-  PRIMARY KEY (EmployeeID, AppraisalType, Period)
-);

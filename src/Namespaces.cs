@@ -26,5 +26,3 @@ namespace Solrera.Data { }
 namespace Solrera.Business.ORM.Factory { }
 namespace Solrera.Business.ORM.JoinData { }
 namespace Solrera.Business.ORM.Result { }
-namespace SoldeVex.PriveBex.Business.Cyrorio { }
-namespace SoldeVex.PriveBex.Business.ORM { }

@@ -20,12 +20,12 @@ INSERT INTO PHRPA0002 (EmployeeID, StartDate, EndDate, CompanyID) VALUES ('@EA',
 INSERT INTO PHRPA0003 (EmployeeID, StartDate, EndDate, PayrollGrade) VALUES ('@EA', '20200101', '99991231', '05'), ('@EB', '20200101', '99991231', '05');
 INSERT INTO PHRPA0004 (EmployeeID, WageType, StartDate, EndDate, Amount, Number) VALUES ('@EA', '@W', '20200101', '99991231', '1000', 1), ('@EB', '@W', '20200101', '99991231', '1000', 1);
 INSERT INTO PHRPA0039 VALUES ('@EA', 'HIRE', '20200101'), ('@EB', 'HIRE', '20231001');
-INSERT INTO PHRPA0029 VALUES ('@EA', 'AT', '2023', 80, 70, 60);
+INSERT INTO PHRPA0029 (EmployeeID, AppraisalType, Period, FinalScore, KPIScore, QualScore) VALUES ('@EA', 'AT', '2023', 80, 70, 60);
 INSERT INTO PHRPYCU0300 (WageTypeDefinition, StartDate, EndDate, Valuation, Overwrite) VALUES ('@W', '20000101', '99991231', 'D', '1'), ('@K', '20000101', '99991231', 'D', '1'), ('@V', '20000101', '99991231', 'D', '0');
 INSERT INTO PHRPYCU0305 VALUES ('@K', '@W', '20000101', '99991231');
 INSERT INTO PHRCMEMPGROUP (EmployeeGroup, CompanyID) VALUES ('@G', '@C');
 INSERT INTO PHRCMSCENARIO VALUES ('@S', 'Plan 2024');
-INSERT INTO SMENU VALUES ('@M', '');
+INSERT INTO SMENU (MenuId, AuthorizationObject) VALUES ('@M', '');
 INSERT INTO PHRCMFIXEDGUIDE (Scenario, EmployeeGroup, StartDate, EndDate, WageTypeTarget, PerformanceScoreStart, PerformanceScoreEnd, PercentageIncrease, AmountIncrease, ProrateType, ProrateConstanta) VALUES ('@S', '@G', '20240101', '20241231', '@W', @R, 10, 50, 'M', 12);
 INSERT INTO PHRCMVARIABLEGUIDE (Scenario, EmployeeGroup, StartDate, EndDate, WageTypeTarget, WageTypeBase, Number, DirectAmount, PerformanceScoreStart, PerformanceScoreEnd, ProrateType, ProrateConstanta) VALUES ('@S', '@G', '20240101', '20241231', '@V', '@K', 2, 100, @R, 'M', 12)";
 
