@@ -23,7 +23,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         [WebMethod]
         public SolreraResult ActionTrainingEvent(string ObjectID, string Parent, string ObjectType, string StartDate, string EndDate, string statusAction, string Token)
         {
-            var training = new Training ();
+            var training = new Business.TRN.Training();
             var result = new SolreraResult();
             var message = new SolreraMessage();
 
