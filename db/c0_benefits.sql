@@ -112,7 +112,7 @@ CREATE TABLE PHRTVALLOWANCE (
   PRIMARY KEY (CostType, PayrollGrade, StartDate)
 );
 
--- Medical cost types: at most Frequency claims within FrequencyPeriod months (NULL = no limit).
+-- Medical cost types: at most Frequency claims within FrequencyPeriod months (Frequency NULL = no limit).
 CREATE TABLE PHRBNMEDCOSTYP (
   CostType VARCHAR(10) NOT NULL,
   StartDate VARCHAR(8) NOT NULL,
@@ -120,7 +120,7 @@ CREATE TABLE PHRBNMEDCOSTYP (
   CostTypeDesc VARCHAR(200),
   TreatmentType VARCHAR(10),
   Frequency INT,
-  FrequencyPeriod INT,
+  FrequencyPeriod INT NOT NULL DEFAULT 12,
   WageType VARCHAR(10),
   PRIMARY KEY (CostType, StartDate)
 );

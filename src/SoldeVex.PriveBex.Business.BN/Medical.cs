@@ -95,7 +95,7 @@ namespace SoldeVex.PriveBex.Business.BN
             var result = new SolreraResult();
             try
             {
-                UserData user = UserData.GetByToken(Token);
+                UserData user = UserData.GetByToken(Token.Replace(" ", "+"));
                 string now = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
                 var rows = data.Select(r => new Dictionary<string, object>
                 {

@@ -54,7 +54,7 @@ namespace SoldeVex.PriveBex.Business.OnlineHelp
         {
             var result = new SolreraResult();
             var message = new SolreraMessage();
-            var saved = InsertData.Instance.SaveTableData(Table, new[] { row }, action, token, ref message).FirstOrDefault();
+            var saved = InsertData.Instance.SaveTableData(Table, new[] { row }, action, token.Replace(" ", "+"), ref message).FirstOrDefault();
             result.success = string.IsNullOrWhiteSpace(message.text);
             if (result.success) result.data = JsonConvert.SerializeObject(saved);
             else result.message = message;

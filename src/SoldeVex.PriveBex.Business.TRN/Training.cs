@@ -40,7 +40,7 @@ namespace SoldeVex.PriveBex.Business.TRN
         {
             try
             {
-                UserData user = UserData.GetByToken(Token);
+                UserData user = UserData.GetByToken(Token.Replace(" ", "+"));
                 var db = (DatabaseBase)DatabaseFactory.Create();
                 var evt = db.GetData("PHRTRNEVENT", Where("ObjectID", ObjectID, "ObjectType", ObjectType)).FirstOrDefault();
                 string current = evt == null ? "" : evt["EventStatus"].ToString();
@@ -74,7 +74,7 @@ namespace SoldeVex.PriveBex.Business.TRN
         {
             try
             {
-                UserData user = UserData.GetByToken(Token);
+                UserData user = UserData.GetByToken(Token.Replace(" ", "+"));
                 var db = (DatabaseBase)DatabaseFactory.Create();
                 var key = Where("ObjectID", ObjectID, "ObjectType", ObjectType);
                 var evt = db.GetData("PHRTRNEVENT", key).FirstOrDefault();
@@ -106,7 +106,7 @@ namespace SoldeVex.PriveBex.Business.TRN
         {
             try
             {
-                UserData user = UserData.GetByToken(Token);
+                UserData user = UserData.GetByToken(Token.Replace(" ", "+"));
                 var db = (DatabaseBase)DatabaseFactory.Create();
                 var where = Where("ObjectID", ObjectID, "ObjectType", ObjectType, "HeaderSequence", HeaderSequence, "EmployeeID", EmployeeID);
                 var detail = db.GetData(TableDetail, where).ToList();
@@ -128,7 +128,7 @@ namespace SoldeVex.PriveBex.Business.TRN
         {
             try
             {
-                UserData user = UserData.GetByToken(Token);
+                UserData user = UserData.GetByToken(Token.Replace(" ", "+"));
                 ActionSave action = string.IsNullOrWhiteSpace(Action) ? ActionSave.NoAction : (ActionSave)Convert.ToInt32(Action);
                 if (action != ActionSave.Insert && action != ActionSave.Update && action != ActionSave.Delete)
                 {
