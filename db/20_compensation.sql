@@ -1,10 +1,17 @@
 -- Compensation planning (part 002): scenarios, employee groups, pay guides, calculation results,
 -- the settings and code tables the calculation and its export read, menus and authorisations.
 
--- Menus: the authorisation object that guards a menu ('' = none).
+-- Menus: the authorisation object that guards a menu ('' = none); the menu tree (ParentId '' = top,
+-- children in Sequence order) of a MenuType on a Device (D desktop, M mobile, B mobile bottom bar).
 CREATE TABLE SMENU (
   MenuId VARCHAR(50) NOT NULL PRIMARY KEY,
-  AuthorizationObject VARCHAR(50) NOT NULL DEFAULT ''
+  AuthorizationObject VARCHAR(50) NOT NULL DEFAULT '',
+  ParentId VARCHAR(50) NOT NULL DEFAULT '',
+  MenuType VARCHAR(20) NOT NULL DEFAULT '',
+  Device CHAR(1) NOT NULL DEFAULT 'D',
+  Sequence INT NOT NULL DEFAULT 0,
+  Url VARCHAR(500) NOT NULL DEFAULT '',
+  Icon VARCHAR(100) NOT NULL DEFAULT ''
 );
 
 -- Roles of users.

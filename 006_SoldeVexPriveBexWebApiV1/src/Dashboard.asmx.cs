@@ -127,7 +127,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             string OutputType
         )
         {
-            return string.Empty; 
+            return DashboardService.GetDataByTableName(Parameters, OutputType);
         }
 
         /// <summary>

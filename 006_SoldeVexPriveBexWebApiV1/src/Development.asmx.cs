@@ -3,7 +3,6 @@ using SoldeVex.PriveBex.Business;
 using SoldeVex.PriveBex.Core.Application.Domain;
 using SoldeVex.PriveBex.Core.Application.Message;
 using SoldeVex.PriveBex.Data.Development;
-using SoldeVex.PriveBex.Service.Core.Authentication.Factory;
 using System.ComponentModel.Design;
 using System.Security.Cryptography;
 using System.Security.Policy;
@@ -119,7 +118,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         [WebMethod]
         public SolreraResult GenerateAllMenu(string langId, string OutputType)
         {
-            string data = "";
+            string data = new Service.Core.Development().GenerateAllMenu(langId, OutputType);
             SolreraResult hasil = new SolreraResult();
             hasil.success = true;
             hasil.data = data;

@@ -25,7 +25,7 @@ INSERT INTO PHRPYCU0300 (WageTypeDefinition, StartDate, EndDate, Valuation, Over
 INSERT INTO PHRPYCU0305 VALUES ('@K', '@W', '20000101', '99991231');
 INSERT INTO PHRCMEMPGROUP (EmployeeGroup, CompanyID) VALUES ('@G', '@C');
 INSERT INTO PHRCMSCENARIO VALUES ('@S', 'Plan 2024');
-INSERT INTO SMENU VALUES ('@M', '');
+INSERT INTO SMENU (MenuId, AuthorizationObject) VALUES ('@M', '');
 INSERT INTO PHRCMFIXEDGUIDE (Scenario, EmployeeGroup, StartDate, EndDate, WageTypeTarget, PerformanceScoreStart, PerformanceScoreEnd, PercentageIncrease, AmountIncrease, ProrateType, ProrateConstanta) VALUES ('@S', '@G', '20240101', '20241231', '@W', @R, 10, 50, 'M', 12);
 INSERT INTO PHRCMVARIABLEGUIDE (Scenario, EmployeeGroup, StartDate, EndDate, WageTypeTarget, WageTypeBase, Number, DirectAmount, PerformanceScoreStart, PerformanceScoreEnd, ProrateType, ProrateConstanta) VALUES ('@S', '@G', '20240101', '20241231', '@V', '@K', 2, 100, @R, 'M', 12)";
 
