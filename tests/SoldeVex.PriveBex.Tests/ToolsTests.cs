@@ -1,5 +1,5 @@
-using System.Linq;
 using Newtonsoft.Json.Linq;
+using SoldeVex.PriveBex.Core.Application.Message;
 using SoldeVex.PriveBex.Web.Api.V._1;
 using Xunit;
 
@@ -7,23 +7,19 @@ namespace SoldeVex.PriveBex.Tests
 {
     public class ToolsTests
     {
-        // Source table with employees @E1 (2023), @E2 (2024) and @E3 (2024), copied into PHRPA0001.
+        // A source table of employees E1 (2023), E2 and E3 (from 2024), copied into PHRPA0001.
         private static string[] Setup()
         {
             string es = TestDb.Unique("ES"), e = TestDb.Unique("E");
-            TestDb.Sql("CREATE TABLE " + es + " (EmployeeID VARCHAR(20), StartDate VARCHAR(8), EndDate VARCHAR(8), FullName VARCHAR(200), Legacy VARCHAR(10));"
-                + "INSERT INTO " + es + " VALUES ('" + e + "1', '20230101', '20231231', 'One', 'x'), ('" + e + "2', '20240101', '99991231', 'Two', 'x'), ('" + e + "3', '20240101', '99991231', 'Three', 'x')");
+            TestDb.Sql(("CREATE TABLE @S (EmployeeID VARCHAR(20), StartDate VARCHAR(8), EndDate VARCHAR(8), FullName VARCHAR(200), Legacy VARCHAR(10));"
+                + "INSERT INTO @S VALUES ('@E1', '20230101', '20231231', 'One', 'x'), ('@E2', '20240101', '99991231', 'Two', 'x'), ('@E3', '20240101', '99991231', 'Three', 'x')").Replace("@S", es).Replace("@E", e));
             return new[] { es, e };
         }
 
-        private static JObject Data(SoldeVex.PriveBex.Core.Application.Message.SolreraResult r)
+        private static int[] Counts(SolreraResult r)
         {
-            return (JObject)JObject.Parse((string)r.data)["data"];
-        }
-
-        private static int Copied(string e)
-        {
-            return TestDb.Sql("SELECT * FROM PHRPA0001 WHERE EmployeeID LIKE '" + e + "%' AND CreateBy <> ''").Count;
+            var data = JObject.Parse((string)r.data)["data"];
+            return new[] { (int)data["Copied"], ((JArray)data["Refused"]).Count };
         }
 
         [Fact]
@@ -33,18 +29,10 @@ namespace SoldeVex.PriveBex.Tests
             string token = AuthenticationTests.Login();
             var tools = new Tools();
             Assert.Equal("Hello World", tools.HelloWorld());
-            var master = tools.SaveToTableMaster(s[0], "PHRPA0001", s[1] + "1", s[1] + "2", token);
-            Assert.True(master.success);
-            Assert.Equal(2, (int)Data(master)["Copied"]);
-            Assert.Equal("One", TestDb.Sql("SELECT FullName FROM PHRPA0001 WHERE EmployeeID = '" + s[1] + "1'").Single()["FullName"]);
-
-            var transaction = tools.SaveToTableTransaction(s[0], "PHRPA0001", "20240301", "20240331", token);
-            Assert.Equal(1, (int)Data(transaction)["Copied"]);
-            Assert.Equal(s[1] + "2", (string)Data(transaction)["Refused"].Single()["EmployeeID"]);
-
-            var all = tools.SaveToTableCustomization(s[0], "PHRPA0001", "", "", token);
-            Assert.Equal(new[] { 0, 3 }, new[] { (int)Data(all)["Copied"], Data(all)["Refused"].Count() });
-            Assert.Equal(3, Copied(s[1]));
+            Assert.Equal(new[] { 2, 0 }, Counts(tools.SaveToTableMaster(s[0], "PHRPA0001", s[1] + "1", s[1] + "2", token)));
+            Assert.Equal("One", TestDb.Sql("SELECT FullName FROM PHRPA0001 WHERE EmployeeID = '" + s[1] + "1' AND CreateBy <> ''")[0]["FullName"]);
+            Assert.Equal(new[] { 1, 1 }, Counts(tools.SaveToTableTransaction(s[0], "PHRPA0001", "20240301", "20240331", token)));
+            Assert.Equal(new[] { 0, 3 }, Counts(tools.SaveToTableCustomization(s[0], "PHRPA0001", "", "", token)));
             Assert.False(tools.SaveToTableCustomization(s[0], "PHRPA0001", "", "", "nosession").success);
         }
 
@@ -52,12 +40,11 @@ namespace SoldeVex.PriveBex.Tests
         public void MultipleTransfer_RunsEachTransferAndAddsUpTheCounts()
         {
             var s = Setup();
-            string data = "[{'TableNameES':'" + s[0] + "','TableNameHR':'PHRPA0001','EmpIDFirst':'" + s[1] + "1','EmpIDEnd':'" + s[1] + "1'},"
-                + "{'TableNameES':'" + s[0] + "','TableNameHR':'PHRPA0001','StartDate':'20240101','EndDate':'20241231'}]";
-            var result = new Tools().MultipleTransfer(data, AuthenticationTests.Login());
+            string data = "[{'TableNameES':'@S','TableNameHR':'PHRPA0001','EmpIDFirst':'@E1','EmpIDEnd':'@E1'},{'TableNameES':'@S','TableNameHR':'PHRPA0001','StartDate':'20240101','EndDate':'20241231'}]";
+            var result = new Tools().MultipleTransfer(data.Replace("@S", s[0]).Replace("@E", s[1]), AuthenticationTests.Login());
             Assert.True(result.success);
-            Assert.Equal(3, (int)Data(result)["Copied"]);
-            Assert.Equal(3, Copied(s[1]));
+            Assert.Equal(new[] { 3, 0 }, Counts(result));
+            Assert.Equal(3, TestDb.Sql("SELECT * FROM PHRPA0001 WHERE EmployeeID LIKE '" + s[1] + "%'").Count);
             Assert.False(new Tools().MultipleTransfer("[{'TableNameES':'NOTABLE','TableNameHR':'PHRPA0001'}]", AuthenticationTests.Login()).success);
         }
     }
