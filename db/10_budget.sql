@@ -78,19 +78,6 @@ CREATE TABLE PHRPA0015 (
   PRIMARY KEY (EmployeeID, WageType, StartDate, Sequence)
 );
 
--- Wage types of the benefit (medical) and travel cost types.
-CREATE TABLE PHRBNMEDCOSTYP (
-  CostType VARCHAR(10) NOT NULL,
-  Wagetype VARCHAR(10) NOT NULL,
-  PRIMARY KEY (CostType, Wagetype)
-);
-
-CREATE TABLE PHRTVCOSTYP (
-  CostType VARCHAR(10) NOT NULL,
-  Wagetype VARCHAR(10) NOT NULL,
-  PRIMARY KEY (CostType, Wagetype)
-);
-
 -- Budget employee groups ('*' = any).
 CREATE TABLE PHRBUEMPGROUP (
   EmployeeGroup VARCHAR(20) NOT NULL,

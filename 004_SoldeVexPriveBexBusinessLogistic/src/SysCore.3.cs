@@ -36,8 +36,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 List<WhereClause> wc = new List<WhereClause>();
                 wc.Add(new WhereClause() { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = transType });
                 Dictionary<string, Object> trans = db.GetData("PCMBSTRANSHEADER", wc).FirstOrDefault();
-                // An unknown transType falls through with nothing saved and nothing committed, and
-                // errorMessage is left unchanged.
+                // An unknown transType saves nothing and is reported through errorMessage.
                 if (trans != null)
                 {
                     UserData ud = UserData.GetByToken(Token);
@@ -401,6 +400,10 @@ namespace SoldeVex.PriveBex.Business.Logistic
                     {
                         ((DbInstance)(db as DatabaseBase).Database).CommitTransaction();
                     }
+                }
+                else
+                {
+                    errorMessage = GetMessage.GetMessageWithParam("000005", "EN", "Unknown trans type " + transType);
                 }
             }
             catch (Exception ex)
