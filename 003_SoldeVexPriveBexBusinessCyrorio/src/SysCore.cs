@@ -2218,7 +2218,7 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
 
         public void UpdateHRTOFIN(string CompanyID, string PayGroup, string EmployeeArea, string CostCenter, string EmployeeID, string RunPeriod, string MenuID, string UserID, string Token, string PostingDate, ref SolreraMessage errorMessage)
         {
-
+            new Business.Logistic.SysCore().UpdateHRTOFIN(CompanyID, PayGroup, EmployeeArea, CostCenter, EmployeeID, RunPeriod, MenuID, UserID, Token, PostingDate, ref errorMessage);
         }
 
         /// <summary>

@@ -441,11 +441,29 @@ namespace SoldeVex.PriveBex.Business.Logistic
         }
 
         /// <summary>
-        /// Has an empty body; calling it changes nothing and leaves errorMessage as passed.
+        /// Posts the payroll results of RunPeriod for the company, pay group, area, cost center and
+        /// employee filters (Business.PY.PY.FinanceJournal) as one new document of trans type FIN
+        /// (the doc type whose items go to PTRFINANCEITEM) through SaveDocument. Nothing to post,
+        /// an unbalanced journal or a failed save leaves its reason in errorMessage.
         /// </summary>
         public void UpdateHRTOFIN(string CompanyID, string PayGroup, string EmployeeArea, string CostCenter, string EmployeeID, string RunPeriod, string MenuID, string UserID, string Token, string PostingDate, ref SolreraMessage errorMessage)
         {
-
+            List<Dictionary<string, object>> items;
+            Dictionary<string, object> header = new Business.PY.PY().FinanceJournal(CompanyID, PayGroup, EmployeeArea, CostCenter, EmployeeID, RunPeriod, MenuID, Token, PostingDate, out items, ref errorMessage);
+            if (header == null) return;
+            List<WhereClause> wc = new List<WhereClause>();
+            wc.Add(new WhereClause() { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = "FIN" });
+            wc.Add(new WhereClause() { FieldName = "TableName", Operator = WhereClauseOperator.Equal, TargetValue = "PTRFINANCEITEM" });
+            var docType = db.GetData("PCMBSTRANSLIST", wc).OrderBy(t => t["DocType"].ToString(), StringComparer.Ordinal).FirstOrDefault();
+            if (docType == null)
+            {
+                errorMessage = new SolreraMessage() { type = MessageType.Error, text = "Trans type FIN has no doc type with items in PTRFINANCEITEM." };
+                return;
+            }
+            header["DocType"] = docType["DocType"].ToString();
+            string docNo = string.Empty;
+            SaveDocument("FIN", header["DocType"].ToString(), new List<Dictionary<string, object>>() { header },
+                items.Select(i => new Dictionary<string, object>() { { "PTRFINANCEITEM", i } }).ToList(), ActionSave.WithAdd, false, false, Token, ref docNo, ref errorMessage);
         }
 
         /// <summary>

@@ -37,14 +37,7 @@ namespace SoldeVex.PriveBex.Business.PY
             string period = control["CurrentPeriod"].ToString();
             var where = PayrollRun.Eq("RunPeriod", period).Concat(PayrollRun.Eq("PayrollGroup", PayrollGroup)).Concat(PayrollRun.Eq("WageType", PayrollRun.NetPay)).ToList();
             where.AddRange(PayrollRun.EmployeeRange(EmpFrom ?? "", EmpTo ?? ""));
-            var rows = db.GetData("PHRPYRESULT", where).ToList();
-
-            var menu = db.GetData("SMENU", PayrollRun.Eq("MenuId", MenuID ?? "")).FirstOrDefault();
-            if (menu != null && menu["AuthorizationObject"].ToString() != "")
-            {
-                var allowed = new AuthObject().ListEmpIDAuth(MenuID, user.LangId).First()["EmployeeID"].ToString().Replace(" ", "").Split(',');
-                rows = rows.Where(r => allowed.Contains(r["EmployeeID"].ToString())).ToList();
-            }
+            var rows = Authorised(db, db.GetData("PHRPYRESULT", where), MenuID, user);
             foreach (var employee in rows.GroupBy(r => r["EmployeeID"].ToString()).OrderBy(g => g.Key, StringComparer.Ordinal))
             {
                 var own = employee.FirstOrDefault(r => r["ForPeriod"].ToString() == period) ?? employee.First();
@@ -202,6 +195,18 @@ namespace SoldeVex.PriveBex.Business.PY
                 table.Save();
                 return table.NewDataRows;
             }, "Payroll dates generated.");
+        }
+
+        /// <summary>
+        /// The rows of the employees the user may reach through menu menuId (SMENU.AuthorizationObject
+        /// set; AuthObject), or all rows when the menu has no authorisation object.
+        /// </summary>
+        internal static List<Dictionary<string, object>> Authorised(IDatabase db, IEnumerable<Dictionary<string, object>> rows, string menuId, UserData user)
+        {
+            var menu = db.GetData("SMENU", PayrollRun.Eq("MenuId", menuId ?? "")).FirstOrDefault();
+            if (menu == null || menu["AuthorizationObject"].ToString() == "") return rows.ToList();
+            var allowed = new AuthObject().ListEmpIDAuth(menuId, user.LangId).First()["EmployeeID"].ToString().Replace(" ", "").Split(',');
+            return rows.Where(r => allowed.Contains(r["EmployeeID"].ToString())).ToList();
         }
 
         private static string MassTable(string table)

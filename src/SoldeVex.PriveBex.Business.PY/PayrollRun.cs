@@ -243,7 +243,8 @@ namespace SoldeVex.PriveBex.Business.PY
 
         /// <summary>
         /// The sum of wage type wageType paid for the periods of the year before period p: the
-        /// results of other runs and the lines of this run.
+        /// results of other runs, the lines of this run and the initial cumulation (PHRPYINITCUMM,
+        /// its latest row of the year before p) of the time before payroll was run here.
         /// </summary>
         protected decimal YearToDate(TaxCase tax, string wageType)
         {
@@ -251,15 +252,26 @@ namespace SoldeVex.PriveBex.Business.PY
                 && r["ForPeriod"].ToString().StartsWith(tax.Period.Id.Substring(0, 4)) && string.CompareOrdinal(r["ForPeriod"].ToString(), tax.Period.Id) < 0;
             var stored = db.GetData("PHRPYRESULT", Eq("EmployeeID", tax.EmployeeID).Concat(Eq("WageType", wageType)).ToList())
                 .Where(r => r["RunPeriod"].ToString() != tax.RunPeriod);
-            return stored.Concat(tax.Pending).Where(before).Sum(r => (decimal)r["Amount"]);
+            var initial = InitialCumulation(tax).LastOrDefault(r => r["WageType"].ToString() == wageType);
+            return stored.Concat(tax.Pending).Where(before).Sum(r => (decimal)r["Amount"]) + (initial == null ? 0 : (decimal)initial["Amount"]);
         }
 
-        /// <summary>The months of the year before period p the employee was paid for.</summary>
+        /// <summary>The months of the year before period p the employee was paid for (here or in the initial cumulation).</summary>
         protected int MonthsPaid(TaxCase tax)
         {
-            return db.GetData("PHRPYRESULT", Eq("EmployeeID", tax.EmployeeID).Concat(Eq("WageType", NetPay)).ToList())
+            var months = db.GetData("PHRPYRESULT", Eq("EmployeeID", tax.EmployeeID).Concat(Eq("WageType", NetPay)).ToList())
                 .Select(r => r["ForPeriod"].ToString())
-                .Where(f => f.StartsWith(tax.Period.Id.Substring(0, 4)) && string.CompareOrdinal(f, tax.Period.Id) < 0).Distinct().Count();
+                .Where(f => f.StartsWith(tax.Period.Id.Substring(0, 4)) && string.CompareOrdinal(f, tax.Period.Id) < 0).Select(f => f.Substring(4)).ToList();
+            var initial = InitialCumulation(tax).LastOrDefault();
+            if (initial != null) months.AddRange(Enumerable.Range(1, int.Parse(initial["FiscalPeriod"].ToString())).Select(m => m.ToString("00")));
+            return months.Distinct().Count();
+        }
+
+        private List<Dictionary<string, object>> InitialCumulation(TaxCase tax)
+        {
+            return db.GetData("PHRPYINITCUMM", Eq("EmployeeID", tax.EmployeeID).Concat(Eq("FiscalYear", tax.Period.Id.Substring(0, 4))).ToList())
+                .Where(r => string.CompareOrdinal(r["FiscalPeriod"].ToString().PadLeft(2, '0'), tax.Period.Id.Substring(4)) < 0)
+                .OrderBy(r => r["FiscalPeriod"].ToString().PadLeft(2, '0'), StringComparer.Ordinal).ToList();
         }
 
         /// <summary>The non-taxable income (PTKP) of the tax status and its effective-rate category (PHRPYPTKP).</summary>

@@ -91,10 +91,13 @@ INSERT INTO PHRPA0015 (EmployeeID, WageType, StartDate, EndDate, Amount) VALUES 
             Assert.Equal(200000m, (decimal)Data(new PY2024().NewPayrollExecution2024(Run(u), Token))[0]["Tax"]);
 
             TestDb.Sql($"UPDATE PHRPYCONTROL SET CurrentPeriod = '202412' WHERE PayrollGroup = '{u}G'");
-            for (int m = 1; m <= 11; m++)
-                TestDb.Sql($@"REPLACE INTO PHRPYRESULT (EmployeeID, RunPeriod, ForPeriod, WageType, Amount) VALUES
+            for (int m = 4; m <= 11; m++)
+                TestDb.Sql($@"INSERT INTO PHRPYRESULT (EmployeeID, RunPeriod, ForPeriod, WageType, Amount) VALUES
   ('{u}E1','2024{m:00}','2024{m:00}','/102',10000000),('{u}E1','2024{m:00}','2024{m:00}','/401',200000),('{u}E1','2024{m:00}','2024{m:00}','/560',9800000)");
-            // the year: 120M - 6M occupational cost - 54M PTKP = 60M at 5% = 3M, less 11 x 200,000
+            TestDb.Sql($@"INSERT INTO PHRPYINITCUMM (EmployeeID, WageType, FiscalYear, FiscalPeriod, Amount) VALUES
+  ('{u}E1','/102','2024','01',10000000),('{u}E1','/401','2024','01',200000),('{u}E1','/102','2024','02',20000000),('{u}E1','/401','2024','02',400000)");
+            // the year (January and February cumulated before, March run here): 120M - 6M occupational
+            // cost - 54M PTKP = 60M at 5% = 3M, less 11 x 200,000
             Assert.Equal(800000m, (decimal)Data(new PY2024().NewPayrollExecution2024(Run(u), Token))[0]["Tax"]);
         }
 
@@ -200,6 +203,29 @@ INSERT INTO PHRPA0004 (EmployeeID, WageType, StartDate, EndDate, Amount) VALUES 
             var slip = JObject.Parse((string)new PY2024().GetXML(u + "E1", "3", "2024").data);
             Assert.Equal("Name E1", (string)slip["FullName"]);
             Assert.Equal(new[] { "Gross pay", "Taxable gross", "Income tax", "Net pay", "Salary" }, slip["WageTypes"].Select(w => (string)w["Description"]));
+        }
+
+        [Fact]
+        public void UpdateHRTOFIN_PostsTheRunAsOneBalancedFinanceDocument()
+        {
+            string u = Setup();
+            Data(new PY().NewPayrollExecution(Run(u), Token));
+            TestDb.Sql($@"INSERT IGNORE INTO PCMBSTRANSHEADER VALUES ('FIN','PTRFINANCEHEAD'); INSERT IGNORE INTO PCMBSTRANSTYPE (TransType) VALUES ('FIN');
+INSERT IGNORE INTO PCMBSTRANSLIST VALUES ('FIN','JV','PTRFINANCEITEM',1);
+INSERT IGNORE INTO PCMBSENTERPRISENUMBERDOC (TableName, FieldName, CurrentID) VALUES ('PTRFINANCEHEAD','DocNo','00000000');
+INSERT INTO PHRPYGLACCOUNT VALUES ('{u}W','*','20000101','99991231','6100','D'),('/401','{u}CO','20000101','99991231','{u}TX','C')");
+            var unbalanced = new Cyrorio().UpdateHRTOFIN(u + "CO", u + "G", "", "", "", "202403", "", "", Token, "20240331");
+            Assert.False(unbalanced.success);
+            Assert.Contains("debit 10000000.00, credit 250000.00", unbalanced.message.text);
+
+            TestDb.Sql($"INSERT INTO PHRPYGLACCOUNT VALUES ('/560','{u}CO','20000101','99991231','{u}NP','C')");
+            Assert.True(new Logistic().UpdateHRTOFIN(u + "CO", u + "G", "A1", u + "CC", u + "E1", "202403", "", "", Token, "20240331").success);
+            var head = TestDb.Sql($"SELECT * FROM PTRFINANCEHEAD WHERE CompanyID = '{u}CO'").Single();
+            Assert.Equal("JV 2 20240331", head["DocType"] + " " + head["DocStatus"] + " " + head["PostingDate"]);
+            var lines = TestDb.Sql($"SELECT GLAccountID, AmountDebet, AmountCredit FROM PTRFINANCEITEM WHERE DocNo = '{head["DocNo"]}' ORDER BY GLAccountID")
+                .Select(r => string.Join(" ", r.Values).Replace(u, ""));
+            Assert.Equal(new[] { "6100 10000000.00 0.00", "NP 0.00 9750000.00", "TX 0.00 250000.00" }, lines);
+            Assert.False(new Finance().UpdateHRTOFIN(u + "CO", u + "G", "", "", "", "202402", "", "", Token, "20240229").success);
         }
     }
 }
