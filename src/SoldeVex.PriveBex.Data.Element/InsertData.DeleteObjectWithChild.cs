@@ -12,7 +12,7 @@ namespace SoldeVex.PriveBex.Data.Element
     {
         /// <summary>
         /// Delimits or deletes the organisation object (its PHROM0001 row starting StartDate) and
-        /// every object below it (PHROM0002 relations of direction B, followed down). _Action 3
+        /// every object below it (PHROM0002 relations followed down). _Action 3
         /// (Delete, as ActionSave) deletes the objects' rows and relations overlapping
         /// StartDate..EndDate; any other action delimits those valid on DelimitDate: EndDate =
         /// DelimitDate. All in one transaction; success sets message type Confirmation.
@@ -32,13 +32,18 @@ namespace SoldeVex.PriveBex.Data.Element
                 if (!db.GetData("PHROM0001", top).Any())
                     throw new ArgumentException("There is no object " + ObjectClass + " " + ObjectID + " starting " + StartDate + ".");
 
+                // A child is related to its parent by a B row (ObjectID = child, RelationshipObject =
+                // parent, as the budget walks up the tree) or by an A row from the parent down.
                 var tree = new List<(string ID, string Class)> { (ObjectID, ObjectClass) };
                 for (int i = 0; i < tree.Count; i++)
-                    foreach (var relation in db.GetData("PHROM0002", TreeWhere("ObjectID", "ObjectClass", tree[i], from, to).Concat(Where("RelationshipDirectory", "B"))))
-                    {
-                        var child = (relation["RelationshipObject"].ToString(), relation["RelationshipClass"].ToString());
+                {
+                    var children = db.GetData("PHROM0002", TreeWhere("RelationshipObject", "RelationshipClass", tree[i], from, to).Concat(Where("RelationshipDirectory", "B")))
+                        .Select(r => (r["ObjectID"].ToString(), r["ObjectClass"].ToString()))
+                        .Concat(db.GetData("PHROM0002", TreeWhere("ObjectID", "ObjectClass", tree[i], from, to).Concat(Where("RelationshipDirectory", "A")))
+                        .Select(r => (r["RelationshipObject"].ToString(), r["RelationshipClass"].ToString())));
+                    foreach (var child in children)
                         if (!tree.Contains(child)) tree.Add(child);
-                    }
+                }
 
                 string now = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
                 var delimit = new List<SolreraDataField>

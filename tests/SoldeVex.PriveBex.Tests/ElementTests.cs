@@ -131,7 +131,7 @@ namespace SoldeVex.PriveBex.Tests
             string token = AuthenticationTests.Login(), o = TestDb.Unique("O");
             TestDb.Sql("INSERT INTO PHROM0001 (ObjectID, ObjectClass, StartDate, EndDate) VALUES " + string.Join(",", new[] { "0O", "1O", "2O", "PP" }.Select(x => "('" + o + x[0] + "','" + x[1] + "','20240101','99991231')")));
             TestDb.Sql("INSERT INTO PHROM0002 (ObjectID, ObjectClass, RelationshipType, RelationshipDirectory, RelationshipClass, RelationshipObject, StartDate, EndDate) VALUES "
-                + string.Join(",", new[] { "0O1O", "1O2O", "2OPP" }.Select(x => "('" + o + x[0] + "','" + x[1] + "','002','B','" + x[3] + "','" + o + x[2] + "','20240101','99991231')")));
+                + string.Join(",", new[] { "1O0O", "2O1O", "PP2O" }.Select(x => "('" + o + x[0] + "','" + x[1] + "','002','B','" + x[3] + "','" + o + x[2] + "','20240101','99991231')")));
             var element = new Element();
             Func<string, string> end = id => TestDb.Sql("SELECT EndDate FROM PHROM0001 WHERE ObjectID = '" + id + "'")[0]["EndDate"].ToString();
 
