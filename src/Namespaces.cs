@@ -14,7 +14,6 @@ namespace SoldeVex.PriveBex.Data.Access.Data { }
 namespace SoldeVex.PriveBex.Data.Development { }
 namespace SoldeVex.PriveBex.Data.MatrixAnalysis { }
 namespace SoldeVex.PriveBex.HR.SysData { }
-namespace SoldeVex.PriveBex.Business.ORM { }
 namespace SoldeVex.PriveBex.Service.Data.Contract.DataDictionary { }
 namespace SoldeVex.PriveBex.Service.Data.Contract.Lines { }
 namespace SoldeVex.PriveBex.Service.Data.Contract.POStandardize { }

@@ -49,7 +49,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1 {
         [WebMethod]
         public SolreraResult GetCostCenter(string ObjectID, string ObjectClass, string keyDate) {
             SolreraResult result = new SolreraResult();
-            ORM ormBLL = new ORM();
+            Business.ORM.ORM ormBLL = new Business.ORM.ORM();
             SolreraResult res = ormBLL.GetCostCenter(ObjectID, ObjectClass, keyDate);
             result.success = true;
             ormBLL = null;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using SoldeVex.PriveBex.Core.Util;
 using SoldeVex.PriveBex.Data.Access;
 using SoldeVex.PriveBex.Data.Element;
 
@@ -34,6 +35,22 @@ namespace SoldeVex.PriveBex.Business.AuthorizationObject
             {
                 new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { { "EmployeeID", string.Join(",", employees) } }
             };
+        }
+
+        /// <summary>
+        /// The organisation objects of objectClass (PHROM0001 rows valid today) that the user of the
+        /// job may reach through menu menuId, ordered by ObjectID; none when no user is known.
+        /// </summary>
+        public List<Dictionary<string, object>> ListObjectAuth(string objectClass, string menuId)
+        {
+            var ranges = AuthRows(objectClass, menuId);
+            string today = DateConverter.Instance.DatetimeToDateStrDB8(DateTime.Now);
+            var where = Where("ObjectClass", objectClass);
+            where.Add(new WhereClause { FieldName = "StartDate", Operator = WhereClauseOperator.Greater_Than_Or_Equal, TargetValue = today });
+            where.Add(new WhereClause { FieldName = "EndDate", Operator = WhereClauseOperator.Less_Than_Or_Equal, TargetValue = today });
+            return ranges.Count == 0 ? new List<Dictionary<string, object>>()
+                : db.GetData("PHROM0001", where).Where(o => ranges.Any(r => InRange(o["ObjectID"].ToString(), r)))
+                    .OrderBy(o => o["ObjectID"].ToString(), StringComparer.Ordinal).ToList();
         }
 
         /// <summary>The SUSERAUTH rows of class objectClass that the job's user holds for the menu.</summary>
