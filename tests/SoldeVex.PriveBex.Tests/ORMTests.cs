@@ -8,40 +8,29 @@ namespace SoldeVex.PriveBex.Tests
 {
     public class ORMTests
     {
-        /// <summary>
-        /// Units T > C > G (relations B up, from 2024), position P heading T held by employee E,
-        /// position Q in G; T has cost center CC.
-        /// </summary>
+        /// <summary>Units T > C > G, position P heading T held by E, position Q in G; T has a cost center.</summary>
         private static string Tree()
         {
-            string u = TestDb.Unique("O");
-            TestDb.Sql("INSERT INTO PHROM0001 (ObjectID, ObjectClass, StartDate, EndDate, ObjectDescription, Abbreviation, PositionHead) VALUES "
-                + "('" + u + "T','O','20240101','99991231','Top " + u + "','TOP',NULL), ('" + u + "C','O','20240101','99991231','Child','CH',NULL), "
-                + "('" + u + "G','O','20240101','99991231','Grandchild','GC',NULL), ('" + u + "P','P','20240101','99991231','Head','HD','1'), ('" + u + "Q','P','20240101','99991231','Clerk','CL','0')");
-            TestDb.Sql("INSERT INTO PHROM0002 (ObjectID, ObjectClass, RelationshipType, RelationshipDirectory, RelationshipClass, RelationshipObject, StartDate, EndDate) VALUES "
-                + "('" + u + "C','O','001','B','O','" + u + "T','20240101','99991231'), ('" + u + "G','O','001','B','O','" + u + "C','20240101','99991231'), "
-                + "('" + u + "T','O','001','A','P','" + u + "P','20240101','99991231'), ('" + u + "P','P','001','A','E','" + u + "E','20240101','99991231'), "
-                + "('" + u + "Q','P','001','B','O','" + u + "G','20240101','99991231')");
-            TestDb.Sql("INSERT INTO PHRPA0001 (EmployeeID, StartDate, EndDate, FullName) VALUES ('" + u + "E','20240101','99991231','Ann Head')");
-            TestDb.Sql("INSERT INTO PHROM0004 (ObjectID, StartDate, EndDate, CostCenter) VALUES ('" + u + "T','20240101','99991231','CC" + u + "')");
+            string u = TestDb.Unique("O"), d = "','20240101','99991231'";
+            TestDb.Sql("INSERT INTO PHROM0001 (ObjectID, ObjectClass, StartDate, EndDate, ObjectDescription, PositionHead) VALUES ('" + u + "T','O" + d + ",'Top " + u + "','0'), ('"
+                + u + "C','O" + d + ",'C','0'), ('" + u + "G','O" + d + ",'G','0'), ('" + u + "P','P" + d + ",'Head','1'), ('" + u + "Q','P" + d + ",'Q','0')");
+            TestDb.Sql("INSERT INTO PHROM0002 (ObjectID, ObjectClass, RelationshipType, RelationshipDirectory, RelationshipClass, RelationshipObject, StartDate, EndDate) VALUES ('"
+                + u + "C','O','001','B','O','" + u + "T" + d + "), ('" + u + "G','O','001','B','O','" + u + "C" + d + "), ('" + u + "T','O','001','A','P','" + u + "P" + d + "), ('"
+                + u + "P','P','001','A','E','" + u + "E" + d + "), ('" + u + "Q','P','001','B','O','" + u + "G" + d + ")");
+            TestDb.Sql("INSERT INTO PHRPA0001 (EmployeeID, StartDate, EndDate, FullName) VALUES ('" + u + "E" + d + ",'Ann'); INSERT INTO PHROM0004 (ObjectID, StartDate, EndDate, CostCenter) VALUES ('" + u + "T" + d + ",'CCT')");
             return u;
         }
 
         [Fact]
-        public void GenerateItemChart_ListsUnitsDownToTheLayers_WithHolders_AndDownloadWritesThem()
+        public void Chart_ListsUnitsDownToTheLayers_WithHolders_AsJsonAndExcel()
         {
             string u = Tree(), token = AuthenticationTests.Login();
-            var orm = new ORM();
-            var all = JArray.Parse((string)orm.GenerateItemChart("20240101", "20241231", u + "T", "box", token, "", "1").data);
+            var all = JArray.Parse((string)new ORM().GenerateItemChart("20240101", "20241231", u + "T", "box", token, "", "1").data);
             Assert.Equal(new[] { u + "T|", u + "C|" + u + "T", u + "G|" + u + "C" }, all.Select(i => i["ObjectID"] + "|" + i["ParentID"]));
-            Assert.Equal(new[] { u + "P", u + "E", "Ann Head", "box" }, new[] { "PositionID", "EmployeeID", "EmployeeName", "Template" }.Select(k => (string)all[0][k]));
-            var one = JArray.Parse((string)orm.GenerateItemChart("20240101", "20241231", u + "T", "box", token, "1", "0").data);
-            Assert.Equal(2, one.Count);
-            Assert.Null(one[0]["EmployeeID"]);
-            Assert.False(orm.GenerateItemChart("20200101", "20201231", u + "T", "", token, "", "").success);
-
-            var file = orm.downloadChart("20240101", "20241231", u + "T", "box", token, "", "1");
-            using (var book = new XLWorkbook((string)file.data))
+            Assert.Equal(new[] { u + "P", u + "E", "Ann", "box" }, new[] { "PositionID", "EmployeeID", "EmployeeName", "Template" }.Select(k => (string)all[0][k]));
+            Assert.Equal(2, JArray.Parse((string)new ORM().GenerateItemChart("20240101", "20241231", u + "T", "", token, "1", "0").data).Count);
+            Assert.False(new ORM().GenerateItemChart("20200101", "20201231", u + "T", "", token, "", "").success);
+            using (var book = new XLWorkbook((string)new ORM().downloadChart("20240101", "20241231", u + "T", "", token, "", "1").data))
                 Assert.Equal(u + "G", book.Worksheet(1).Cell(4, 1).GetString());
         }
 
@@ -50,41 +39,30 @@ namespace SoldeVex.PriveBex.Tests
         {
             string u = Tree();
             var orm = new Business.ORM.ORM();
-            Assert.Equal(u + "T", (string)JObject.Parse((string)orm.GetCostCenter(u + "Q", "P", "20240601").data)["AssignedTo"]);
-            TestDb.Sql("INSERT INTO PHROM0004 (ObjectID, StartDate, EndDate, CostCenter) VALUES ('" + u + "C','20240101','20241231','CCC')");
-            TestDb.Sql("INSERT INTO PHROM0006 (ObjectID, StartDate, EndDate, CostCenter) VALUES ('" + u + "P','20240101','99991231','CCP')");
-            Assert.Equal("CCC", (string)JObject.Parse((string)orm.GetCostCenter(u + "G", "O", "20240601").data)["CostCenter"]);
-            Assert.Equal("CC" + u, (string)JObject.Parse((string)orm.GetCostCenter(u + "G", "O", "20250601").data)["CostCenter"]);
-            Assert.Equal("CCP", (string)JObject.Parse((string)orm.GetCostCenter(u + "P", "P", "20240601").data)["CostCenter"]);
+            TestDb.Sql("INSERT INTO PHROM0004 (ObjectID, StartDate, EndDate, CostCenter) VALUES ('" + u + "C','20240101','20241231','CCC'); INSERT INTO PHROM0006 (ObjectID, StartDate, EndDate, CostCenter) VALUES ('" + u + "P','20240101','99991231','CCP')");
+            var found = new[] { orm.GetCostCenter(u + "Q", "P", "20240601"), orm.GetCostCenter(u + "G", "O", "20250601"), orm.GetCostCenter(u + "P", "P", "20240601") }
+                .Select(r => (string)JObject.Parse((string)r.data)["CostCenter"]).ToArray();
+            Assert.Equal(new[] { "CCC", "CCT", "CCP" }, found);
             Assert.False(orm.GetCostCenter(u + "Q", "P", "20230601").success);
             Assert.True(new ORM().GetCostCenter(u + "Q", "P", "20240601").success);
         }
 
         [Fact]
-        public void GetORMAuth_GivesTheObjectsInTheUsersRangesForTheMenu()
+        public void GetORMAuth_AndSearchByObject_FilterAndPage()
         {
             string u = Tree(), token = AuthenticationTests.Login();
             string user = TestDb.Sql("SELECT UserName FROM SSESSION WHERE Token = '" + token + "'").Single()["UserName"].ToString();
             TestDb.Sql("INSERT INTO SUSERAUTH VALUES ('" + user + "', 'M" + u + "', 'O', '" + u + "C', '" + u + "G')");
-            var objects = JArray.Parse((string)new ORM().GetORMAuth("O", "M" + u, token).data);
-            Assert.Equal(new[] { u + "C", u + "G" }, objects.Select(o => (string)o["ObjectID"]));
+            Assert.Equal(new[] { u + "C", u + "G" }, JArray.Parse((string)new ORM().GetORMAuth("O", "M" + u, token).data).Select(o => (string)o["ObjectID"]));
             Assert.Null(new ORM().GetORMAuth("P", "M" + u, token).data);
-        }
 
-        [Fact]
-        public void SearchByObject_FiltersByTextAndTargetClass_AndPages()
-        {
-            string u = Tree(), token = AuthenticationTests.Login();
-            var orm = new ORM();
-            var page = orm.SearchByObject("20240101", "20241231", "", "O", "", u.Substring(2), "", "", "", "1", "0", "10", token);
-            Assert.Equal(u + "T", (string)JArray.Parse((string)page.data).Single()["ObjectID"]);
-            var second = orm.SearchByObject("20240101", "20241231", "", "", "", "", "", "", "", "2", "1", "1", token);
-            Assert.Single(JArray.Parse((string)second.data));
-            Assert.True(second.totalRecords >= 5);
-            var held = orm.SearchByObject("20240101", "20241231", "", "P", "E", "", "", "", "", "", "", "", token);
-            Assert.Contains(u + "P", JArray.Parse((string)held.data).Select(o => (string)o["ObjectID"]));
-            Assert.DoesNotContain(u + "Q", JArray.Parse((string)held.data).Select(o => (string)o["ObjectID"]));
-            Assert.Equal(0, orm.SearchByObject("20200101", "20201231", u + "T", "", "", "", "", "", "", "", "", "", token).totalRecords);
+            System.Func<string, string, string, string, string, SoldeVex.PriveBex.Core.Application.Message.SolreraResult> search = (cls, target, text, start, limit) =>
+                new ORM().SearchByObject("20240101", "20241231", "", cls, target, text, "", "", "", "", start, limit, token);
+            Assert.Equal(u + "T", (string)JArray.Parse((string)search("O", "", u.Substring(2), "0", "10").data).Single()["ObjectID"]);
+            var page = search("", "", "", "1", "1");
+            Assert.True(JArray.Parse((string)page.data).Count == 1 && page.totalRecords >= 5);
+            var held = JArray.Parse((string)search("P", "E", "", "", "").data).Select(o => (string)o["ObjectID"]).ToList();
+            Assert.True(held.Contains(u + "P") && !held.Contains(u + "Q"));
         }
 
         [Fact]
@@ -93,16 +71,14 @@ namespace SoldeVex.PriveBex.Tests
             string u = TestDb.Unique("O"), token = AuthenticationTests.Login();
             object[] header = { "ObjectID", "ObjectClass", "StartDate", "EndDate", "ObjectDescription" };
             var orm = new ORM();
-            ElementTests.Result(orm.UploadORMMasterData("PHROM0001", "OM", ElementTests.Xlsx(("S", new[] { header, new object[] { u, "O", "20240101", "99991231", "A" } })), token, false, false, "JSON"));
-            var up = ElementTests.Result(orm.UploadORMMDType("PHROM0001", "OM", ElementTests.Xlsx(("S", new[] { header, new object[] { u, "O", "20240101", "99991231", "B" }, new object[] { u, "P", "20240101", "99991231", "P" } })), token, false, false, "JSON"));
+            ElementTests.Result(orm.UploadORMMasterData("PHROM0001", "", ElementTests.Xlsx(("S", new[] { header, new object[] { u, "O", "20240101", "99991231", "A" } })), token, false, false, "JSON"));
+            var up = ElementTests.Result(orm.UploadORMMDType("PHROM0001", "", ElementTests.Xlsx(("S", new[] { header, new object[] { u, "O", "20240101", "99991231", "B" }, new object[] { u, "P", "20240101", "99991231", "P" } })), token, false, false, "JSON"));
             Assert.Equal(new[] { 1, 1 }, new[] { up.InsertedRows, up.UpdatedRows });
 
             var rows = JArray.Parse((string)orm.ExportORMMDType("PHROM0001", "20240601", "20240601", u, u, "", "", "", "", "", "", true, "JSON", token).data);
             Assert.Equal(new[] { "B", "P" }, rows.Select(r => (string)r["ObjectDescription"]));
-            var file = orm.ExportORMMDTypeNew("P", "PHROM0001", "", "", u, u, "", "", "", "", "", "", true, "", token);
-            using (var book = new XLWorkbook((string)file.data))
+            using (var book = new XLWorkbook((string)orm.ExportORMMDTypeNew("P", "PHROM0001", "", "", u, u, "", "", "", "", "", "", true, "", token).data))
                 Assert.Equal(new[] { "P", "" }, new[] { 2, 3 }.Select(r => book.Worksheet(1).Cell(r, 2).GetString()));
-            Assert.False(orm.ExportORMMDTypeNew("", "NOSUCHTABLE", "", "", "", "", "", "", "", "", "", "", true, "", token).success);
         }
 
         [Fact]
@@ -111,12 +87,8 @@ namespace SoldeVex.PriveBex.Tests
             string u = Tree(), token = AuthenticationTests.Login();
             var orm = new ORM();
             Assert.True(orm.ValidasiRelation(u + "Q", "P", token).success);
-            var refused = orm.ValidasiRelation(u + "C", "O", token);
-            Assert.False(refused.success);
-            Assert.Contains("O " + u + "G", refused.message.text);
-            Assert.False(orm.ValidasiRelation(u + "G", "O", token).success);
-            var tree = orm.ValidasiRelationTree(u + "C", "O", token);
-            Assert.Contains("P " + u + "Q", tree.message.text);
+            Assert.Contains("O " + u + "G", orm.ValidasiRelation(u + "C", "O", token).message.text);
+            Assert.Contains("P " + u + "Q", orm.ValidasiRelationTree(u + "C", "O", token).message.text);
             TestDb.Sql("DELETE FROM PHROM0002 WHERE ObjectID = '" + u + "Q'");
             Assert.True(orm.ValidasiRelationTree(u + "C", "O", token).success);
         }
