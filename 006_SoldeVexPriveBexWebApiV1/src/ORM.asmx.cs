@@ -51,6 +51,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1 {
             SolreraResult result = new SolreraResult();
             Business.ORM.ORM ormBLL = new Business.ORM.ORM();
             SolreraResult res = ormBLL.GetCostCenter(ObjectID, ObjectClass, keyDate);
+            result.data = res.data;
             result.success = true;
             ormBLL = null;
             return result;

@@ -44,7 +44,7 @@ namespace SoldeVex.PriveBex.Tests
                 .Select(r => (string)JObject.Parse((string)r.data)["CostCenter"]).ToArray();
             Assert.Equal(new[] { "CCC", "CCT", "CCP" }, found);
             Assert.False(orm.GetCostCenter(u + "Q", "P", "20230601").success);
-            Assert.True(new ORM().GetCostCenter(u + "Q", "P", "20240601").success);
+            Assert.Equal("CCC", (string)JObject.Parse((string)new ORM().GetCostCenter(u + "Q", "P", "20240601").data)["CostCenter"]);
         }
 
         [Fact]
