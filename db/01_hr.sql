@@ -66,6 +66,8 @@ CREATE TABLE PHRPA0002 (
   CostCenter VARCHAR(20),
   EmployeeType VARCHAR(10),
   EmployeeSubType VARCHAR(10),
+  EmployeeArea VARCHAR(10),
+  EmployeeOffice VARCHAR(10),
   Organization VARCHAR(20),
   PayrollGroup VARCHAR(10),
   Job VARCHAR(20),

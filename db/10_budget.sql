@@ -64,6 +64,7 @@ CREATE TABLE PCMEPMDCONSUB (
 
 -- Payroll transactions: amounts of wage types kept in neither PHRPA0004 nor PHRPA0005, one row
 -- per employee, wage type and pay date (StartDate = EndDate). Amount is en-US decimal text.
+-- Rows the time data transfer (wsTM) writes carry its TransactionID and the Number of units.
 CREATE TABLE PHRPA0015 (
   EmployeeID VARCHAR(20) NOT NULL,
   WageType VARCHAR(10) NOT NULL,
@@ -71,6 +72,8 @@ CREATE TABLE PHRPA0015 (
   EndDate VARCHAR(8) NOT NULL,
   Sequence INT NOT NULL DEFAULT 1,
   Amount VARCHAR(200),
+  Number DECIMAL(18,4),
+  TransactionID BIGINT,
   CreateBy VARCHAR(50),
   CreateDate VARCHAR(14),
   ChangeBy VARCHAR(50),
