@@ -63,6 +63,8 @@ CREATE TABLE PHRPA0002 (
   EmployeeStatus VARCHAR(2),
   MovementType VARCHAR(10),
   CompanyID VARCHAR(20),
+  EmployeeArea VARCHAR(10),
+  EmployeeOffice VARCHAR(10),
   CostCenter VARCHAR(20),
   EmployeeType VARCHAR(10),
   EmployeeSubType VARCHAR(10),
