@@ -4,7 +4,5 @@ namespace SoldeVex.PriveBex.Data.Access
     public class TableCatalog
     {
         public string TableName { get; set; }
-
-        public string TableType { get; set; }
     }
 }

@@ -15,7 +15,5 @@ namespace SqlServerStub
         public override DbCommand CreateCommand() { return new StubCommand(); }
 
         public override DbParameter CreateParameter() { return new MySqlParameter(); }
-
-        public override DbConnectionStringBuilder CreateConnectionStringBuilder() { return new DbConnectionStringBuilder(); }
     }
 }
