@@ -28,7 +28,6 @@ namespace SqlServerStub
                     switch (key.ToLowerInvariant())
                     {
                         case "server":
-                        case "data source":
                             string[] hostPort = text.Split(',');
                             target.Server = hostPort[0];
                             if (hostPort.Length > 1) target.Port = uint.Parse(hostPort[1]);
@@ -39,16 +38,12 @@ namespace SqlServerStub
                             }
                             break;
                         case "database":
-                        case "initial catalog":
                             target.Database = text;
                             break;
                         case "user id":
-                        case "uid":
-                        case "user":
                             target.UserID = text;
                             break;
                         case "password":
-                        case "pwd":
                             target.Password = text;
                             break;
                     }
