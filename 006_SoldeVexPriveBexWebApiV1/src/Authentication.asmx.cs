@@ -70,7 +70,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         public void Logout(string token)
         {
             SoldeVex.PriveBex.Service.Core.Authentication authentication = new SoldeVex.PriveBex.Service.Core.Authentication();
-            authentication.UpdateToken(token);
+            authentication.DeleteToken(token);
             authentication = null;
         }
     }

@@ -71,7 +71,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         {
             SolreraResult result = new SolreraResult();
             Service.Core.ERecruitmentAuthentication repo = new Service.Core.ERecruitmentAuthentication();
-            repo.UpdateToken(token);
+            repo.DeleteToken(token);
             repo = null;
             return result;
         }

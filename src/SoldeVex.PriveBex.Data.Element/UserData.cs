@@ -47,10 +47,15 @@ namespace SoldeVex.PriveBex.Data.Element
         /// </summary>
         public static bool IsLive(Dictionary<string, object> session)
         {
+            return string.CompareOrdinal(session["LastAccess"].ToString(), LiveSince()) >= 0;
+        }
+
+        /// <summary>The cut-off stamp: a session whose last access is before it has ended.</summary>
+        public static string LiveSince()
+        {
             int minutes;
             if (!int.TryParse(SystUtility.GetAppSet("SessionTimeout"), out minutes)) minutes = 60;
-            string since = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now.AddMinutes(-minutes));
-            return string.CompareOrdinal(session["LastAccess"].ToString(), since) >= 0;
+            return DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now.AddMinutes(-minutes));
         }
     }
 }

@@ -114,13 +114,20 @@ namespace SoldeVex.PriveBex.Service.Core
             return result;
         }
 
-        /// <summary>Marks the session as used now, which keeps it alive.</summary>
+        /// <summary>Marks the session as used now, which keeps it alive; an ended session stays ended.</summary>
         public void UpdateToken(string token)
         {
             IDatabase db = DatabaseFactory.Create();
             db.UpdateData("SSESSION",
                 new List<SolreraDataField> { new SolreraDataField { FieldName = "LastAccess", FieldDataType = DataType.String, DataValue = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now) } },
-                Clause("Token", token));
+                Clause("Token", token).Concat(new[] { new WhereClause { FieldName = "LastAccess", Operator = WhereClauseOperator.MoreThanEqual, TargetValue = UserData.LiveSince() } }));
+        }
+
+        /// <summary>Ends the session: its row goes.</summary>
+        public void DeleteToken(string token)
+        {
+            IDatabase db = DatabaseFactory.Create();
+            new SolreraDataTable(db, "SSESSION") { DeleteDataRows = db.GetData("SSESSION", Clause("Token", token)).ToList() }.Save();
         }
 
         private static List<WhereClause> Clause(string field, string value)

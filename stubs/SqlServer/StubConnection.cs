@@ -21,7 +21,7 @@ namespace SqlServerStub
             {
                 connectionString = value ?? "";
                 var given = new DbConnectionStringBuilder { ConnectionString = connectionString };
-                var target = new MySqlConnectionStringBuilder { AllowUserVariables = true };
+                var target = new MySqlConnectionStringBuilder { AllowUserVariables = true, AutoEnlist = false };
                 foreach (string key in given.Keys)
                 {
                     string text = given[key].ToString();

@@ -56,19 +56,25 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void SetSessionAndLogout_RefreshTheSessionTime()
+        public void SetSessionRefreshesOnlyALiveSession_AndLogoutEndsIt()
         {
-            string token = Login();
+            string user = CreateUser("WEB");
             var auth = new Authentication();
-            TestDb.Sql("UPDATE SSESSION SET LastAccess = '20000101000000' WHERE Token = '" + token + "'");
-
+            string token = (string)auth.Authenticate("WEB", "secret", user, "pw", "EN").data;
+            string earlier = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now.AddMinutes(-30));
+            TestDb.Sql("UPDATE SSESSION SET LastAccess = '" + earlier + "' WHERE Token = '" + token + "'");
             auth.SetSession(token);
-            Assert.True(auth.CheckSession(token).success);
+            Assert.True(string.CompareOrdinal(TestDb.Sql("SELECT LastAccess FROM SSESSION WHERE Token = '" + token + "'")[0]["LastAccess"].ToString(), earlier) > 0);
 
-            TestDb.Sql("UPDATE SSESSION SET LastAccess = '20000101000000' WHERE Token = '" + token + "'");
             auth.Logout(token);
-            string stamp = TestDb.Sql("SELECT LastAccess FROM SSESSION WHERE Token = '" + token + "'")[0]["LastAccess"].ToString();
-            Assert.StartsWith(DateConverter.Instance.DatetimeToDateStrDB8(DateTime.Now), stamp);
+            Assert.Empty(TestDb.Sql("SELECT * FROM SSESSION WHERE Token = '" + token + "'"));
+            Assert.False(auth.CheckSession(token).success);
+            Assert.False(auth.CheckSessionUser(user).success);
+
+            token = (string)auth.Authenticate("WEB", "secret", user, "pw", "EN").data;
+            TestDb.Sql("UPDATE SSESSION SET LastAccess = '20000101000000' WHERE Token = '" + token + "'");
+            auth.SetSession(token);
+            Assert.False(auth.CheckSession(token).success);
         }
 
         [Fact]

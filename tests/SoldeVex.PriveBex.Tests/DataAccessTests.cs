@@ -109,6 +109,18 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
+        public void AmbientTransaction_IsNotJoined_AndLeavesNoTransactionOpen()
+        {
+            string id = TestDb.Unique("A");
+            using (new System.Transactions.TransactionScope())
+            {
+                new SolreraDataTable(DatabaseFactory.Create(), Table) { NewDataRows = new List<Dictionary<string, object>> { new Dictionary<string, object> { { "ID", id } } } }.Save();
+            }
+            Assert.NotNull(Row(id));
+            Assert.Empty(TestDb.Sql("SELECT * FROM information_schema.INNODB_TRX"));
+        }
+
+        [Fact]
         public void DbAccess_RunsTSqlBatches_InRefAndOutForms()
         {
             string id = TestDb.Unique("D");

@@ -33,10 +33,14 @@ namespace SoldeVex.PriveBex.Tests
             TestDb.Sql("UPDATE SAPPLICANTSESSION SET LastAccess = '20000101000000' WHERE Token = '" + token + "'");
             Assert.False(auth.CheckSession(token).success);
             auth.SetSession(token);
+            Assert.False(auth.CheckSession(token).success);
+
+            token = (string)auth.Authenticate("WEB", "secret", name, "pw", "EN").data;
+            auth.SetSession(token);
             Assert.True(auth.CheckSession(token).success);
-            TestDb.Sql("UPDATE SAPPLICANTSESSION SET LastAccess = '20000101000000' WHERE Token = '" + token + "'");
             auth.Logout(token);
-            Assert.True(auth.CheckSession(token).success);
+            Assert.False(auth.CheckSession(token).success);
+            Assert.Empty(TestDb.Sql("SELECT * FROM SAPPLICANTSESSION WHERE Token = '" + token + "'"));
 
             Assert.False(auth.ValidateLicense("WEB").success);
             Assert.Contains("No licence", auth.GenerateUserLicense("WEB", name));
