@@ -106,6 +106,11 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
 
             BudgetCalculation calculate = new BudgetCalculation("", Scenario, StartDate, EndDate);
             calculate.SaveBudget(Scenario, StartDate, EndDate, objecttype, null, jsonData, ref Error);
+            if (!String.IsNullOrEmpty(Error))
+            {
+                result.success = false;
+            }
+            result.message = new SolreraMessage { text = Error };
 
         return result;
         }

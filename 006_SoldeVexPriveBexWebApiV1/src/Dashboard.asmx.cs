@@ -53,6 +53,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             }
 
             var selectExp = "";
+            var parameters = new Dictionary<string, object>();
             DataSet ds = new DataSet();
             switch (p.QueryName)
             {
@@ -65,7 +66,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
                     {
                         foreach (string where in p.Parameters.whereConditions)
                         {
-                            selectExp = selectExp + " AND " + where;
+                            selectExp = selectExp + " AND " + DashboardService.Condition(where, parameters);
                         }
                     }
                     break;
@@ -75,7 +76,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
                     {
                         foreach (string where in p.Parameters.whereConditions)
                         {
-                            selectExp = selectExp + " AND " + where;
+                            selectExp = selectExp + " AND " + DashboardService.Condition(where, parameters);
                         }
                     }
                     break;
@@ -94,7 +95,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             }
             else
             {
-                ds = DashboardService.GetDataSet(selectExp);
+                ds = DashboardService.GetDataSet(selectExp, parameters);
             }
             
             var output = "";

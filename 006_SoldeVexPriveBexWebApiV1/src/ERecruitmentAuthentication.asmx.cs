@@ -77,11 +77,11 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         }
 
         [WebMethod]
-        public SolreraResult ChangePassword(string Field, string FieldVal, string NewPass)
+        public SolreraResult ChangePassword(string Field, string FieldVal, string NewPass, string token)
         {
             SolreraResult ms = new SolreraResult();
             ERecruitmentAuthFactory repo = new ERecruitmentAuthFactory();
-            repo.ChangePassword(Field, FieldVal, NewPass);
+            repo.ChangePassword(Field, FieldVal, NewPass, token);
             repo = null;
             return ms;
         }

@@ -78,6 +78,11 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             SolreraResult hasil = new SolreraResult();
             hasil.success = true;
             hasil.data = data;
+            if (message.type == MessageType.Error)
+            {
+                hasil.success = false;
+                hasil.message = message;
+            }
             return hasil;
         }
 

@@ -107,7 +107,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
 
             string doc_no = "";
             InitData.Instance.SaveMassPosting(tabelName, transType, header, detail, action, false, false, tok, ref doc_no, ref msg);
-            result.success = true; 
+            result.success = string.IsNullOrWhiteSpace(msg.text);
             result.message = msg;
 
             

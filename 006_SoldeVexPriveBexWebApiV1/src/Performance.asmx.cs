@@ -81,6 +81,11 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
 
             result.success = true;
             result.data = JSONHelper.objectToJson(Business.PMS.Performance.Instance.getKPI(empID, HeaderSeq, appType,_Token ,out message));
+            if (message.type != MessageType.Success)
+            {
+                result.success = false;
+                result.message = message;
+            }
             return result;
         }
 
@@ -92,6 +97,11 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
 
             result.success = true;
             result.data = JSONHelper.objectToJson(Business.PMS.Performance.Instance.getSubKPI(empID, HeaderSeq, appType, KPIID,KPISeq, _Token, out message));
+            if (message.type != MessageType.Success)
+            {
+                result.success = false;
+                result.message = message;
+            }
             return result;
         }
 

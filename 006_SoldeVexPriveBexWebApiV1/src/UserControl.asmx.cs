@@ -69,7 +69,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         {
             var regResult = new SolreraResult();
             var users = new UserFactory();
-            SolreraResult Result = users.UnlockUser(UserName);
+            SolreraResult Result = users.UnlockUser(UserName, Password);
             regResult.success = Result.success;
             regResult.message = Result.message;
 
@@ -121,7 +121,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             var regResult = new SolreraResult();
 
             var userFactory = new UserFactory();
-            var result = userFactory.GenerateMassUser(ClientID, users, CreateBy);
+            var result = userFactory.GenerateMassUser(ClientID, users, CreateBy, Token);
             regResult.data = JsonConvert.SerializeObject(result);
             return regResult;
         }
@@ -135,7 +135,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             System.Data.DataTable dtResult =  GetData.Instance.ExportMassUserResult(Tablename, UserData, Token, ref msg);
             string resultJSON = "";
             resultJSON = JSONHelper.objectToJson(dtResult);
-            if (resultJSON != "")
+            if (msg != "")
             {
                 msgParam.text = msg;
                 isSuccess = false;

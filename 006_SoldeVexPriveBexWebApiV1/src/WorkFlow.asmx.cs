@@ -103,7 +103,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             var solreraResult = new SolreraResult();
             var realToken = Token.Replace(" ", "+");
             var workFlow = new Service.Core.WorkFlow();
-            var result = workFlow.LoadQueryParam(ParamId, Params, Token);
+            var result = workFlow.LoadQueryParam(ParamId, Params, realToken);
             solreraResult.data = JsonConvert.SerializeObject(result.data);
             return solreraResult;
         }
@@ -125,7 +125,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
                     requestParam.Add(keyparams[0], keyparams[1]);
                 }
             }
-            var result = workFlow.ExecuteDataQuery(requestParam, Token);
+            var result = workFlow.ExecuteDataQuery(requestParam, realToken);
             solreraResult.data = JsonConvert.SerializeObject(result.data);
             return solreraResult;
         }

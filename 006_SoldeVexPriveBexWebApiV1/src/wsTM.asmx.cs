@@ -105,7 +105,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             string EmployeeArea = dict["EmployeeArea"] as string;
             string EmployeeOffice = dict["EmployeeOffice"] as string;
             string EmployeeType = dict["EmployeeType"] as string;
-            string EmployeeSubType = dict["EmployeeType"] as string;
+            string EmployeeSubType = dict["EmployeeSubType"] as string;
             string EmployeeStatus = dict["EmployeeStatus"] as string;
             string EmployeeIDFrom = dict["EmployeeIDFrom"] as string;
             string EmployeeIDTo = dict["EmployeeIDTo"] as string;
@@ -123,7 +123,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             var message2 = "";
             var cm = new SoldeVex.PriveBex.Business.TM.TMToPY();
 
-            cm.DeleteRecordMdToPayroll(FromDate, ToDate, CompanyID, EmployeeArea, EmployeeOffice, EmployeeType, EmployeeSubType, EmployeeStatus, EmployeeIDFrom, EmployeeIDTo, PayrollDate, PayrollGroup, PayrollType, PayrollArea, PayrollClass, PayrollGrade, WorkScheduleType, Variant, ref message2);
+            cm.DeleteRecordMdToPayroll(FromDate, ToDate, CompanyID, EmployeeArea, EmployeeOffice, EmployeeType, EmployeeSubType, EmployeeStatus, EmployeeIDFrom, EmployeeIDTo, PayrollDate, PayrollGroup, PayrollType, PayrollArea, PayrollClass, PayrollGrade, WorkScheduleType, Variant, Token, ref message2);
 
             return mr;
         }
@@ -140,7 +140,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             string EmployeeArea = dict["EmployeeArea"] as string;
             string EmployeeOffice = dict["EmployeeOffice"] as string;
             string EmployeeType = dict["EmployeeType"] as string;
-            string EmployeeSubType = dict["EmployeeType"] as string;
+            string EmployeeSubType = dict["EmployeeSubType"] as string;
             string EmployeeStatus = dict["EmployeeStatus"] as string;
             string EmployeeIDFrom = dict["EmployeeIDFrom"] as string;
             string EmployeeIDTo = dict["EmployeeIDTo"] as string;
@@ -181,7 +181,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             string EmployeeArea = dict["EmployeeArea"] as string;
             string EmployeeOffice = dict["EmployeeOffice"] as string;
             string EmployeeType = dict["EmployeeType"] as string;
-            string EmployeeSubType = dict["EmployeeType"] as string;
+            string EmployeeSubType = dict["EmployeeSubType"] as string;
             string EmployeeStatus = dict["EmployeeStatus"] as string;
             string EmployeeIDFrom = dict["EmployeeIDFrom"] as string;
             string EmployeeIDTo = dict["EmployeeIDTo"] as string;
@@ -206,7 +206,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             mr.success = true;
             var cm = new SoldeVex.PriveBex.Business.TM.TMToPY();
 
-            cm.UpdateMDToPayroll(FromDate, ToDate, CompanyID, EmployeeArea, EmployeeOffice, EmployeeType, EmployeeSubType, EmployeeStatus, EmployeeIDFrom, EmployeeIDTo, PayrollDate, PayrollGroup, PayrollType, PayrollArea, PayrollClass, PayrollGrade, WorkScheduleType, ref message2);
+            cm.UpdateMDToPayroll(FromDate, ToDate, CompanyID, EmployeeArea, EmployeeOffice, EmployeeType, EmployeeSubType, EmployeeStatus, EmployeeIDFrom, EmployeeIDTo, PayrollDate, PayrollGroup, PayrollType, PayrollArea, PayrollClass, PayrollGrade, WorkScheduleType, Token, ref message2);
 
             if (!String.IsNullOrWhiteSpace(message2))
             {
@@ -230,7 +230,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             string EmployeeArea = dict["EmployeeArea"] as string;
             string EmployeeOffice = dict["EmployeeOffice"] as string;
             string EmployeeType = dict["EmployeeType"] as string;
-            string EmployeeSubType = dict["EmployeeType"] as string;
+            string EmployeeSubType = dict["EmployeeSubType"] as string;
             string EmployeeStatus = dict["EmployeeStatus"] as string;
             string EmployeeIDFrom = dict["EmployeeIDFrom"] as string;
             string EmployeeIDTo = dict["EmployeeIDTo"] as string;
@@ -280,7 +280,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             string EmployeeArea = dict["EmployeeArea"] as string;
             string EmployeeOffice = dict["EmployeeOffice"] as string;
             string EmployeeType = dict["EmployeeType"] as string;
-            string EmployeeSubType = dict["EmployeeType"] as string;
+            string EmployeeSubType = dict["EmployeeSubType"] as string;
             string EmployeeStatus = dict["EmployeeStatus"] as string;
             string EmployeeIDFrom = dict["EmployeeIDFrom"] as string;
             string EmployeeIDTo = dict["EmployeeIDTo"] as string;

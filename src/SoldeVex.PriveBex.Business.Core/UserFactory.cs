@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using SoldeVex.PriveBex.Core.Application.Message;
 using SoldeVex.PriveBex.Core.Util;
 using SoldeVex.PriveBex.Data.Access;
+using SoldeVex.PriveBex.Data.Element;
 using Auth = SoldeVex.PriveBex.Service.Core.Authentication;
 
 namespace SoldeVex.PriveBex.Business.Core
@@ -62,10 +63,14 @@ namespace SoldeVex.PriveBex.Business.Core
             return result;
         }
 
-        /// <summary>Lifts the user's lock, so that the user can log in again.</summary>
-        public SolreraResult UnlockUser(string UserName)
+        /// <summary>Lifts the user's lock when Password is the user's, so that the user can log in again.</summary>
+        public SolreraResult UnlockUser(string UserName, string Password)
         {
-            return Done(db.UpdateData("SUSER", Fields("IsLocked", "0"), Where("UserName", UserName)), UserName, "User " + UserName + " has been unlocked.");
+            var where = Where("UserName", UserName);
+            where.AddRange(Where("Password", Auth.Hash(Password)));
+            var result = Done(db.UpdateData("SUSER", Fields("IsLocked", "0"), where), UserName, "User " + UserName + " has been unlocked.");
+            if (!result.success) result.message.text = "Wrong user name or password.";
+            return result;
         }
 
         /// <summary>Stamps the logout time on the user's login log row of the session.</summary>
@@ -106,10 +111,12 @@ namespace SoldeVex.PriveBex.Business.Core
 
         /// <summary>
         /// Creates a user of the client for each row (EmployeeID, UserName, Password, Email) and
-        /// returns per row the user, Created and, when not created, why.
+        /// returns per row the user, Created and, when not created, why. Throws when Token has no
+        /// live session.
         /// </summary>
-        public object GenerateMassUser(string ClientID, IEnumerable<Dictionary<string, object>> users, string CreateBy)
+        public object GenerateMassUser(string ClientID, IEnumerable<Dictionary<string, object>> users, string CreateBy, string Token)
         {
+            UserData.GetByToken(Token.Replace(" ", "+"));
             var results = new List<Dictionary<string, object>>();
             foreach (var given in users)
             {

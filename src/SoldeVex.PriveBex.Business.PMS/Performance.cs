@@ -24,22 +24,43 @@ namespace SoldeVex.PriveBex.Business.PMS
 
         internal static readonly string[] AppraisalKey = { "EmployeeID", "AppraisalType", "HeaderSequence" };
 
-        /// <summary>The KPI rows of the appraisal in their order.</summary>
+        /// <summary>The KPI rows of the appraisal in their order; a failure (no live session of Token) goes to message.</summary>
         public object getKPI(string empID, string HeaderSeq, string appType, string Token, out SolreraMessage message)
         {
             message = new SolreraMessage { type = MessageType.Success };
-            return DatabaseFactory.Create().GetData("PHRPA0049", Where(Key(empID, appType, HeaderSeq)))
-                .OrderBy(r => Num(r["KPISequence"])).ToList();
+            try
+            {
+                UserData.GetByToken(Token);
+                return DatabaseFactory.Create().GetData("PHRPA0049", Where(Key(empID, appType, HeaderSeq)))
+                    .OrderBy(r => Num(r["KPISequence"])).ToList();
+            }
+            catch (Exception ex)
+            {
+                message = Error(ex.Message);
+                return new List<Dictionary<string, object>>();
+            }
         }
 
-        /// <summary>The sub-KPI rows of the appraisal's KPI row KPISeq (KPIID names that row's KPI).</summary>
+        /// <summary>
+        /// The sub-KPI rows of the appraisal's KPI row KPISeq (KPIID names that row's KPI); a failure
+        /// goes to message.
+        /// </summary>
         public object getSubKPI(string empID, string HeaderSeq, string appType, string KPIID, string KPISeq, string Token, out SolreraMessage message)
         {
             message = new SolreraMessage { type = MessageType.Success };
-            var key = Key(empID, appType, HeaderSeq);
-            key["KPISequence"] = KPISeq;
-            return DatabaseFactory.Create().GetData("PHRPA0049A", Where(key))
-                .OrderBy(r => Num(r["SubKPISequence"])).ToList();
+            try
+            {
+                UserData.GetByToken(Token);
+                var key = Key(empID, appType, HeaderSeq);
+                key["KPISequence"] = KPISeq;
+                return DatabaseFactory.Create().GetData("PHRPA0049A", Where(key))
+                    .OrderBy(r => Num(r["SubKPISequence"])).ToList();
+            }
+            catch (Exception ex)
+            {
+                message = Error(ex.Message);
+                return new List<Dictionary<string, object>>();
+            }
         }
 
         /// <summary>

@@ -30,11 +30,12 @@ namespace SoldeVex.PriveBex.Business.TM
         /// Undoes the transfers that took time rows of the period and filters: deletes their
         /// PHRPA0015 rows of those employees and frees the time rows they took.
         /// </summary>
-        public void DeleteRecordMdToPayroll(string FromDate, string ToDate, string CompanyID, string EmployeeArea, string EmployeeOffice, string EmployeeType, string EmployeeSubType, string EmployeeStatus, string EmployeeIDFrom, string EmployeeIDTo, string PayrollDate, string PayrollGroup, string PayrollType, string PayrollArea, string PayrollClass, string PayrollGrade, string WorkScheduleType, string Variant, ref string message)
+        public void DeleteRecordMdToPayroll(string FromDate, string ToDate, string CompanyID, string EmployeeArea, string EmployeeOffice, string EmployeeType, string EmployeeSubType, string EmployeeStatus, string EmployeeIDFrom, string EmployeeIDTo, string PayrollDate, string PayrollGroup, string PayrollType, string PayrollArea, string PayrollClass, string PayrollGrade, string WorkScheduleType, string Variant, string Token, ref string message)
         {
             var db = (DatabaseBase)DatabaseFactory.Create();
             try
             {
+                lang = UserData.GetByToken(Token.Replace(" ", "+")).LangId;
                 var employees = Employees(ToDate, CompanyID, EmployeeArea, EmployeeOffice, EmployeeType, EmployeeSubType, EmployeeStatus, EmployeeIDFrom, EmployeeIDTo, PayrollGroup, PayrollType, PayrollArea, PayrollClass, PayrollGrade, WorkScheduleType);
                 var transfers = TimeRows(db, FromDate, ToDate, employees).Where(r => !(r["TransactionID"] is DBNull))
                     .Select(r => new { Employee = r["EmployeeID"].ToString(), Id = r["TransactionID"] }).Distinct().ToList();
@@ -62,11 +63,12 @@ namespace SoldeVex.PriveBex.Business.TM
         }
 
         /// <summary>Marks the time rows of the period and filters that a transfer took as transferred today.</summary>
-        public void UpdateMDToPayroll(string FromDate, string ToDate, string CompanyID, string EmployeeArea, string EmployeeOffice, string EmployeeType, string EmployeeSubType, string EmployeeStatus, string EmployeeIDFrom, string EmployeeIDTo, string PayrollDate, string PayrollGroup, string PayrollType, string PayrollArea, string PayrollClass, string PayrollGrade, string WorkScheduleType, ref string message)
+        public void UpdateMDToPayroll(string FromDate, string ToDate, string CompanyID, string EmployeeArea, string EmployeeOffice, string EmployeeType, string EmployeeSubType, string EmployeeStatus, string EmployeeIDFrom, string EmployeeIDTo, string PayrollDate, string PayrollGroup, string PayrollType, string PayrollArea, string PayrollClass, string PayrollGrade, string WorkScheduleType, string Token, ref string message)
         {
             var db = (DatabaseBase)DatabaseFactory.Create();
             try
             {
+                lang = UserData.GetByToken(Token.Replace(" ", "+")).LangId;
                 var employees = Employees(ToDate, CompanyID, EmployeeArea, EmployeeOffice, EmployeeType, EmployeeSubType, EmployeeStatus, EmployeeIDFrom, EmployeeIDTo, PayrollGroup, PayrollType, PayrollArea, PayrollClass, PayrollGrade, WorkScheduleType);
                 string today = DateConverter.Instance.DatetimeToDateStrDB8(DateTime.Now);
                 var taken = TimeRows(db, FromDate, ToDate, employees).Where(r => !(r["TransactionID"] is DBNull) && r["Transferred"].ToString() != "1").ToList();

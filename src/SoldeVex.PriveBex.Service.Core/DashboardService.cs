@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SoldeVex.PriveBex.Common;
@@ -18,24 +20,42 @@ namespace SoldeVex.PriveBex.Service.Core
     public static class DashboardService
     {
         /// <summary>
-        /// The fields of TableName (select expressions as written; none: all) meeting every SQL
-        /// condition of whereConditions, ordered by sortFields.
+        /// The fields of TableName (column names; none: all) meeting every condition of
+        /// whereConditions, ordered by sortFields (a column name, ASC or DESC after it).
         /// </summary>
         public static DataSet GetDataSet(string TableName, string[] fields, string[] sortFields, string[] whereConditions)
         {
-            string sql = "SELECT " + (fields == null || fields.Length == 0 ? "*" : string.Join(", ", fields))
-                + " FROM \"" + TableName.Replace("\"", "\"\"") + "\"";
-            if (whereConditions != null && whereConditions.Length > 0) sql += " WHERE " + string.Join(" AND ", whereConditions);
-            if (sortFields != null && sortFields.Length > 0) sql += " ORDER BY " + string.Join(", ", sortFields);
-            return GetDataSet(sql);
+            var parameters = new Dictionary<string, object>();
+            string sql = "SELECT " + (fields == null || fields.Length == 0 ? "*" : string.Join(", ", fields.Select(DatabaseBase.Quote)))
+                + " FROM " + DatabaseBase.Quote(TableName);
+            if (whereConditions != null && whereConditions.Length > 0) sql += " WHERE " + string.Join(" AND ", whereConditions.Select(w => Condition(w, parameters)));
+            if (sortFields != null && sortFields.Length > 0) sql += " ORDER BY " + string.Join(", ", sortFields.Select(Sort));
+            return GetDataSet(sql, parameters);
         }
 
-        /// <summary>The rows of a SELECT; a failing statement throws with the database's message.</summary>
-        public static DataSet GetDataSet(string selectExpression)
+        /// <summary>
+        /// A condition "Column op 'text'" or "Column op number" (op =, &lt;&gt;, &lt;, &lt;=, &gt;, &gt;=
+        /// or LIKE) as SQL whose value is a parameter; any other text is refused.
+        /// </summary>
+        public static string Condition(string where, Dictionary<string, object> parameters)
         {
-            string message = "";
-            var rows = DatabaseFactory.Create().GetDataDictionaryByQuery(selectExpression, ref message).ToList();
-            if (message != "") throw new InvalidOperationException(message);
+            Match m = Regex.Match(where ?? "", @"^\s*(\w+)\s*(=|<>|<=|>=|<|>|LIKE)\s*(?:'((?:[^']|'')*)'|(-?\d+(?:\.\d+)?))\s*$", RegexOptions.IgnoreCase);
+            if (!m.Success) throw new ArgumentException("Not a condition of the form Column = 'value': " + where);
+            object value = m.Groups[3].Success ? m.Groups[3].Value.Replace("''", "'") : (object)decimal.Parse(m.Groups[4].Value, CultureInfo.InvariantCulture);
+            return DatabaseBase.Quote(m.Groups[1].Value) + " " + m.Groups[2].Value.ToUpperInvariant() + " " + DatabaseBase.Parameter(parameters, value);
+        }
+
+        private static string Sort(string field)
+        {
+            Match m = Regex.Match(field, @"^\s*(\w+)(?:\s+(ASC|DESC))?\s*$", RegexOptions.IgnoreCase);
+            if (!m.Success) throw new ArgumentException("Not a sort field: " + field);
+            return DatabaseBase.Quote(m.Groups[1].Value) + " " + (m.Groups[2].Success ? m.Groups[2].Value.ToUpperInvariant() : "ASC");
+        }
+
+        /// <summary>The rows of a SELECT with its parameters; a failing statement throws with the database's message.</summary>
+        public static DataSet GetDataSet(string selectExpression, Dictionary<string, object> parameters = null)
+        {
+            var rows = ((DatabaseBase)DatabaseFactory.Create()).Database.Query(selectExpression, parameters);
 
             var table = new DataTable("Table");
             foreach (string column in rows.SelectMany(r => r.Keys).Distinct(StringComparer.OrdinalIgnoreCase))

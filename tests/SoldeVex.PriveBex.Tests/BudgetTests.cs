@@ -158,6 +158,8 @@ VALUES ('{u}V','*','*','*','01',{D},'01','03','1',100), ('{u}V','*','*','*','05'
             Assert.Equal(new object[] { u + "W", "adjuster", 5000m, 1100m }, Values(Rows("PHRBU0002", u).Single(), "WageType", "ChangeBy", "TotalAmount", "TotalAdjustment"));
             Assert.True(new BudgetDemo().SaveAdjusted(Param(u, "CC", ""), data).success);
             Assert.Equal(new object[] { "", 1100m }, Values(Rows("PHRBU0002", u).Single(), "ChangeBy", "TotalAdjustment"));
+            Assert.False(new Budget().SaveAdjusted(Param(u, "CC", ""), "[{\"WageType\":\"W\"}]", "adjuster").success);
+            Assert.False(new BudgetDemo().SaveAdjusted(Param(u, "CC", ""), "[{\"WageType\":\"W\"}]").success);
         }
     }
 }

@@ -41,6 +41,7 @@ namespace SoldeVex.PriveBex.Tests
             Assert.Equal("varchar", (string)Query("Query_ListOfColumnsAttributes", new[] { "SVARIANT" }, "COLUMN_NAME = 'Version'").Single()["DataType"]);
             var stat = Query("Query_ListOfColumnsStatistic", new[] { "SVARIANT", "Data" }, "PageName = '" + page + "'").Single();
             Assert.Equal(new object[] { 2, 2, "{x:3}" }, new object[] { (int)stat["Records"], (int)stat["DistinctCount"], (string)stat["Maximum"] });
+            Assert.Throws<System.ArgumentException>(() => Query("Query_ListOfColumnsStatistic", new[] { "SVARIANT", "Data" }, "PageName = '" + page + "' OR 1 = 1"));
         }
 
         [Fact]

@@ -117,6 +117,8 @@ namespace SoldeVex.PriveBex.Tests
             TestDb.Sql("UPDATE PTRACCCONTROL SET Status = 'C1' WHERE CompanyID = '" + company + "'");
             Assert.True(new Cyrorio().MassPosting("PTRFINANCEHEAD", fin, batch, "", "2", token).success);
             Assert.StartsWith("2:The accounting period is closed for posting:9,", Scalar(log));
+            Assert.All(new[] { new Logistic().MassPosting("PTRFINANCEHEAD", fin, batch, "", "", token), new Cyrorio().MassPosting("PTRFINANCEHEAD", fin, batch, "", "", token), new Finance().MassPosting("PTRFINANCEHEAD", fin, batch, "", "", token) },
+                r => Assert.Equal("False Action not assign", r.success + " " + r.message.text));
         }
 
         [Fact]

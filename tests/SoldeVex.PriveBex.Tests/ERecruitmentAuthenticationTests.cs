@@ -47,11 +47,14 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void ChangePassword_ByEmail_ReplacesTheOldOne()
+        public void ChangePassword_ByEmail_ReplacesTheOldOne_OfTheSessionsApplicantOnly()
         {
-            string name = Register("old");
+            string name = Register("old"), other = Register();
             var auth = new ERecruitmentAuthentication();
-            auth.ChangePassword("Email", name + "@x.local", "new");
+            auth.ChangePassword("Email", name + "@x.local", "new", (string)auth.Authenticate("WEB", "secret", other, "pw", "EN").data);
+            auth.ChangePassword("Email", name + "@x.local", "new", "nosession");
+            Assert.True(auth.Authenticate("WEB", "secret", name, "old", "EN").success);
+            auth.ChangePassword("Email", name + "@x.local", "new", (string)auth.Authenticate("WEB", "secret", name, "old", "EN").data);
             Assert.False(auth.Authenticate("WEB", "secret", name, "old", "EN").success);
             Assert.True(auth.Authenticate("WEB", "secret", name, "new", "EN").success);
         }

@@ -58,6 +58,7 @@ namespace SoldeVex.PriveBex.Tests
             Assert.Equal(new[] { "New", "Two" }, JArray.Parse(export("20240115", "", true, "JSON")).Select(r => (string)r["FullName"]));
             Assert.Equal("", (string)JArray.Parse(export("", "", false, "JSON")).Single()["FullName"]);
             Assert.Equal("[]", export("", "99990101", true, "JSON"));
+            Assert.False(element.ExportMasterData("PHRPA0001", "", "", e, e, "", "", "", "", "", "", true, "JSON", "ended").success);
 
             var excel = element.ExportMD("PHRPA0001", "", "", e, e + "2", "", "", "", "", "", "", true, "", token);
             Assert.True(excel.success);

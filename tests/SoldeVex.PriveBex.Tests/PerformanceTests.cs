@@ -93,11 +93,13 @@ namespace SoldeVex.PriveBex.Tests
         [Fact]
         public void GetKPI_GetSubKPI_DeleteSubKPI()
         {
-            string emp = KpiRows();
-            Assert.Equal(new[] { "K1", "K2" }, Data(web.getKPI(emp, "1", "Y", "")).Select(r => (string)r["KPIID"]));
-            Assert.Equal(2, Data(web.getSubKPI(emp, "1", "Y", "K1", "1", "")).Count());
+            string emp = KpiRows(), token = AuthenticationTests.Login();
+            Assert.Equal(new[] { "K1", "K2" }, Data(web.getKPI(emp, "1", "Y", token)).Select(r => (string)r["KPIID"]));
+            Assert.Equal(2, Data(web.getSubKPI(emp, "1", "Y", "K1", "1", token)).Count());
+            Assert.False(web.getKPI(emp, "1", "Y", "ended").success);
+            Assert.False(web.getSubKPI(emp, "1", "Y", "K1", "1", "ended").success);
             Assert.True(web.deleteSubKPI(emp, "1", "Y", "1", "2").success);
-            Assert.Single(Data(web.getSubKPI(emp, "1", "Y", "K1", "1", "")));
+            Assert.Single(Data(web.getSubKPI(emp, "1", "Y", "K1", "1", token)));
             Assert.False(web.deleteSubKPI(emp, "1", "Y", "1", "2").success);
         }
 

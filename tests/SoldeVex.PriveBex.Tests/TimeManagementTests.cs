@@ -87,11 +87,12 @@ INSERT INTO PHRPA0007 (EmployeeID, StartDate, EndDate, WorkScheduleRule) VALUES 
 INSERT INTO PHRPA2005 (EmployeeID, OvertimeType, StartDate, EndDate, Number) VALUES ('@P1', '@PO', '20240105', '20240105', 2), ('@P1', '@PO', '20240110', '20240110', 3), ('@P1', '@PO', '20240201', '20240201', 9), ('@P2', '@PO', '20240105', '20240105', 4);
 INSERT INTO PHRPA2001 (EmployeeID, AbsenceType, StartDate, EndDate, Number) VALUES ('@P1', '@PS', '20240115', '20240115', 1);
 INSERT INTO PTMTOPYWAGETYPE VALUES ('PHRPA2005', '@PO', '@PW', 50), ('PHRPA2001', '@PS', '@PX', 0)", out string token, out string p);
-            string param = JsonConvert.SerializeObject(new[] { "EmployeeArea", "EmployeeOffice", "EmployeeType", "EmployeeStatus", "EmployeeIDFrom", "EmployeeIDTo", "PayrollGroup", "PayrollType", "PayrollArea", "PayrollClass", "PayrollGrade", "WorkScheduleType", "Variant", "Payroll", "AbsenceneQuota" }
+            string param = JsonConvert.SerializeObject(new[] { "EmployeeArea", "EmployeeOffice", "EmployeeType", "EmployeeSubType", "EmployeeStatus", "EmployeeIDFrom", "EmployeeIDTo", "PayrollGroup", "PayrollType", "PayrollArea", "PayrollClass", "PayrollGrade", "WorkScheduleType", "Variant", "Payroll", "AbsenceneQuota" }
                 .ToDictionary(k => k, k => "").Concat(new Dictionary<string, string> { { "FromDate", "20240101" }, { "ToDate", "20240131" }, { "CompanyID", p + "C" }, { "PayrollDate", "20240125" } }).ToDictionary(k => k.Key, k => k.Value));
             var web = new TM();
             var view = Rows(web.Get_View_MD_to_Payroll(param, token).data);
             Assert.Equal(p + "W 5 250 " + p + "X 1 0", string.Join(" ", view.SelectMany(r => new object[] { r["WageType"], (decimal)r["Number"], (decimal)r["Amount"] })));
+            Assert.Equal("[]", web.Get_View_MD_to_Payroll(param.Replace("\"EmployeeSubType\":\"\"", "\"EmployeeSubType\":\"" + p + "\""), token).data);
 
             TestDb.Sql("INSERT INTO PHRPA2010 (EmployeeID, AllowanceType, StartDate, EndDate, Number) VALUES ('" + p + "1', '" + p + "A', '20240120', '20240120', 3)");
             Assert.Contains(p + "A", web.SaveToPayroll(param, token).message.text);
@@ -102,9 +103,12 @@ INSERT INTO PTMTOPYWAGETYPE VALUES ('PHRPA2005', '@PO', '@PW', 50), ('PHRPA2001'
             Assert.Equal("[]", web.Get_View_MD_to_Payroll(param, token).data);
             Assert.Contains("no time data", web.Get_Execute_MD_To_Payroll(param, token).message.text);
 
+            Assert.False(web.UpdateMDToPayroll(param, "nosession").success);
             Assert.True(web.UpdateMDToPayroll(param, token).success);
             string marked = " WHERE Transferred = '1' AND EmployeeID LIKE '" + p + "%'";
             Assert.Equal(4, TestDb.Sql("SELECT EmployeeID FROM PHRPA2005" + marked + " UNION ALL SELECT EmployeeID FROM PHRPA2001" + marked + " UNION ALL SELECT EmployeeID FROM PHRPA2010" + marked).Count);
+            web.DeleteRecordMdToPayroll(param, "nosession");
+            Assert.NotEmpty(TestDb.Sql(rows + id));
             web.DeleteRecordMdToPayroll(param, token);
             Assert.Empty(TestDb.Sql(rows + id));
             Assert.True(web.Get_Execute_MD_To_Payroll(param, token).success);

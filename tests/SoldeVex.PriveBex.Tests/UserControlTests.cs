@@ -35,7 +35,9 @@ namespace SoldeVex.PriveBex.Tests
             Assert.Equal("1", log["Locked"]);
             Assert.False(LogsIn(user, "pw"));
 
-            Assert.True(uc.Unlock(user, "").success);
+            Assert.False(uc.Unlock(user, "wrong").success);
+            Assert.False(LogsIn(user, "pw"));
+            Assert.True(uc.Unlock(user, "pw").success);
             Assert.True(LogsIn(user, "pw"));
 
             Assert.True(string.IsNullOrEmpty(uc.UpdateLoginLog(user, "tok+en").message.text));
@@ -74,16 +76,21 @@ namespace SoldeVex.PriveBex.Tests
             string rows = "[{\"EmployeeID\":\"E1\",\"UserName\":\"" + fresh + "\",\"Password\":\"p1\",\"Email\":\"a@x.local\"}," +
                 "{\"EmployeeID\":\"E2\",\"UserName\":\"" + taken + "\",\"Password\":\"p2\"},{\"EmployeeID\":\"E3\",\"UserName\":\"\"}]";
             var uc = new UserControl();
-            string result = (string)uc.GenerateMassUser("WEB", rows, "admin", "").data;
+            Assert.Throws<System.UnauthorizedAccessException>(() => uc.GenerateMassUser("WEB", rows, "admin", "ended"));
+            Assert.Empty(TestDb.Sql("SELECT * FROM SUSER WHERE UserName = '" + fresh + "'"));
+            string result = (string)uc.GenerateMassUser("WEB", rows, "admin", AuthenticationTests.Login()).data;
             Assert.Contains("\"UserName\":\"" + fresh + "\",\"Email\":\"a@x.local\",\"Created\":true", result);
             Assert.Contains("already exists", result);
             Assert.Contains("required", result);
             Assert.True(LogsIn(fresh, "p1"));
             Assert.Equal("E1", TestDb.Sql("SELECT EmployeeID FROM SUSER WHERE UserName = '" + fresh + "'")[0]["EmployeeID"]);
 
-            string table = (string)uc.ExportMassUserResult(result, "Result", AuthenticationTests.Login()).data;
-            Assert.Equal(3, Newtonsoft.Json.Linq.JArray.Parse(table).Count);
-            Assert.Equal("[]", uc.ExportMassUserResult(result, "Result", "ended").data);
+            var export = uc.ExportMassUserResult(result, "Result", AuthenticationTests.Login());
+            Assert.True(export.success);
+            Assert.Equal(3, Newtonsoft.Json.Linq.JArray.Parse((string)export.data).Count);
+            export = uc.ExportMassUserResult(result, "Result", "ended");
+            Assert.False(export.success);
+            Assert.Equal("[]", export.data);
         }
     }
 }

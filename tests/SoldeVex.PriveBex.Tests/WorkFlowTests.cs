@@ -165,12 +165,14 @@ namespace SoldeVex.PriveBex.Tests
             string id = TestDb.Unique("Q"), employee = TestDb.Unique("E");
             TestDb.Sql("INSERT INTO PHRPA0001 (EmployeeID, StartDate, EndDate, FullName) VALUES ('" + employee + "', '20000101', '99991231', 'Bo')");
             TestDb.Sql("INSERT INTO PWFQUERYPARAM VALUES ('" + id + "', 'name', 'SELECT FullName FROM PHRPA0001 WHERE EmployeeID = @EmployeeID')");
-            string token = AuthenticationTests.Login();
+            string token = AuthenticationTests.Login(), plus = "+" + token.Substring(1);
+            TestDb.Sql("UPDATE SSESSION SET Token = '" + plus + "' WHERE Token = '" + token + "'");
+            token = plus;
             var web = new WorkFlow();
 
-            var rows = JArray.Parse(JsonConvert.DeserializeObject<string>((string)web.LoadQueryParam(id, "{\"EmployeeID\":\"" + employee + "\"}", token).data));
+            var rows = JArray.Parse(JsonConvert.DeserializeObject<string>((string)web.LoadQueryParam(id, "{\"EmployeeID\":\"" + employee + "\"}", token.Replace("+", " ")).data));
             Assert.Equal("Bo", (string)rows.Single()["FullName"]);
-            Assert.Contains("Bo", (string)web.ExecuteDataQuery("ParamId:" + id + ";EmployeeID:" + employee, token).data);
+            Assert.Contains("Bo", (string)web.ExecuteDataQuery("ParamId:" + id + ";EmployeeID:" + employee, token.Replace("+", " ")).data);
             rows = JArray.Parse(JsonConvert.DeserializeObject<string>((string)web.LoadQueryParam(id, "{\"EmployeeID\":\"x' OR '1'='1\"}", token).data));
             Assert.Empty(rows);
         }
