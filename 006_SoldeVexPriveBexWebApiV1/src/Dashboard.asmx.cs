@@ -41,9 +41,9 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             
             DashboardDataContract p = new DashboardDataContract();
             p.QueryName = (string)objDict["QueryName"];
-            p.Parameters = JsonConvert.DeserializeObject<QuerParams>(objDict["QuerParams"].ToString());
+            p.Parameters = objDict.ContainsKey("QuerParams") ? JsonConvert.DeserializeObject<QuerParams>(objDict["QuerParams"].ToString()) : null;
 
-            if (p == null)
+            if (p.Parameters == null)
             {
                 return new SolreraResult
                 {

@@ -70,6 +70,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             SolreraResult vResult = new SolreraResult();
             vResult.success = Result.success;
             vResult.data = JSONHelper.objectToJson(Result.data);
+            vResult.message = Result.message;
 
             return vResult;
         }

@@ -121,8 +121,8 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             {
                 foreach (string dictParam in dictParams)
                 {
-                    string[] keyparams = dictParam.Split(':');
-                    requestParam.Add(keyparams[0], keyparams[1]);
+                    string[] keyparams = dictParam.Split(new[] { ':' }, 2);
+                    requestParam[keyparams[0]] = keyparams.Length > 1 ? keyparams[1] : "";
                 }
             }
             var result = workFlow.ExecuteDataQuery(requestParam, realToken);

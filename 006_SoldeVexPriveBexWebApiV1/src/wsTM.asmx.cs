@@ -124,6 +124,8 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             var cm = new SoldeVex.PriveBex.Business.TM.TMToPY();
 
             cm.DeleteRecordMdToPayroll(FromDate, ToDate, CompanyID, EmployeeArea, EmployeeOffice, EmployeeType, EmployeeSubType, EmployeeStatus, EmployeeIDFrom, EmployeeIDTo, PayrollDate, PayrollGroup, PayrollType, PayrollArea, PayrollClass, PayrollGrade, WorkScheduleType, Variant, Token, ref message2);
+            mr.success = String.IsNullOrWhiteSpace(message2);
+            mr.message.text = message2;
 
             return mr;
         }
@@ -377,7 +379,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             SolreraMessage SolreraMessage = new SolreraMessage();
             mr.success = true;
             TimeManagement tm = new TimeManagement();
-            tm.ClockInAttendance(Token, AttType, ref SolreraMessage);
+            mr.data = tm.GetAttendanceType(Token, ref SolreraMessage);
             if (!String.IsNullOrEmpty(SolreraMessage.text))
             {
                 mr.success = false;

@@ -37,6 +37,23 @@ namespace SoldeVex.PriveBex.Business.TM
             Clock(Token, AttType, false, ref message);
         }
 
+        /// <summary>The type of today's clock-in of the user's employee; blank when there was none.</summary>
+        public string GetAttendanceType(string Token, ref SolreraMessage message)
+        {
+            try
+            {
+                UserData user = UserData.GetByToken(Token.Replace(" ", "+"));
+                string today = DateConverter.Instance.DatetimeToDateStrDB8(DateTime.Now);
+                var row = DatabaseFactory.Create().GetData("PTMATTENDANCE", Where("EmployeeID", user.EmployeeID, "AttDate", today)).FirstOrDefault();
+                return row == null ? "" : row["ClockInType"].ToString();
+            }
+            catch (Exception ex)
+            {
+                message = new SolreraMessage { type = MessageType.Error, text = ex.Message };
+                return "";
+            }
+        }
+
         /// <summary>
         /// Clock-in adds today's row of the user's employee with ClockIn now; a second clock-in on
         /// the same day is refused. Clock-out sets ClockOut of today's row (a later clock-out

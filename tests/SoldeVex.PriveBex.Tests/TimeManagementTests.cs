@@ -51,9 +51,10 @@ INSERT INTO PHRPA0007 (EmployeeID, StartDate, EndDate, WorkScheduleRule) VALUES 
             string token = AuthenticationTests.Login(TestDb.Unique("E"));
             var web = new TM();
             Assert.Equal("You have not clocked in today.", web.ClockOut(token, "WFO").message.text);
+            Assert.Equal("", web.getatttype(token, "WFH").data);
             Assert.True(web.ClockIn(token, "WFO").success);
             Assert.Contains("already clocked in", web.ClockIn(token, "WFH").message.text);
-            Assert.False(web.getatttype(token, "WFH").success);
+            Assert.Equal("WFO", web.getatttype(token, "WFH").data);
             Assert.True(web.ClockOut(token, "WFH").success);
             var row = TestDb.Sql("SELECT a.* FROM PTMATTENDANCE a JOIN SSESSION s ON s.EmployeeID = a.EmployeeID WHERE s.Token = '" + token + "'").Single();
             Assert.Equal("WFO WFH 14", row["ClockInType"] + " " + row["ClockOutType"] + " " + row["ClockOut"].ToString().Length);
@@ -107,9 +108,9 @@ INSERT INTO PTMTOPYWAGETYPE VALUES ('PHRPA2005', '@PO', '@PW', 50), ('PHRPA2001'
             Assert.True(web.UpdateMDToPayroll(param, token).success);
             string marked = " WHERE Transferred = '1' AND EmployeeID LIKE '" + p + "%'";
             Assert.Equal(4, TestDb.Sql("SELECT EmployeeID FROM PHRPA2005" + marked + " UNION ALL SELECT EmployeeID FROM PHRPA2001" + marked + " UNION ALL SELECT EmployeeID FROM PHRPA2010" + marked).Count);
-            web.DeleteRecordMdToPayroll(param, "nosession");
+            Assert.Contains("session", web.DeleteRecordMdToPayroll(param, "nosession").message.text);
             Assert.NotEmpty(TestDb.Sql(rows + id));
-            web.DeleteRecordMdToPayroll(param, token);
+            Assert.True(web.DeleteRecordMdToPayroll(param, token).success);
             Assert.Empty(TestDb.Sql(rows + id));
             Assert.True(web.Get_Execute_MD_To_Payroll(param, token).success);
             Assert.Equal(2, TestDb.Sql("SELECT * FROM PHRPA0015 WHERE EmployeeID LIKE '" + p + "%' AND TransactionID > " + id).Count);
