@@ -134,15 +134,19 @@ namespace SoldeVex.PriveBex.Business.Budget
         /// Saves budget rows into one of three tables chosen by object type. If data is non-null it
         /// is used; otherwise the rows come from dataList. Before each row is added, any rows
         /// already stored for the same scenario, period, cost object type and cost object ID are
-        /// deleted, so a rerun replaces rows instead of duplicating them. Errors are not thrown;
-        /// they are reported through errorMessage.
+        /// deleted, so a rerun replaces rows instead of duplicating them. The deletes and inserts
+        /// run in one transaction. Errors are not thrown; they are reported through errorMessage,
+        /// and the stored rows stay as they were.
         /// </summary>
         public void SaveBudget(string version, string start_date, string end_date, ObjectType CostObjectID, List<V_BudgetResult> data, List<Dictionary<string, object>> dataList, ref string errorMessage)
         {
+            DbInstance database = null;
             try
             {
 
                 var db = DatabaseFactory.Create();
+                database = ((DatabaseBase)db).Database;
+                database.BeginTransaction(IsolationLevel.ReadCommitted);
                 List<Dictionary<String, Object>> SaveDataList = new List<Dictionary<string, object>>();
                 List<WhereClause> Wheres = new List<WhereClause>();
                 SolreraMessage pCommon = new SolreraMessage();
@@ -177,9 +181,8 @@ namespace SoldeVex.PriveBex.Business.Budget
                         Wheres.Add(new WhereClause { FieldName = "CostObjectType", Operator = WhereClauseOperator.Equal, TargetValue = x.CostObjectType });
                         Wheres.Add(new WhereClause { FieldName = "CostObjectID", Operator = WhereClauseOperator.Equal, TargetValue = x.CostObjectID });
 
-                        // Deletes run row by row before anything is inserted. If the insert
-                        // further down fails, the old rows for the objects already processed are
-                        // gone.
+                        // Deletes run row by row before anything is inserted, inside the
+                        // transaction, so a failed insert further down undoes them.
                         var getdata_old = db.GetData(table_name, Wheres);
                         if (getdata_old.Count() > 0)
                         {
@@ -187,7 +190,7 @@ namespace SoldeVex.PriveBex.Business.Budget
                             // carries the field layout before Save.
                             delete_grid_table.FieldStructure = db.GetTableStructure(table_name).ToList();
                             delete_grid_table.DeleteDataRows = getdata_old.ToList();
-                            delete_grid_table.Save();
+                            delete_grid_table.SaveNonCommit("");
                         }
 
                         var dict = new Dictionary<string, object>();
@@ -266,7 +269,7 @@ namespace SoldeVex.PriveBex.Business.Budget
                         {
                             delete_grid_table.FieldStructure = db.GetTableStructure(table_name).ToList();
                             delete_grid_table.DeleteDataRows = getdata_old.ToList();
-                            delete_grid_table.Save();
+                            delete_grid_table.SaveNonCommit("");
                         }
                         // TotalAdjustment is rebuilt from the twelve adjustment values instead of
                         // trusting the incoming total. A value that does not parse counts as zero,
@@ -346,12 +349,14 @@ namespace SoldeVex.PriveBex.Business.Budget
                 update_grid_table.NewDataRows = SaveDataList.ToList();
 
 
-                // All rows are inserted in one Save after every old row has been deleted.
+                // All rows are inserted in one Save after every old row has been deleted; Save
+                // commits the deletes with them.
                 update_grid_table.Save();
 
             }
             catch (Exception ex)
             {
+                database?.RollBackTransaction();
                 // Reports the deepest of up to two nested inner exceptions, because the outer
                 // message is often a wrapper. Deeper levels are not examined.
                 errorMessage = "Error Method in SaveBudet :" + (ex.InnerException == null ? ex.Message : ex.InnerException.InnerException == null ? ex.InnerException.Message : ex.InnerException.InnerException.Message);

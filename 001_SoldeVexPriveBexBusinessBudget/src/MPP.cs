@@ -149,9 +149,9 @@ namespace SoldeVex.PriveBex.Business.Budget
             return _result;
         }
         /// <summary>
-        /// For each row, looks up the job and creates Quantity vacant positions. Rows whose job is
-        /// not found are skipped. Any exception stops the loop and sets success to false; positions
-        /// already created by then stay created.
+        /// For each row, looks up the job and creates Quantity vacant positions below the row's
+        /// Organization. Rows whose job is not found are skipped. Any exception stops the loop and
+        /// sets success to false; positions already created by then stay created.
         /// </summary>
         public SolreraResult SaveFollowUp(List<Dictionary<string, object>> Data, string Token)
         {
@@ -231,7 +231,7 @@ namespace SoldeVex.PriveBex.Business.Budget
                                     _dict2.Add("PositionHead", "0");
                                     _dict2.Add("StartDate", StartDate);
                                     _dict2.Add("EndDate", EndDate);
-                                    _dict2.Add("ObjectDescription", "");
+                                    _dict2.Add("ObjectDescription", _objectDescVac);
                                     _dict2.Add("Abbreviation", "");
                                     _dict2.Add("ObjectClass", "P");
                                     _dict2.Add("ObjectID", "");
@@ -241,12 +241,11 @@ namespace SoldeVex.PriveBex.Business.Budget
                                     _dict2.Add("ChangeDate", "");
                                     _dict2.Add("InitStartDate", StartDate);
                                     _dict2.Add("InitEndDate", EndDate);
-                                    _dict2.Add("InitParentObject", sQty);
+                                    _dict2.Add("InitParentObject", d["Organization"].ToString());
                                     _dict2.Add("InitParentClass", "O");
 
-                                    // The last argument before the action is _dict1, which is
-                                    // still empty; the field values in _dict2 are not passed.
-                                    InsertData.Instance.SaveMaintainORM(_db, sQty, "O", false, false, "PHROM0001", _dict1, false, ActionSave.Insert, _userData, Token, false, false, ref _message, ref _ds);
+                                    _dict1.Add(_dict2);
+                                    InsertData.Instance.SaveMaintainORM(_db, d["Organization"].ToString(), "O", false, false, "PHROM0001", _dict1, false, ActionSave.Insert, _userData, Token, false, false, ref _message, ref _ds);
 
                                 }
 

@@ -480,11 +480,11 @@ namespace SoldeVex.PriveBex.Business.Budget
                 }
 
                 //Get Employee By Criteria
+                // Each scenario's filters start again from the full employee set.
+                employeeByOrg = _employeeAssignment;
+                payrollSetting = _employeePayrollSetting;
                 if (__employeeGrouping != null)
                 {
-                    // employeeByOrg and payrollSetting are declared outside the scenario loop and
-                    // are reassigned here. Each scenario's filters therefore narrow the set left
-                    // by the previous scenarios rather than starting again from the full set.
                     if (_scenarioItem["CompanyID"].ToString() != "*" && !string.IsNullOrWhiteSpace(_scenarioItem["CompanyID"].ToString()))
                         employeeByOrg = employeeByOrg.Where(a => a["CompanyID"].ToString() == _scenarioItem["CompanyID"].ToString()).ToList();
 
@@ -998,7 +998,7 @@ namespace SoldeVex.PriveBex.Business.Budget
                             }
 
                             var _payscaleItem = _CustPayScale.Where(a => a["IsActive"].ToString() == "1"
-                                                                         && a["WageType"].ToString() == start_objectID
+                                                                         && a["WageType"].ToString() == _wageTypeDef["WageTypeDefinition"].ToString()
                                                                          && a["PayrollGrade"].ToString() == _payGradeEnd);
 
                             if (_payscaleItem.Count() > 0)
@@ -1089,15 +1089,16 @@ namespace SoldeVex.PriveBex.Business.Budget
                         _costElementGroupName = (!string.IsNullOrWhiteSpace(_costElementGroupID) ? GetObject(_costElementGroupID, "EG", start_date, end_date)["ObjectDescription"].ToString() : "");
                     }
 
-                    // The tariff is read after the budget has been calculated. BudgetAmount
-                    // therefore still comes from the band salary, while Basemount shows the tariff
-                    // amount.
+                    // In tariff mode the tariff replaces the band salary and the increases: both
+                    // Basemount and BudgetAmount are the tariff amount.
                     if (IsEncrypt)
                     {
                         _newAmount = 0;
                         _percentIncrease = 0;
+                        _amountIncrease = 0;
                         _currentMonthlySalary = ReadTarif(_wageTypeDef["Valuation"].ToString(), _wageTypeDef["WageTypeDefinition"].ToString(),
                                                             currentPosScale.pay_grade, currentPosScale.pay_grade_end);
+                        _budgetAmount = _currentMonthlySalary;
                     }
                     var dataCECollect = GetCostElementByWageType(_wageTypeDef["WageTypeDefinition"].ToString());
                     //Collection

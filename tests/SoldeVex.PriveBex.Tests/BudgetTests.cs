@@ -30,17 +30,17 @@ INSERT INTO PHROM0001 (ObjectID, ObjectClass, StartDate, EndDate, ObjectDescript
             return u;
         }
 
-        private static void Employee(string u, string id, string amount, string assigned = "99991231", string paid = "99991231")
+        private static void Employee(string u, string id, string amount, string assigned = "99991231", string paid = "99991231", string grade = "05")
         {
             TestDb.Sql($@"INSERT INTO PHRPA0001 (EmployeeID, StartDate, EndDate, FullName) VALUES ('{u}{id}',{D},'{id}');
 INSERT INTO PHRPA0002 (EmployeeID, StartDate, EndDate, EmployeeStatus, CompanyID, CostCenter) VALUES ('{u}{id}','20000101','{assigned}','01','{u}C','{u}CC');
-INSERT INTO PHRPA0003 (EmployeeID, StartDate, EndDate, PayrollGrade) VALUES ('{u}{id}',{D},'05');
+INSERT INTO PHRPA0003 (EmployeeID, StartDate, EndDate, PayrollGrade) VALUES ('{u}{id}',{D},'{grade}');
 INSERT INTO PHRPA0004 (EmployeeID, WageType, StartDate, EndDate, Amount) VALUES ('{u}{id}','{u}W','20000101','{paid}','{amount}')");
         }
 
-        private static void Scenario(string u, string type, string wageType, int pct = 0, int amount = 0, int tariff = 0)
+        private static void Scenario(string u, string type, string wageType, int pct = 0, int amount = 0, int tariff = 0, string group = "G")
         {
-            TestDb.Sql($"INSERT INTO PHRBUCALPARAM (Scenario, StartDate, EndDate, CostObjectType, CompanyID, EmployeeGroup, WageType, PercentageIncrease, AmountIncrease, NewTariff) VALUES ('{u}S','20250101','20251231','{type}','{u}C','{u}G','{wageType}',{pct},{amount},{tariff})");
+            TestDb.Sql($"INSERT INTO PHRBUCALPARAM (Scenario, StartDate, EndDate, CostObjectType, CompanyID, EmployeeGroup, WageType, PercentageIncrease, AmountIncrease, NewTariff) VALUES ('{u}S','20250101','20251231','{type}','{u}C','{u}{group}','{wageType}',{pct},{amount},{tariff})");
         }
 
         private static string Param(string u, string type, string id1, string id2 = "", string start = "20250101")
@@ -78,6 +78,20 @@ INSERT INTO PHRPA0004 (EmployeeID, WageType, StartDate, EndDate, Amount) VALUES 
             Assert.Equal(u + "P1", Single(new MPP().MPPHeadCount("20240101", "O", u + "O1"))["Position"]);
             Assert.Equal(u + "O3", Single(new Budget().MPPVacant("20240101", "O", u + "O1"))["Organization"]);
             Assert.Equal(u + "P3", Single(new MPP().MPPVacant("20240101", "O", u + "O1"))["Position"]);
+        }
+
+        [Fact]
+        public void MPPSaveFollowUp_CreatesTheNumberedVacanciesBelowTheUnit()
+        {
+            // SaveFollowUp has no web method: it is called on the business class.
+            string u = TestDb.Unique("M");
+            TestDb.Sql($"INSERT IGNORE INTO PCMBSENTERPRISENUMBERDOC (TableName, FieldName, CurrentID) VALUES ('PHROM0001','ObjectID','00000000'); INSERT INTO PHROM0001 (ObjectID, ObjectClass, StartDate, EndDate, ObjectDescription) VALUES ('{u}J','J',{D},'Clerk')");
+            var row = new Dictionary<string, object> { { "Organization", u + "O" }, { "Job", u + "J" }, { "Quantity", "2" }, { "StartDate", "20250101" }, { "EndDate", "99991231" } };
+            Assert.True(new Business.Budget.MPP().SaveFollowUp(new List<Dictionary<string, object>> { row }, AuthenticationTests.Login()).success);
+
+            var vacant = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>((string)new Budget().MPPVacant("20250601", "O", u + "O").data);
+            var made = vacant.Select(v => TestDb.Sql($"SELECT ObjectDescription, InitParentObject FROM PHROM0001 WHERE ObjectClass = 'P' AND ObjectID = '{v["Position"]}'").Single());
+            Assert.Equal(new object[] { "Clerk1", u + "O", "Clerk2", u + "O" }, made.OrderBy(r => r["ObjectDescription"]).SelectMany(r => Values(r, "ObjectDescription", "InitParentObject")));
         }
 
         [Fact]
@@ -131,6 +145,19 @@ INSERT INTO PHROM0014 (ObjectID, ObjectClass, StartDate, EndDate, MinimumSalary,
         }
 
         [Fact]
+        public void CalculateBudget_EachScenarioLineChoosesFromAllEmployees()
+        {
+            string u = Master();
+            TestDb.Sql($"INSERT INTO PHRBUEMPGROUP (EmployeeGroup, StartDate, EndDate, PayrollGradeStart, PayrollGradeEnd) VALUES ('{u}H',{D},'07','08')");
+            Employee(u, "E1", "1000");
+            Employee(u, "E2", "2000", grade: "07");
+            Scenario(u, "E", u + "W", pct: 10);
+            Scenario(u, "E", u + "W", pct: 20, group: "H");
+            Assert.True(new Budget().calculatebudget(Param(u, "E", u + "E1", u + "E2"), "tester").success);
+            Assert.Equal(new[] { 1100m, 2400m }, Rows("PHRBU0001", u).Select(r => (decimal)r["Month01"]));
+        }
+
+        [Fact]
         public void CalculateBudget_TariffMode_ReadsTheConstantOrThePayScaleOfTheGroupGrades()
         {
             string u = Master("I1");
@@ -141,8 +168,11 @@ VALUES ('{u}V','*','*','*','01',{D},'01','03','1',100), ('{u}V','*','*','*','05'
             Employee(u, "E1", "1000");
             Scenario(u, "E", u + "W", pct: 10, tariff: 1);
             Scenario(u, "E", u + "V", tariff: 1);
+            Scenario(u, "P", u + "W", amount: 500, tariff: 1);
             Assert.True(new Budget().calculatebudget(Param(u, "E", u + "E1"), "tester").success);
             Assert.Equal(new[] { 900m, 900m, 700m, 700m }, Rows("PHRBU0001", u).SelectMany(r => new[] { (decimal)r["AmountBase"], (decimal)r["Month01"] }));
+            Assert.True(new Budget().calculatebudget(Param(u, "P", u + "P"), "tester").success);
+            Assert.Equal(new object[] { 700m, 0m, 700m }, Values(Rows("PHRBU0003", u).Single(), "AmountBase", "AmountIncrease", "Month01"));
         }
 
         [Fact]
@@ -157,6 +187,11 @@ VALUES ('{u}V','*','*','*','01',{D},'01','03','1',100), ('{u}V','*','*','*','05'
             Assert.True(new Budget().SaveAdjusted(Param(u, "CC", ""), data, "adjuster").success);
             Assert.Equal(new object[] { u + "W", "adjuster", 5000m, 1100m }, Values(Rows("PHRBU0002", u).Single(), "WageType", "ChangeBy", "TotalAmount", "TotalAdjustment"));
             Assert.True(new BudgetDemo().SaveAdjusted(Param(u, "CC", ""), data).success);
+            Assert.Equal(new object[] { "", 1100m }, Values(Rows("PHRBU0002", u).Single(), "ChangeBy", "TotalAdjustment"));
+
+            // A row that cannot be stored leaves the saved rows as they were.
+            row["Adjustment01"] = "10%";
+            new Budget().SaveAdjusted(Param(u, "CC", ""), JsonConvert.SerializeObject(new[] { row }), "adjuster");
             Assert.Equal(new object[] { "", 1100m }, Values(Rows("PHRBU0002", u).Single(), "ChangeBy", "TotalAdjustment"));
         }
     }
