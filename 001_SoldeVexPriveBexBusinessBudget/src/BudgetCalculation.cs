@@ -187,7 +187,7 @@ namespace SoldeVex.PriveBex.Business.Budget
                         if (getdata_old.Count() > 0)
                         {
                             // The structure is loaded again on each delete so the delete table
-                            // carries the field layout before Save.
+                            // carries the field layout before it writes.
                             delete_grid_table.FieldStructure = db.GetTableStructure(table_name).ToList();
                             delete_grid_table.DeleteDataRows = getdata_old.ToList();
                             delete_grid_table.SaveNonCommit("");
