@@ -127,16 +127,18 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                         if (dataitem.ContainsKey(fieldName))
                         {
                             // Builds a run of zeros as long as the stored number, so the
-                            // incremented value keeps the same width. For example, CurrentID
-                            // "000123" gives prefix "000000", next value 124, and a result of
-                            // "000124".
+                            // incremented value keeps at least the same width. For example,
+                            // CurrentID "000123" gives prefix "000000", next value 124, and a
+                            // result of "000124"; "999" gives "1000".
+                            prefix = "";
                             for (var i = 0; i < startnum.Length; i++)
                             {
                                 prefix = prefix + "0";
                             }
 
                             nextno = (long.Parse(startnum) + 1).ToString();
-                            nextno = prefix.Substring(0, prefix.Length - nextno.Length) + nextno;
+                            nextno = prefix.Substring(0, Math.Max(0, prefix.Length - nextno.Length)) + nextno;
+                            startnum = nextno;
 
                             List<SolreraDataField> fields = new List<SolreraDataField>();
                             fields.Add(new SolreraDataField() { FieldName = "CurrentID", FieldDataType = DataType.String, DataValue = nextno });
@@ -644,6 +646,7 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
         /// </summary>
         public void SaveDocument(string transType, string docType, IEnumerable<Dictionary<string, object>> header, IEnumerable<Dictionary<string, object>> detail, ActionSave action, bool forceAction, bool simulate, string Token, ref string docNo, ref SolreraMessage errorMessage, string aksesFrom)
         {
+            warningerror = "";
             ((DatabaseBase)db).EnableTransaction = true;
             try
             {
@@ -672,7 +675,8 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
 
                     // Hooks registered under PRE_CYRORIO_VALID are loaded from PCMEPSYSACTMETH and
                     // invoked by reflection with the shared param dictionary. A hook may replace
-                    // the dictionary and may set "response" to veto the save.
+                    // the dictionary and may set "response" to veto the save; a hook that throws
+                    // vetoes it too.
                     s.Clear();
                     s.Add(new WhereClause { FieldName = "RegionExec", Operator = WhereClauseOperator.Equal, TargetValue = "PRE_CYRORIO_VALID" });
 
@@ -710,6 +714,10 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                         catch (Exception ex)
                         {
                             errorMessage = GetMessage.GetMessageWithParam("000005", "EN", ex.Message);
+                            if (!forceAction)
+                            {
+                                return;
+                            }
                         }
                     }
                     #endregion
@@ -1312,6 +1320,7 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                         item["GLAccountID"] = getNetAmount["AccountID"].ToString();
                         item["AccountGroup"] = getNetAmount["AccountClass"].ToString();
                     }
+                    result.Items.Add(item);
                 }
             }
             else if (transType == "PRD" && transTypeRef == "PRD" & docTypeRef != "SPK")
@@ -1495,6 +1504,14 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
 
             // In this variant, the item table on both sides of the mapping is the same table.
             tableNameItemDoc = tableItem;
+
+            if (!string.IsNullOrWhiteSpace(tableNameDocRef))
+            {
+                s.Clear();
+                s.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = docNo });
+                s.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = docTypeRef });
+                docHeader = db.GetData(tableNameDocRef, s).FirstOrDefault();
+            }
 
             if (!string.IsNullOrWhiteSpace(tableNameItemDocRef))
             {
@@ -1825,6 +1842,7 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                         item["GLAccountID"] = getNetAmount["AccountID"].ToString();
                         item["AccountGroup"] = getNetAmount["AccountClass"].ToString();
                     }
+                    result.Items.Add(item);
                 }
             }
             else if (transType == "PRD" && transTypeRef == "PRD" & docTypeRef != "SPK" && tableItem == "PTRPRODUCTIONITEM")
@@ -2128,7 +2146,8 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
 
         /// <summary>
         /// Gets the next invoice number from PFILOGENERATEINVOICENO for the fiscal year and doc
-        /// type. It returns an empty string when no row comes back or the call fails.
+        /// type. It returns an empty string when no row comes back, and throws when the call
+        /// fails.
         /// </summary>
         public string GenerateInvoiceNo(string FiscalYear, string DocType, string Token)
         {
@@ -2157,6 +2176,7 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                 dbProcess1.ExecuteNonQuery(dbParamItem1, out dbParamItemNull1, true, sbSQLitem1.ToString(), out conID);
                 res = (List<Dictionary<string, object>>)dbProcess1.ExecuteToDictionary(dbParamItem1, out dbParamItemNull1, sbSQLitem1.ToString(), out conID);
                 Result.AddRange(res);
+                errMSG = conID;
                 if (Result.Count() > 0)
                 {
                     result = Result.FirstOrDefault()["InvoiceNo"].ToString();
@@ -2168,12 +2188,15 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                 ((DatabaseBase)db).Database.RollBackTransaction();
             }
 
+            if (errMSG != "")
+                throw new Exception(errMSG);
             return result;
         }
 
         /// <summary>
         /// Gets the next faktur number from PFILOGENERATEFAKTURNO. It returns an empty string when
-        /// no row comes back or the call fails; SaveDocHeader treats "N" as exhausted.
+        /// no row comes back, and throws when the call fails; SaveDocHeader treats "N" as
+        /// exhausted.
         /// </summary>
         public string GenerateFakturNo(string FiscalYear, string DocType, string Token)
         {
@@ -2202,6 +2225,7 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                 dbProcess1.ExecuteNonQuery(dbParamItem1, out dbParamItemNull1, true, sbSQLitem1.ToString(), out conID);
                 res = (List<Dictionary<string, object>>)dbProcess1.ExecuteToDictionary(dbParamItem1, out dbParamItemNull1, sbSQLitem1.ToString(), out conID);
                 Result.AddRange(res);
+                errMSG = conID;
                 if (Result.Count() > 0)
                 {
                     result = Result.FirstOrDefault()["FakturNo"].ToString();
@@ -2213,6 +2237,8 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                 ((DatabaseBase)db).Database.RollBackTransaction();
             }
 
+            if (errMSG != "")
+                throw new Exception(errMSG);
             return result;
         }
 

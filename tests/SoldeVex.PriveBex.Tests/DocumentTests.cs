@@ -130,5 +130,48 @@ namespace SoldeVex.PriveBex.Tests
             Assert.True(new Logistic().GenerateDoc(sales, "DO", "", sales, "SO", docNo, token).success);
             Assert.Equal("1:SO:M1:0.000", Scalar("SELECT CONCAT(h.DocStatus, ':', h.DocTypeRef, ':', i.Material, ':', i.Quantity) FROM PTRSALESHEADER h JOIN PTRSALESITEMS i ON i.DocNo = h.DocNo WHERE h.IntDocRef = '" + docNo + "' AND h.DocType = 'DO'"));
         }
+
+        // issue 24: Cyrorio SysCore
+        [Fact]
+        public void CyrorioGetReferenceDoc_CopiesTheReferenceHeaderAndItemLines()
+        {
+            string jv = TestDb.Unique("J"), d = TestDb.Unique("D");
+            Trans("PTRFINANCEHEAD", "PTRFINANCEITEM", jv, "FIN");
+            var map = new[] { "HEAD:IntDocRef:DocNo", "HEAD:Notes:Notes" }.Concat(new[] { "ItemStatus", "RefDocID", "DocItemRef", "AmountDebet", "AmountCredit", "Notes" }.Select(f => "ITEM:" + f + ":" + f));
+            TestDb.Sql("INSERT INTO PTRFINANCEHEAD (DocNo, DocType, Notes) VALUES ('" + d + "', '" + jv + "', 'H'); INSERT INTO PTRFINANCEITEM (DocNo, DocItemID, AmountDebet, AmountCredit, ItemStatus, Notes) VALUES ('" + d + "', 1, 500, 0, '0', 'L1'), ('" + d + "', 2, 0, 500, '0', 'L2'); INSERT INTO PCMBSDOCREFITEM VALUES "
+                + string.Join(", ", map.Select(m => m.Split(':')).Select(m => "('FIN','" + jv + "','FIN','" + jv + "','PTRFINANCE" + m[0] + "','PTRFINANCE" + m[0] + "','" + m[1] + "','" + m[2] + "')")));
+
+            var core = new Business.Cyrorio.SysCore();
+            foreach (var refDoc in new[] { core.GetReferenceDoc("FIN", jv, "FIN", jv, d), core.GetReferenceDocNew("FIN", jv, "FIN", jv, d, "") })
+            {
+                Assert.Equal(d + "/H", refDoc.Header["IntDocRef"] + "/" + refDoc.Header["Notes"]);
+                Assert.Equal(new[] { "L1:500.00:2", "L2:0.00:2" }, refDoc.Items.Select(i => i["Notes"] + ":" + i["AmountDebet"] + ":" + i["ItemStatus"]));
+            }
+        }
+
+        [Fact]
+        public void CyrorioSaveDocument_SavesNothingWhenAHookOrANumberFails_AndReportsThatError()
+        {
+            string trans = Trans("PTRFINANCEHEAD", "PTRFINANCEITEM", "AR"), mark = TestDb.Unique("N");
+            TestDb.Sql("INSERT IGNORE INTO PCMBSENTERPRISENUMBERDOC (TableName, FieldName, CurrentID) VALUES ('PTRFINANCEHEAD', 'DocNo', '00000000'), ('DISCOUNT', 'DiscountNo', '1234567890')");
+            var core = new Business.Cyrorio.SysCore();
+            System.Func<string, string, string, string> save = (docType, status, faktur) =>
+            {
+                string docNo = "";
+                var msg = new Core.Application.Message.SolreraMessage();
+                var header = new Dictionary<string, object> { ["DocNo"] = "", ["DocType"] = docType, ["DocStatus"] = status, ["FiscalYear"] = "2024", ["InvoiceNumber"] = "", ["FakturFlag"] = faktur, ["FakturNumber"] = "", ["DiscountNo"] = "", ["Notes"] = mark, ["IntDocRef"] = "", ["DocTypeRef"] = "" };
+                core.SaveDocument(trans, docType, new[] { header }, new List<Dictionary<string, object>>(), Data.Access.ActionSave.Insert, false, false, token, ref docNo, ref msg);
+                return msg.text ?? "";
+            };
+
+            Assert.Contains("the discount number has reached the maximum", save("DISCOUNT", "1", "0"));
+            Assert.Contains("PFILOGENERATEINVOICENO", save("AR", "9", "0"));
+            Assert.Contains("PFILOGENERATEFAKTURNO", save("AR", "1", "1"));
+            TestDb.Sql("INSERT INTO PCMEPSYSACTMETH (RegionExec, DllName, Namespace, ClassName, MethodName) VALUES ('PRE_CYRORIO_VALID', 'NoSuchHook', 'X', 'Y', 'Z')");
+            try { Assert.StartsWith("The process failed", save("JV", "1", "0")); }
+            finally { TestDb.Sql("DELETE FROM PCMEPSYSACTMETH WHERE DllName = 'NoSuchHook'"); }
+            Assert.Equal("", save("JV", "1", "0"));
+            Assert.Equal("JV", Scalar("SELECT GROUP_CONCAT(DocType) FROM PTRFINANCEHEAD WHERE Notes = '" + mark + "'"));
+        }
     }
 }
