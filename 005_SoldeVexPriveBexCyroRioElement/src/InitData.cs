@@ -73,9 +73,7 @@ namespace SoldeVex.PriveBex.CyroRio.Element
                 // The action text must parse as an integer, or Convert.ToInt32 throws. The number
                 // is cast to ActionSave without a range check.
                 _Action = (ActionSave)Convert.ToInt32(action.ToString());
-                // This path always passes false for forceAction and simulate, ignoring the values
-                // given to this method.
-                SaveTableDoc(transType, docType, headerDictionary, detailDictionary, _Action, false, false, Token, ref docNo, ref errorMessage);
+                SaveTableDoc(transType, docType, headerDictionary, detailDictionary, _Action, forceAction, simulate, Token, ref docNo, ref errorMessage);
             }
             else
             {
@@ -219,10 +217,16 @@ namespace SoldeVex.PriveBex.CyroRio.Element
                     // dictionary. The request only supplies DocNo and DocType.
                     dictParamHeader = database.GetData(tabelName, where).FirstOrDefault();
                     docType = dictHeader["DocType"].ToString();
+                    // A DocNo with no stored row gets a "0" log entry and the batch goes on.
+                    if (dictParamHeader == null)
+                    {
+                        SysCore.Instance.SaveDetailLogPosting(headerDocNo, docType, "0", GetMessage.GetMessageWithParam("000005", "EN", "Unknown document " + headerDocNo).text, ref iterasi, ref _info);
+                        continue;
+                    }
                     // Only the first six characters of PostingDate are compared with FiscalYear
                     // followed by FiscalPeriod. The two must line up in width, e.g. a four-digit
-                    // year with a two-digit period. A PostingDate shorter than six characters
-                    // throws.
+                    // year with a two-digit period. A PostingDate shorter than six characters is
+                    // outside the period.
                     string date = dictParamHeader["PostingDate"].ToString();
 
                     where.Clear();
@@ -234,16 +238,16 @@ namespace SoldeVex.PriveBex.CyroRio.Element
                     });
 
                     // The accounting control row is looked up by the document's CompanyID. Only
-                    // the first matching row is used.
+                    // the first matching row is used; a company without one has no open period.
                     var fiscal = database.GetData("PTRACCCONTROL", where).FirstOrDefault();
-                    string fiscalYear = fiscal["FiscalYear"].ToString();
-                    string fiscalPeriod = fiscal["FiscalPeriod"].ToString();
+                    string fiscalYear = fiscal?["FiscalYear"].ToString();
+                    string fiscalPeriod = fiscal?["FiscalPeriod"].ToString();
                     // The period check runs first, so a document outside the open period is logged
                     // with CYRORIO09 even if the status would also reject it.
-                    string fiscalStatus = fiscal["Status"].ToString();
+                    string fiscalStatus = fiscal?["Status"].ToString();
 
                     //Check Rule Periode Akuntansi
-                    if (date.Substring(0, 6) != fiscalYear + fiscalPeriod)
+                    if (date.Length < 6 || date.Substring(0, 6) != fiscalYear + fiscalPeriod)
                     {
                         where.Clear();
                         where.Add(new WhereClause()
@@ -299,14 +303,17 @@ namespace SoldeVex.PriveBex.CyroRio.Element
                         dictHeaderFinish.Add(dictParamHeader);
 
                         // Every header in the batch is saved with the same detail list.
-                        // errorMessage and docNo are shared by reference across the whole loop.
-                        SaveTableDoc(transType, docType, dictHeaderFinish, detailDictionary, _Action, false, false, Token, ref docNo, ref errorMessage);
-                        // Any non-blank text in errorMessage after the save marks this entry "0"
-                        // with that text.
-                        if (!string.IsNullOrWhiteSpace(errorMessage.text))
+                        // docNo is shared by reference across the whole loop; each save reports
+                        // into its own message, and a failed one is passed on in errorMessage.
+                        SolreraMessage saveMessage = new SolreraMessage();
+                        SaveTableDoc(transType, docType, dictHeaderFinish, detailDictionary, _Action, forceAction, simulate, Token, ref docNo, ref saveMessage);
+                        // Any non-blank text in the save's message marks this entry "0" with that
+                        // text.
+                        if (!string.IsNullOrWhiteSpace(saveMessage.text))
                         {
                             statusLog = "0";
-                            errLog = errorMessage.text;
+                            errLog = saveMessage.text;
+                            errorMessage = saveMessage;
                         }
                     }
 

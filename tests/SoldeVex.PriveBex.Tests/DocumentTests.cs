@@ -130,5 +130,25 @@ namespace SoldeVex.PriveBex.Tests
             Assert.True(new Logistic().GenerateDoc(sales, "DO", "", sales, "SO", docNo, token).success);
             Assert.Equal("1:SO:M1:0.000", Scalar("SELECT CONCAT(h.DocStatus, ':', h.DocTypeRef, ':', i.Material, ':', i.Quantity) FROM PTRSALESHEADER h JOIN PTRSALESITEMS i ON i.DocNo = h.DocNo WHERE h.IntDocRef = '" + docNo + "' AND h.DocType = 'DO'"));
         }
+
+        // issue 26: InitData
+        [Fact]
+        public void MassPosting_LogsEachDocumentOnItsOwn_AndFinishesTheRunPastMissingOnes()
+        {
+            string fin = Trans("PTRFINANCEHEAD", "PTRFINANCEITEM", "JV"), company = TestDb.Unique("C");
+            string missing = TestDb.Unique("D"), bad = TestDb.Unique("D"), good = TestDb.Unique("D"), noControl = TestDb.Unique("D"), noDate = TestDb.Unique("D");
+            TestDb.Sql("INSERT INTO PTRFINANCEHEAD (DocNo, DocType, DocStatus, CompanyID, PostingDate, IntDocRef, DocTypeRef) VALUES ('" + bad + "', 'JV', '2', '" + company + "', '20240115', '', ''), ('" + good + "', 'JW', '2', '" + company + "', '20240115', '', ''), ('" + noControl + "', 'JV', '2', '" + TestDb.Unique("C") + "', '20240115', '', ''), ('" + noDate + "', 'JV', '2', '" + company + "', '', '', ''); INSERT INTO PTRACCCONTROL (CompanyID, FiscalYear, FiscalPeriod, Status) VALUES ('" + company + "', '2024', '01', 'O')");
+            string batch = JsonConvert.SerializeObject(new[] { missing, bad, good, noControl, noDate }.Select(d => new { DocNo = d, DocType = d == good ? "JW" : "JV" }));
+
+            // The JV item table takes the detail line, whose amount is no number; JW has no item table.
+            Assert.True(new Finance().MassPosting("PTRFINANCEHEAD", fin, batch, Items("PTRFINANCEITEM", new { DocNo = "", DocItemID = "", FlagCrud = "I", AmountDebet = "x" }), "2", token).success);
+            var log = TestDb.Sql("SELECT DocNo, CONCAT(Status, ':', Notes) AS Entry FROM CFILOMASSPOSTLOGDETAIL WHERE ID = (SELECT MAX(ID) FROM CFILOMASSPOSTLOGHEADER WHERE Status = 'Finish')").ToDictionary(r => r["DocNo"].ToString(), r => r["Entry"].ToString());
+            Assert.Equal("0:The process failed: Unknown document " + missing, log[missing]);
+            Assert.StartsWith("0:The process failed: ", log[bad]);
+            Assert.Equal("1:", log[good]);
+            Assert.Equal("2:The posting date is outside the open accounting period", log[noControl]);
+            Assert.Equal(log[noControl], log[noDate]);
+            Assert.Equal("2/9", Scalar("SELECT GROUP_CONCAT(DocStatus ORDER BY DocNo = '" + bad + "' DESC SEPARATOR '/') FROM PTRFINANCEHEAD WHERE DocNo IN ('" + bad + "', '" + good + "')"));
+        }
     }
 }
