@@ -238,7 +238,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
 
                 foreach (var ss in EmployeeID)
                 {
-                    var rslt = CalculateCompensationEmployee("FIX", ss, emp, PayrolDate, ScenarioGuide.ToList(), user);
+                    var rslt = CalculateCompensationEmployee("FIX", ss, emp, PayrolDate, ScenarioGuide.Where(a => a["EmployeeGroup"].ToString() == emp).ToList(), user);
                     DataSave.Add(rslt);
                 }
             }
@@ -257,6 +257,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
 
             try
             {
+                ((DatabaseBase)db).Database.BeginTransaction(IsolationLevel.ReadCommitted);
                 #region -- Delete data --
                 SolreraDataTable targetObject = new SolreraDataTable(db, tableName);
                 List<TableStructure> db_tableFieldStructure = (targetObject.FieldStructure = db.GetTableStructure(tableName).ToList());
@@ -281,7 +282,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
 
                         tableObjectDel.FieldStructure = db.GetTableStructure(tableName).ToList();
                         tableObjectDel.DeleteDataRows = ListData.ToList();
-                        tableObjectDel.Save();
+                        tableObjectDel.SaveNonCommit("");
                     }
                     dt["ChangeDate"] = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
                 }
@@ -300,7 +301,8 @@ namespace SoldeVex.PriveBex.Business.Compensation
             }
             catch (Exception)
             {
-
+                ((DatabaseBase)db).Database.RollBackTransaction();
+                throw;
             }
         }
 
@@ -425,7 +427,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
 
                 foreach (var ss in EmployeeID)
                 {
-                    var rslt = CalculateCompensationEmployee("VAR", ss, emp, PayrolDate, ScenarioGuide.ToList(), user);
+                    var rslt = CalculateCompensationEmployee("VAR", ss, emp, PayrolDate, ScenarioGuide.Where(a => a["EmployeeGroup"].ToString() == emp).ToList(), user);
                     DataSave.Add(rslt);
                 }
             }
@@ -828,7 +830,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
                         foreach (var sg2 in sg)
                         {
                             string WageType = sg2["WageTypeTarget"].ToString();
-                            param.Add("WageTypeTarget", sg2["WageTypeTarget"].ToString());
+                            param["WageTypeTarget"] = sg2["WageTypeTarget"].ToString();
                             var _WageTypeDefList = PHRPYCU0300.Where(a => a["WageTypeDefinition"].ToString() == WageType).Select(a => a["WageTypeDefinition"].ToString());
                             if (_WageTypeDefList.Count() == 0)
                             {
@@ -836,7 +838,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
                                 param.Add("PercentageIncrease", 0);
                                 param.Add("AmountIncrease", 0);
                                 param.Add("AmountTotal", 0);
-                                param.Add("SalaryRatio", 0);
+                                param["SalaryRatio"] = 0;
 
                                 return param;
                             }
@@ -871,7 +873,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
                                 if (SRMin1 > SalRatio) continue;
                                 if (SRMax1 < SalRatio) continue;
                             }
-                            param.Add("SalaryRatio", SalRatio.ToString());
+                            param["SalaryRatio"] = SalRatio.ToString();
 
                             TotalAmount = Amount1;
                             PercentageIncrease = (decimal)sg2["PercentageIncrease"];
@@ -972,8 +974,8 @@ namespace SoldeVex.PriveBex.Business.Compensation
                             param.Add("PercentageIncrease", 0);
                             param.Add("AmountIncrease", 0);
                             param.Add("AmountTotal", 0);
-                            param.Add("Number", 0);
-                            param.Add("ProrateNumber", 0);
+                            param["Number"] = 0;
+                            param["ProrateNumber"] = 0;
 
                             return param;
                         }
@@ -1145,6 +1147,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
 
                                 decimal Number = (decimal)EmpPHRPA0004.Where(a => a["WageType"].ToString() == ItemsWTBase["WageType"].ToString()).Last()["Number"];
                                 decimal Amount = (decimal)ItemPHRPYCU0303.Last()["Amount"];
+                                Amount1 = Math.Round(Number * Amount, 0);
                             }
                             else if (wgtyp["Valuation"].ToString() == "I2")
                             {
@@ -1161,6 +1164,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
 
                                 decimal Number = (decimal)EmpPHRPA0004.Where(a => a["WageType"].ToString() == ItemsWTBase["WageType"].ToString()).Last()["Number"];
                                 decimal Amount = (decimal)ItemPHRPYCU0304.Last()["Amount"];
+                                Amount1 = Math.Round(Number * Amount, 0);
                             }
                             TotalAmount += Amount1;
                         }
@@ -1191,6 +1195,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
             }
             catch (Exception)
             {
+                throw;
             }
             return param;
         }
@@ -1214,55 +1219,58 @@ namespace SoldeVex.PriveBex.Business.Compensation
 
             foreach (var EmpGroupGuide in empgroupdetail)
             {
+                var GroupPHRPA0002 = PHRPA0002;
+                var GroupPHRPA0003 = PHRPA0003;
+
                 if (!string.IsNullOrEmpty(EmpGroupGuide["CompanyID"].ToString()))
                 {
-                    PHRPA0002 = PHRPA0002.Where(a => EmpGroupGuide["CompanyID"].ToString() == "*" || a["CompanyID"].ToString() == EmpGroupGuide["CompanyID"].ToString());
+                    GroupPHRPA0002 = GroupPHRPA0002.Where(a => EmpGroupGuide["CompanyID"].ToString() == "*" || a["CompanyID"].ToString() == EmpGroupGuide["CompanyID"].ToString());
                 }
 
                 if (!string.IsNullOrEmpty(EmpGroupGuide["EmployeeType"].ToString()))
                 {
-                    PHRPA0002 = PHRPA0002.Where(a => EmpGroupGuide["EmployeeType"].ToString() == "*" || a["EmployeeType"].ToString() == EmpGroupGuide["EmployeeType"].ToString());
+                    GroupPHRPA0002 = GroupPHRPA0002.Where(a => EmpGroupGuide["EmployeeType"].ToString() == "*" || a["EmployeeType"].ToString() == EmpGroupGuide["EmployeeType"].ToString());
                 }
 
                 if (!string.IsNullOrEmpty(EmpGroupGuide["EmployeeSubType"].ToString()))
                 {
-                    PHRPA0002 = PHRPA0002.Where(a => EmpGroupGuide["EmployeeSubType"].ToString() == "*" || a["EmployeeSubType"].ToString() == EmpGroupGuide["EmployeeSubType"].ToString());
+                    GroupPHRPA0002 = GroupPHRPA0002.Where(a => EmpGroupGuide["EmployeeSubType"].ToString() == "*" || a["EmployeeSubType"].ToString() == EmpGroupGuide["EmployeeSubType"].ToString());
                 }
 
                 if (!string.IsNullOrEmpty(EmpGroupGuide["PayrollGroup"].ToString()))
                 {
-                    PHRPA0002 = PHRPA0002.Where(a => EmpGroupGuide["PayrollGroup"].ToString() == "*" || a["PayrollGroup"].ToString() == EmpGroupGuide["PayrollGroup"].ToString());
+                    GroupPHRPA0002 = GroupPHRPA0002.Where(a => EmpGroupGuide["PayrollGroup"].ToString() == "*" || a["PayrollGroup"].ToString() == EmpGroupGuide["PayrollGroup"].ToString());
                 }
 
                 if (!string.IsNullOrEmpty(EmpGroupGuide["PayrollType"].ToString()))
                 {
-                    PHRPA0003 = PHRPA0003.Where(a => EmpGroupGuide["PayrollType"].ToString() == "*" || a["PayrollType"].ToString() == EmpGroupGuide["PayrollType"].ToString());
+                    GroupPHRPA0003 = GroupPHRPA0003.Where(a => EmpGroupGuide["PayrollType"].ToString() == "*" || a["PayrollType"].ToString() == EmpGroupGuide["PayrollType"].ToString());
                 }
 
                 if (!string.IsNullOrEmpty(EmpGroupGuide["PayrollArea"].ToString()))
                 {
-                    PHRPA0003 = PHRPA0003.Where(a => EmpGroupGuide["PayrollArea"].ToString() == "*" || a["PayrollArea"].ToString() == EmpGroupGuide["PayrollArea"].ToString());
+                    GroupPHRPA0003 = GroupPHRPA0003.Where(a => EmpGroupGuide["PayrollArea"].ToString() == "*" || a["PayrollArea"].ToString() == EmpGroupGuide["PayrollArea"].ToString());
                 }
 
                 if (!string.IsNullOrEmpty(EmpGroupGuide["PayrollClass"].ToString()))
                 {
-                    PHRPA0003 = PHRPA0003.Where(a => EmpGroupGuide["PayrollClass"].ToString() == "*" || a["PayrollClass"].ToString() == EmpGroupGuide["PayrollClass"].ToString());
+                    GroupPHRPA0003 = GroupPHRPA0003.Where(a => EmpGroupGuide["PayrollClass"].ToString() == "*" || a["PayrollClass"].ToString() == EmpGroupGuide["PayrollClass"].ToString());
                 }
 
                 if (!string.IsNullOrEmpty(EmpGroupGuide["PayrollGradeStart"].ToString()))
                 {
-                    PHRPA0003 = PHRPA0003.Where(a => EmpGroupGuide["PayrollGradeStart"].ToString() == "*" || a["PayrollGrade"].ToString().CompareTo(EmpGroupGuide["PayrollGradeStart"].ToString()) >= 0);
+                    GroupPHRPA0003 = GroupPHRPA0003.Where(a => EmpGroupGuide["PayrollGradeStart"].ToString() == "*" || a["PayrollGrade"].ToString().CompareTo(EmpGroupGuide["PayrollGradeStart"].ToString()) >= 0);
                 }
 
                 if (!string.IsNullOrEmpty(EmpGroupGuide["PayrollGradeEnd"].ToString()))
                 {
-                    PHRPA0003 = PHRPA0003.Where(a => EmpGroupGuide["PayrollGradeEnd"].ToString() == "*" || a["PayrollGrade"].ToString().CompareTo(EmpGroupGuide["PayrollGradeEnd"].ToString()) <= 0);
+                    GroupPHRPA0003 = GroupPHRPA0003.Where(a => EmpGroupGuide["PayrollGradeEnd"].ToString() == "*" || a["PayrollGrade"].ToString().CompareTo(EmpGroupGuide["PayrollGradeEnd"].ToString()) <= 0);
                 }
 
-                result = PHRPA0002.Join(PHRPA0003,
+                result = result.Concat(GroupPHRPA0002.Join(GroupPHRPA0003,
                                     a => a["EmployeeID"].ToString(),
                                     b => b["EmployeeID"].ToString(),
-                                    (a, b) => a["EmployeeID"].ToString()).Distinct().OrderBy(a => a).ToList();
+                                    (a, b) => a["EmployeeID"].ToString())).Distinct().OrderBy(a => a).ToList();
             }
 
             #region -- Authorization --
@@ -1423,9 +1431,9 @@ namespace SoldeVex.PriveBex.Business.Compensation
             PayToDate = Paramlist[3];
 
 
-            Params += " ";
+            Params += " 1 = 1";
             if (Scenario != "")
-                Params += "fx.Scenario = '" + EscapeSql(Scenario) + "'";
+                Params += " AND fx.Scenario = '" + EscapeSql(Scenario) + "'";
 
             if (EmpIDFrom != "" && EmpIDTo != "")
             {
@@ -1517,9 +1525,9 @@ namespace SoldeVex.PriveBex.Business.Compensation
             PayToDate = Paramlist[3];
 
 
-            Params += " ";
+            Params += " 1 = 1";
             if (Scenario != "")
-                Params += "fx.Scenario = '" + EscapeSql(Scenario) + "'";
+                Params += " AND fx.Scenario = '" + EscapeSql(Scenario) + "'";
 
             if (EmpIDFrom != "" && EmpIDTo != "")
             {

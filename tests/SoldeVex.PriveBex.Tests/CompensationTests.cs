@@ -29,13 +29,27 @@ INSERT INTO SMENU (MenuId, AuthorizationObject) VALUES ('@M', '');
 INSERT INTO PHRCMFIXEDGUIDE (Scenario, EmployeeGroup, StartDate, EndDate, WageTypeTarget, PerformanceScoreStart, PerformanceScoreEnd, PercentageIncrease, AmountIncrease, ProrateType, ProrateConstanta) VALUES ('@S', '@G', '20240101', '20241231', '@W', @R, 10, 50, 'M', 12);
 INSERT INTO PHRCMVARIABLEGUIDE (Scenario, EmployeeGroup, StartDate, EndDate, WageTypeTarget, WageTypeBase, Number, DirectAmount, PerformanceScoreStart, PerformanceScoreEnd, ProrateType, ProrateConstanta) VALUES ('@S', '@G', '20240101', '20241231', '@V', '@K', 2, 100, @R, 'M', 12)";
 
-        private static Dictionary<string, string> Setup(bool ranges = false)
+        // Group @G2 (company @C2, or grade 06 and up) holds @EC (sorted between @EA and @EB) and gives +100 of @W;
+        // @G has a second fixed guide row for salary ratios 200-300; @EA also has @I (I1, 300) and 2 x @J (I2, 200) in @K.
+        private const string MoreData = @";INSERT INTO PHRPA0002 (EmployeeID, StartDate, EndDate, CompanyID) VALUES ('@EC', '20200101', '99991231', '@C2');
+INSERT INTO PHRPA0003 (EmployeeID, StartDate, EndDate, PayrollGrade) VALUES ('@EC', '20200101', '99991231', '05');
+INSERT INTO PHRPA0004 (EmployeeID, WageType, StartDate, EndDate, Amount, Number) VALUES ('@EC', '@W', '20200101', '99991231', '1000', 1), ('@EA', '@I', '20200101', '99991231', '0', 1), ('@EA', '@J', '20200101', '99991231', '0', 2);
+INSERT INTO PHRPA0039 VALUES ('@EC', 'HIRE', '20200101');
+INSERT INTO PHRPYCU0300 (WageTypeDefinition, StartDate, EndDate, Valuation) VALUES ('@I', '20000101', '99991231', 'I1'), ('@J', '20000101', '99991231', 'I2');
+INSERT INTO PHRPYCU0305 VALUES ('@K', '@I', '20000101', '99991231'), ('@K', '@J', '20000101', '99991231');
+INSERT INTO PHRPYCU0303 (WageType, StartDate, EndDate, Amount) VALUES ('@I', '20000101', '99991231', 300);
+INSERT INTO PHRPYCU0304 (WageType, PayrollType, PayrollArea, PayrollClass, PayrollGrade, StartDate, EndDate, Amount) VALUES ('@J', '*', '*', '*', '*', '20000101', '99991231', 200);
+INSERT INTO PHRCMEMPGROUP (EmployeeGroup, Sequence, CompanyID, PayrollGradeStart) VALUES ('@G2', 1, '@C2', ''), ('@G2', 2, '', '06');
+INSERT INTO PHRCMFIXEDGUIDE (Scenario, EmployeeGroup, StartDate, EndDate, Sequence, WageTypeTarget, PerformanceScoreStart, PerformanceScoreEnd, SalaryRatioStart, SalaryRatioEnd, PercentageIncrease, AmountIncrease, ProrateType, ProrateConstanta) VALUES ('@S', '@G', '20240101', '20241231', 2, '@W', '50', '100', '200', '300', 20, 0, 'M', 12), ('@S', '@G2', '20240101', '20241231', 1, '@W', '*', '*', '*', '*', 0, 100, 'M', 12)";
+
+        private static Dictionary<string, string> Setup(bool ranges = false, string more = "")
         {
-            var d = new[] { "S", "G", "C", "E", "W", "K", "V", "M" }.ToDictionary(k => k, k => TestDb.Unique(k));
+            var d = new[] { "S", "G", "C", "E", "W", "K", "V", "M", "G2", "C2", "I", "J" }.ToDictionary(k => k, k => TestDb.Unique(k));
             d["EA"] = d["E"] + "A";
             d["EB"] = d["E"] + "B";
+            d["EC"] = d["E"] + "AC";
             d["R"] = ranges ? "'50', '100'" : "'*', '*'";
-            TestDb.Sql(d.OrderByDescending(p => p.Key.Length).Aggregate(Data, (sql, p) => sql.Replace("@" + p.Key, p.Value)));
+            TestDb.Sql(d.OrderByDescending(p => p.Key.Length).Aggregate(Data + more, (sql, p) => sql.Replace("@" + p.Key, p.Value)));
             return d;
         }
 
@@ -80,6 +94,27 @@ INSERT INTO PHRCMVARIABLEGUIDE (Scenario, EmployeeGroup, StartDate, EndDate, Wag
             var result = new Compensation().CalculateCompensationFixed("{'Scenario':'NONE','EmployeeFrom':'','EmployeeEnd':'','PayrolDate':'20240131','AppraisalType':'','PerfPeriod':''}", d["M"], AuthenticationTests.Login());
             Assert.False(result.success);
             Assert.Equal("The process failed:  - 1 - Scenario Guide Not Found", result.message.text);
+        }
+
+        [Fact]
+        public void SeveralGroupsAndGuideRows_EachGroupTakesItsEmployeesAndGuide_AndIndirectWageTypesCount()
+        {
+            var d = Setup(ranges: true, more: MoreData);
+            var total = Calculate(d, true);
+            Assert.Equal(new[] { 1150m, 1100m, 0m }, new[] { total[d["EA"]], total[d["EC"]], total[d["EB"]] });
+            Assert.Equal(new[] { 3500m, 0m }, Calculate(d, false).Values);
+        }
+
+        [Fact]
+        public void AFailingCalculationOrAdjustment_FailsAndKeepsTheStoredRows()
+        {
+            var d = Setup();
+            Calculate(d, true);
+            string row = "[{'Scenario':'" + d["S"] + "','EmpoyeeGroup':'" + d["G"] + "','EmployeeID':'" + d["EA"] + "','StartDate':'20240101','EndDate':'20241231','AmountAdjustment':'1.200.000'}]";
+            Assert.ThrowsAny<Exception>(() => new Compensation().SaveAdjusment(d["S"], "PHRCMTRFIXEDCAL", row));
+            TestDb.Sql("UPDATE PHRPA0003 SET StartDate = '20240201' WHERE EmployeeID = '" + d["EB"] + "'");
+            Assert.ThrowsAny<Exception>(() => Calculate(d, true));
+            Assert.Equal(new object[] { 1150m, 1037.5m }, TestDb.Sql("SELECT AmountTotal FROM PHRCMTRFIXEDCAL WHERE Scenario = '" + d["S"] + "' ORDER BY EmployeeID").Select(r => r["AmountTotal"]));
         }
 
         [Fact]
