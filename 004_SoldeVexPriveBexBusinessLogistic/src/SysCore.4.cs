@@ -90,7 +90,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 clauses.Clear();
                 clauses.Add(new WhereClause() { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = docNo });
                 clauses.Add(new WhereClause() { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = docTypeRef });
-                dt = db.GetData(tablename1, clauses).FirstOrDefault();
+                dt = db.GetData(tablename1, clauses).FirstOrDefault() ?? dt;
             }
 
             // Items are loaded only when a mapping row names one of the reference list tables.
@@ -120,7 +120,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                     // adjustment line. totSalesRef sums NetAmount over all items of the invoice.
                     // Both are set here because the FIN item loop below reads them.
                     var invItems = db.GetData("PTRSALESITEMS", clauses).ToList();
-                    if (invItems != null)
+                    if (invItems.Count > 0)
                     {
                         taxtype = invItems.FirstOrDefault()["TaxType"].ToString();
                     }
@@ -135,7 +135,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                     clauses.Clear();
                     clauses.Add(new WhereClause() { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = docNo });
                     var invItems = db.GetData("PTRPURCHITEM", clauses).ToList();
-                    if (invItems != null)
+                    if (invItems.Count > 0)
                     {
                         taxtype = invItems.FirstOrDefault()["TaxType"].ToString();
                     }
@@ -272,7 +272,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 result.Header["TotSalesRef"] = totSalesRef;
             }
 
-            if (transType == "FIN")
+            if (transType == "FIN" && (transTypeRef == "FIN" || transTypeRef == "SLS" || transTypeRef == "PUR"))
             {
                 clauses.Clear();
                 clauses.Add(new WhereClause() { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = transType });
@@ -284,9 +284,8 @@ namespace SoldeVex.PriveBex.Business.Logistic
 
                 var ListInfoItem = db.GetData("PCMBSDOCREFITEM", clauses);
 
-                // Inside this loop only the tax adjustment lines are appended to result.Items. The
-                // copied lines are appended by the general loop at the end, so adjustment lines
-                // come first in the list.
+                // Each source line is appended after its tax adjustment line, with the computed
+                // amounts and accounts.
                 foreach (var row in dtItem)
                 {
                     var item = row;
@@ -519,12 +518,11 @@ namespace SoldeVex.PriveBex.Business.Logistic
                         itemnew["AccountGroup"] = dtDefAccRef["AccountClass"].ToString();
 
                     }
+                    itemnew["DocItemRef"] = item["DocItemID"].ToString();
+                    result.Items.Add(itemnew);
                 }
             }
-
-            // This block stands outside the chain below, so for RCSP/PROD the final general loop
-            // also appends its own copy of every source row.
-            if (docType == "RCSP" && docTypeRef == "PROD")
+            else if (docType == "RCSP" && docTypeRef == "PROD")
             {
                 // proQty and Qty are overwritten by each row, so the surplus is based on the last
                 // row that has a value. Example: ProductionQuantity 100 and Quantity 80 give a
@@ -625,8 +623,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                     }
                 }
             }
-
-            if (docType == "GINT" && docTypeRef == "SORD")
+            else if (docType == "GINT" && docTypeRef == "SORD")
             {
                 int sorqty = 0;
                 int Qty = 0;

@@ -108,7 +108,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 whereClause.Clear();
                 whereClause.Add(new WhereClause { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = docNo });
                 whereClause.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = docTypeRef });
-                dicHeader = db.GetData(tableHeaderRef, whereClause).FirstOrDefault();
+                dicHeader = db.GetData(tableHeaderRef, whereClause).FirstOrDefault() ?? dicHeader;
             }
             #endregion
 
@@ -298,7 +298,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 result.Header["TotSalesRef"] = totSales;
             }
 
-            if (transType == "FIN")
+            if (transType == "FIN" && (transTypeRef == "FIN" || transTypeRef == "SLS" || transTypeRef == "PUR"))
             {
                 whereClause.Clear();
                 whereClause.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = transType });
@@ -530,8 +530,8 @@ namespace SoldeVex.PriveBex.Business.Logistic
 
                             //3. Revenue
                             dt["GLAccountID"] = dicAccTax["AccountID"].ToString();
-                            // The tax row is appended to result.Items here, so every tax row
-                            // precedes all mapped item rows added in the final mapping section.
+                            // The tax row is appended to result.Items here, so it precedes the
+                            // item row of the same source row.
                             dt["AccountGroup"] = dicAccTax["AccountClass"].ToString();
                             dt[FieldDebet] = TaxAmt;
                             dt[FieldDebetCC] = TaxAmt;
@@ -583,11 +583,13 @@ namespace SoldeVex.PriveBex.Business.Logistic
                         dic["AccountGroup"] = dicAccSls["AccountClass"].ToString();
                     }
 
+                    dic["DocItemRef"] = it["DocItemID"].ToString();
+                    result.Items.Add(dic);
                 }
             }
 
             #region Production Adjust
-            if (docType == "RCSP" && docTypeRef == "PROD" )
+            else if (docType == "RCSP" && docTypeRef == "PROD" )
             {
                 int proQTY = 0;
                 int qty = 0;
@@ -698,7 +700,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
 
 
             #region Get Request Receive Item Left to be receive
-            if (docType == "GINT" && docTypeRef == "SORD")
+            else if (docType == "GINT" && docTypeRef == "SORD")
             {
                 int qtyReceived = 0;
                 int orderQty = 0;

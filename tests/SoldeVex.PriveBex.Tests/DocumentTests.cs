@@ -83,9 +83,9 @@ namespace SoldeVex.PriveBex.Tests
             Assert.Equal(docNo, (string)refDoc["Header"]["IntDocRef"]);
             Assert.Equal(1500m, (decimal)refDoc["Header"]["TotSalesRef"]);
             var items = refDoc["Items"].ToList();
-            Assert.Equal(new decimal?[] { 100, 50, null, null }, items.Select(i => (decimal?)i["AmountCredit"]));
+            Assert.Equal(new decimal?[] { 100, 0, 50, 0 }, items.Select(i => (decimal?)i["AmountCredit"]));
             Assert.Equal("2100", (string)items[0]["GLAccountID"]);
-            Assert.Equal("M2/500.00/2", items[3]["Notes"] + "/" + items[3]["AmountDebet"] + "/" + items[3]["DocItemRef"]);
+            Assert.Equal("M2/550/2/1100", items[3]["Notes"] + "/" + (decimal)items[3]["AmountDebet"] + "/" + items[3]["DocItemRef"] + "/" + items[3]["GLAccountID"]);
 
             var copy = JObject.Parse((string)new Finance().GetReferenceDocNew(sales, "SO", sales, "SO", docNo, "").data);
             Assert.Equal(new[] { "M1::1", "M2::2" }, copy["Items"].Select(i => i["Material"] + ":" + i["DocNo"] + ":" + i["DocItemRef"]));
@@ -129,6 +129,34 @@ namespace SoldeVex.PriveBex.Tests
 
             Assert.True(new Logistic().GenerateDoc(sales, "DO", "", sales, "SO", docNo, token).success);
             Assert.Equal("1:SO:M1:0.000", Scalar("SELECT CONCAT(h.DocStatus, ':', h.DocTypeRef, ':', i.Material, ':', i.Quantity) FROM PTRSALESHEADER h JOIN PTRSALESITEMS i ON i.DocNo = h.DocNo WHERE h.IntDocRef = '" + docNo + "' AND h.DocType = 'DO'"));
+        }
+
+        // issue 25: Logistic references (SysCore.4/5)
+
+        [Fact]
+        public void GetReferenceDoc_FinanceLinesCarryTheOpenRemainder_AndTheTaxedAmountAndAccount()
+        {
+            string fin = Trans("PTRFINANCEHEAD", "PTRFINANCEITEM", "JV", "FIN"), sales = Trans("PTRSALESHEADER", "PTRSALESITEMS", "SO", "SLS");
+            string src = TestDb.Unique("F"), paid = TestDb.Unique("F"), inv = TestDb.Unique("I");
+            TestDb.Sql("INSERT INTO PTRFINANCEHEAD (DocNo, DocType) VALUES ('" + src + "', 'JV'); INSERT INTO PTRFINANCEITEM (DocNo, DocItemID, AmountDebet, AmountCredit, ItemStatus, RefDocID, DocItemRef) VALUES ('" + src + "', 1, 0, 1000, '1', '', ''), ('" + paid + "', 1, 0, 400, '2', '" + src + "', '1'); INSERT IGNORE INTO PCMBSDOCREFITEM VALUES ('FIN','JV','FIN','JV','PTRFINANCEITEM','PTRFINANCEITEM','ItemStatus','ItemStatus'), ('FIN','JV','FIN','JV','PTRFINANCEITEM','PTRFINANCEITEM','RefDocID','DocNo'), ('FIN','JV','FIN','JV','PTRFINANCEITEM','PTRFINANCEITEM','DocItemRef','DocItemID'), ('FIN','JV','FIN','JV','PTRFINANCEITEM','PTRFINANCEITEM','AmountDebet','AmountDebet'), ('FIN','JV','FIN','JV','PTRFINANCEITEM','PTRFINANCEITEM','AmountCredit','AmountCredit')");
+            foreach (var data in new[] { new Logistic().GetReferenceDoc(fin, "JV", fin, "JV", src).data, new Logistic().GetReferenceDocNew(fin, "JV", fin, "JV", src, "").data })
+                Assert.Equal(new[] { "600:2" }, JObject.Parse((string)data)["Items"].Select(i => (decimal)i["AmountCredit"] + ":" + i["ItemStatus"]));
+
+            string docNo = SaveSales(sales, "1", "", Item("", "", "I", "M1", "10"));
+            TestDb.Sql("INSERT INTO PCMBSTRANSLIST VALUES ('FIN', '" + inv + "', 'PTRSALESITEMS', 2); INSERT INTO PCMBSDOCREFITEM VALUES ('FIN','" + inv + "','SLS','SO','PTRSALESITEMS','PTRSALESITEMS','AmountDebet','Amount'); INSERT IGNORE INTO PCMFILODEFAULTACCREF VALUES ('TAX', '2100', 'TX', 'K'), ('AR', '1100', 'AR', 'D')");
+            var items = JObject.Parse((string)new Logistic().GetReferenceDocNew(fin, inv, sales, "SO", docNo, "PTRSALESITEMS").data)["Items"];
+            Assert.Equal(new[] { "2100:0:100", "1100:1100:0" }, items.Select(i => i["GLAccountID"] + ":" + (decimal)i["AmountDebet"] + ":" + (decimal)i["AmountCredit"]));
+        }
+
+        [Fact]
+        public void GetReferenceDoc_ReceiptFromProductionListsEachRowOnce_AndAnUnknownDocumentGivesNoRows()
+        {
+            string receipt = Trans("PTRMATMOVHEAD", "PTRMATMOVITEM", "RCSP"), prd = Trans("PTRMATMOVHEAD", "PTRPRODUCTIONITEM", "PROD", "PRD"), prod = TestDb.Unique("P");
+            TestDb.Sql("INSERT INTO PCMBSTRANSLIST VALUES ('" + receipt + "', 'RCSP', 'PTRPRODUCTIONITEM', 2); INSERT INTO PCMBSDOCREFITEM VALUES ('" + receipt + "','RCSP','PRD','PROD','PTRMATMOVHEAD','PTRMATMOVHEAD','IntDocRef','DocNo'), ('" + receipt + "','RCSP','PRD','PROD','PTRMATMOVITEM','PTRPRODUCTIONITEM','Quantity','Quantity'), ('" + receipt + "','RCSP','PRD','PROD','PTRPRODUCTIONITEM','PTRPRODUCTIONITEM','Quantity','Quantity'); INSERT INTO PTRMATMOVHEAD (DocNo, DocType) VALUES ('" + prod + "', 'PROD'); INSERT INTO PTRPRODUCTIONITEM (DocNo, DocItemID, MaterialID, Quantity, ProductionQuantity, FlowType, Status) VALUES ('" + prod + "', 1, 'M1', 80, 100, 'RCPT', '1')");
+            foreach (var data in new[] { new Logistic().GetReferenceDoc(receipt, "RCSP", prd, "PROD", prod).data, new Logistic().GetReferenceDocNew(receipt, "RCSP", prd, "PROD", prod, "PTRPRODUCTIONITEM").data })
+                Assert.Equal(new[] { "80:0004", "20:0001" }, JObject.Parse((string)data)["Items"].Select(i => i["Quantity"] + ":" + i["QualityInspectionResult"]));
+
+            Assert.Empty(JObject.Parse((string)new Logistic().GetReferenceDocNew(receipt, "RCSP", prd, "PROD", TestDb.Unique("P"), "PTRPRODUCTIONITEM").data)["Items"]);
         }
     }
 }
