@@ -26,6 +26,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
         public void SaveDocument(string transType, string docType, IEnumerable<Dictionary<string, Object>> header, IEnumerable<Dictionary<string, Object>> detail, ActionSave action,
             bool forceAction, bool simulate, String Token, ref String docNo, ref SolreraMessage errorMessage, string aksesFrom)
         {
+            warningerror = "";
             (db as DatabaseBase).EnableTransaction = true;
             // The transaction is always closed in finally. The catch block is the only path that
             // rolls back after a failure.
@@ -409,8 +410,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
             catch (Exception ex)
             {
                 // An explicit business message set before the throw takes priority over the
-                // exception text. If warningerror was set by an earlier call and not reset, that
-                // message is what gets reported.
+                // exception text. warningerror is cleared at the start of every call.
                 if (warningerror == "")
                 {
                     warningerror = ex.Message;

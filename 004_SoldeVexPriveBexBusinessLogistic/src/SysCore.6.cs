@@ -11,6 +11,7 @@ using System.Configuration;
 using SoldeVex.PriveBex.Data.Element;
 using System.IO;
 using System.Data;
+using System.Globalization;
 
 namespace SoldeVex.PriveBex.Business.Logistic
 {
@@ -128,8 +129,9 @@ namespace SoldeVex.PriveBex.Business.Logistic
 
         /// <summary>
         /// Takes QuantitySalesPurchase out of free stock (StockStatus '0001') and records it as a
-        /// reservation row with StockStatus '0004' for a SORD or PROD document. Exceptions are
-        /// caught and not rethrown, so the caller sees no failure.
+        /// reservation row with StockStatus '0004' for a SORD or PROD document. It works on the db
+        /// of the document save, so its changes are kept or undone with the document; an exception
+        /// rolls that back and is rethrown.
         /// </summary>
         public void UpdateALOC(string DocType, string CompanyID, string Area, string WareHouse, string Storage, string Bin, string MaterialID, decimal NewMAP, decimal QuantitySalesPurchase,
                                 string TransType, string DocNo, string Token, string DocTypeRef)
@@ -140,7 +142,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
             string whereDef = string.Empty;
             string sentSQL = string.Empty;
             StringBuilder query = new StringBuilder();
-            IDatabase db = DatabaseFactory.Create();
+            IDatabase db = this.db;
             IEnumerable<Dictionary<string, object>> result = new List<Dictionary<string, object>>();
             List<Dictionary<string, object>> rs = new List<Dictionary<string, object>>();
 
@@ -168,7 +170,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 DbAccess dbGetParent = new DbAccess(config.DatabaseType, config.Server, config.Database, config.User, config.Password);
                 queryGetData.Append(queryGetHeaderDataResult);
                 int affectedRowsResult = dbGetParent.ExecuteNonQuery(paraGet, ref paraGetresult, true, queryGetData.ToString(), ref whereDef);
-                List<Dictionary<string, object>> resultgetDataHeader = dbGetParent.ExecuteToDictionary(paraGet, ref paraGetresult, queryGetData.ToString(), ref whereDef);
+                List<Dictionary<string, object>> resultgetDataHeader = db.GetDataDictionaryByQuery(queryGetData.ToString(), ref whereDef).ToList();
 
 
                 StringBuilder queryGetData3 = new StringBuilder();
@@ -181,11 +183,11 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 queryGetData3.Clear();
                 queryGetData3.Append(queryGetHeaderDataResult3);
                 int affectedRowsResult3 = dbGetParent.ExecuteNonQuery(paraGet3, ref paraGetresult3, true, queryGetData3.ToString(), ref whereDef);
-                Dictionary<string, object> resultgetDataHeader3 = dbGetParent.ExecuteToDictionary(paraGet3, ref paraGetresult3, queryGetData3.ToString(), ref whereDef).FirstOrDefault();
+                Dictionary<string, object> resultgetDataHeader3 = db.GetDataDictionaryByQuery(queryGetData3.ToString(), ref whereDef).FirstOrDefault();
 
                 // When no row matches, MAX returns NULL and SeqID is an empty string.
                 // Convert.ToInt32 then throws in the SORD and PROD branches, and the catch below
-                // absorbs it.
+                // rethrows it.
                 string SeqID = resultgetDataHeader3["SeqID"].ToString();
 
                 decimal MAP = 0;
@@ -197,10 +199,10 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 queryGetData2.Clear();
                 queryGetData2.Append(queryGetHeaderDataResult2);
                 int affectedRowsResult2 = dbGetParent.ExecuteNonQuery(paraGet2, ref paraGetresult2, true, queryGetData2.ToString(), ref whereDef);
-                Dictionary<string, object> resultgetDataHeader2 = dbGetParent.ExecuteToDictionary(paraGet3, ref paraGetresult3, queryGetData2.ToString(), ref whereDef).FirstOrDefault();
+                Dictionary<string, object> resultgetDataHeader2 = db.GetDataDictionaryByQuery(queryGetData2.ToString(), ref whereDef).FirstOrDefault();
 
-                // Count() here counts columns of the first row, not rows.
-                if (resultgetDataHeader2.Count() > 0)
+                // A material without a master row keeps MAP 0.
+                if (resultgetDataHeader2 != null)
                     MAP = Convert.ToDecimal(resultgetDataHeader2["MAP"].ToString());
 
                 if (resultgetDataHeader.Count() > 0)
@@ -229,9 +231,9 @@ namespace SoldeVex.PriveBex.Business.Logistic
                         query.Clear();
                         // The same filters as the select are used, so every free row they match is
                         // set to the same remaining Qty and valuation. The decimals are inserted
-                        // as text in the current culture's number format.
-                        string queryUpdateData = string.Format(@"UPDATE PMDMAT0004 SET Qty = '" + QtyUpdate + "', " +
-                                                    "TotalValuation = '" + TotalValution + "', " +
+                        // as text with a decimal point, whatever the culture.
+                        string queryUpdateData = string.Format(@"UPDATE PMDMAT0004 SET Qty = '" + QtyUpdate.ToString(CultureInfo.InvariantCulture) + "', " +
+                                                    "TotalValuation = '" + TotalValution.ToString(CultureInfo.InvariantCulture) + "', " +
                                                     "ChangeBy = '" + EscapeSqlLiteral(userData.UserName) + "', " +
                                                     "ChangeDate = '" + SoldeVex.PriveBex.Core.Util.DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now) + "' " +
                                                     "WHERE " +
@@ -246,8 +248,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                         SoldeVex.PriveBex.Data.Access.DbParameter[] para = new SoldeVex.PriveBex.Data.Access.DbParameter[] { };
                         SoldeVex.PriveBex.Data.Access.DbParameter[] paraValue = new SoldeVex.PriveBex.Data.Access.DbParameter[] { };
                         query.Append(queryUpdateData);
-                        int affectedRows = dbGetParent.ExecuteNonQuery(para, ref paraValue, true, query.ToString(), ref whereDef);
-                        result = dbGetParent.ExecuteToDictionary(para, ref paraValue, query.ToString(), ref whereDef);
+                        result = db.GetDataDictionaryByQuery(query.ToString(), ref whereDef);
                         rs.AddRange(result);
 
                         SoldeVex.PriveBex.Data.Access.SolreraDataTable mdt = new SoldeVex.PriveBex.Data.Access.SolreraDataTable(db, "PMDMAT0004");
@@ -274,7 +275,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                             row1.Add("StockStatus", "0004");
                             row1.Add("StockType", resultgetDataHeader.FirstOrDefault()["StockType"].ToString());
                             row1.Add("GLValuationID", "");
-                            row1.Add("Qty", QuantitySalesPurchase.ToString());
+                            row1.Add("Qty", QuantitySalesPurchase.ToString(CultureInfo.InvariantCulture));
                             row1.Add("TotalValuation", (QuantitySalesPurchase) * (NewMAP));
                             row1.Add("Currency", "IDR");
                             row1.Add("Sequence", 1);
@@ -294,13 +295,13 @@ namespace SoldeVex.PriveBex.Business.Logistic
                             AllRow.Add(row1);
                         }
 
-                        // A PROD reservation reuses the current max SeqID unchanged and sets no
-                        // StockType. The DocNo goes to PRODID. For any other DocType, free stock
+                        // A PROD reservation also takes the next SeqID but sets no StockType. The
+                        // DocNo goes to PRODID. For any other DocType, free stock
                         // is still reduced but no reservation row is written.
                         if (DocType == "PROD")
                         {
                             row1.Add("MaterialID", MaterialID);
-                            row1.Add("SeqID", Convert.ToInt32(SeqID));
+                            row1.Add("SeqID", Convert.ToInt32(SeqID) + 1);
                             row1.Add("CompanyID", CompanyID);
                             row1.Add("LogisticAreaID", Area);
                             row1.Add("Warehouse", WareHouse);
@@ -342,13 +343,14 @@ namespace SoldeVex.PriveBex.Business.Logistic
             {
                 sentSQL = e.Message;
                 ((DbInstance)((DatabaseBase)db).Database).RollBackTransaction();
+                throw;
             }
         }
 
         /// <summary>
         /// Releases reservations for DocNo. Only rows whose SORDID equals DocNo and whose status is
-        /// '0004' are found, so reservations stored under PRODID are not matched here. Exceptions
-        /// are caught and not rethrown.
+        /// '0004' are found, so reservations stored under PRODID are not matched here. It works on
+        /// the db of the document save; an exception rolls that back and is rethrown.
         /// </summary>
         public void DeleteAlocMAT4(string DocType, string TransType, string DocNo, string Token, string DocTypeRef)
         {
@@ -358,7 +360,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
             string whereDef = string.Empty;
             string sentSQL = string.Empty;
             StringBuilder query = new StringBuilder();
-            IDatabase db = DatabaseFactory.Create();
+            IDatabase db = this.db;
             IEnumerable<Dictionary<string, object>> result = new List<Dictionary<string, object>>();
             List<Dictionary<string, object>> rs = new List<Dictionary<string, object>>();
 
@@ -397,7 +399,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                     query.Clear();
                     // The quoted quantity relies on the database converting the string for the
                     // addition.
-                    string queryUpdateData = string.Format(@"UPDATE PMDMAT0004 SET Qty = Qty + '" + RowQty + "', " +
+                    string queryUpdateData = string.Format(@"UPDATE PMDMAT0004 SET Qty = Qty + '" + RowQty.ToString(CultureInfo.InvariantCulture) + "', " +
                                                 " ChangeBy = '" + EscapeSqlLiteral(userData.UserName) + "', " +
                                                 " ChangeDate = '" + SoldeVex.PriveBex.Core.Util.DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now) + "' " +
                                                 " WHERE " +
@@ -412,14 +414,13 @@ namespace SoldeVex.PriveBex.Business.Logistic
                     SoldeVex.PriveBex.Data.Access.DbParameter[] para = new SoldeVex.PriveBex.Data.Access.DbParameter[] { };
                     SoldeVex.PriveBex.Data.Access.DbParameter[] paraValue = new SoldeVex.PriveBex.Data.Access.DbParameter[] { };
                     query.Append(queryUpdateData);
-                    int affectedRows = dbGetParent.ExecuteNonQuery(para, ref paraValue, true, query.ToString(), ref whereDef);
-                    result = dbGetParent.ExecuteToDictionary(para, ref paraValue, query.ToString(), ref whereDef);
+                    result = db.GetDataDictionaryByQuery(query.ToString(), ref whereDef);
 
                 }
 
                 query.Clear();
-                // The reservations are deleted only after all quantities are restored. The delete
-                // runs on its own DbAccess instance.
+                // The reservations are deleted only after all quantities are restored, on the same
+                // db, so both are kept or undone together.
                 string queryDeleteData = string.Format(@" DELETE FROM PMDMAT0004 
                                                             WHERE SORDID = '{0}' 
                                                             AND StockStatus = '0004' ", EscapeSqlLiteral(DocNo));
@@ -427,9 +428,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 SoldeVex.PriveBex.Data.Access.DbParameter[] paraD = new SoldeVex.PriveBex.Data.Access.DbParameter[] { };
                 SoldeVex.PriveBex.Data.Access.DbParameter[] paraValueD = new SoldeVex.PriveBex.Data.Access.DbParameter[] { };
                 query.Append(queryDeleteData);
-                DbAccess dbGetParent2 = new DbAccess(config.DatabaseType, config.Server, config.Database, config.User, config.Password); 
-                dbGetParent2.ExecuteNonQuery(paraD, ref paraValueD, true, query.ToString(), ref whereDef);
-                result = dbGetParent2.ExecuteToDictionary(paraD, ref paraValueD, query.ToString(), ref whereDef);
+                result = db.GetDataDictionaryByQuery(query.ToString(), ref whereDef);
                 
 
             }
@@ -437,6 +436,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
             {
                 sentSQL = e.Message;
                 ((DbInstance)((DatabaseBase)db).Database).RollBackTransaction();
+                throw;
             }
         }
 

@@ -17,9 +17,8 @@ namespace SoldeVex.PriveBex.Business.Logistic
 
         /// <summary>
         /// Builds one new document of TransType/DocType from reference document DocNoRef, using the
-        /// PCMBSDOCREFITEM field mapping, then saves it through SaveDocument. Any exception is
-        /// swallowed after rolling back the transaction on dbnew, so the caller gets no error
-        /// signal.
+        /// PCMBSDOCREFITEM field mapping, then saves it through SaveDocument. A failed save, or any
+        /// exception, is thrown to the caller after rolling back the transaction on dbnew.
         /// </summary>
         public void GenerateDoc(string TransType, string DocType, string DocStatus, string TransTypeRef, string DocTypeRef, string DocNoRef, string Token)
         {
@@ -89,18 +88,17 @@ namespace SoldeVex.PriveBex.Business.Logistic
                         if (!string.IsNullOrWhiteSpace(tblheadername.ToString()))
                         {
                             Dictionary<string, object> dataField1 = new Dictionary<string, object>();
-                            // All mapping rows are scanned, not just those of this table pair, so
-                            // a field name mapped by several rows, or a source with more than one
-                            // row, makes Add throw on the duplicate key and aborts the whole
-                            // document.
+                            // Only the mapping rows of this table pair apply; a source with more
+                            // than one row gives the value of its first row.
                             foreach (var itemField1 in DocRefItem)
                             {
                                 var s = itemField1;
+                                if (s["TableItem"].ToString() != tblItem.tableItem || s["TableItemRef"].ToString() != tblItem.tableItemRef) continue;
                                 string ItemField = s["ItemField"].ToString();
                                 string ItemFieldRef = s["ItemFieldRef"].ToString();
                                 foreach (Dictionary<string, object> i in listdataDetail)
                                 {
-                                    if (i.ContainsKey(ItemFieldRef))
+                                    if (i.ContainsKey(ItemFieldRef) && !dataField1.ContainsKey(ItemField))
                                     {
                                         dataField1.Add(ItemField, i[ItemFieldRef].ToString());
                                     }
@@ -114,14 +112,15 @@ namespace SoldeVex.PriveBex.Business.Logistic
                                 string headerFieldName = s["FieldName"].ToString();
                                 if (dataField1.ContainsKey(headerFieldName))
                                 {
-                                    dataHeader.Add(headerFieldName.ToString(), dataField1[headerFieldName].ToString());
+                                    dataHeader[headerFieldName.ToString()] = dataField1[headerFieldName].ToString();
                                 }
-                                else
+                                // A field that an earlier source table of the header filled keeps
+                                // its value.
+                                else if (!dataHeader.ContainsKey(headerFieldName))
                                 {
-                                    // DataType "0" gets an empty string; this check comes first,
-                                    // so a DocType, DocDate or DocStatus field of that type is
-                                    // left blank rather than filled below.
-                                    if (s["DataType"].ToString() == "0")
+                                    // DataType "0" gets an empty string, except DocType, DocDate
+                                    // and DocStatus, which are filled below whatever their type.
+                                    if (s["DataType"].ToString() == "0" && headerFieldName != "DocType" && headerFieldName != "DocDate" && headerFieldName != "DocStatus")
                                     {
                                         dataHeader.Add(headerFieldName.ToString(), "");
                                     }
@@ -154,9 +153,10 @@ namespace SoldeVex.PriveBex.Business.Logistic
                                     }
                                 }
                             }
-                            // dataHeader is created once for the whole method, so a second header
-                            // table would add the same keys again and throw.
-                            filopostlog.Add(dataHeader);
+                            // dataHeader is created once for the whole method, so a header table
+                            // mapped from several source tables gives one header row.
+                            if (!filopostlog.Contains(dataHeader))
+                                filopostlog.Add(dataHeader);
                         }
                         else
                         {
@@ -170,12 +170,14 @@ namespace SoldeVex.PriveBex.Business.Logistic
                                 foreach (var itemField1 in DocRefItem)
                                 {
                                     var s = itemField1;
+                                    if (s["TableItem"].ToString() != tblItem.tableItem || s["TableItemRef"].ToString() != tblItem.tableItemRef) continue;
                                     string ItemField = s["ItemField"].ToString();
                                     string ItemFieldRef = s["ItemFieldRef"].ToString();
                                     foreach (KeyValuePair<string, object> items in listdataDetail[i])
                                     {
                                         // Here only the current source row is scanned, so each
-                                        // item row takes its values from its own source row.
+                                        // item row takes its values from its own source row, by
+                                        // the mapping rows of this table pair.
                                         if (items.Key.ToString() == ItemFieldRef)
                                         {
                                             dataField1.Add(ItemField, items.Value.ToString());
@@ -218,11 +220,14 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 // read after this call. This uses the static instance field rather than this
                 // object.
                 instance.SaveDocument(TransType, DocType, filopostlog, dataDetail, ActionSave.Save, false, false, Token, ref DocNoRef, ref Message, "WinSvc");
+                if (!string.IsNullOrWhiteSpace(Message.text))
+                    throw new Exception(Message.text);
             }
             catch (Exception ex)
             {
                 String text = ex.Message;
                 ((DbInstance)((DatabaseBase)(object)dbnew).Database).RollBackTransaction();
+                throw;
             }
         }
 
@@ -289,16 +294,15 @@ namespace SoldeVex.PriveBex.Business.Logistic
 
                 string tablename = "CFILOMASSPOSTLOGHEADER";
 
-                // The run ID is the current row count plus 1, so an empty table gives 1 and 4 rows
-                // give 5. Rows that were deleted, or runs started at the same time, can produce an
-                // ID that already exists.
+                // The run ID is the highest ID plus 1, so an empty table gives 1 and IDs 1, 2 and 4
+                // give 5. Runs started at the same time can still compute the same ID.
                 var runId = 1;
                 // RunDate is the current time in the DB14 string format.
                 var runDate = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
                 //getting runId
 
-                IEnumerable<Dictionary<string, Object>> DocHeader = (IEnumerable<Dictionary<string, Object>>)db.GetData(tablename, whereClauses);
-                if (DocHeader.Count() > 0) runId =  DocHeader.Count() + 1;
+                IEnumerable<Dictionary<string, Object>> DocHeader = (IEnumerable<Dictionary<string, Object>>)db.GetData(tablename, new List<string>() { "MAX(ID) AS ID" }, whereClauses);
+                if (!(DocHeader.First()["ID"] is DBNull)) runId = Convert.ToInt32(DocHeader.First()["ID"]) + 1;
 
                 // Id is set before Save, so it holds the computed value even when the insert then
                 // fails; check Message.type before using it.

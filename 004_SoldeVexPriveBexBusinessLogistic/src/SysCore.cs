@@ -116,6 +116,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                     {
                         if (value.ContainsKey(LabelUpdateDocID))
                         {
+                            num = "";
                             for (int i = 0; i < CurrentId.Length; i++)
                             {
                                 num = num + "0";
@@ -128,6 +129,8 @@ namespace SoldeVex.PriveBex.Business.Logistic
                             // makes long.Parse throw.
                             CurrentID = (long.Parse(CurrentId) + 1).ToString();
                             CurrentID = num.Substring(0, num.Length - CurrentID.Length) + CurrentID;
+                            // The next row of the same call takes the number after this one.
+                            CurrentId = CurrentID;
 
                             var Updatedata = new List<SolreraDataField>();
                             Updatedata.Add(new SolreraDataField() { FieldName = "CurrentID", FieldDataType = DataType.String, DataValue = CurrentID });

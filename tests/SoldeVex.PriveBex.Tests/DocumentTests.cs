@@ -130,5 +130,61 @@ namespace SoldeVex.PriveBex.Tests
             Assert.True(new Logistic().GenerateDoc(sales, "DO", "", sales, "SO", docNo, token).success);
             Assert.Equal("1:SO:M1:0.000", Scalar("SELECT CONCAT(h.DocStatus, ':', h.DocTypeRef, ':', i.Material, ':', i.Quantity) FROM PTRSALESHEADER h JOIN PTRSALESITEMS i ON i.DocNo = h.DocNo WHERE h.IntDocRef = '" + docNo + "' AND h.DocType = 'DO'"));
         }
+
+        // issue 25: Logistic save, stock and generation (SysCore/3/6/7)
+        [Fact]
+        public void SaveTableDoc_NumbersEachNewHeaderOfOneCall_InTheWidthOfTheCounter()
+        {
+            string trans = Trans("PTRSALESHEADER", "PTRSALESITEMS", "SO");
+            long before = long.Parse(Scalar("SELECT CurrentID FROM PCMBSENTERPRISENUMBERDOC WHERE TableName = 'PTRSALESHEADER'"));
+            var head = new { DocNo = "", DocType = "SO", DocDate = "20240105", DocStatus = "1", IntDocRef = "", DocTypeRef = "" };
+
+            Assert.Equal((before + 2).ToString("00000000"), (string)new Logistic().SaveTableDoc(trans, "SO", JsonConvert.SerializeObject(new[] { head, head }), "[]", "1", token).data);
+            Assert.Equal((before + 1).ToString("00000000"), Scalar("SELECT MIN(DocNo) FROM PTRSALESHEADER WHERE DocNo > '" + before.ToString("00000000") + "'"));
+        }
+
+        [Fact]
+        public void SaveTableDoc_SalesOrderReservesStockOnlyWithTheSavedDocument_AndItsCancelReleasesIt()
+        {
+            string trans = Trans("PTRSALESHEADER", "PTRALLOCATION", "SORD"), mat = TestDb.Unique("M");
+            TestDb.Sql("INSERT INTO PMDMAT0001 (MaterialID, MAP) VALUES ('" + mat + "', 2); INSERT INTO PMDMAT0004 (MaterialID, SeqID, CompanyID, LogisticAreaID, Warehouse, Storage, Bin, StockStatus, Qty) VALUES ('" + mat + "', 1, '1000', 'A1', 'W1', 'S1', 'B1', '0001', 10)");
+            object Alloc(string qty, string map) => new { DocNo = "", DocItemID = "", FlagCrud = "I", CompanyID = "1000", MaterialID = mat, LogisticAreaID = "A1", WareHouse = "W1", Storage = "S1", Bin = "B1", StockAllocation = qty, MAP = map, ItemStatus = "1" };
+            string Save(string action, string docNo, string status, params object[] rows)
+            {
+                var result = new Logistic().SaveTableDoc(trans, "SORD", JsonConvert.SerializeObject(new[] { new { DocNo = docNo, DocType = "SORD", DocDate = "20240105", DocStatus = status, IntDocRef = "", DocTypeRef = "" } }), Items("PTRALLOCATION", rows), action, token);
+                return result.success ? (string)result.data : null;
+            }
+            string stock = "SELECT GROUP_CONCAT(StockStatus, ':', Qty ORDER BY SeqID) FROM PMDMAT0004 WHERE MaterialID = '" + mat + "'";
+
+            Assert.Null(Save("1", "", "1", Alloc("3", "2"), Alloc("1", "")));
+            Assert.Equal("0001:10.000", Scalar(stock));
+            string order = Save("1", "", "1", Alloc("3", "2"), Alloc("2.5", "2"));
+            Assert.Equal("0001:4.500,0004:3.000,0004:2.500", Scalar(stock));
+            TestDb.Sql("UPDATE PTRSALESHEADER SET DocStatus = '7' WHERE DocNo = '" + order + "'");
+            Assert.Equal(order, Save("2", order, "9"));
+            Assert.Equal("0001:10.000", Scalar(stock));
+        }
+
+        [Fact]
+        public void GenerateDoc_FillsTheHeaderFromEachSourceTable_AndReportsAGenerationThatFails()
+        {
+            string sales = Trans("PTRSALESHEADER", "PTRSALESITEMS", "SO"), fin = Trans("PTRFINANCEHEAD", "PTRFINANCEITEM", "JV");
+            string docNo = SaveSales(sales, "1", "", Item("", "", "I", "M1", "2"), Item("", "", "I", "M2", "1")), map = "('" + fin + "','JV','" + sales + "','SO',";
+            TestDb.Sql("INSERT IGNORE INTO PCMBSENTERPRISENUMBERDOC (TableName, FieldName, CurrentID) VALUES ('PTRFINANCEHEAD', 'DocNo', '00000000'); INSERT INTO PCMBSDOCREFITEM VALUES " + map + "'PTRFINANCEHEAD','PTRSALESHEADER','IntDocRef','DocNo'), " + map + "'PTRFINANCEHEAD','PTRSALESITEMS','Notes','Material'), " + map + "'PTRFINANCEITEM','PTRSALESITEMS','Notes','Material'), " + map + "'PTRFINANCEITEM','PTRSALESITEMS','AmountDebet','Amount'); INSERT IGNORE INTO SDATATABLEFIELD VALUES ('PTRFINANCEHEAD','DocNo','0'), ('PTRFINANCEHEAD','DocType','0'), ('PTRFINANCEHEAD','DocDate','0'), ('PTRFINANCEHEAD','DocStatus','0'), ('PTRFINANCEHEAD','IntDocRef','0'), ('PTRFINANCEHEAD','DocTypeRef','0'), ('PTRFINANCEHEAD','Notes','0'), ('PTRFINANCEITEM','DocNo','0'), ('PTRFINANCEITEM','DocItemID','0'), ('PTRFINANCEITEM','Notes','0'), ('PTRFINANCEITEM','AmountDebet','1')");
+
+            Assert.True(new Logistic().GenerateDoc(fin, "JV", "", sales, "SO", docNo, token).success);
+            Assert.Equal("JV:" + System.DateTime.Now.ToString("yyyyMMdd") + ":1:M1|M1:200.00,M2:100.00", Scalar("SELECT CONCAT(h.DocType, ':', h.DocDate, ':', h.DocStatus, ':', h.Notes, '|', GROUP_CONCAT(i.Notes, ':', i.AmountDebet ORDER BY i.DocItemID)) FROM PTRFINANCEHEAD h JOIN PTRFINANCEITEM i ON i.DocNo = h.DocNo WHERE h.IntDocRef = '" + docNo + "' GROUP BY h.DocNo"));
+            Assert.ThrowsAny<System.Exception>(() => new Logistic().GenerateDoc(fin, "XX", "", sales, "SO", docNo, token));
+        }
+
+        [Fact]
+        public void MassPosting_LogsItsRunUnderTheNextFreeID_AfterAGapInTheRunIDs()
+        {
+            int max = int.Parse(Scalar("SELECT COALESCE(MAX(ID), 0) FROM CFILOMASSPOSTLOGHEADER"));
+            TestDb.Sql("INSERT INTO CFILOMASSPOSTLOGHEADER (ID, TableName, Status) VALUES (" + (max + 2) + ", 'PTRFINANCEHEAD', 'Started')");
+            Assert.True(new Logistic().MassPosting("PTRFINANCEHEAD", "", "[]", "", "2", token).success);
+            Assert.Equal("Started,Finish", Scalar("SELECT GROUP_CONCAT(Status ORDER BY ID) FROM CFILOMASSPOSTLOGHEADER WHERE ID > " + max));
+            TestDb.Sql("DELETE FROM CFILOMASSPOSTLOGHEADER WHERE ID > " + max);
+        }
     }
 }
