@@ -53,7 +53,7 @@ namespace SoldeVex.PriveBex.Service.Core
         }
 
         /// <summary>The rows of a SELECT with its parameters; a failing statement throws with the database's message.</summary>
-        public static DataSet GetDataSet(string selectExpression, Dictionary<string, object> parameters = null)
+        public static DataSet GetDataSet(string selectExpression, Dictionary<string, object> parameters)
         {
             var rows = ((DatabaseBase)DatabaseFactory.Create()).Database.Query(selectExpression, parameters);
 
