@@ -77,8 +77,8 @@ namespace SoldeVex.PriveBex.Business.Budget
             // month gives 18,000.
             var compiled = collection.AsParallel().GroupBy(cx => new { cx.ObjectID, cx.ObjectType, cx.WageType }).Select(c => new V_BudgetResult
             {
-                StartDate = start_date.ToString(),
-                EndDate = end_date.ToString(),
+                StartDate = start_date,
+                EndDate = end_date,
                 CostObjectID = c.Where(a=> a.ObjectID == c.Key.ObjectID && a.ObjectType == c.Key.ObjectType && a.WageType == c.Key.WageType).First().ObjectID,
                 CostObjectType = c.Where(a => a.ObjectID == c.Key.ObjectID && a.ObjectType == c.Key.ObjectType && a.WageType == c.Key.WageType).First().ObjectType,
                 Scenario = _scenarioId,
@@ -138,7 +138,7 @@ namespace SoldeVex.PriveBex.Business.Budget
         /// run in one transaction. Errors are not thrown; they are reported through errorMessage,
         /// and the stored rows stay as they were.
         /// </summary>
-        public void SaveBudget(string version, string start_date, string end_date, ObjectType CostObjectID, List<V_BudgetResult> data, List<Dictionary<string, object>> dataList, ref string errorMessage)
+        public void SaveBudget(string version, string start_date, string end_date, ObjectType costObjectType, List<V_BudgetResult> data, List<Dictionary<string, object>> dataList, ref string errorMessage)
         {
             DbInstance database = null;
             try
@@ -149,16 +149,15 @@ namespace SoldeVex.PriveBex.Business.Budget
                 database.BeginTransaction(IsolationLevel.ReadCommitted);
                 List<Dictionary<String, Object>> SaveDataList = new List<Dictionary<string, object>>();
                 List<WhereClause> Wheres = new List<WhereClause>();
-                SolreraMessage pCommon = new SolreraMessage();
 
                 string table_name = "";
                 // The table is only set for cost center, employee or position; any other object
                 // type leaves table_name empty.
-                if (CostObjectID == ObjectType.CostCenter)
+                if (costObjectType == ObjectType.CostCenter)
                     table_name = "PHRBU0002";
-                if (CostObjectID == ObjectType.Employee)
+                if (costObjectType == ObjectType.Employee)
                     table_name = "PHRBU0001";
-                if (CostObjectID == ObjectType.Position)
+                if (costObjectType == ObjectType.Position)
                     table_name = "PHRBU0003";
 
                 var dt = new SolreraDataTable(db, table_name);

@@ -19,13 +19,7 @@ namespace SoldeVex.PriveBex.Business.Budget
     {
         public IEnumerable<Dictionary<string, object>> MPPHeadCount(string now, string ObjectClass, string ObjectID)
         {
-            IDatabase db = DatabaseFactory.Create();
             IEnumerable<Dictionary<string, object>> _ret = new List<Dictionary<string, object>>();
-            IEnumerable<Dictionary<string, object>> dto = new List<Dictionary<string, object>>();
-            List<Dictionary<string, object>> _ret2 = new List<Dictionary<string, object>>();
-            IEnumerable<Dictionary<string, object>> v_HeadCountData = new List<Dictionary<string, object>>();
-            List<Dictionary<string, object>> v_RekapHeadCount = new List<Dictionary<string, object>>();
-            StringBuilder sbQuery = new StringBuilder();
             DataConfigSection DataConfig = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
             string errmsg = string.Empty;
             // Both values are pasted into the SQL text, so each single quote is doubled first. The
@@ -37,21 +31,17 @@ namespace SoldeVex.PriveBex.Business.Budget
             // on the date, so the result covers the whole subtree. Every join is limited to rows
             // valid on the date. The final filter on the holder drops positions with no current
             // holder, so despite the left join, only filled positions are returned.
-            string querySQL = string.Format("DECLARE @t TABLE( organization VARCHAR(20)) INSERT  INTO @t SELECT '" + ObjectID + "' INSERT INTO @t SELECT rel_obj FROM dbo.GetObjectChildAll('" + ObjectID + "','O','O','" + now + "') SELECT DISTINCT om2.ObjectID AS Organization, om2pj.RelationshipObject AS Job, om2.RelationshipObject AS Position, om2.StartDate AS PositionStartDate, om2.EndDate AS PositionEndDate, om2pe.RelationshipObject AS EmployeeID, pa1.FullName AS EmployeeName, om2pe.StartDate AS EmployeeStartDate, om2pe.EndDate AS EmployeeEndDate  FROM    PHROM0002 AS om2 LEFT JOIN PHROM0002 AS om2pe ON om2pe.ObjectID = om2.RelationshipObject AND om2pe.ObjectClass = 'P' AND om2pe.RelationshipClass = 'E' AND om2pe.StartDate <= '" + now + "' AND om2pe.EndDate >= '" + now + "' LEFT JOIN dbo.PHROM0001 AS om1 ON om1.ObjectID = om2.ObjectID AND om1.ObjectClass = 'O' AND om1.StartDate <= '" + now + "' AND om1.EndDate >= '" + now + "' LEFT JOIN PHROM0002 AS om2pj ON om2pj.ObjectID = om2.RelationshipObject AND om2pj.ObjectID = om2.RelationshipObject AND om2pj.ObjectClass = 'P' AND om2pj.RelationshipClass = 'J' AND om2pj.StartDate <= '" + now + "' AND om2pj.EndDate >= '" + now + "' LEFT JOIN dbo.PHRPA0001 AS pa1 ON pa1.EmployeeID = om2pe.RelationshipObject AND pa1.StartDate <= '" + now + "' AND pa1.EndDate >= '" + now + "' WHERE om2.ObjectID IN ( SELECT DISTINCT * FROM @t ) AND om2.ObjectClass = 'O' AND om2.RelationshipType = '001' AND om2.RelationshipClass = 'P' AND om2.StartDate <= '" + now + "' AND om2.EndDate >= '" + now + "' AND om2pe.RelationshipObject <> ''");
+            string querySQL = "DECLARE @t TABLE( organization VARCHAR(20)) INSERT  INTO @t SELECT '" + ObjectID + "' INSERT INTO @t SELECT rel_obj FROM dbo.GetObjectChildAll('" + ObjectID + "','O','O','" + now + "') SELECT DISTINCT om2.ObjectID AS Organization, om2pj.RelationshipObject AS Job, om2.RelationshipObject AS Position, om2.StartDate AS PositionStartDate, om2.EndDate AS PositionEndDate, om2pe.RelationshipObject AS EmployeeID, pa1.FullName AS EmployeeName, om2pe.StartDate AS EmployeeStartDate, om2pe.EndDate AS EmployeeEndDate  FROM    PHROM0002 AS om2 LEFT JOIN PHROM0002 AS om2pe ON om2pe.ObjectID = om2.RelationshipObject AND om2pe.ObjectClass = 'P' AND om2pe.RelationshipClass = 'E' AND om2pe.StartDate <= '" + now + "' AND om2pe.EndDate >= '" + now + "' LEFT JOIN dbo.PHROM0001 AS om1 ON om1.ObjectID = om2.ObjectID AND om1.ObjectClass = 'O' AND om1.StartDate <= '" + now + "' AND om1.EndDate >= '" + now + "' LEFT JOIN PHROM0002 AS om2pj ON om2pj.ObjectID = om2.RelationshipObject AND om2pj.ObjectID = om2.RelationshipObject AND om2pj.ObjectClass = 'P' AND om2pj.RelationshipClass = 'J' AND om2pj.StartDate <= '" + now + "' AND om2pj.EndDate >= '" + now + "' LEFT JOIN dbo.PHRPA0001 AS pa1 ON pa1.EmployeeID = om2pe.RelationshipObject AND pa1.StartDate <= '" + now + "' AND pa1.EndDate >= '" + now + "' WHERE om2.ObjectID IN ( SELECT DISTINCT * FROM @t ) AND om2.ObjectClass = 'O' AND om2.RelationshipType = '001' AND om2.RelationshipClass = 'P' AND om2.StartDate <= '" + now + "' AND om2.EndDate >= '" + now + "' AND om2pe.RelationshipObject <> ''";
 
             DbParameter[] parameters = new DbParameter[] { };
             DbParameter[] queryParameters = new DbParameter[] { };
             var dbAccess = new DbAccess(DataConfig.DatabaseType, DataConfig.Server, DataConfig.Database, DataConfig.User, DataConfig.Password);
-            sbQuery.Append(querySQL);
-            // The cast assumes the data layer returns a List. Any database error is only written
-            // to errmsg, which is never read here, so a failure surfaces as an exception or an
-            // empty list rather than a message.
-            _ret = (List<Dictionary<string, object>>)dbAccess.ExecuteToDictionary(parameters, ref queryParameters, sbQuery.ToString(), ref errmsg);
-
-            _ret2.AddRange(_ret);
+            // Any database error is only written to errmsg, which is never read here, so a failure
+            // surfaces as an exception or an empty list rather than a message.
+            _ret = dbAccess.ExecuteToDictionary(parameters, ref queryParameters, querySQL, ref errmsg);
 
 
-            return _ret2;
+            return _ret;
             
         
         }
@@ -61,28 +51,19 @@ namespace SoldeVex.PriveBex.Business.Budget
         /// </summary>
         public IEnumerable<Dictionary<string, object>> MPPVacant(string now, string ObjectClass, string ObjectID)
         {
-            IDatabase db = DatabaseFactory.Create();
             IEnumerable<Dictionary<string, object>> _ret = new List<Dictionary<string, object>>();
-            IEnumerable<Dictionary<string, object>> dto = new List<Dictionary<string, object>>();
-            List<Dictionary<string, object>> _ret2 = new List<Dictionary<string, object>>();
-            IEnumerable<Dictionary<string, object>> v_HeadCountData = new List<Dictionary<string, object>>();
-            List<Dictionary<string, object>> v_RekapHeadCount = new List<Dictionary<string, object>>();
-            StringBuilder sbQuery = new StringBuilder();
             DataConfigSection DataConfig = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
             string errmsg = string.Empty;
             ObjectID = EscapeSql(ObjectID);
             now = EscapeSql(now);
             // The IS NULL test on the left-joined holder keeps only positions with no holder row
             // valid on the date. Holder columns are therefore left out of the select.
-            string querySQL = string.Format("DECLARE @t TABLE( organization VARCHAR(20)) INSERT  INTO @t SELECT '" + ObjectID + "' INSERT INTO @t SELECT rel_obj FROM dbo.GetObjectChildAll('" + ObjectID + "','O','O','" + now + "') SELECT DISTINCT om2.ObjectID AS Organization, om2pj.RelationshipObject AS Job, om2.RelationshipObject AS Position, om2.StartDate AS PositionStartDate, om2.EndDate AS PositionEndDate FROM    PHROM0002 AS om2 LEFT JOIN PHROM0002 AS om2pe ON om2pe.ObjectID = om2.RelationshipObject AND om2pe.ObjectClass = 'P' AND om2pe.RelationshipClass = 'E' AND om2pe.StartDate <= '" + now + "' AND om2pe.EndDate >= '" + now + "' LEFT JOIN dbo.PHROM0001 AS om1 ON om1.ObjectID = om2.ObjectID AND om1.ObjectClass = 'O' AND om1.StartDate <= '" + now + "' AND om1.EndDate >= '" + now + "' LEFT JOIN PHROM0002 AS om2pj ON om2pj.ObjectID = om2.RelationshipObject AND om2pj.ObjectID = om2.RelationshipObject AND om2pj.ObjectClass = 'P' AND om2pj.RelationshipClass = 'J' AND om2pj.StartDate <= '" + now + "' AND om2pj.EndDate >= '" + now + "' WHERE om2.ObjectID IN ( SELECT DISTINCT * FROM @t ) AND om2.ObjectClass = 'O' AND om2.RelationshipType = '001' AND om2.RelationshipClass = 'P' AND om2.StartDate <= '" + now + "' AND om2.EndDate >= '" + now + "' AND om2pe.RelationshipObject IS NULL ");
+            string querySQL = "DECLARE @t TABLE( organization VARCHAR(20)) INSERT  INTO @t SELECT '" + ObjectID + "' INSERT INTO @t SELECT rel_obj FROM dbo.GetObjectChildAll('" + ObjectID + "','O','O','" + now + "') SELECT DISTINCT om2.ObjectID AS Organization, om2pj.RelationshipObject AS Job, om2.RelationshipObject AS Position, om2.StartDate AS PositionStartDate, om2.EndDate AS PositionEndDate FROM    PHROM0002 AS om2 LEFT JOIN PHROM0002 AS om2pe ON om2pe.ObjectID = om2.RelationshipObject AND om2pe.ObjectClass = 'P' AND om2pe.RelationshipClass = 'E' AND om2pe.StartDate <= '" + now + "' AND om2pe.EndDate >= '" + now + "' LEFT JOIN dbo.PHROM0001 AS om1 ON om1.ObjectID = om2.ObjectID AND om1.ObjectClass = 'O' AND om1.StartDate <= '" + now + "' AND om1.EndDate >= '" + now + "' LEFT JOIN PHROM0002 AS om2pj ON om2pj.ObjectID = om2.RelationshipObject AND om2pj.ObjectID = om2.RelationshipObject AND om2pj.ObjectClass = 'P' AND om2pj.RelationshipClass = 'J' AND om2pj.StartDate <= '" + now + "' AND om2pj.EndDate >= '" + now + "' WHERE om2.ObjectID IN ( SELECT DISTINCT * FROM @t ) AND om2.ObjectClass = 'O' AND om2.RelationshipType = '001' AND om2.RelationshipClass = 'P' AND om2.StartDate <= '" + now + "' AND om2.EndDate >= '" + now + "' AND om2pe.RelationshipObject IS NULL ";
 
             DbParameter[] parameters = new DbParameter[] { };
             DbParameter[] queryParameters = new DbParameter[] { };
             var dbAccess = new DbAccess(DataConfig.DatabaseType, DataConfig.Server, DataConfig.Database, DataConfig.User, DataConfig.Password);
-            sbQuery.Append(querySQL);
-            _ret = (List<Dictionary<string, object>>)dbAccess.ExecuteToDictionary(parameters, ref queryParameters, sbQuery.ToString(), ref errmsg);
-
-            _ret2.AddRange(_ret);
+            _ret = dbAccess.ExecuteToDictionary(parameters, ref queryParameters, querySQL, ref errmsg);
 
 
             return _ret;
@@ -96,20 +77,17 @@ namespace SoldeVex.PriveBex.Business.Budget
         /// </summary>
         public IEnumerable<Dictionary<string, object>> MPPDraftVacant(string now, string ObjectClass, string ObjectID)
         {
-            IDatabase db = DatabaseFactory.Create();
             IEnumerable<Dictionary<string, object>> _ret = new List<Dictionary<string, object>>();
-            StringBuilder sbQuery = new StringBuilder();
             DataConfigSection DataConfig = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
             string errmsg = string.Empty;
             ObjectID = EscapeSql(ObjectID);
             now = EscapeSql(now);
-            string querySQL = string.Format("DECLARE @t TABLE( organization VARCHAR(20)) INSERT  INTO @t SELECT '" + ObjectID + "' INSERT INTO @t SELECT rel_obj FROM dbo.GetObjectChildAll('" + ObjectID + "','O','O','" + now + "') SELECT om2.Organization AS Organization FROM    PHRBUMPPADDVACANCY AS om2 WHERE om2.Organization IN ( SELECT DISTINCT * FROM @t ) AND om2.StartDate <= '" + now + "' AND om2.EndDate >= '" + now + "' ");
+            string querySQL = "DECLARE @t TABLE( organization VARCHAR(20)) INSERT  INTO @t SELECT '" + ObjectID + "' INSERT INTO @t SELECT rel_obj FROM dbo.GetObjectChildAll('" + ObjectID + "','O','O','" + now + "') SELECT om2.Organization AS Organization FROM    PHRBUMPPADDVACANCY AS om2 WHERE om2.Organization IN ( SELECT DISTINCT * FROM @t ) AND om2.StartDate <= '" + now + "' AND om2.EndDate >= '" + now + "' ";
 
             DbParameter[] parameters = new DbParameter[] { };
             DbParameter[] queryParameters = new DbParameter[] { };
             var dbAccess = new DbAccess(DataConfig.DatabaseType, DataConfig.Server, DataConfig.Database, DataConfig.User, DataConfig.Password);
-            sbQuery.Append(querySQL);
-            _ret = (List<Dictionary<string, object>>)dbAccess.ExecuteToDictionary(parameters, ref queryParameters, sbQuery.ToString(), ref errmsg);
+            _ret = dbAccess.ExecuteToDictionary(parameters, ref queryParameters, querySQL, ref errmsg);
             return _ret;
 
         }
@@ -124,23 +102,17 @@ namespace SoldeVex.PriveBex.Business.Budget
 
             List<Dictionary<string, object>> _result = new List<Dictionary<string, object>>();
             IDatabase db = DatabaseFactory.Create();
-            string _queryAdd = string.Empty;
-
-            string _singleHints = " WITH (nolock)";
-
 
             string _ObjectID = string.Empty;
             string _EffectiveTo = string.Empty;
-            string _sp_name = string.Empty;
 
             string[] param = _params.Split(new char[] { ',' });
             _ObjectID = EscapeSql(param[0]);
             _EffectiveTo = EscapeSql(param[1]);
 
-            int _key_number = 0;
-            var v_SQLText = string.Format("SELECT ObjectDescription FROM PHROM0001 WHERE ObjectID = '" + _ObjectID + "' AND ObjectClass = 'O' AND StartDate <= '" + _EffectiveTo + "' AND EndDate >= '" + _EffectiveTo + "'");
+            var v_SQLText = "SELECT ObjectDescription FROM PHROM0001 WHERE ObjectID = '" + _ObjectID + "' AND ObjectClass = 'O' AND StartDate <= '" + _EffectiveTo + "' AND EndDate >= '" + _EffectiveTo + "'";
             string _query = string.Empty;
-            IEnumerable<Dictionary<string, object>> _objectdefault = db.GetDataDictionaryByQuery(v_SQLText.ToString(), ref _query);
+            IEnumerable<Dictionary<string, object>> _objectdefault = db.GetDataDictionaryByQuery(v_SQLText, ref _query);
             if (_objectdefault.Count() > 0)
             {
                 _result = _objectdefault.ToList();
@@ -176,7 +148,6 @@ namespace SoldeVex.PriveBex.Business.Budget
                             // creates nothing. A missing key or a null value throws instead and
                             // fails the whole call.
                             decimal.TryParse(d["Quantity"].ToString(), out Qty);
-                            string sQty = string.IsNullOrWhiteSpace(d["Quantity"].ToString()) ? "" : d["Quantity"].ToString();
                             string Job = string.IsNullOrWhiteSpace(d["Job"].ToString()) ? "" : d["Job"].ToString();
                             var StartDate = d["StartDate"].ToString();
                             var EndDate = d["EndDate"].ToString();
@@ -197,8 +168,8 @@ namespace SoldeVex.PriveBex.Business.Budget
 
                             // Fetches every record of the job across all dates; the date filtering
                             // happens in memory below.
-                            IEnumerable<Dictionary<string, object>> _d = _db.GetData("PHROM0001", _whereClause);
-                            if (_d.Count() == 0)
+                            IEnumerable<Dictionary<string, object>> jobRecords = _db.GetData("PHROM0001", _whereClause);
+                            if (jobRecords.Count() == 0)
                             {
                                 continue;
                             }
@@ -209,43 +180,41 @@ namespace SoldeVex.PriveBex.Business.Budget
                                 // order. Dates are compared as strings, so they must share a
                                 // sortable format such as yyyy-MM-dd. If no record matches, Last()
                                 // throws and the whole save fails.
-                                var ObjectDescription = _d.Where(q => (q["StartDate"] as string).CompareTo(StartDate) <= 0 && (q["EndDate"] as string).CompareTo(StartDate) >= 0 || (q["StartDate"] as string).CompareTo(EndDate) <= 0 && (q["EndDate"] as string).CompareTo(EndDate) >= 0 || (q["StartDate"] as string).CompareTo(StartDate) >= 0 && (q["EndDate"] as string).CompareTo(EndDate) <= 0).Last()["ObjectDescription"].ToString();
+                                var ObjectDescription = jobRecords.Where(q => (q["StartDate"] as string).CompareTo(StartDate) <= 0 && (q["EndDate"] as string).CompareTo(StartDate) >= 0 || (q["StartDate"] as string).CompareTo(EndDate) <= 0 && (q["EndDate"] as string).CompareTo(EndDate) >= 0 || (q["StartDate"] as string).CompareTo(StartDate) >= 0 && (q["EndDate"] as string).CompareTo(EndDate) <= 0).Last()["ObjectDescription"].ToString();
 
                                 // One position per unit of quantity. Qty 2.5 gives i = 1 and 2, so
                                 // fractions round down.
                                 for (int i = 1; i <= Qty; i++)
                                 {
-                                    List<Dictionary<string, object>> _dict1 = new List<Dictionary<string, object>>();
-                                    Dictionary<string, object> _dict2 = new Dictionary<string, object>();
+                                    List<Dictionary<string, object>> positions = new List<Dictionary<string, object>>();
+                                    Dictionary<string, object> position = new Dictionary<string, object>();
                                     // Numbers each vacancy by appending the counter to the job
                                     // name, e.g. "Clerk" gives "Clerk1", "Clerk2".
                                     var _objectDescVac = ObjectDescription + i;
                                     string _message = "";
-                                    _dict1.Clear();
-                                    _dict2.Clear();
 
                                     //Positions
-                                    _dict2.Add("ChangeBy", "");
-                                    _dict2.Add("CompanyID", "");
-                                    _dict2.Add("CreateBy", "");
-                                    _dict2.Add("PositionHead", "0");
-                                    _dict2.Add("StartDate", StartDate);
-                                    _dict2.Add("EndDate", EndDate);
-                                    _dict2.Add("ObjectDescription", _objectDescVac);
-                                    _dict2.Add("Abbreviation", "");
-                                    _dict2.Add("ObjectClass", "P");
-                                    _dict2.Add("ObjectID", "");
-                                    _dict2.Add("RelationshipObjectClass", "");
-                                    _dict2.Add("RelationshipObjectID", "");
-                                    _dict2.Add("CreateDate", "");
-                                    _dict2.Add("ChangeDate", "");
-                                    _dict2.Add("InitStartDate", StartDate);
-                                    _dict2.Add("InitEndDate", EndDate);
-                                    _dict2.Add("InitParentObject", d["Organization"].ToString());
-                                    _dict2.Add("InitParentClass", "O");
+                                    position.Add("ChangeBy", "");
+                                    position.Add("CompanyID", "");
+                                    position.Add("CreateBy", "");
+                                    position.Add("PositionHead", "0");
+                                    position.Add("StartDate", StartDate);
+                                    position.Add("EndDate", EndDate);
+                                    position.Add("ObjectDescription", _objectDescVac);
+                                    position.Add("Abbreviation", "");
+                                    position.Add("ObjectClass", "P");
+                                    position.Add("ObjectID", "");
+                                    position.Add("RelationshipObjectClass", "");
+                                    position.Add("RelationshipObjectID", "");
+                                    position.Add("CreateDate", "");
+                                    position.Add("ChangeDate", "");
+                                    position.Add("InitStartDate", StartDate);
+                                    position.Add("InitEndDate", EndDate);
+                                    position.Add("InitParentObject", d["Organization"].ToString());
+                                    position.Add("InitParentClass", "O");
 
-                                    _dict1.Add(_dict2);
-                                    InsertData.Instance.SaveMaintainORM(_db, d["Organization"].ToString(), "O", false, false, "PHROM0001", _dict1, false, ActionSave.Insert, _userData, Token, false, false, ref _message, ref _ds);
+                                    positions.Add(position);
+                                    InsertData.Instance.SaveMaintainORM(_db, d["Organization"].ToString(), "O", false, false, "PHROM0001", positions, false, ActionSave.Insert, _userData, Token, false, false, ref _message, ref _ds);
 
                                 }
 

@@ -75,18 +75,17 @@ namespace SoldeVex.PriveBex.Business.Budget
 
             //GET ALL WAGETYPE
             var whereClauses = new List<WhereClause>();
-            whereClauses.Clear();
             whereClauses.Add(new WhereClause()
             {
                 FieldName = "StartDate",
                 Operator = WhereClauseOperator.Greater_Than_Or_Equal,
-                TargetValue = _refDate.ToString()
+                TargetValue = _refDate
             });
             whereClauses.Add(new WhereClause()
             {
                 FieldName = "EndDate",
                 Operator = WhereClauseOperator.Less_Than_Or_Equal,
-                TargetValue = _refDate.ToString()
+                TargetValue = _refDate
             });
             _wageTypeDef = db.GetData("PHRPYCU0300", whereClauses).ToList();
 
@@ -96,13 +95,13 @@ namespace SoldeVex.PriveBex.Business.Budget
             {
                 FieldName = "StartDate",
                 Operator = WhereClauseOperator.Greater_Than_Or_Equal,
-                TargetValue = start_date.ToString()
+                TargetValue = start_date
             });
             whereClauses.Add(new WhereClause()
             {
                 FieldName = "EndDate",
                 Operator = WhereClauseOperator.Less_Than_Or_Equal,
-                TargetValue = end_date.ToString()
+                TargetValue = end_date
             });
             _employeeGrouping = db.GetData("PHRBUEMPGROUP", whereClauses).ToList();
 
@@ -118,13 +117,13 @@ namespace SoldeVex.PriveBex.Business.Budget
             {
                 FieldName = "StartDate",
                 Operator = WhereClauseOperator.Greater_Than_Or_Equal,
-                TargetValue = start_date.ToString()
+                TargetValue = start_date
             });
             whereClauses.Add(new WhereClause()
             {
                 FieldName = "EndDate",
                 Operator = WhereClauseOperator.Less_Than_Or_Equal,
-                TargetValue = end_date.ToString()
+                TargetValue = end_date
             });
             _scenarioList = db.GetData("PHRBUCALPARAM", whereClauses).ToList();
 
@@ -134,13 +133,13 @@ namespace SoldeVex.PriveBex.Business.Budget
             {
                 FieldName = "StartDate",
                 Operator = WhereClauseOperator.Greater_Than_Or_Equal,
-                TargetValue = start_date.ToString()
+                TargetValue = start_date
             });
             whereClauses.Add(new WhereClause()
             {
                 FieldName = "EndDate",
                 Operator = WhereClauseOperator.Less_Than_Or_Equal,
-                TargetValue = end_date.ToString()
+                TargetValue = end_date
             });
             _CustPayScale = db.GetData("PHRPYCU0304", whereClauses).ToList();
 
@@ -150,18 +149,18 @@ namespace SoldeVex.PriveBex.Business.Budget
             {
                 FieldName = "StartDate",
                 Operator = WhereClauseOperator.Greater_Than_Or_Equal,
-                TargetValue = start_date.ToString()
+                TargetValue = start_date
             });
             whereClauses.Add(new WhereClause()
             {
                 FieldName = "EndDate",
                 Operator = WhereClauseOperator.Less_Than_Or_Equal,
-                TargetValue = end_date.ToString()
+                TargetValue = end_date
             });
             _CustTarifConstant = db.GetData("PHRPYCU0303", whereClauses).ToList();
 
             //GET APPSET
-            _isEncrypted = (SystUtility.GetAppSet("EncDataImp") == "1") ? true : false;
+            _isEncrypted = SystUtility.GetAppSet("EncDataImp") == "1";
 
 
             //GET ALL COMPANY REF
@@ -170,13 +169,13 @@ namespace SoldeVex.PriveBex.Business.Budget
             {
                 FieldName = "StartDate",
                 Operator = WhereClauseOperator.Greater_Than_Or_Equal,
-                TargetValue = datenow.ToString()
+                TargetValue = datenow
             });
             whereClauses.Add(new WhereClause()
             {
                 FieldName = "EndDate",
                 Operator = WhereClauseOperator.Less_Than_Or_Equal,
-                TargetValue = datenow.ToString()
+                TargetValue = datenow
             });
             _CompanyRefs = db.GetData("PCMEPCOMPID", whereClauses).ToList();
 
@@ -202,7 +201,6 @@ namespace SoldeVex.PriveBex.Business.Budget
 
             var retVal = true;
             param = new Dictionary<string, object>();
-            param.Clear();
             param.Add("3StartDate", start_date);
             param.Add("5EndDate", end_date);
             param.Add("0PositionHead", "1");
@@ -265,9 +263,9 @@ namespace SoldeVex.PriveBex.Business.Budget
 
             #region Get All Organization 
             var organQuery = string.Format(@" SELECT * FROM PHROM0004 WHERE StartDate <= '{0}' AND EndDate >= '{1}' ", SqlValue(start_date), SqlValue(end_date));
-            AllObjectDetailOrganization = db.GetDataDictionaryByQuery(organQuery.ToString(), ref _lstAllPos).ToList();
+            AllObjectDetailOrganization = db.GetDataDictionaryByQuery(organQuery, ref _lstAllPos).ToList();
             var allCostCenter = string.Format(@" SELECT * FROM PHROM0016 WHERE StartDate <= '{0}' AND EndDate >= '{1}' ", SqlValue(start_date), SqlValue(end_date));
-            AllObjectDetailCostCenter = db.GetDataDictionaryByQuery(allCostCenter.ToString(), ref _lstAllPos).ToList();
+            AllObjectDetailCostCenter = db.GetDataDictionaryByQuery(allCostCenter, ref _lstAllPos).ToList();
 
             #endregion
 
@@ -321,7 +319,7 @@ namespace SoldeVex.PriveBex.Business.Budget
                 return _retVal;
             }
             var object1Query = string.Format(@" SELECT * FROM PHROM0002 WHERE ObjectID = '{0}' AND ObjectClass = 'O' AND RelationshipClass = 'O' AND RelationshipDirectory = 'B' ", SqlValue(objectid));
-            var retItem = db.GetDataDictionaryByQuery(object1Query.ToString(), ref _lstAllCC).FirstOrDefault();
+            var retItem = db.GetDataDictionaryByQuery(object1Query, ref _lstAllCC).FirstOrDefault();
 
             string orgParent = string.Empty;
             if (retItem != null)
@@ -427,7 +425,7 @@ namespace SoldeVex.PriveBex.Business.Budget
                 // NewTariff is parsed as a decimal, so both "1" and "1.00" select tariff mode. Any
                 // other number selects actual pay. A non-numeric value throws and aborts the whole
                 // calculation.
-                var IsEncrypt = decimal.Parse(_scenarioItem["NewTariff"].ToString()) == 1 ? true : false;
+                var readFromTariff = decimal.Parse(_scenarioItem["NewTariff"].ToString()) == 1;
                 string CompanyID = string.Empty;
                 string CompanyDescription = string.Empty;
                 //Get Employee By Company
@@ -449,7 +447,7 @@ namespace SoldeVex.PriveBex.Business.Budget
                     break;
                 }
                 //get employee grouping
-                var __employeeGrouping = _employeeGrouping.Where(a => a["StartDate"].ToString().CompareTo(start_date) <= 0
+                var employeeGrouping = _employeeGrouping.Where(a => a["StartDate"].ToString().CompareTo(start_date) <= 0
                                                             && a["EndDate"].ToString().CompareTo(end_date) >= 0
                                                             && a["EmployeeGroup"].ToString() == _scenarioItem["EmployeeGroup"].ToString()
                                                             ).FirstOrDefault();
@@ -465,7 +463,7 @@ namespace SoldeVex.PriveBex.Business.Budget
 
                 var _costElementID = string.Empty;
                 var costElementName = string.Empty;
-                var costCenterName = string.Empty;
+                var scenarioCostElementID = string.Empty;
                 if (_scenarioItem["CostElement"].ToString() != "*")
                 {
                     param.Clear();
@@ -476,46 +474,46 @@ namespace SoldeVex.PriveBex.Business.Budget
                     var dataCE = PY_DBACCESS.getDataAccess("PHROM0001", param, null, ref msget).FirstOrDefault();
                     costElementName = dataCE["ObjectDescription"].ToString();
                     _costElementID = dataCE["ObjectID"].ToString();
-                    costCenterName = _costElementID;
+                    scenarioCostElementID = _costElementID;
                 }
 
                 //Get Employee By Criteria
                 // Each scenario's filters start again from the full employee set.
                 employeeByOrg = _employeeAssignment;
                 payrollSetting = _employeePayrollSetting;
-                if (__employeeGrouping != null)
+                if (employeeGrouping != null)
                 {
                     if (_scenarioItem["CompanyID"].ToString() != "*" && !string.IsNullOrWhiteSpace(_scenarioItem["CompanyID"].ToString()))
                         employeeByOrg = employeeByOrg.Where(a => a["CompanyID"].ToString() == _scenarioItem["CompanyID"].ToString()).ToList();
 
-                    if (__employeeGrouping["EmployeeType"].ToString() != "*")
-                        employeeByOrg = employeeByOrg.Where(a => a["EmployeeType"].ToString() == __employeeGrouping["EmployeeType"].ToString()).ToList();
+                    if (employeeGrouping["EmployeeType"].ToString() != "*")
+                        employeeByOrg = employeeByOrg.Where(a => a["EmployeeType"].ToString() == employeeGrouping["EmployeeType"].ToString()).ToList();
 
-                    if (__employeeGrouping["EmployeeSubType"].ToString() != "*")
-                        employeeByOrg = employeeByOrg.Where(a => a["EmployeeSubType"].ToString() == __employeeGrouping["EmployeeSubType"].ToString()).ToList();
+                    if (employeeGrouping["EmployeeSubType"].ToString() != "*")
+                        employeeByOrg = employeeByOrg.Where(a => a["EmployeeSubType"].ToString() == employeeGrouping["EmployeeSubType"].ToString()).ToList();
 
-                    if (__employeeGrouping["PayrollType"].ToString() != "*")
-                        payrollSetting = payrollSetting.Where(a => a["PayrollType"].ToString() == __employeeGrouping["PayrollType"].ToString()).ToList();
+                    if (employeeGrouping["PayrollType"].ToString() != "*")
+                        payrollSetting = payrollSetting.Where(a => a["PayrollType"].ToString() == employeeGrouping["PayrollType"].ToString()).ToList();
 
-                    if (__employeeGrouping["PayrollArea"].ToString() != "*")
-                        payrollSetting = payrollSetting.Where(a => a["PayrollArea"].ToString() == __employeeGrouping["PayrollArea"].ToString()).ToList();
+                    if (employeeGrouping["PayrollArea"].ToString() != "*")
+                        payrollSetting = payrollSetting.Where(a => a["PayrollArea"].ToString() == employeeGrouping["PayrollArea"].ToString()).ToList();
 
                     // A grade start with "*" as end matches one exact grade. Start and end
                     // together give an inclusive range compared as strings. With equal-width codes
                     // "03".."10", grade "05" matches. With unpadded codes "3".."10", grade "5"
                     // compares greater than "10" and is excluded.
-                    if (__employeeGrouping["PayrollGradeStart"].ToString() != "*" && __employeeGrouping["PayrollGradeEnd"].ToString() == "*")
-                        payrollSetting = payrollSetting.Where(a => a["PayrollGrade"].ToString() == __employeeGrouping["PayrollGradeStart"].ToString()).ToList();
+                    if (employeeGrouping["PayrollGradeStart"].ToString() != "*" && employeeGrouping["PayrollGradeEnd"].ToString() == "*")
+                        payrollSetting = payrollSetting.Where(a => a["PayrollGrade"].ToString() == employeeGrouping["PayrollGradeStart"].ToString()).ToList();
 
-                    else if (__employeeGrouping["PayrollGradeStart"].ToString() != "*" && __employeeGrouping["PayrollGradeEnd"].ToString() != "*")
-                        payrollSetting = payrollSetting.Where(a => a["PayrollGrade"].ToString().CompareTo(__employeeGrouping["PayrollGradeStart"].ToString()) >= 0
-                                            && a["PayrollGrade"].ToString().CompareTo(__employeeGrouping["PayrollGradeEnd"].ToString()) <= 0).ToList();
+                    else if (employeeGrouping["PayrollGradeStart"].ToString() != "*" && employeeGrouping["PayrollGradeEnd"].ToString() != "*")
+                        payrollSetting = payrollSetting.Where(a => a["PayrollGrade"].ToString().CompareTo(employeeGrouping["PayrollGradeStart"].ToString()) >= 0
+                                            && a["PayrollGrade"].ToString().CompareTo(employeeGrouping["PayrollGradeEnd"].ToString()) <= 0).ToList();
                 }
 
                 //Join Employee by Payroll and Organizational Assignment
-                var __employeeIDs = employeeByOrg.Join(payrollSetting, a => a["EmployeeID"].ToString(), b => b["EmployeeID"].ToString(), (a, b) => new { emp_id = a["EmployeeID"].ToString(), cost_center = a["CostCenter"].ToString(), Organization = a["Organization"].ToString() }).Distinct().ToList();
+                var employeeIDs = employeeByOrg.Join(payrollSetting, a => a["EmployeeID"].ToString(), b => b["EmployeeID"].ToString(), (a, b) => new { emp_id = a["EmployeeID"].ToString(), cost_center = a["CostCenter"].ToString(), Organization = a["Organization"].ToString() }).Distinct().ToList();
 
-                foreach (var currentEmp in __employeeIDs)
+                foreach (var currentEmp in employeeIDs)
                 {
                     string _objectid = "";
                     var _currentCostCenter = currentEmp.cost_center;
@@ -571,7 +569,7 @@ namespace SoldeVex.PriveBex.Business.Budget
                     var NewwageTypeDef = new List<Dictionary<string, object>>();
                     if (cost_object_type != "CC")
                     {
-                        if (!string.IsNullOrWhiteSpace(costCenterName))
+                        if (!string.IsNullOrWhiteSpace(scenarioCostElementID))
                         {
                             wageTypeDefs = _wageTypeDef.Where(a => a["BudgetAcc"].ToString() == _costElementID).ToList();
                         }
@@ -588,7 +586,7 @@ namespace SoldeVex.PriveBex.Business.Budget
                         // below.
                         if (end_objectID == "01" || string.IsNullOrEmpty(end_objectID))
                         {
-                            if (!string.IsNullOrWhiteSpace(costCenterName))
+                            if (!string.IsNullOrWhiteSpace(scenarioCostElementID))
                             {
                                 wageTypeDefs = _wageTypeDef.Where(a => a["BudgetAcc"].ToString() == _costElementID).ToList();
                             }
@@ -624,7 +622,7 @@ namespace SoldeVex.PriveBex.Business.Budget
                         cost_object_type == "CC" && (end_objectID == "01" || string.IsNullOrEmpty(end_objectID)))
                         foreach (var _wageType in wageTypeDefs)
                         {
-                            if (!string.IsNullOrWhiteSpace(costCenterName))
+                            if (!string.IsNullOrWhiteSpace(scenarioCostElementID))
                             {
                                 //find cost element group
                                 _costElementGroupID = GetObjectRel(_costElementID, "CE", start_date, end_date, "001", "B")["RelationshipObject"].ToString();
@@ -632,7 +630,7 @@ namespace SoldeVex.PriveBex.Business.Budget
                             }
 
                             decimal _basemount = 0;
-                            if (!IsEncrypt)
+                            if (!readFromTariff)
                             {
                                 //check employee 
                                 var msgError = string.Empty;
@@ -642,7 +640,7 @@ namespace SoldeVex.PriveBex.Business.Budget
                                     var costElementQueryString = string.Format(@" SELECT DISTINCT MIN(TableName) AS TableName FROM dbo.PCMEPMDCONSUB 
                                                                            WHERE TableName IN ('PHRPA0004','PHRPA0005') and MdSub = '{0}' ", SqlValue(_wageType["WageTypeDefinition"].ToString()));
 
-                                    _wageTypeMDSub = db.GetDataDictionaryByQuery(costElementQueryString.ToString(), ref msgError).ToList();
+                                    _wageTypeMDSub = db.GetDataDictionaryByQuery(costElementQueryString, ref msgError).ToList();
 
                                     // MIN(TableName) means that when a wage type is linked to both
                                     // tables, the first name in sort order decides the source.
@@ -719,9 +717,9 @@ namespace SoldeVex.PriveBex.Business.Budget
                             else
                             {
                                 // In tariff mode the grade range comes from the employee grouping.
-                                // __employeeGrouping must be non-null on this path, or the lookup
+                                // employeeGrouping must be non-null on this path, or the lookup
                                 // throws.
-                                _basemount = ReadTarif(_wageType["Valuation"].ToString(), _wageType["WageTypeDefinition"].ToString(), __employeeGrouping["PayrollGradeStart"].ToString(), __employeeGrouping["PayrollGradeEnd"].ToString());
+                                _basemount = ReadTarif(_wageType["Valuation"].ToString(), _wageType["WageTypeDefinition"].ToString(), employeeGrouping["PayrollGradeStart"].ToString(), employeeGrouping["PayrollGradeEnd"].ToString());
                             }
 
                             decimal _budgetAmount = 0;
@@ -757,7 +755,7 @@ namespace SoldeVex.PriveBex.Business.Budget
                                 }
                             }
 
-                            if (!IsEncrypt)
+                            if (!readFromTariff)
                             {
                                 // The scenario is rejected only when all three increase kinds are
                                 // set at once. This break leaves the wage-type loop for the
@@ -840,7 +838,7 @@ namespace SoldeVex.PriveBex.Business.Budget
                                 CostCenterGroupName = currentOrgStructureDesc,
                                 CostElementGroupID = _costElementGroupID,
                                 CostElementGroupName = _costElementGroupName,
-                                ReadFromTarif = IsEncrypt
+                                ReadFromTarif = readFromTariff
 
                             });
                         }
@@ -869,7 +867,7 @@ namespace SoldeVex.PriveBex.Business.Budget
 
             foreach (var _scenarioItem in scenarioItems)
             {
-                var IsEncrypt = decimal.Parse(_scenarioItem["NewTariff"].ToString()) == 1 ? true : false;
+                var readFromTariff = decimal.Parse(_scenarioItem["NewTariff"].ToString()) == 1;
                 string CompanyID = string.Empty;
                 string CompanyDescription = string.Empty;
 
@@ -1039,13 +1037,13 @@ namespace SoldeVex.PriveBex.Business.Budget
                     //If Amount
                     if ((decimal)_scenarioItem["AmountIncrease"] > 0)
                     {
-                        _amountIncrease = Convert.ToDecimal((decimal)_scenarioItem["AmountIncrease"]);
+                        _amountIncrease = (decimal)_scenarioItem["AmountIncrease"];
                         _budgetAmount = _currentMonthlySalary + _amountIncrease;
                     }
 
                     if ((decimal)_scenarioItem["NewAmount"] > 0)
                     {
-                        _newAmount = Convert.ToDecimal((decimal)_scenarioItem["NewAmount"]);
+                        _newAmount = (decimal)_scenarioItem["NewAmount"];
                         _budgetAmount = _newAmount;
                     }
 
@@ -1091,7 +1089,7 @@ namespace SoldeVex.PriveBex.Business.Budget
 
                     // In tariff mode the tariff replaces the band salary and the increases: both
                     // Basemount and BudgetAmount are the tariff amount.
-                    if (IsEncrypt)
+                    if (readFromTariff)
                     {
                         _newAmount = 0;
                         _percentIncrease = 0;
@@ -1127,7 +1125,7 @@ namespace SoldeVex.PriveBex.Business.Budget
                         CostCenterGroupName = currentOrgStructureDesc,
                         CostElementGroupID = _costElementGroupID,
                         CostElementGroupName = _costElementGroupName,
-                        ReadFromTarif = IsEncrypt
+                        ReadFromTarif = readFromTariff
                     });
                 }
             }
@@ -1142,18 +1140,18 @@ namespace SoldeVex.PriveBex.Business.Budget
         public IList<V_PayrollCollection> GroupByCostCenter(string start_date, string end_date,
                                                             IList<V_PayrollCollection> data, string cost_object_type,
                                                             string costCenterID, string end_objectID,
-                                                            List<Dictionary<string, object>> __scenarioList)
+                                                            List<Dictionary<string, object>> scenarioList)
         {
             IList<V_PayrollCollection> retVal = new List<V_PayrollCollection>();
 
-            var scenarioItems = __scenarioList.Where(a => a["CostObjectType"].ToString() == cost_object_type);
+            var scenarioItems = scenarioList.Where(a => a["CostObjectType"].ToString() == cost_object_type);
             foreach (var _scenarioItem in scenarioItems)
             {
                 var _costElementID = _scenarioItem["CostElement"].ToString();
                 // EmpGroup on the grouped rows takes the scenario's EmployeeGroup through this
                 // variable.
-                var _companyID = _scenarioItem["EmployeeGroup"].ToString();
-                var _objectid = string.Empty;
+                var _employeeGroup = _scenarioItem["EmployeeGroup"].ToString();
+                var _objectDescription = string.Empty;
                 var _costElementName = string.Empty;
                 var _companyDesc = string.Empty;
                 var _currentCostCenter = string.Empty;
@@ -1169,26 +1167,22 @@ namespace SoldeVex.PriveBex.Business.Budget
                     _companyDesc = _CompanyRefs.Where(a => a["CompanyID"].ToString() == _scenarioItem["CompanyID"].ToString()).First()["CompanyDescription"].ToString();
                 }
 
-                var _currentCostCenter1 = costCenterID;
-                _currentCostCenter = _currentCostCenter1;
+                _currentCostCenter = costCenterID;
 
 
-                var _currentCostCenterName1 = (!string.IsNullOrWhiteSpace(_currentCostCenter1)) ? GetObject(_currentCostCenter1, cost_object_type, start_date, end_date)["ObjectDescription"].ToString() : "";
-                _currentCostCenterName = _currentCostCenterName1;
+                _currentCostCenterName = (!string.IsNullOrWhiteSpace(_currentCostCenter)) ? GetObject(_currentCostCenter, cost_object_type, start_date, end_date)["ObjectDescription"].ToString() : "";
 
-                var currentOrg1 = (!string.IsNullOrWhiteSpace(_currentCostCenter1)) ?
-                                                                      GetObjectRel(_currentCostCenter1, cost_object_type, start_date, end_date, "001", "B")["RelationshipObject"].ToString()
+                currentOrgStructure = (!string.IsNullOrWhiteSpace(_currentCostCenter)) ?
+                                                                      GetObjectRel(_currentCostCenter, cost_object_type, start_date, end_date, "001", "B")["RelationshipObject"].ToString()
                                                                        : "";
-                currentOrgStructure = currentOrg1;
 
-                var currentOrgDesc = (!string.IsNullOrWhiteSpace(currentOrg1)) ?
-                                                                        GetObject(currentOrg1, "CG", start_date, end_date)["ObjectDescription"].ToString()
+                currentOrgStructureDesc = (!string.IsNullOrWhiteSpace(currentOrgStructure)) ?
+                                                                        GetObject(currentOrgStructure, "CG", start_date, end_date)["ObjectDescription"].ToString()
                                                                         : "";
-                currentOrgStructureDesc = currentOrgDesc;
 
-                if (!string.IsNullOrWhiteSpace(_currentCostCenter1))
+                if (!string.IsNullOrWhiteSpace(_currentCostCenter))
                 {
-                    _objectid = GetObject(_currentCostCenter1, cost_object_type, start_date, end_date)["ObjectDescription"].ToString();
+                    _objectDescription = GetObject(_currentCostCenter, cost_object_type, start_date, end_date)["ObjectDescription"].ToString();
                 }
 
                 List<Dictionary<string, object>> wageTypeDefs = new List<Dictionary<string, object>>();
@@ -1223,23 +1217,21 @@ namespace SoldeVex.PriveBex.Business.Budget
                     {
                         if (!string.IsNullOrWhiteSpace(_costElementID) && _costElementID != "*")
                         {
-                            var costElementGrp = GetObjectRel(_costElementID, "CE", start_date, end_date, "001", "B")["RelationshipObject"].ToString();
-                            _costElementGrpID = costElementGrp;
+                            _costElementGrpID = GetObjectRel(_costElementID, "CE", start_date, end_date, "001", "B")["RelationshipObject"].ToString();
 
                             //find cost element group
-                            var _costElementGroup = (!string.IsNullOrWhiteSpace(costElementGrp)) ? GetObject(costElementGrp, "EG", start_date, end_date)["ObjectDescription"].ToString() : "";
-                            _costElementGrpDesc = _costElementGroup;
+                            _costElementGrpDesc = (!string.IsNullOrWhiteSpace(_costElementGrpID)) ? GetObject(_costElementGrpID, "EG", start_date, end_date)["ObjectDescription"].ToString() : "";
                         }
 
                         var currentPayrollCollection = data.Where(a => a.WageType == _wageType["WageTypeDefinition"].ToString());
-                        var dataGroup = currentPayrollCollection.GroupBy(t => t.CostCenter).Select(dataGrp => dataGrp);
+                        var dataGroup = currentPayrollCollection.GroupBy(t => t.CostCenter);
 
                         foreach (var dataSum in dataGroup)
                         {
                             decimal _basemount = dataSum.Sum(a => a.Basemount);
                             decimal _percentIncrease = (decimal)_scenarioItem["PercentageIncrease"];
                             decimal _amtIncrease = (decimal)_scenarioItem["AmountIncrease"];
-                            decimal _budget1Amount = 0;
+                            decimal _budgetAmount = 0;
                             // In this grouping, percent and amount cannot be combined and the pair
                             // throws. When neither is set, the budget stays 0. A summed base of
                             // 3000 with 5% gives 3150, and with 200 it gives 3200.
@@ -1248,10 +1240,10 @@ namespace SoldeVex.PriveBex.Business.Budget
                                 throw new Exception("Invalid Guidline");
                             }
                             if (_percentIncrease > 0)
-                                _budget1Amount = _basemount + ((_basemount) * (_percentIncrease / 100));
+                                _budgetAmount = _basemount + ((_basemount) * (_percentIncrease / 100));
 
                             if (_amtIncrease > 0)
-                                _budget1Amount = _basemount + _amtIncrease;
+                                _budgetAmount = _basemount + _amtIncrease;
 
                             retVal.Add(new V_PayrollCollection()
                             {
@@ -1260,16 +1252,16 @@ namespace SoldeVex.PriveBex.Business.Budget
                                 WageTypeName = _wageType["WTDefinitionDesc"].ToString(),
                                 DtPeriodStart = start_date,
                                 DtPeriodEnd = end_date,
-                                ObjectDescription = _objectid,
+                                ObjectDescription = _objectDescription,
                                 CompanyID = _scenarioItem["CompanyID"].ToString(),
                                 CompanyName = _companyDesc,
-                                EmpGroup = _companyID,
+                                EmpGroup = _employeeGroup,
                                 ObjectID = costCenterID,
                                 ObjectType = cost_object_type,
                                 Basemount = _basemount,
                                 PercentIncrease = _percentIncrease,
                                 AmountIncrease = _amtIncrease,
-                                BudgetAmount = _budget1Amount,
+                                BudgetAmount = _budgetAmount,
                                 CostElementID = _costElementID,
                                 CostElementName = _costElementName,
                                 CostCenterName = _currentCostCenterName,
@@ -1307,7 +1299,7 @@ namespace SoldeVex.PriveBex.Business.Budget
             }
             else if (valuation == TarifContantKey.I2.ToString())
             {
-                var _pay_scale1 = _CustPayScale
+                var _pay_scale = _CustPayScale
                             .Where(a => a["WageType"].ToString() == wagetype && a["IsActive"].ToString() == "1").ToList();
 
                 // A start grade alone matches PayrollGradeFrom exactly. Start and end together
@@ -1315,17 +1307,17 @@ namespace SoldeVex.PriveBex.Business.Budget
                 // applies no grade filter.
                 if (Pay_Grade_start != "*" && Pay_Grade_end == "*")
                 {
-                    _pay_scale1 = _pay_scale1.Where(a => a["PayrollGradeFrom"].ToString() == Pay_Grade_start).ToList();
+                    _pay_scale = _pay_scale.Where(a => a["PayrollGradeFrom"].ToString() == Pay_Grade_start).ToList();
                 }
 
                 else if (Pay_Grade_start != "*" && Pay_Grade_end != "*")
                 {
-                    _pay_scale1 = _pay_scale1.Where(a => a["PayrollGradeFrom"].ToString().CompareTo(Pay_Grade_start) >= 0
+                    _pay_scale = _pay_scale.Where(a => a["PayrollGradeFrom"].ToString().CompareTo(Pay_Grade_start) >= 0
                                                     && a["PayrollGradeTo"].ToString().CompareTo(Pay_Grade_end) <= 0).ToList();
 
                 }
 
-                var _pay_scaleItem = _pay_scale1.FirstOrDefault();
+                var _pay_scaleItem = _pay_scale.FirstOrDefault();
 
                 if (_pay_scaleItem != null)
                 {
@@ -1345,15 +1337,15 @@ namespace SoldeVex.PriveBex.Business.Budget
         public Dictionary<string, object> GetCostElementByWageType(string wagetype)
         {
             Dictionary<string, object> retVal = new Dictionary<string, object>();
-            var _objid = string.Empty;
+            var _queryError = string.Empty;
             var wgObject = _wageTypeDef.SingleOrDefault(a => a["WageTypeDefinition"].ToString() == wagetype);
-            var wgTypeDef = string.Empty;
+            var budgetAcc = string.Empty;
             if (wgObject != null)
             {
-                wgTypeDef = wgObject["BudgetAcc"].ToString();
+                budgetAcc = wgObject["BudgetAcc"].ToString();
             }
 
-            if (!string.IsNullOrWhiteSpace(wgTypeDef))
+            if (!string.IsNullOrWhiteSpace(budgetAcc))
             {
                 StringBuilder str = new StringBuilder();
                 str.AppendFormat(@" SELECT  a.ObjectID, o.ObjectDescription
@@ -1366,23 +1358,23 @@ namespace SoldeVex.PriveBex.Business.Budget
                                          )
                                        AND a.ObjectID = o.ObjectID
                                        AND a.ObjectID = '{1}'
-                                       AND o.ObjectClass = 'CE' ", SqlValue(_start_date), SqlValue(wgTypeDef));
+                                       AND o.ObjectClass = 'CE' ", SqlValue(_start_date), SqlValue(budgetAcc));
 
-                var CurrentItem = db.GetDataDictionaryByQuery(str.ToString(), ref _objid).FirstOrDefault();
+                var CurrentItem = db.GetDataDictionaryByQuery(str.ToString(), ref _queryError).FirstOrDefault();
                 if (CurrentItem != null)
                 {
-                    var ccostElement = CurrentItem["ObjectDescription"].ToString();
-                    var codeCostElement = CurrentItem["ObjectID"].ToString();
-                    string _UpperId = string.Empty;
-                    string _UpperIdDesc = string.Empty;
+                    var costElementDesc = CurrentItem["ObjectDescription"].ToString();
+                    var costElementID = CurrentItem["ObjectID"].ToString();
+                    string _elementGroupID = string.Empty;
+                    string _elementGroupDesc = string.Empty;
                     // Both dates are the period start, so the element group is read as of that
                     // single day.
-                    _UpperId = GetObjectRel(codeCostElement, "CE", _start_date, _start_date, "001", "B")["RelationshipObject"].ToString();
-                    _UpperIdDesc = (!string.IsNullOrWhiteSpace(_UpperId)) ? GetObject(_UpperId, "EG", _start_date, _start_date)["ObjectDescription"].ToString() : "";
-                    retVal.Add("obj_id", codeCostElement);
-                    retVal.Add("obj_desc", ccostElement);
-                    retVal.Add("obj_group", _UpperId);
-                    retVal.Add("obj_group_desc", _UpperIdDesc);
+                    _elementGroupID = GetObjectRel(costElementID, "CE", _start_date, _start_date, "001", "B")["RelationshipObject"].ToString();
+                    _elementGroupDesc = (!string.IsNullOrWhiteSpace(_elementGroupID)) ? GetObject(_elementGroupID, "EG", _start_date, _start_date)["ObjectDescription"].ToString() : "";
+                    retVal.Add("obj_id", costElementID);
+                    retVal.Add("obj_desc", costElementDesc);
+                    retVal.Add("obj_group", _elementGroupID);
+                    retVal.Add("obj_group_desc", _elementGroupDesc);
                 }
             }
             return retVal;
@@ -1400,9 +1392,9 @@ namespace SoldeVex.PriveBex.Business.Budget
             var datenow = DateConverter.Instance.DatetimeToDateStrDB8(DateTime.Now);
 
             var _refEmp = string.Empty;
-            StringBuilder str = new StringBuilder();
+            StringBuilder personalDataQuery = new StringBuilder();
             #region Employee Personal Data 
-            str.AppendFormat(@" SELECT  MD1.*
+            personalDataQuery.AppendFormat(@" SELECT  MD1.*
   FROM    PHRPA0001 MD1
           INNER JOIN PHRPA0002 MD2 ON MD1.EmployeeID = MD2.EmployeeID
                                          AND MD2.StartDate <= '{0}'
@@ -1412,33 +1404,33 @@ namespace SoldeVex.PriveBex.Business.Budget
           AND     MD1.EndDate >= '{1}' ", _refDate, datenow);
 
             if (!string.IsNullOrWhiteSpace(start_employeeid) && !string.IsNullOrWhiteSpace(end_employeeid))
-                str.AppendFormat(@" AND MD2.EmployeeID >= '{0}' AND MD2.EmployeeID <= '{1}' ", SqlValue(start_employeeid), SqlValue(end_employeeid));
+                personalDataQuery.AppendFormat(@" AND MD2.EmployeeID >= '{0}' AND MD2.EmployeeID <= '{1}' ", SqlValue(start_employeeid), SqlValue(end_employeeid));
             else if (!string.IsNullOrWhiteSpace(start_employeeid) && string.IsNullOrWhiteSpace(end_employeeid))
-                str.AppendFormat(@" AND MD2.EmployeeID = '{0}' ", SqlValue(start_employeeid));
+                personalDataQuery.AppendFormat(@" AND MD2.EmployeeID = '{0}' ", SqlValue(start_employeeid));
             else if (string.IsNullOrWhiteSpace(start_employeeid) && !string.IsNullOrWhiteSpace(end_employeeid))
-                str.AppendFormat(@" AND MD2.EmployeeID = '{0}' ", SqlValue(end_employeeid));
+                personalDataQuery.AppendFormat(@" AND MD2.EmployeeID = '{0}' ", SqlValue(end_employeeid));
 
-            _employeePersonalData = db.GetDataDictionaryByQuery(str.ToString(), ref _refEmp).ToList();
+            _employeePersonalData = db.GetDataDictionaryByQuery(personalDataQuery.ToString(), ref _refEmp).ToList();
             #endregion
 
-            StringBuilder str1 = new StringBuilder();
+            StringBuilder assignmentQuery = new StringBuilder();
             #region Employee Organizational Data
-            str1.AppendFormat(@" SELECT * FROM PHRPA0002 WHERE StartDate <= '{0}' AND EndDate >= '{0}' AND EmployeeStatus = '01' ", _refDate);
+            assignmentQuery.AppendFormat(@" SELECT * FROM PHRPA0002 WHERE StartDate <= '{0}' AND EndDate >= '{0}' AND EmployeeStatus = '01' ", _refDate);
 
             if (!string.IsNullOrWhiteSpace(start_employeeid) && !string.IsNullOrWhiteSpace(end_employeeid))
-                str1.AppendFormat(@" AND EmployeeID >= '{0}' AND EmployeeID <= '{1}' ", SqlValue(start_employeeid), SqlValue(end_employeeid));
+                assignmentQuery.AppendFormat(@" AND EmployeeID >= '{0}' AND EmployeeID <= '{1}' ", SqlValue(start_employeeid), SqlValue(end_employeeid));
             else if (!string.IsNullOrWhiteSpace(start_employeeid) && string.IsNullOrWhiteSpace(end_employeeid))
-                str1.AppendFormat(@" AND EmployeeID = '{0}' ", SqlValue(start_employeeid));
+                assignmentQuery.AppendFormat(@" AND EmployeeID = '{0}' ", SqlValue(start_employeeid));
             else if (string.IsNullOrWhiteSpace(start_employeeid) && !string.IsNullOrWhiteSpace(end_employeeid))
-                str1.AppendFormat(@" AND EmployeeID = '{0}' ", SqlValue(end_employeeid));
+                assignmentQuery.AppendFormat(@" AND EmployeeID = '{0}' ", SqlValue(end_employeeid));
 
-            _employeeAssignment = db.GetDataDictionaryByQuery(str1.ToString(), ref _refEmp).ToList();
+            _employeeAssignment = db.GetDataDictionaryByQuery(assignmentQuery.ToString(), ref _refEmp).ToList();
             #endregion
 
             #region Employee Payroll Setting
 
-            StringBuilder str2 = new StringBuilder();
-            str2.AppendFormat(@" SELECT  MD3.*
+            StringBuilder payrollSettingQuery = new StringBuilder();
+            payrollSettingQuery.AppendFormat(@" SELECT  MD3.*
   FROM    PHRPA0003 MD3
           INNER JOIN dbo.PHRPA0002 MD2 ON MD3.EmployeeID = MD2.EmployeeID
                                          AND MD2.StartDate <= '{0}'
@@ -1447,13 +1439,13 @@ namespace SoldeVex.PriveBex.Business.Budget
   WHERE   MD3.StartDate <= '{1}'
           AND     MD3.EndDate >= '{1}' ", _refDate, datenow);
             if (!string.IsNullOrWhiteSpace(start_employeeid) && !string.IsNullOrWhiteSpace(end_employeeid))
-                str2.AppendFormat(@" AND MD2.EmployeeID >= '{0}' AND MD2.EmployeeID <= '{1}' ", SqlValue(start_employeeid), SqlValue(end_employeeid));
+                payrollSettingQuery.AppendFormat(@" AND MD2.EmployeeID >= '{0}' AND MD2.EmployeeID <= '{1}' ", SqlValue(start_employeeid), SqlValue(end_employeeid));
             else if (!string.IsNullOrWhiteSpace(start_employeeid) && string.IsNullOrWhiteSpace(end_employeeid))
-                str2.AppendFormat(@" AND MD2.EmployeeID = '{0}' ", SqlValue(start_employeeid));
+                payrollSettingQuery.AppendFormat(@" AND MD2.EmployeeID = '{0}' ", SqlValue(start_employeeid));
             else if (string.IsNullOrWhiteSpace(start_employeeid) && !string.IsNullOrWhiteSpace(end_employeeid))
-                str2.AppendFormat(@" AND MD2.EmployeeID = '{0}' ", SqlValue(end_employeeid));
+                payrollSettingQuery.AppendFormat(@" AND MD2.EmployeeID = '{0}' ", SqlValue(end_employeeid));
 
-            _employeePayrollSetting = db.GetDataDictionaryByQuery(str2.ToString(), ref _refEmp).ToList();
+            _employeePayrollSetting = db.GetDataDictionaryByQuery(payrollSettingQuery.ToString(), ref _refEmp).ToList();
             #endregion
         }
 
@@ -1465,7 +1457,6 @@ namespace SoldeVex.PriveBex.Business.Budget
         {
             List<WhereClause> whereClauses = new List<WhereClause>();
 
-            whereClauses.Clear();
             whereClauses.Add(new WhereClause()
             {
                 FieldName = "StartDate",
@@ -1491,8 +1482,7 @@ namespace SoldeVex.PriveBex.Business.Budget
                 TargetValue = objectClass
             });
 
-            var item1 = db.GetData("PHROM0001", whereClauses).FirstOrDefault();
-            return item1;
+            return db.GetData("PHROM0001", whereClauses).FirstOrDefault();
         }
 
         /// <summary>
@@ -1503,7 +1493,6 @@ namespace SoldeVex.PriveBex.Business.Budget
         {
 
             List<WhereClause> whereClauses = new List<WhereClause>();
-            whereClauses.Clear();
             whereClauses.Add(new WhereClause()
             {
                 FieldName = "StartDate",
@@ -1541,9 +1530,7 @@ namespace SoldeVex.PriveBex.Business.Budget
                 TargetValue = rel_dir
             });
 
-            var item1 = db.GetData("PHROM0002", whereClauses).FirstOrDefault();
-
-            return item1;
+            return db.GetData("PHROM0002", whereClauses).FirstOrDefault();
         }
     }
 }
