@@ -68,7 +68,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
 
             foreach (KeyValuePair<string, object> a in _param)
             {
-                keyfield = a.Key.ToString();
+                keyfield = a.Key;
                 filtervalue = a.Value.ToString();
 
                 switch (keyfield.Substring(0, 1))
@@ -200,7 +200,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
             ScenarioDetail = GetDataAccess("PHRCMSCENARIO", param, ref msg).FirstOrDefault();
 
             var ScenarioGuideDetail = GetDataAccess("PHRCMFIXEDGUIDE", param, ref msg);
-            var ScenarioGuide = ScenarioGuideDetail.Where(a => (a["StartDate"].ToString().CompareTo(PayrolDate.ToString()) <= 0) && (a["EndDate"].ToString().CompareTo(PayrolDate.ToString()) >= 0));
+            var ScenarioGuide = ScenarioGuideDetail.Where(a => (a["StartDate"].ToString().CompareTo(PayrolDate) <= 0) && (a["EndDate"].ToString().CompareTo(PayrolDate) >= 0));
 
             if (ScenarioGuide.Count() == 0)
             {
@@ -232,13 +232,13 @@ namespace SoldeVex.PriveBex.Business.Compensation
                 return result;
             }
 
-            foreach (var emp in EmpGroup)
+            foreach (var employeeGroup in EmpGroup)
             {
-                var EmployeeID = GetEmployeeList(emp, EmployeeFrom, EmployeeEnd, MenuID, user, ref msg);
+                var EmployeeIDs = GetEmployeeList(employeeGroup, EmployeeFrom, EmployeeEnd, MenuID, user, ref msg);
 
-                foreach (var ss in EmployeeID)
+                foreach (var employeeID in EmployeeIDs)
                 {
-                    var rslt = CalculateCompensationEmployee("FIX", ss, emp, PayrolDate, ScenarioGuide.Where(a => a["EmployeeGroup"].ToString() == emp).ToList(), user);
+                    var rslt = CalculateCompensationEmployee("FIX", employeeID, employeeGroup, PayrolDate, ScenarioGuide.Where(a => a["EmployeeGroup"].ToString() == employeeGroup).ToList(), user);
                     DataSave.Add(rslt);
                 }
             }
@@ -249,9 +249,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
         }
         public void SaveCompensation(string tableName, string Scenario, List<Dictionary<string, object>> DataSave)
         {
-            List<Dictionary<string, object>> DataDelete = new List<Dictionary<string, object>>();
             List<WhereClause> _listclause = new List<WhereClause>();
-            SolreraMessage msg = new SolreraMessage();
             SolreraDataTable tableObjectDel = new SolreraDataTable(db, tableName);
             SolreraDataTable tableObject = new SolreraDataTable(db, tableName);
 
@@ -268,14 +266,14 @@ namespace SoldeVex.PriveBex.Business.Compensation
 
                 List<TableIndentity> db_tableIndentity = db.GetTableIndentity(tableName).ToList();
 
-                foreach (Dictionary<string, object> dt in DataSave)
+                foreach (Dictionary<string, object> row in DataSave)
                 {
                     _listclause.Clear();
-                    _listclause.Add(new WhereClause() { FieldName = "Scenario", Operator = WhereClauseOperator.Equal, TargetValue = dt["Scenario"].ToString() });
-                    _listclause.Add(new WhereClause() { FieldName = "EmpoyeeGroup", Operator = WhereClauseOperator.Equal, TargetValue = dt["EmpoyeeGroup"].ToString() });
-                    _listclause.Add(new WhereClause() { FieldName = "EmployeeID", Operator = WhereClauseOperator.Equal, TargetValue = dt["EmployeeID"].ToString() });
-                    _listclause.Add(new WhereClause() { FieldName = "StartDate", Operator = WhereClauseOperator.Equal, TargetValue = dt["StartDate"].ToString() });
-                    _listclause.Add(new WhereClause() { FieldName = "EndDate", Operator = WhereClauseOperator.Equal, TargetValue = dt["EndDate"].ToString() });
+                    _listclause.Add(new WhereClause() { FieldName = "Scenario", Operator = WhereClauseOperator.Equal, TargetValue = row["Scenario"].ToString() });
+                    _listclause.Add(new WhereClause() { FieldName = "EmpoyeeGroup", Operator = WhereClauseOperator.Equal, TargetValue = row["EmpoyeeGroup"].ToString() });
+                    _listclause.Add(new WhereClause() { FieldName = "EmployeeID", Operator = WhereClauseOperator.Equal, TargetValue = row["EmployeeID"].ToString() });
+                    _listclause.Add(new WhereClause() { FieldName = "StartDate", Operator = WhereClauseOperator.Equal, TargetValue = row["StartDate"].ToString() });
+                    _listclause.Add(new WhereClause() { FieldName = "EndDate", Operator = WhereClauseOperator.Equal, TargetValue = row["EndDate"].ToString() });
                     IEnumerable<Dictionary<string, object>> ListData = db.GetData(tableName, _listclause);
                     if (ListData.Count() > 0)
                     {
@@ -284,7 +282,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
                         tableObjectDel.DeleteDataRows = ListData.ToList();
                         tableObjectDel.SaveNonCommit("");
                     }
-                    dt["ChangeDate"] = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
+                    row["ChangeDate"] = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
                 }
                 #endregion -- End Delete --
 
@@ -306,7 +304,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
             }
         }
 
-        public decimal SalaryRatio(string CompanyID, Dictionary<string, object> PHRPA0003, string WageType, decimal WTAmount, ref SolreraMessage Message)
+        public decimal SalaryRatio(string CompanyID, Dictionary<string, object> EmpPHRPA0003, string WageType, decimal WTAmount, ref SolreraMessage Message)
         {
             decimal result = 0;
             Dictionary<string, object> param = new Dictionary<string, object>();
@@ -321,10 +319,10 @@ namespace SoldeVex.PriveBex.Business.Compensation
                 return result;
             }
 
-            var SalaryRangeDetail = SalaryRange.Where(a => (a["PayrollType"].ToString() == PHRPA0003["PayrollType"].ToString() || a["PayrollType"].ToString() == "*")
-                                              && (a["PayrollArea"].ToString() == PHRPA0003["PayrollArea"].ToString() || a["PayrollArea"].ToString() == "*")
-                                              && (a["PayrollClass"].ToString() == PHRPA0003["PayrollClass"].ToString() || a["PayrollClass"].ToString() == "*")
-                                              && (a["PayrollGrade"].ToString() == PHRPA0003["PayrollGrade"].ToString() || a["PayrollGrade"].ToString() == "*")).FirstOrDefault();
+            var SalaryRangeDetail = SalaryRange.Where(a => (a["PayrollType"].ToString() == EmpPHRPA0003["PayrollType"].ToString() || a["PayrollType"].ToString() == "*")
+                                              && (a["PayrollArea"].ToString() == EmpPHRPA0003["PayrollArea"].ToString() || a["PayrollArea"].ToString() == "*")
+                                              && (a["PayrollClass"].ToString() == EmpPHRPA0003["PayrollClass"].ToString() || a["PayrollClass"].ToString() == "*")
+                                              && (a["PayrollGrade"].ToString() == EmpPHRPA0003["PayrollGrade"].ToString() || a["PayrollGrade"].ToString() == "*")).FirstOrDefault();
 
             if (SalaryRangeDetail == null)
             {
@@ -378,7 +376,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
             ScenarioDetail = GetDataAccess("PHRCMSCENARIO", param, ref msg).FirstOrDefault();
 
             var ScenarioGuideDetail = GetDataAccess("PHRCMVARIABLEGUIDE", param, ref msg);
-            var ScenarioGuide = ScenarioGuideDetail.Where(a => (a["StartDate"].ToString().CompareTo(PayrolDate.ToString()) <= 0) && (a["EndDate"].ToString().CompareTo(PayrolDate.ToString()) >= 0));
+            var ScenarioGuide = ScenarioGuideDetail.Where(a => (a["StartDate"].ToString().CompareTo(PayrolDate) <= 0) && (a["EndDate"].ToString().CompareTo(PayrolDate) >= 0));
 
             if (ScenarioGuide.Count() == 0)
             {
@@ -409,13 +407,10 @@ namespace SoldeVex.PriveBex.Business.Compensation
             }
             
 
-            foreach (var emp in EmpGroup)
+            foreach (var employeeGroup in EmpGroup)
             {
-                List<string> PosID = new List<string>();
-                List<string> PersonPosID = new List<string>();
-
                 param.Clear();
-                param.Add("0EmployeeGroup", emp);
+                param.Add("0EmployeeGroup", employeeGroup);
                 var empgroupdetail = GetDataAccess("PHRCMEMPGROUP", param, ref msg);
 
                 if (empgroupdetail.Count() == 0)
@@ -423,11 +418,11 @@ namespace SoldeVex.PriveBex.Business.Compensation
                     continue;
                 }
 
-                var EmployeeID = GetEmployeeList(emp, EmployeeFrom, EmployeeEnd, MenuID, user, ref msg);
+                var EmployeeIDs = GetEmployeeList(employeeGroup, EmployeeFrom, EmployeeEnd, MenuID, user, ref msg);
 
-                foreach (var ss in EmployeeID)
+                foreach (var employeeID in EmployeeIDs)
                 {
-                    var rslt = CalculateCompensationEmployee("VAR", ss, emp, PayrolDate, ScenarioGuide.Where(a => a["EmployeeGroup"].ToString() == emp).ToList(), user);
+                    var rslt = CalculateCompensationEmployee("VAR", employeeID, employeeGroup, PayrolDate, ScenarioGuide.Where(a => a["EmployeeGroup"].ToString() == employeeGroup).ToList(), user);
                     DataSave.Add(rslt);
                 }
             }
@@ -442,16 +437,16 @@ namespace SoldeVex.PriveBex.Business.Compensation
             decimal result = 0;
             if (PHRPA0039.Count() > 0)
             {
-                var HA = PHRPA0039.Where(a => a["EmployeeID"].ToString() == EmployeeID);
+                var HireRecords = PHRPA0039.Where(a => a["EmployeeID"].ToString() == EmployeeID);
 
-                if (HA.Count() > 0) HiringDate = HA.FirstOrDefault()["Date"].ToString();
+                if (HireRecords.Count() > 0) HiringDate = HireRecords.FirstOrDefault()["Date"].ToString();
             }
 
             if (HiringDate == "")
             {
-                var HA = PHRPA0002HIRE.Where(a => a["EmployeeID"].ToString() == EmployeeID);
+                var HireRecords = PHRPA0002HIRE.Where(a => a["EmployeeID"].ToString() == EmployeeID);
 
-                if (HA.Count() > 0) HiringDate = HA.FirstOrDefault()["StartDate"].ToString();
+                if (HireRecords.Count() > 0) HiringDate = HireRecords.FirstOrDefault()["StartDate"].ToString();
             }
 
             if (HiringDate != "")
@@ -461,9 +456,9 @@ namespace SoldeVex.PriveBex.Business.Compensation
 
                 TimeSpan LOS = PDate.Subtract(HDate);
 
-                decimal ss = Convert.ToDecimal(LOS.TotalDays / 365.25);
+                decimal ServiceYears = Convert.ToDecimal(LOS.TotalDays / 365.25);
 
-                result = Math.Round(ss, 2);
+                result = Math.Round(ServiceYears, 2);
             }
 
             return result;
@@ -522,35 +517,35 @@ namespace SoldeVex.PriveBex.Business.Compensation
 
             try
             {
-                foreach (var ss in Data)
+                foreach (var row in Data)
                 {
-                    if (!string.IsNullOrEmpty(ss["WageTypeTarget"].ToString()))
+                    if (!string.IsNullOrEmpty(row["WageTypeTarget"].ToString()))
                     {
                         List<Dictionary<string, object>> list = new List<Dictionary<string, object>>();
                         Dictionary<string, object> param = new Dictionary<string, object>();
 
-                        param.Add("EmployeeID", ss["EmployeeID"].ToString());
+                        param.Add("EmployeeID", row["EmployeeID"].ToString());
 
                         if (tableName == "PHRPA0004")
                         {
-                            param.Add("StartDate", ss["PayrollDate"].ToString());
+                            param.Add("StartDate", row["PayrollDate"].ToString());
                             param.Add("EndDate", "99991231");
                             param.Add("Number", "1");
                             param.Add("Notes", "Generate from Compensation: Fixed Pay");
                         }
                         else
                         {
-                            param.Add("StartDate", ss["PayrollDate"].ToString());
-                            param.Add("EndDate", ss["PayrollDate"].ToString());
+                            param.Add("StartDate", row["PayrollDate"].ToString());
+                            param.Add("EndDate", row["PayrollDate"].ToString());
                             param.Add("Number", "1");
                             param.Add("Notes", "Generate from Compensation: Variable  Pay");
                         }
-                        string WageType = ss["WageTypeTarget"].ToString();
+                        string WageType = row["WageTypeTarget"].ToString();
                         GetWageTypeDetail(WageType, ref param);
-                        decimal WageAmount = decimal.Parse(ss["AmountTotal"].ToString());
-                        if (decimal.Parse(ss["AmountAdjustment"].ToString()) != 0)
+                        decimal WageAmount = decimal.Parse(row["AmountTotal"].ToString());
+                        if (decimal.Parse(row["AmountAdjustment"].ToString()) != 0)
                         {
-                            WageAmount = decimal.Parse(ss["AmountAdjustment"].ToString());
+                            WageAmount = decimal.Parse(row["AmountAdjustment"].ToString());
                         }
                         param.Add("Amount", WageAmount);
                         param.Add("ChangeBy", "");
@@ -621,7 +616,6 @@ namespace SoldeVex.PriveBex.Business.Compensation
         public Dictionary<string, object> CalculateCompensationEmployee(string type, string Employee, string EmpGroup, string PayrolDate, List<Dictionary<string, object>> ScenarioGuideDetail, UserData User)
         {
             Dictionary<string, object> param = new Dictionary<string, object>();
-            Dictionary<string, object> param2 = new Dictionary<string, object>();
             SolreraMessage msg2 = new SolreraMessage();
 
             try
@@ -652,7 +646,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
                 param.Add("CompanyID", EmpPHRPA0002["CompanyID"].ToString());
 
                 //PHRPA0003
-                var EmpPHRPA0003 = PHRPA0003.Where(b => b["EmployeeID"].ToString() == Employee && (b["StartDate"].ToString().CompareTo(PayrolDate.ToString()) <= 0) && (b["EndDate"].ToString().CompareTo(PayrolDate.ToString()) >= 0)).OrderBy(b => b["EndDate"].ToString()).FirstOrDefault();
+                var EmpPHRPA0003 = PHRPA0003.Where(b => b["EmployeeID"].ToString() == Employee && (b["StartDate"].ToString().CompareTo(PayrolDate) <= 0) && (b["EndDate"].ToString().CompareTo(PayrolDate) >= 0)).OrderBy(b => b["EndDate"].ToString()).FirstOrDefault();
                 param.Add("PayrollArea", EmpPHRPA0003["PayrollArea"].ToString());
                 param.Add("PayrollClass", EmpPHRPA0003["PayrollClass"].ToString());
                 param.Add("PayrollType", EmpPHRPA0003["PayrollType"].ToString());
@@ -665,14 +659,12 @@ namespace SoldeVex.PriveBex.Business.Compensation
                 param.Add("YearOfService", YearOfService);
 
                 //PHRPA0004
-                var EmpPHRPA0004 = PHRPA0004.Where(b => b["EmployeeID"].ToString() == Employee && (b["StartDate"].ToString().CompareTo(PayrolDate.ToString()) <= 0) && (b["EndDate"].ToString().CompareTo(PayrolDate.ToString()) >= 0)).OrderBy(b => b["EndDate"].ToString());
+                var EmpPHRPA0004 = PHRPA0004.Where(b => b["EmployeeID"].ToString() == Employee && (b["StartDate"].ToString().CompareTo(PayrolDate) <= 0) && (b["EndDate"].ToString().CompareTo(PayrolDate) >= 0)).OrderBy(b => b["EndDate"].ToString());
 
                 //PHRPA0029
                 decimal FinalScore = 0;
                 decimal KPIScore = 0;
                 decimal CompScore = 0;
-                param2.Clear();
-                param2.Add("0EmployeeID", Employee);
                 var PHRPA0029OBJ = PHRPA0029.Where(a => a["EmployeeID"].ToString() == Employee);
 
                 if (PHRPA0029OBJ.Count() == 0)
@@ -693,7 +685,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
                 }
                 #endregion
 
-                var sg3 = ScenarioGuideDetail.Where(a => a["PerformanceScoreStart"].ToString() == "*" && a["PerformanceScoreEnd"].ToString() == "*"
+                var UnrangedGuides = ScenarioGuideDetail.Where(a => a["PerformanceScoreStart"].ToString() == "*" && a["PerformanceScoreEnd"].ToString() == "*"
                                                       && a["KPIScoreStart"].ToString() == "*" && a["KPIScoreEnd"].ToString() == "*"
                                                       && a["CompetencyScoreStart"].ToString() == "*" && a["CompetencyScoreEnd"].ToString() == "*"
                                                       && a["YearOfServiceStart"].ToString() == "*" && a["YearOfServiceEnd"].ToString() == "*"
@@ -701,9 +693,9 @@ namespace SoldeVex.PriveBex.Business.Compensation
                 if (type == "FIX")
                 {
                     param.Add("ProrateNumber", 0);
-                    if (sg3.Count() > 0) //Scenario Guide tidak punya range
+                    if (UnrangedGuides.Count() > 0) //Scenario Guide tidak punya range
                     {
-                        if (sg3.Count() > 1)
+                        if (UnrangedGuides.Count() > 1)
                         {
                             param.Add("Amount", 0);
                             param.Add("PercentageIncrease", 0);
@@ -714,7 +706,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
                             return param;
                         }
 
-                        var detail = sg3.FirstOrDefault();
+                        var detail = UnrangedGuides.FirstOrDefault();
                         string WageType = detail["WageTypeTarget"].ToString();
 
                         //GET PHRPYCU0300
@@ -747,12 +739,12 @@ namespace SoldeVex.PriveBex.Business.Compensation
 
                         decimal Number = (decimal)EmpPHRPA0004.Where(a => a["WageType"].ToString() == _WageTypeDef).Last()["Number"];
                         string Amount = EmpPHRPA0004.Where(a => a["WageType"].ToString() == _WageTypeDef).Last()["Amount"].ToString();
-                        decimal Amount1 = isEncrypted == "1" ? Math.Round(Number * decimal.Parse(SQLUtil.SDE(Amount, "<payroll-encryption-key>")),0) : Math.Round(Number * decimal.Parse(Amount, CultureInfo.CreateSpecificCulture("en-US")),0);
+                        decimal WageAmount = isEncrypted == "1" ? Math.Round(Number * decimal.Parse(SQLUtil.SDE(Amount, "<payroll-encryption-key>")),0) : Math.Round(Number * decimal.Parse(Amount, CultureInfo.CreateSpecificCulture("en-US")),0);
 
-                        decimal SalRatio = SalaryRatio(EmpPHRPA0002["CompanyID"].ToString(), EmpPHRPA0003, WageType, Amount1, ref msg2);
+                        decimal SalRatio = SalaryRatio(EmpPHRPA0002["CompanyID"].ToString(), EmpPHRPA0003, WageType, WageAmount, ref msg2);
                         param.Add("SalaryRatio", SalRatio.ToString());
 
-                        decimal TotalAmount = Amount1;
+                        decimal TotalAmount = WageAmount;
                         decimal WagePercentageIncrease = 0;
 
                         decimal PercentageIncrease = (decimal)detail["PercentageIncrease"];
@@ -783,7 +775,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
                         WagePercentageIncrease = WagePercentageIncrease * ProrateNumber;
                         TotalAmount = TotalAmount + WagePercentageIncrease;
 
-                        param.Add("Amount", Amount1.ToString());
+                        param.Add("Amount", WageAmount.ToString());
                         param.Add("PercentageIncrease", PercentageIncrease.ToString());
                         param.Add("AmountIncrease", AmountIncrease.ToString());
                         param.Add("AmountTotal", TotalAmount.ToString());
@@ -802,12 +794,12 @@ namespace SoldeVex.PriveBex.Business.Compensation
                             return param;
                         }
 
-                        var sg = ScenarioGuideDetail.Where(a => (a["PerformanceScoreStart"].ToString() == "*" || a["PerformanceScoreEnd"].ToString() == "*" || (decimal.Parse(a["PerformanceScoreStart"].ToString()) <= FinalScore && decimal.Parse(a["PerformanceScoreEnd"].ToString()) >= FinalScore))
+                        var MatchedGuides = ScenarioGuideDetail.Where(a => (a["PerformanceScoreStart"].ToString() == "*" || a["PerformanceScoreEnd"].ToString() == "*" || (decimal.Parse(a["PerformanceScoreStart"].ToString()) <= FinalScore && decimal.Parse(a["PerformanceScoreEnd"].ToString()) >= FinalScore))
                                                             && (a["KPIScoreStart"].ToString() == "*" || a["KPIScoreEnd"].ToString() == "*" || (decimal.Parse(a["KPIScoreStart"].ToString()) <= KPIScore && decimal.Parse(a["KPIScoreEnd"].ToString()) >= KPIScore))
                                                             && (a["CompetencyScoreStart"].ToString() == "*" || a["CompetencyScoreEnd"].ToString() == "*" || (decimal.Parse(a["CompetencyScoreStart"].ToString()) <= CompScore && decimal.Parse(a["CompetencyScoreEnd"].ToString()) >= CompScore))
                                                             && (a["YearOfServiceStart"].ToString() == "*" || a["YearOfServiceEnd"].ToString() == "*" || (decimal.Parse(a["YearOfServiceStart"].ToString()) <= YearOfService && decimal.Parse(a["YearOfServiceEnd"].ToString()) >= YearOfService)));
 
-                        if (sg.Count() == 0)
+                        if (MatchedGuides.Count() == 0)
                         {
                             param.Add("Amount", 0);
                             param.Add("PercentageIncrease", 0);
@@ -827,10 +819,10 @@ namespace SoldeVex.PriveBex.Business.Compensation
                         string ProrateConstanta = "0";
                         string ProrateRoundType = "";
 
-                        foreach (var sg2 in sg)
+                        foreach (var guide in MatchedGuides)
                         {
-                            string WageType = sg2["WageTypeTarget"].ToString();
-                            param["WageTypeTarget"] = sg2["WageTypeTarget"].ToString();
+                            string WageType = guide["WageTypeTarget"].ToString();
+                            param["WageTypeTarget"] = guide["WageTypeTarget"].ToString();
                             var _WageTypeDefList = PHRPYCU0300.Where(a => a["WageTypeDefinition"].ToString() == WageType).Select(a => a["WageTypeDefinition"].ToString());
                             if (_WageTypeDefList.Count() == 0)
                             {
@@ -858,30 +850,30 @@ namespace SoldeVex.PriveBex.Business.Compensation
 
                             decimal Number = (decimal)EmpPHRPA0004.Where(a => a["WageType"].ToString() == _WageTypeDef).Last()["Number"];
                             string Amount = EmpPHRPA0004.Where(a => a["WageType"].ToString() == _WageTypeDef).Last()["Amount"].ToString();
-                            decimal Amount1 = isEncrypted == "1" ? Math.Round(Number * decimal.Parse(SQLUtil.SDE(Amount, "<payroll-encryption-key>")),0) : Math.Round(Number * decimal.Parse(Amount, CultureInfo.CreateSpecificCulture("en-US")),0);
+                            decimal WageAmount = isEncrypted == "1" ? Math.Round(Number * decimal.Parse(SQLUtil.SDE(Amount, "<payroll-encryption-key>")),0) : Math.Round(Number * decimal.Parse(Amount, CultureInfo.CreateSpecificCulture("en-US")),0);
 
-                            decimal SalRatio = SalaryRatio(EmpPHRPA0002["CompanyID"].ToString(), EmpPHRPA0003, WageType, Amount1, ref msg2);
+                            decimal SalRatio = SalaryRatio(EmpPHRPA0002["CompanyID"].ToString(), EmpPHRPA0003, WageType, WageAmount, ref msg2);
 
-                            string SRMin = sg2["SalaryRatioStart"].ToString();
-                            string SRMax = sg2["SalaryRatioEnd"].ToString();
+                            string SRMin = guide["SalaryRatioStart"].ToString();
+                            string SRMax = guide["SalaryRatioEnd"].ToString();
 
                             if (SRMin != "*" || SRMax != "*")
                             {
-                                decimal SRMin1 = decimal.Parse(SRMin);
-                                decimal SRMax1 = decimal.Parse(SRMax);
+                                decimal SRMinValue = decimal.Parse(SRMin);
+                                decimal SRMaxValue = decimal.Parse(SRMax);
 
-                                if (SRMin1 > SalRatio) continue;
-                                if (SRMax1 < SalRatio) continue;
+                                if (SRMinValue > SalRatio) continue;
+                                if (SRMaxValue < SalRatio) continue;
                             }
                             param["SalaryRatio"] = SalRatio.ToString();
 
-                            TotalAmount = Amount1;
-                            PercentageIncrease = (decimal)sg2["PercentageIncrease"];
-                            AmountIncrease = (decimal)sg2["AmountIncrease"];
-                            ProratePeriodMin = sg2["ProratePeriodMin"].ToString();
-                            ProrateType = sg2["ProrateType"].ToString();
-                            ProrateConstanta = sg2["ProrateConstanta"].ToString();
-                            ProrateRoundType = sg2["ProrateRoundType"].ToString();
+                            TotalAmount = WageAmount;
+                            PercentageIncrease = (decimal)guide["PercentageIncrease"];
+                            AmountIncrease = (decimal)guide["AmountIncrease"];
+                            ProratePeriodMin = guide["ProratePeriodMin"].ToString();
+                            ProrateType = guide["ProrateType"].ToString();
+                            ProrateConstanta = guide["ProrateConstanta"].ToString();
+                            ProrateRoundType = guide["ProrateRoundType"].ToString();
                         }
                         decimal WageTotalAmount = TotalAmount;
                         decimal WagePercentageIncrease = 0;
@@ -921,9 +913,9 @@ namespace SoldeVex.PriveBex.Business.Compensation
                 else if (type == "VAR")
                 {
                     param.Add("SalaryRatio", 0);
-                    if (sg3.Count() > 0) //Scenario tidak punya range, datanya method type
+                    if (UnrangedGuides.Count() > 0) //Scenario tidak punya range, datanya method type
                     {
-                        if (sg3.Count() > 1)
+                        if (UnrangedGuides.Count() > 1)
                         {
                             param.Add("Amount", 0);
                             param.Add("PercentageIncrease", 0);
@@ -935,7 +927,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
                             return param;
                         }
 
-                        var detail = sg3.FirstOrDefault();
+                        var detail = UnrangedGuides.FirstOrDefault();
                         decimal ProrateNumber = 0;
 
                         ProrateNumber = GetProrateNumber(PayrolDate, HiringDate, decimal.Parse(detail["ProratePeriodMin"].ToString()), detail["ProrateType"].ToString(), decimal.Parse(detail["ProrateConstanta"].ToString()), detail["ProrateRoundType"].ToString());
@@ -981,7 +973,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
                         }
 
                         decimal TotalAmount = 0;
-                        decimal Amount1 = 0;
+                        decimal WageAmount = 0;
 
                         //PHRAP0004
                         if (EmpPHRPA0004.Count() == 0)
@@ -1004,18 +996,18 @@ namespace SoldeVex.PriveBex.Business.Compensation
 
                             decimal Number = (decimal)EmpPHRPA0004.Where(a => a["WageType"].ToString() == ItemsWTBase["WageType"].ToString()).Last()["Number"];
                             string Amount = EmpPHRPA0004.Where(a => a["WageType"].ToString() == ItemsWTBase["WageType"].ToString()).Last()["Amount"].ToString();
-                            Amount1 = isEncrypted == "1" ? Math.Round(Number * decimal.Parse(SQLUtil.SDE(Amount, "<payroll-encryption-key>")),0) : Math.Round(Number * decimal.Parse(Amount, CultureInfo.CreateSpecificCulture("en-US")),0);
+                            WageAmount = isEncrypted == "1" ? Math.Round(Number * decimal.Parse(SQLUtil.SDE(Amount, "<payroll-encryption-key>")),0) : Math.Round(Number * decimal.Parse(Amount, CultureInfo.CreateSpecificCulture("en-US")),0);
 
-                            TotalAmount += Amount1;
+                            TotalAmount += WageAmount;
                         }
                         decimal WageTotalAmount = 0;
-                        decimal WagePercentageIncrease2 = 0;
-                        decimal PercentageIncrease = (decimal)detail["Number"];
+                        decimal WageNumberAmount = 0;
+                        decimal NumberFactor = (decimal)detail["Number"];
                         param.Add("Number", detail["Number"].ToString());
-                        if (PercentageIncrease != 0)
+                        if (NumberFactor != 0)
                         {
-                            WagePercentageIncrease2 = PercentageIncrease * TotalAmount;
-                            WageTotalAmount += WagePercentageIncrease2;
+                            WageNumberAmount = NumberFactor * TotalAmount;
+                            WageTotalAmount += WageNumberAmount;
                         }
 
                         decimal AmountIncrease = (decimal)detail["DirectAmount"];
@@ -1045,12 +1037,12 @@ namespace SoldeVex.PriveBex.Business.Compensation
                             return param;
                         }
 
-                        var sg = ScenarioGuideDetail.Where(a => (a["PerformanceScoreStart"].ToString() == "*" || a["PerformanceScoreEnd"].ToString() == "*" || (decimal.Parse(a["PerformanceScoreStart"].ToString()) <= FinalScore && decimal.Parse(a["PerformanceScoreEnd"].ToString()) >= FinalScore))
+                        var MatchedGuides = ScenarioGuideDetail.Where(a => (a["PerformanceScoreStart"].ToString() == "*" || a["PerformanceScoreEnd"].ToString() == "*" || (decimal.Parse(a["PerformanceScoreStart"].ToString()) <= FinalScore && decimal.Parse(a["PerformanceScoreEnd"].ToString()) >= FinalScore))
                                                             && (a["KPIScoreStart"].ToString() == "*" || a["KPIScoreEnd"].ToString() == "*" || (decimal.Parse(a["KPIScoreStart"].ToString()) <= KPIScore && decimal.Parse(a["KPIScoreEnd"].ToString()) >= KPIScore))
                                                             && (a["CompetencyScoreStart"].ToString() == "*" || a["CompetencyScoreEnd"].ToString() == "*" || (decimal.Parse(a["CompetencyScoreStart"].ToString()) <= CompScore && decimal.Parse(a["CompetencyScoreEnd"].ToString()) >= CompScore))
                                                             && (a["YearOfServiceStart"].ToString() == "*" || a["YearOfServiceEnd"].ToString() == "*" || (decimal.Parse(a["YearOfServiceStart"].ToString()) <= YearOfService && decimal.Parse(a["YearOfServiceEnd"].ToString()) >= YearOfService)));
 
-                        if (sg.Count() != 1)
+                        if (MatchedGuides.Count() != 1)
                         {
                             param.Add("Amount", 0);
                             param.Add("PercentageIncrease", 0);
@@ -1062,7 +1054,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
                             return param;
                         }
 
-                        var detail = sg.FirstOrDefault();
+                        var detail = MatchedGuides.FirstOrDefault();
                         decimal ProrateNumber = 0;
 
                         ProrateNumber = GetProrateNumber(PayrolDate, HiringDate, decimal.Parse(detail["ProratePeriodMin"].ToString()), detail["ProrateType"].ToString(), decimal.Parse(detail["ProrateConstanta"].ToString()), detail["ProrateRoundType"].ToString());
@@ -1106,7 +1098,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
                         }
 
                         decimal TotalAmount = 0;
-                        decimal Amount1 = 0;
+                        decimal WageAmount = 0;
 
                         //PHRAP0004
                         if (EmpPHRPA0004.Count() == 0)
@@ -1122,21 +1114,21 @@ namespace SoldeVex.PriveBex.Business.Compensation
 
                         foreach (Dictionary<string, object> ItemsWTBase in ItemsWTBaseList)
                         {
-                            Amount1 = 0;
+                            WageAmount = 0;
                             if (EmpPHRPA0004.Where(a => a["WageType"].ToString() == ItemsWTBase["WageType"].ToString()).Count() == 0)
                             {
                                 continue;
                             }
 
-                            var wgtyp = PHRPYCU0300.Select(a => a).Where(a => a["WageTypeDefinition"].ToString() == ItemsWTBase["WageType"].ToString()).Last();
+                            var WageTypeDefRow = PHRPYCU0300.Where(a => a["WageTypeDefinition"].ToString() == ItemsWTBase["WageType"].ToString()).Last();
 
-                            if (wgtyp["Valuation"].ToString() == "D")
+                            if (WageTypeDefRow["Valuation"].ToString() == "D")
                             {
                                 decimal Number = (decimal)EmpPHRPA0004.Where(a => a["WageType"].ToString() == ItemsWTBase["WageType"].ToString()).Last()["Number"];
                                 string Amount = EmpPHRPA0004.Where(a => a["WageType"].ToString() == ItemsWTBase["WageType"].ToString()).Last()["Amount"].ToString();
-                                Amount1 = isEncrypted == "1" ? Math.Round(Number * decimal.Parse(SQLUtil.SDE(Amount, "<payroll-encryption-key>")),0) : Math.Round(Number * decimal.Parse(Amount, CultureInfo.CreateSpecificCulture("en-US")),0);
+                                WageAmount = isEncrypted == "1" ? Math.Round(Number * decimal.Parse(SQLUtil.SDE(Amount, "<payroll-encryption-key>")),0) : Math.Round(Number * decimal.Parse(Amount, CultureInfo.CreateSpecificCulture("en-US")),0);
                             }
-                            else if (wgtyp["Valuation"].ToString() == "I1")
+                            else if (WageTypeDefRow["Valuation"].ToString() == "I1")
                             {
                                 //GET PHRPYCU0303
                                 var ItemPHRPYCU0303 = PHRPYCU0303.Where(a => a["WageType"].ToString() == ItemsWTBase["WageType"].ToString());
@@ -1147,9 +1139,9 @@ namespace SoldeVex.PriveBex.Business.Compensation
 
                                 decimal Number = (decimal)EmpPHRPA0004.Where(a => a["WageType"].ToString() == ItemsWTBase["WageType"].ToString()).Last()["Number"];
                                 decimal Amount = (decimal)ItemPHRPYCU0303.Last()["Amount"];
-                                Amount1 = Math.Round(Number * Amount, 0);
+                                WageAmount = Math.Round(Number * Amount, 0);
                             }
-                            else if (wgtyp["Valuation"].ToString() == "I2")
+                            else if (WageTypeDefRow["Valuation"].ToString() == "I2")
                             {
                                 //GET PHRPYCU0304
                                 var ItemPHRPYCU0304 = PHRPYCU0304.Where(a => a["WageType"].ToString() == ItemsWTBase["WageType"].ToString()
@@ -1164,18 +1156,18 @@ namespace SoldeVex.PriveBex.Business.Compensation
 
                                 decimal Number = (decimal)EmpPHRPA0004.Where(a => a["WageType"].ToString() == ItemsWTBase["WageType"].ToString()).Last()["Number"];
                                 decimal Amount = (decimal)ItemPHRPYCU0304.Last()["Amount"];
-                                Amount1 = Math.Round(Number * Amount, 0);
+                                WageAmount = Math.Round(Number * Amount, 0);
                             }
-                            TotalAmount += Amount1;
+                            TotalAmount += WageAmount;
                         }
                         decimal WageTotalAmount = 0;
-                        decimal WagePercentageIncrease2 = 0;
-                        decimal PercentageIncrease = (decimal)detail["Number"];
+                        decimal WageNumberAmount = 0;
+                        decimal NumberFactor = (decimal)detail["Number"];
                         param.Add("Number", detail["Number"].ToString());
-                        if (PercentageIncrease != 0)
+                        if (NumberFactor != 0)
                         {
-                            WagePercentageIncrease2 = PercentageIncrease * TotalAmount;
-                            WageTotalAmount += WagePercentageIncrease2;
+                            WageNumberAmount = NumberFactor * TotalAmount;
+                            WageTotalAmount += WageNumberAmount;
                         }
 
                         decimal AmountIncrease = (decimal)detail["DirectAmount"];
@@ -1275,7 +1267,7 @@ namespace SoldeVex.PriveBex.Business.Compensation
 
             #region -- Authorization --
             var auth = new AuthObject();
-            List<string> t = null;
+            List<string> authEmpIDs = null;
 
             param.Clear();
             param.Add("0MenuId", MenuID);
@@ -1286,8 +1278,8 @@ namespace SoldeVex.PriveBex.Business.Compensation
             {
                 var authpos = auth.ListEmpIDAuth(MenuID, user.LangId);
                 var authstr = authpos.FirstOrDefault()["EmployeeID"].ToString().Replace(" ", "");
-                t = authstr.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                result = result.Where(a => t.Contains(a)).ToList();
+                authEmpIDs = authstr.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                result = result.Where(a => authEmpIDs.Contains(a)).ToList();
             }
 
             #endregion
@@ -1499,10 +1491,10 @@ namespace SoldeVex.PriveBex.Business.Compensation
 
             string tmpLog = string.Empty;
 
-            IEnumerable<Dictionary<string, object>> dtOrgList = tmpdb.GetDataDictionaryByQuery(sql.ToString(), ref tmpLog);
-            if (dtOrgList.Count() > 0)
+            IEnumerable<Dictionary<string, object>> dtResultList = tmpdb.GetDataDictionaryByQuery(sql.ToString(), ref tmpLog);
+            if (dtResultList.Count() > 0)
             {
-                _list = dtOrgList.ToList();
+                _list = dtResultList.ToList();
             }
             return _list;
         }
@@ -1595,10 +1587,10 @@ namespace SoldeVex.PriveBex.Business.Compensation
 
             string tmpLog = string.Empty;
 
-            IEnumerable<Dictionary<string, object>> dtOrgList = tmpdb.GetDataDictionaryByQuery(sql.ToString(), ref tmpLog);
-            if (dtOrgList.Count() > 0)
+            IEnumerable<Dictionary<string, object>> dtResultList = tmpdb.GetDataDictionaryByQuery(sql.ToString(), ref tmpLog);
+            if (dtResultList.Count() > 0)
             {
-                _list = dtOrgList.ToList();
+                _list = dtResultList.ToList();
             }
             return _list;
         }
