@@ -28,7 +28,7 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
         string warningerror = "";
         string iscountingprofit = "Y";
         public IDatabase db;
-        private object o = new object();
+        private object processIdLock = new object();
 
         public SysCore()
         {
@@ -118,10 +118,8 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                     fieldName = sn["FieldName"].ToString();
                 }
 
-                foreach (var item in data)
+                foreach (var dataitem in data)
                 {
-                    var dataitem = item;
-
                     if (!string.IsNullOrEmpty(fieldName))
                     {
                         if (dataitem.ContainsKey(fieldName))
@@ -220,7 +218,7 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                         string querry = string.Format("EXEC CKJLPRODEXTID '{0}', '{1}' ", QuoteSql(doc), QuoteSql(docdate));
                         sbSQLitem.Append(querry);
                         dbProcess.ExecuteNonQuery(dbParamItem, out dbParamItemNull, true, sbSQLitem.ToString(), out conID);
-                        processres = (List<Dictionary<string, object>>)dbProcess.ExecuteToDictionary(dbParamItem, out dbParamItemNull, sbSQLitem.ToString(), out conID);
+                        processres = dbProcess.ExecuteToDictionary(dbParamItem, out dbParamItemNull, sbSQLitem.ToString(), out conID);
                         var exid = processres.FirstOrDefault()["ExtID"].ToString();
 
                         dataitem["ExternalID"] = exid;
@@ -242,7 +240,7 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                         string querry = string.Format("EXEC CKJLPRODINTID '{0}', '{1}' ", QuoteSql(doc), QuoteSql(docdate));
                         sbSQLitem.Append(querry);
                         dbProcess.ExecuteNonQuery(dbParamItem, out dbParamItemNull, true, sbSQLitem.ToString(), out conID);
-                        processres = (List<Dictionary<string, object>>)dbProcess.ExecuteToDictionary(dbParamItem, out dbParamItemNull, sbSQLitem.ToString(), out conID);
+                        processres = dbProcess.ExecuteToDictionary(dbParamItem, out dbParamItemNull, sbSQLitem.ToString(), out conID);
                         var intid = processres.FirstOrDefault()["IntID"].ToString();
 
                         dataitem["InternalID"] = intid;
@@ -286,7 +284,7 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                             string querry1 = string.Format("DECLARE @a VARCHAR(8) = RIGHT(('0000000' + '{0}'),8) SELECT @a AS a ", (Convert.ToDecimal(processId) + 1).ToString());
                             sbSQLitem1.Append(querry1);
                             dbProcess1.ExecuteNonQuery(dbParamItem1, out dbParamItemNull1, true, sbSQLitem1.ToString(), out conID1);
-                            processres1 = (List<Dictionary<string, object>>)dbProcess1.ExecuteToDictionary(dbParamItem1, out dbParamItemNull1, sbSQLitem1.ToString(), out conID1);
+                            processres1 = dbProcess1.ExecuteToDictionary(dbParamItem1, out dbParamItemNull1, sbSQLitem1.ToString(), out conID1);
                             proc = processres1.FirstOrDefault()["a"].ToString();
 
 
@@ -344,16 +342,16 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                                 string docStat = dataitem["DocStatus"].ToString();
                                 if (docStat == "9")
                                 {
-                                    string FZ = dataitem["FiscalYear"].ToString();
-                                    string invNo = GenerateInvoiceNo(FZ, doc, Token).ToString();
+                                    string fiscalYear = dataitem["FiscalYear"].ToString();
+                                    string invNo = GenerateInvoiceNo(fiscalYear, doc, Token);
                                     dataitem["InvoiceNumber"] = invNo;
                                 }
 
                                 string fakFlag = dataitem["FakturFlag"].ToString();
                                 if (fakFlag == "1")
                                 {
-                                    string FZ = dataitem["FiscalYear"].ToString();
-                                    string fakturNo = GenerateFakturNo(FZ, doc, Token).ToString();
+                                    string fiscalYear = dataitem["FiscalYear"].ToString();
+                                    string fakturNo = GenerateFakturNo(fiscalYear, doc, Token);
                                     // GenerateFakturNo returns "N" when the numbering is
                                     // exhausted. That aborts the save, and SaveDocument rolls it
                                     // back.
@@ -382,10 +380,8 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
             }
             else if (action == ActionSave.Update)
             {
-                foreach (var item in data)
+                foreach (var dataitem in data)
                 {
-                    var dataitem = item;
-
                     if (dataitem.ContainsKey("ChangeBy"))
                     {
                         dataitem["ChangeBy"] = user.UserName;
@@ -447,8 +443,8 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                                     string docStat = dataitem["DocStatus"].ToString();
                                     if (docStat == "9")
                                     {
-                                        string FZ = dataitem["FiscalYear"].ToString();
-                                        string invNo = GenerateInvoiceNo(FZ, doc, Token).ToString();
+                                        string fiscalYear = dataitem["FiscalYear"].ToString();
+                                        string invNo = GenerateInvoiceNo(fiscalYear, doc, Token);
                                         dataitem["InvoiceNumber"] = invNo;
                                     }
                                 }
@@ -462,8 +458,8 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                                 }
                                 else
                                 {
-                                    string FZ = dataitem["FiscalYear"].ToString();
-                                    string fakturNo = GenerateFakturNo(FZ, doc, Token).ToString();
+                                    string fiscalYear = dataitem["FiscalYear"].ToString();
+                                    string fakturNo = GenerateFakturNo(fiscalYear, doc, Token);
                                     if (fakturNo != "N")
                                     {
                                         dataitem["FakturNumber"] = fakturNo;
@@ -506,10 +502,10 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
             Dictionary<string, object> dataitem = new Dictionary<string, object>();
             // detail is flattened into key/value pairs, where each key is a table name and each
             // value is one row dictionary for that table.
-            List<VDataCollection> docno = detail.SelectMany(items => items, (items, item) => new VDataCollection { Key = item.Key, Value = item.Value }).ToList();
+            List<VDataCollection> detailRows = detail.SelectMany(items => items, (items, item) => new VDataCollection { Key = item.Key, Value = item.Value }).ToList();
 
             List<Dictionary<string, object>> tmpDoc;
-            if (docno.Count > 0)
+            if (detailRows.Count > 0)
             {
                 foreach (var items in translist)
                 {
@@ -521,7 +517,7 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                     SolreraDataTable tableItem = new SolreraDataTable(db, tblItem);
 
                     tableItem.FieldStructure = db.GetTableStructure(tblItem).ToList();
-                    foreach (var vitem in docno.Where(f => f.Key.ToString() == tblItem.ToString()))
+                    foreach (var vitem in detailRows.Where(f => f.Key == tblItem))
                     {
                         dataitem = (Dictionary<string, object>)vitem.Value;
                         data.Add(dataitem);
@@ -562,10 +558,8 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
 
                     if (dataInsert.Count() > 0)
                     {
-                        foreach (var item in dataInsert)
+                        foreach (var dataitemDetail in dataInsert)
                         {
-                            var dataitemDetail = item;
-
                             if (dataitemDetail.ContainsKey("CreateBy"))
                             {
                                 dataitemDetail["CreateBy"] = user.UserName;
@@ -589,9 +583,9 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
 
                         // The pending row lists are cleared before each save, so one save never
                         // resends rows queued by a previous one on the same table object.
-                        if (tableItem.DeleteDataRows != null) { ((List<Dictionary<string, object>>)tableItem.DeleteDataRows).Clear(); }
-                        if (tableItem.UpdateDataRows != null) { ((List<Dictionary<string, object>>)tableItem.UpdateDataRows).Clear(); }
-                        if (tableItem.NewDataRows != null) { ((List<Dictionary<string, object>>)tableItem.NewDataRows).Clear(); }
+                        if (tableItem.DeleteDataRows != null) { tableItem.DeleteDataRows.Clear(); }
+                        if (tableItem.UpdateDataRows != null) { tableItem.UpdateDataRows.Clear(); }
+                        if (tableItem.NewDataRows != null) { tableItem.NewDataRows.Clear(); }
                         tableItem.NewDataRows = dataInsert.ToList();
                         tableItem.SaveNonCommit(Token);
 
@@ -599,10 +593,8 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
 
                     if (dataUpdate.Count() > 0)
                     {
-                        foreach (var item in dataUpdate)
+                        foreach (var dataitemDetail in dataUpdate)
                         {
-                            var dataitemDetail = item;
-
                             if (dataitemDetail.ContainsKey("ChangeBy"))
                             {
                                 dataitemDetail["ChangeBy"] = user.UserName;
@@ -614,18 +606,18 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                             }
                         }
 
-                        if (tableItem.DeleteDataRows != null) { ((List<Dictionary<string, object>>)tableItem.DeleteDataRows).Clear(); }
-                        if (tableItem.UpdateDataRows != null) { ((List<Dictionary<string, object>>)tableItem.UpdateDataRows).Clear(); }
-                        if (tableItem.NewDataRows != null) { ((List<Dictionary<string, object>>)tableItem.NewDataRows).Clear(); }
+                        if (tableItem.DeleteDataRows != null) { tableItem.DeleteDataRows.Clear(); }
+                        if (tableItem.UpdateDataRows != null) { tableItem.UpdateDataRows.Clear(); }
+                        if (tableItem.NewDataRows != null) { tableItem.NewDataRows.Clear(); }
                         tableItem.UpdateDataRows = dataUpdate.ToList();
                         tableItem.SaveNonCommit(Token);
                     }
 
                     if (dataDelete.Count() > 0)
                     {
-                        if (tableItem.DeleteDataRows != null) { ((List<Dictionary<string, object>>)tableItem.DeleteDataRows).Clear(); }
-                        if (tableItem.UpdateDataRows != null) { ((List<Dictionary<string, object>>)tableItem.UpdateDataRows).Clear(); }
-                        if (tableItem.NewDataRows != null) { ((List<Dictionary<string, object>>)tableItem.NewDataRows).Clear(); }
+                        if (tableItem.DeleteDataRows != null) { tableItem.DeleteDataRows.Clear(); }
+                        if (tableItem.UpdateDataRows != null) { tableItem.UpdateDataRows.Clear(); }
+                        if (tableItem.NewDataRows != null) { tableItem.NewDataRows.Clear(); }
                         tableItem.DeleteDataRows = dataDelete.ToList();
                         tableItem.SaveNonCommit(Token);
                     }
@@ -681,10 +673,8 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                     s.Add(new WhereClause { FieldName = "RegionExec", Operator = WhereClauseOperator.Equal, TargetValue = "PRE_CYRORIO_VALID" });
 
                     var methods = db.GetData("PCMEPSYSACTMETH", s);
-                    foreach (var item in methods)
+                    foreach (var dataitem in methods)
                     {
-                        var dataitem = item;
-
                         string dllName = dataitem["DllName"].ToString();
                         string ns = dataitem["Namespace"].ToString();
                         string cn = dataitem["ClassName"].ToString();
@@ -733,8 +723,8 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                     // is "9".
                     if (transType == "FIN")
                     {
-                        var dtHEADER = header.ElementAt(0);
-                        if (dtHEADER["DocStatus"].ToString() == "9")
+                        var headerRow = header.ElementAt(0);
+                        if (headerRow["DocStatus"].ToString() == "9")
                         {
                             PostJournalDoc(docNo, Token);
                         }
@@ -748,10 +738,8 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                     s.Add(new WhereClause { FieldName = "RegionExec", Operator = WhereClauseOperator.Equal, TargetValue = "POST_CYRORIO_VALID" });
 
                     var methods1 = db.GetData("PCMEPSYSACTMETH", s);
-                    foreach (var item in methods1)
+                    foreach (var dataitem in methods1)
                     {
-                        var dataitem = item;
-
                         string dllName = dataitem["DllName"].ToString();
                         string ns = dataitem["Namespace"].ToString();
                         string cn = dataitem["ClassName"].ToString();
@@ -780,18 +768,18 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                     // for SPK documents.
                     if (transType == "PRD")
                     {
-                        Production GI = new Production();
-                        var dtHEADERaa = header.FirstOrDefault();
-                        var ddRResult = string.Empty;
+                        Production production = new Production();
+                        var headerRow = header.FirstOrDefault();
+                        var productionResult = string.Empty;
 
 
 
-                        if (dtHEADERaa["DocStatus"].ToString() == "9")
+                        if (headerRow["DocStatus"].ToString() == "9")
                         {
-                            ddRResult = GI.UpdateProduction(header, detail, Token);
+                            productionResult = production.UpdateProduction(header, detail, Token);
                             if (docType != "SPK")
                             {
-                                if (ddRResult.FirstOrDefault().ToString() != "Y")
+                                if (productionResult.FirstOrDefault().ToString() != "Y")
                                 {
                                     warningerror = "Please check stock info";
                                     throw new Exception(warningerror);
@@ -1045,12 +1033,10 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                 s.Add(new WhereClause { FieldName = "DocTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = docTypeRef });
                 s.Add(new WhereClause { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tableNameDoc });
                 var docrefitem = db.GetData("PCMBSDOCREFITEM", s);
-                foreach (var item in docrefitem)
+                foreach (var refItem in docrefitem)
                 {
-                    var dataitem = item;
-
-                    var itemField = dataitem["ItemField"].ToString();
-                    var itemFieldRef = dataitem["ItemFieldRef"].ToString();
+                    var itemField = refItem["ItemField"].ToString();
+                    var itemFieldRef = refItem["ItemFieldRef"].ToString();
                     if (itemField == "MaterialID")
                     {
                         result.Header[itemField] = docItems.FirstOrDefault()[itemField].ToString();
@@ -1076,12 +1062,10 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                 s.Add(new WhereClause { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tableNameDoc });
                 s.Add(new WhereClause { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = tableNameDocRef });
                 var docrefitem = db.GetData("PCMBSDOCREFITEM", s);
-                foreach (var item in docrefitem)
+                foreach (var refItem in docrefitem)
                 {
-                    var dataitem = item;
-
-                    var itemField = dataitem["ItemField"].ToString();
-                    var itemFieldRef = dataitem["ItemFieldRef"].ToString();
+                    var itemField = refItem["ItemField"].ToString();
+                    var itemFieldRef = refItem["ItemFieldRef"].ToString();
                     if (docHeader.ContainsKey(itemFieldRef))
                     {
                         result.Header[itemField] = docHeader[itemFieldRef].ToString();
@@ -1106,15 +1090,13 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                 s.Add(new WhereClause { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tableNameItemDoc });
                 s.Add(new WhereClause { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = tableNameItemDocRef });
                 var docrefitem = db.GetData("PCMBSDOCREFITEM", s);
-                foreach (var docitem in docItems)
+                foreach (var dataitem in docItems)
                 {
-                    var dataitem = docitem;
                     Dictionary<string, object> item = new Dictionary<string, object>();
-                    foreach (var items in docrefitem)
+                    foreach (var refItem in docrefitem)
                     {
-                        var dataitems = items;
-                        var itemField = dataitems["ItemField"].ToString();
-                        var itemFieldRef = dataitems["ItemFieldRef"].ToString();
+                        var itemField = refItem["ItemField"].ToString();
+                        var itemFieldRef = refItem["ItemFieldRef"].ToString();
                         if (dataitem.ContainsKey(itemFieldRef))
                         {
                             item.Add(itemField, dataitem[itemFieldRef].ToString());
@@ -1188,8 +1170,8 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                     {
                         // Only reference lines with Status "1" add to the invoiced total. The
                         // balance is the reference total minus that sum, updated on each line.
-                        var amtinvoicereftemp = dataitem["Status"].ToString();
-                        if (amtinvoicereftemp == "1")
+                        var refStatus = dataitem["Status"].ToString();
+                        if (refStatus == "1")
                         {
                             totInvoiceRef = totInvoiceRef + (!string.IsNullOrWhiteSpace(dataitem["Amount"].ToString()) ? Convert.ToDecimal(dataitem["Amount"].ToString()) : 0);
                         }
@@ -1271,9 +1253,9 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                         // not changed here.
                         if (taxType == "1")
                         {
-                            decimal ddPPN = decimal.Parse("1.1", CultureInfo.CreateSpecificCulture("en-US"));
+                            decimal ppnFactor = decimal.Parse("1.1", CultureInfo.CreateSpecificCulture("en-US"));
 
-                            decimal netamount = amountaccount / ddPPN;
+                            decimal netamount = amountaccount / ppnFactor;
                             // Math.Round without a mode rounds halves to even, so 0.5 rounds to 0
                             // and 1.5 rounds to 2.
                             netamount = Math.Round(netamount, 0);
@@ -1293,9 +1275,9 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                         }
                         else if(taxType == "2")
                         {
-                            decimal ddPPN = decimal.Parse("0.1", CultureInfo.CreateSpecificCulture("en-US"));
+                            decimal ppnRate = decimal.Parse("0.1", CultureInfo.CreateSpecificCulture("en-US"));
 
-                            taxamount = amountaccount * ddPPN;
+                            taxamount = amountaccount * ppnRate;
                             taxamount = Math.Round(taxamount, 0);
 
                             temp["GLAccountID"] = getTax["AccountID"].ToString();
@@ -1336,30 +1318,28 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                 s.Add(new WhereClause { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tableNameItemDoc });
                 s.Add(new WhereClause { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = tableNameItemDocRef });
                 var docrefitem = db.GetData("PCMBSDOCREFITEM", s);
-                foreach (var iteminbound in docItems)
+                foreach (var dataitem in docItems)
                 {
-                    var dowitem = iteminbound;
-                    bool isflowtype = dowitem.Any(item => item.Key == "FlowType");
+                    bool isflowtype = dataitem.Any(item => item.Key == "FlowType");
                     if (isflowtype)
                     {
-                        if (dowitem["FlowType"].ToString() == "RCPT")
+                        if (dataitem["FlowType"].ToString() == "RCPT")
                         {
                             flowtype = "ISSU";
                         }
                     }
                     Dictionary<string, object> item = new Dictionary<string, object>();
-                    foreach (var items in docrefitem)
+                    foreach (var refItem in docrefitem)
                     {
-                        var dataitems = items;
-                        var itemField = dataitems["ItemField"].ToString();
-                        var itemFieldRef = dataitems["ItemFieldRef"].ToString();
+                        var itemField = refItem["ItemField"].ToString();
+                        var itemFieldRef = refItem["ItemFieldRef"].ToString();
                         if (itemField == "FlowType")
                         {
-                            item.Add(itemField, flowtype.ToString());
+                            item.Add(itemField, flowtype);
                         }
-                        else if (dowitem.ContainsKey(itemFieldRef))
+                        else if (dataitem.ContainsKey(itemFieldRef))
                         {
-                            item.Add(itemField, dowitem[itemFieldRef].ToString());
+                            item.Add(itemField, dataitem[itemFieldRef].ToString());
                         }
                     }
                     item["DocNo"] = "";
@@ -1378,15 +1358,13 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                 s.Add(new WhereClause { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tableNameItemDoc });
                 s.Add(new WhereClause { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = tableNameItemDocRef });
                 var docrefitem = db.GetData("PCMBSDOCREFITEM", s);
-                foreach (var docitem in docItems)
+                foreach (var dataitem in docItems)
                 {
-                    var dataitem = docitem;
                     Dictionary<string, object> item = new Dictionary<string, object>();
-                    foreach (var items in docrefitem)
+                    foreach (var refItem in docrefitem)
                     {
-                        var dataitems = items;
-                        var itemField = dataitems["ItemField"].ToString();
-                        var itemFieldRef = dataitems["ItemFieldRef"].ToString();
+                        var itemField = refItem["ItemField"].ToString();
+                        var itemFieldRef = refItem["ItemFieldRef"].ToString();
 						// QualityInspectionResult is never copied. It is set to "0004" only for
 						// RCSP built from a PO.
 						if (itemField == "QualityInspectionResult")
@@ -1472,7 +1450,7 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                 tableNameDocRef = transheadref["TableName"].ToString();
             }
 
-            string tableItemX = string.Empty;
+            string defaultTableItem = string.Empty;
             s.Clear();
             s.Add(new WhereClause { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = transType });
             s.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = docType });
@@ -1480,16 +1458,12 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
             var translist = db.GetData("PCMBSTRANSLIST", s).FirstOrDefault();
             if (translist != null)
             {
-                tableItemX = translist["TableName"].ToString();
+                defaultTableItem = translist["TableName"].ToString();
             }
 
-            if (tableItem != "")
+            if (tableItem == "")
             {
-                tableItem = tableItem;
-            }
-            else
-            {
-                tableItem = tableItemX;
+                tableItem = defaultTableItem;
             }
 
             s.Clear();
@@ -1588,12 +1562,10 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                 s.Add(new WhereClause { FieldName = "DocTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = docTypeRef });
                 s.Add(new WhereClause { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tableNameDoc });
                 var docrefitem = db.GetData("PCMBSDOCREFITEM", s);
-                foreach (var item in docrefitem)
+                foreach (var refItem in docrefitem)
                 {
-                    var dataitem = item;
-
-                    var itemField = dataitem["ItemField"].ToString();
-                    var itemFieldRef = dataitem["ItemFieldRef"].ToString();
+                    var itemField = refItem["ItemField"].ToString();
+                    var itemFieldRef = refItem["ItemFieldRef"].ToString();
                     if (itemField == "MaterialID")
                     {
                         result.Header[itemField] = docItems.FirstOrDefault()[itemField].ToString();
@@ -1619,12 +1591,10 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                 s.Add(new WhereClause { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tableNameDoc });
                 s.Add(new WhereClause { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = tableNameDocRef });
                 var docrefitem = db.GetData("PCMBSDOCREFITEM", s);
-                foreach (var item in docrefitem)
+                foreach (var refItem in docrefitem)
                 {
-                    var dataitem = item;
-
-                    var itemField = dataitem["ItemField"].ToString();
-                    var itemFieldRef = dataitem["ItemFieldRef"].ToString();
+                    var itemField = refItem["ItemField"].ToString();
+                    var itemFieldRef = refItem["ItemFieldRef"].ToString();
                     if (docHeader.ContainsKey(itemFieldRef))
                     {
                         result.Header[itemField] = docHeader[itemFieldRef].ToString();
@@ -1649,15 +1619,13 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                 s.Add(new WhereClause { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tableNameItemDoc });
                 s.Add(new WhereClause { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = tableNameItemDocRef });
                 var docrefitem = db.GetData("PCMBSDOCREFITEM", s);
-                foreach (var docitem in docItems)
+                foreach (var dataitem in docItems)
                 {
-                    var dataitem = docitem;
                     Dictionary<string, object> item = new Dictionary<string, object>();
-                    foreach (var items in docrefitem)
+                    foreach (var refItem in docrefitem)
                     {
-                        var dataitems = items;
-                        var itemField = dataitems["ItemField"].ToString();
-                        var itemFieldRef = dataitems["ItemFieldRef"].ToString();
+                        var itemField = refItem["ItemField"].ToString();
+                        var itemFieldRef = refItem["ItemFieldRef"].ToString();
                         if (dataitem.ContainsKey(itemFieldRef))
                         {
                             item.Add(itemField, dataitem[itemFieldRef].ToString());
@@ -1721,8 +1689,8 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                     }
                     else if (transType == "FIN" && (transTypeRef == "SLS" || transTypeRef == "PUR"))
                     {
-                        var amtinvoicereftemp = dataitem["Status"].ToString();
-                        if (amtinvoicereftemp == "1")
+                        var refStatus = dataitem["Status"].ToString();
+                        if (refStatus == "1")
                         {
                             totInvoiceRef = totInvoiceRef + (!string.IsNullOrWhiteSpace(dataitem["Amount"].ToString()) ? Convert.ToDecimal(dataitem["Amount"].ToString()) : 0);
                         }
@@ -1795,9 +1763,9 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
 
                         if (taxType == "1")
                         {
-                            decimal ddPPN = decimal.Parse("1.1", CultureInfo.CreateSpecificCulture("en-US"));
+                            decimal ppnFactor = decimal.Parse("1.1", CultureInfo.CreateSpecificCulture("en-US"));
 
-                            decimal netamount = amountaccount / ddPPN;
+                            decimal netamount = amountaccount / ppnFactor;
                             netamount = Math.Round(netamount, 0);
 
                             taxamount = amountaccount - netamount;
@@ -1815,9 +1783,9 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                         }
                         else if (taxType == "2")
                         {
-                            decimal ddPPN = decimal.Parse("0.1", CultureInfo.CreateSpecificCulture("en-US"));
+                            decimal ppnRate = decimal.Parse("0.1", CultureInfo.CreateSpecificCulture("en-US"));
 
-                            taxamount = amountaccount * ddPPN;
+                            taxamount = amountaccount * ppnRate;
                             taxamount = Math.Round(taxamount, 0);
 
                             temp["GLAccountID"] = getTax["AccountID"].ToString();
@@ -1856,30 +1824,28 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                 s.Add(new WhereClause { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tableNameItemDoc });
                 s.Add(new WhereClause { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = tableNameItemDocRef });
                 var docrefitem = db.GetData("PCMBSDOCREFITEM", s);
-                foreach (var iteminbound in docItems)
+                foreach (var dataitem in docItems)
                 {
-                    var dowitem = iteminbound;
-                    bool isflowtype = dowitem.Any(item => item.Key == "FlowType");
+                    bool isflowtype = dataitem.Any(item => item.Key == "FlowType");
                     if (isflowtype)
                     {
-                        if (dowitem["FlowType"].ToString() == "RCPT")
+                        if (dataitem["FlowType"].ToString() == "RCPT")
                         {
                             flowtype = "ISSU";
                         }
                     }
                     Dictionary<string, object> item = new Dictionary<string, object>();
-                    foreach (var items in docrefitem)
+                    foreach (var refItem in docrefitem)
                     {
-                        var dataitems = items;
-                        var itemField = dataitems["ItemField"].ToString();
-                        var itemFieldRef = dataitems["ItemFieldRef"].ToString();
+                        var itemField = refItem["ItemField"].ToString();
+                        var itemFieldRef = refItem["ItemFieldRef"].ToString();
                         if (itemField == "FlowType")
                         {
-                            item.Add(itemField, flowtype.ToString());
+                            item.Add(itemField, flowtype);
                         }
-                        else if (dowitem.ContainsKey(itemFieldRef))
+                        else if (dataitem.ContainsKey(itemFieldRef))
                         {
-                            item.Add(itemField, dowitem[itemFieldRef].ToString());
+                            item.Add(itemField, dataitem[itemFieldRef].ToString());
                         }
                     }
                     item["DocNo"] = "";
@@ -1898,15 +1864,13 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                 s.Add(new WhereClause { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tableNameItemDoc });
                 s.Add(new WhereClause { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = tableNameItemDocRef });
                 var docrefitem = db.GetData("PCMBSDOCREFITEM", s);
-                foreach (var docitem in docItems)
+                foreach (var dataitem in docItems)
                 {
-                    var dataitem = docitem;
                     Dictionary<string, object> item = new Dictionary<string, object>();
-                    foreach (var items in docrefitem)
+                    foreach (var refItem in docrefitem)
                     {
-                        var dataitems = items;
-                        var itemField = dataitems["ItemField"].ToString();
-                        var itemFieldRef = dataitems["ItemFieldRef"].ToString();
+                        var itemField = refItem["ItemField"].ToString();
+                        var itemFieldRef = refItem["ItemFieldRef"].ToString();
 						if (itemField == "QualityInspectionResult")
 						{
 							if (docType == "RCSP" && docTypeRef == "PO")
@@ -1946,7 +1910,7 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
         }
 
 
-        public void RunAutoPost(string company, string Token, ref SolreraMessage e)
+        public void RunAutoPost(string company, string Token, ref SolreraMessage errorMessage)
         {
         }
 
@@ -1957,7 +1921,7 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
         /// </summary>
         public int GetMaxProcessID()
         {
-            lock (o)
+            lock (processIdLock)
             {
                 int lastItem = 0;
 
@@ -2033,7 +1997,6 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
             string conID = string.Empty;
             string errMSG = string.Empty;
 
-            StringBuilder sbSQLitem = new StringBuilder();
             IDatabase db = DatabaseFactory.Create();
 
             IEnumerable<Dictionary<string, object>> res = new List<Dictionary<string, object>>();
@@ -2056,7 +2019,7 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                     string querry6 = string.Format("UPDATE PTRALLOCATION SET PRODID = '{0}', ChangeBy = '{1}', ChangeDate = '{2}' WHERE DocNo = '{3}' AND MaterialID = '{4}' AND StockAllocation = '{5}' AND IsProductionPurchase = '{6}'", QuoteSql(DocNo), QuoteSql(user.UserName), DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now), QuoteSql(RefDocID), QuoteSql(MaterialID), QuantitySalesPurchase, "0001");
                     sbSQLitem6.Append(querry6);
                     dbProcess6.ExecuteNonQuery(dbParamItem6, out dbParamItemNull6, true, sbSQLitem6.ToString(), out conID);
-                    res = (List<Dictionary<string, object>>)dbProcess6.ExecuteToDictionary(dbParamItem6, out dbParamItemNull6, sbSQLitem6.ToString(), out conID);
+                    res = dbProcess6.ExecuteToDictionary(dbParamItem6, out dbParamItemNull6, sbSQLitem6.ToString(), out conID);
                     Result.AddRange(res);
 
                     #endregion
@@ -2080,11 +2043,9 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
             string conID = string.Empty;
             string errMSG = string.Empty;
 
-            StringBuilder sbSQLitem = new StringBuilder();
             IDatabase db = DatabaseFactory.Create();
 
             IEnumerable<Dictionary<string, object>> res = new List<Dictionary<string, object>>();
-            List<Dictionary<string, object>> Result = new List<Dictionary<string, object>>();
 
             try
             {
@@ -2096,8 +2057,7 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                 DbAccess dbProcess1 = new DbAccess(cfg1.DatabaseType, cfg1.Server, cfg1.Database, cfg1.User, cfg1.Password);
 
                 #region before insert into Proc Run Detail
-                List<WhereClause> wheres = new List<WhereClause>();
-                string tableName = string.Empty;
+                string processStatus = string.Empty;
 
                 SolreraDataTable tbldataPRD = new SolreraDataTable(db, "PCMBSPROCRUNDETAIL");
                 List<TableStructure> fieldStructurePRD = tbldataPRD.FieldStructure = db.GetTableStructure("PCMBSPROCRUNDETAIL").ToList();
@@ -2115,12 +2075,12 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                         { "CreateDate", DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now)},
                         { "ChangeBy", user.UserName},
                         { "ChangeDate", DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now)},
-                        { "ProcessStatus", tableName}
+                        { "ProcessStatus", processStatus}
 
                 };
                 logging.Add(data);
 
-                if (tbldataPRD.DeleteDataRows != null) { ((List<Dictionary<string, object>>)tbldataPRD.DeleteDataRows).Clear(); }
+                if (tbldataPRD.DeleteDataRows != null) { tbldataPRD.DeleteDataRows.Clear(); }
                 tbldataPRD.NewDataRows = logging.ToList();
                 tbldataPRD.SaveNonCommit(Token);
                 #endregion
@@ -2132,7 +2092,7 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                 string querryPCMBSENTERPRISENUM = string.Format("UPDATE PCMBSENTERPRISENUMBERDOC SET CurrentID = '{0}' WHERE TableName = 'PCMBSPROCRUNDETAIL' AND FieldName = 'ProcessID' AND CONVERT(DECIMAL(18,0),CurrentID) < CONVERT(DECIMAL(18,0),'{1}') ", QuoteSql(ProcessIDNew), QuoteSql(ProcessIDNew));
                 sbSQLitem1.Append(querryPCMBSENTERPRISENUM);
                 dbProcess1.ExecuteNonQuery(dbParamItem1, out dbParamItemNull1, true, sbSQLitem1.ToString(), out conID);
-                res = (List<Dictionary<string, object>>)dbProcess1.ExecuteToDictionary(dbParamItem1, out dbParamItemNull1, sbSQLitem1.ToString(), out conID);
+                res = dbProcess1.ExecuteToDictionary(dbParamItem1, out dbParamItemNull1, sbSQLitem1.ToString(), out conID);
                 #endregion
                 #endregion
 
@@ -2158,7 +2118,6 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
 
             string result = string.Empty;
 
-            StringBuilder sbSQLitem = new StringBuilder();
             IDatabase db = DatabaseFactory.Create();
 
             IEnumerable<Dictionary<string, object>> res = new List<Dictionary<string, object>>();
@@ -2174,7 +2133,7 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                 DbAccess dbProcess1 = new DbAccess(cfg1.DatabaseType, cfg1.Server, cfg1.Database, cfg1.User, cfg1.Password);
                 sbSQLitem1.Append(querry1);
                 dbProcess1.ExecuteNonQuery(dbParamItem1, out dbParamItemNull1, true, sbSQLitem1.ToString(), out conID);
-                res = (List<Dictionary<string, object>>)dbProcess1.ExecuteToDictionary(dbParamItem1, out dbParamItemNull1, sbSQLitem1.ToString(), out conID);
+                res = dbProcess1.ExecuteToDictionary(dbParamItem1, out dbParamItemNull1, sbSQLitem1.ToString(), out conID);
                 Result.AddRange(res);
                 errMSG = conID;
                 if (Result.Count() > 0)
@@ -2207,7 +2166,6 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
 
             string result = string.Empty;
 
-            StringBuilder sbSQLitem = new StringBuilder();
             IDatabase db = DatabaseFactory.Create();
 
             IEnumerable<Dictionary<string, object>> res = new List<Dictionary<string, object>>();
@@ -2223,7 +2181,7 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                 DbAccess dbProcess1 = new DbAccess(cfg1.DatabaseType, cfg1.Server, cfg1.Database, cfg1.User, cfg1.Password);
                 sbSQLitem1.Append(querry1);
                 dbProcess1.ExecuteNonQuery(dbParamItem1, out dbParamItemNull1, true, sbSQLitem1.ToString(), out conID);
-                res = (List<Dictionary<string, object>>)dbProcess1.ExecuteToDictionary(dbParamItem1, out dbParamItemNull1, sbSQLitem1.ToString(), out conID);
+                res = dbProcess1.ExecuteToDictionary(dbParamItem1, out dbParamItemNull1, sbSQLitem1.ToString(), out conID);
                 Result.AddRange(res);
                 errMSG = conID;
                 if (Result.Count() > 0)
@@ -2249,7 +2207,7 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
 
         /// <summary>
         /// Sets the Status of one mass-posting log header and saves it immediately, outside any
-        /// document transaction. An unknown Id makes dm null, which is reported as an error.
+        /// document transaction. An unknown Id makes headerRow null, which is reported as an error.
         /// </summary>
         public void UpdateHeader(int Id, string Status, ref SolreraMessage Message)
         {
@@ -2267,15 +2225,15 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                 whs.Add(new WhereClause { FieldName = "ID", Operator = WhereClauseOperator.Equal, TargetValue = Id });
 
                 var dtHEADER = db.GetData(tObjHead, whs);
-                var dm = dtHEADER.FirstOrDefault();
-                dm["Status"] = Status;
-                tabheader.Add(dm);
+                var headerRow = dtHEADER.FirstOrDefault();
+                headerRow["Status"] = Status;
+                tabheader.Add(headerRow);
 
                 List<TableStructure> fieldStructure = tbldataHeader.FieldStructure = db.GetTableStructure(tObjHead).ToList();
 
-                if (tbldataHeader.DeleteDataRows != null) { ((List<Dictionary<string, object>>)tbldataHeader.DeleteDataRows).Clear(); }
-                if (tbldataHeader.UpdateDataRows != null) { ((List<Dictionary<string, object>>)tbldataHeader.UpdateDataRows).Clear(); }
-                if (tbldataHeader.NewDataRows != null) { ((List<Dictionary<string, object>>)tbldataHeader.NewDataRows).Clear(); }
+                if (tbldataHeader.DeleteDataRows != null) { tbldataHeader.DeleteDataRows.Clear(); }
+                if (tbldataHeader.UpdateDataRows != null) { tbldataHeader.UpdateDataRows.Clear(); }
+                if (tbldataHeader.NewDataRows != null) { tbldataHeader.NewDataRows.Clear(); }
                 tbldataHeader.UpdateDataRows = tabheader;
                 tbldataHeader.Save();
                 #endregion
@@ -2300,7 +2258,7 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
 
                 List<WhereClause> whs = new List<WhereClause>();
 
-                Dictionary<string, object> orderheader = new Dictionary<string, object>();
+                Dictionary<string, object> headerRow = new Dictionary<string, object>();
                 List<Dictionary<string, object>> tabheader = new List<Dictionary<string, object>>();
                 UserData user = UserData.GetByToken(Token);
 
@@ -2309,27 +2267,27 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
                 int newid = 1;
                 var date = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
 
-                var tabelID = db.GetData(tObjHead, whs);
+                var existingRows = db.GetData(tObjHead, whs);
 
-                if (tabelID.Count() > 0) newid = tabelID.Count() + 1;
+                if (existingRows.Count() > 0) newid = existingRows.Count() + 1;
 
                 Id = newid;
 
-                orderheader.Add("ID", newid);
-                orderheader.Add("TableName", tabelName);
-                orderheader.Add("RunDate", date);
-                orderheader.Add("Status", status);
-                orderheader.Add("UserName", user.UserName);
+                headerRow.Add("ID", newid);
+                headerRow.Add("TableName", tabelName);
+                headerRow.Add("RunDate", date);
+                headerRow.Add("Status", status);
+                headerRow.Add("UserName", user.UserName);
 
-                tabheader.Add(orderheader);
+                tabheader.Add(headerRow);
 
                 SolreraDataTable tbldataHeader = new SolreraDataTable(db, tObjHead);
 
                 List<TableStructure> fieldStructure = tbldataHeader.FieldStructure = db.GetTableStructure(tObjHead).ToList();
 
-                if (tbldataHeader.DeleteDataRows != null) { ((List<Dictionary<string, object>>)tbldataHeader.DeleteDataRows).Clear(); }
-                if (tbldataHeader.UpdateDataRows != null) { ((List<Dictionary<string, object>>)tbldataHeader.UpdateDataRows).Clear(); }
-                if (tbldataHeader.NewDataRows != null) { ((List<Dictionary<string, object>>)tbldataHeader.NewDataRows).Clear(); }
+                if (tbldataHeader.DeleteDataRows != null) { tbldataHeader.DeleteDataRows.Clear(); }
+                if (tbldataHeader.UpdateDataRows != null) { tbldataHeader.UpdateDataRows.Clear(); }
+                if (tbldataHeader.NewDataRows != null) { tbldataHeader.NewDataRows.Clear(); }
                 tbldataHeader.NewDataRows = tabheader;
                 tbldataHeader.Save();
                 #endregion
@@ -2350,31 +2308,29 @@ namespace SoldeVex.PriveBex.Business.Cyrorio
             {
                 Message.type = MessageType.Success;
 
-                List<WhereClause> whs = new List<WhereClause>();
-
-                Dictionary<string, object> orderheader = new Dictionary<string, object>();
-                List<Dictionary<string, object>> tabheader = new List<Dictionary<string, object>>();
+                Dictionary<string, object> detailRow = new Dictionary<string, object>();
+                List<Dictionary<string, object>> detailRows = new List<Dictionary<string, object>>();
 
                 #region update HEADER
-                var tObjHead = "CFILOMASSPOSTLOGDETAIL";
+                var tObjDetail = "CFILOMASSPOSTLOGDETAIL";
 
-                orderheader.Add("ID", Id);
-                orderheader.Add("DocNo", DocNo);
-                orderheader.Add("DocType", DocType);
-                orderheader.Add("Status", Status);
-                orderheader.Add("Notes", Notes);
+                detailRow.Add("ID", Id);
+                detailRow.Add("DocNo", DocNo);
+                detailRow.Add("DocType", DocType);
+                detailRow.Add("Status", Status);
+                detailRow.Add("Notes", Notes);
 
-                tabheader.Add(orderheader);
+                detailRows.Add(detailRow);
 
-                SolreraDataTable tbldataHeader = new SolreraDataTable(db, tObjHead);
+                SolreraDataTable tbldataDetail = new SolreraDataTable(db, tObjDetail);
 
-                List<TableStructure> fieldStructure = tbldataHeader.FieldStructure = db.GetTableStructure(tObjHead).ToList();
+                List<TableStructure> fieldStructure = tbldataDetail.FieldStructure = db.GetTableStructure(tObjDetail).ToList();
 
-                if (tbldataHeader.DeleteDataRows != null) { ((List<Dictionary<string, object>>)tbldataHeader.DeleteDataRows).Clear(); }
-                if (tbldataHeader.UpdateDataRows != null) { ((List<Dictionary<string, object>>)tbldataHeader.UpdateDataRows).Clear(); }
-                if (tbldataHeader.NewDataRows != null) { ((List<Dictionary<string, object>>)tbldataHeader.NewDataRows).Clear(); }
-                tbldataHeader.NewDataRows = tabheader;
-                tbldataHeader.Save();
+                if (tbldataDetail.DeleteDataRows != null) { tbldataDetail.DeleteDataRows.Clear(); }
+                if (tbldataDetail.UpdateDataRows != null) { tbldataDetail.UpdateDataRows.Clear(); }
+                if (tbldataDetail.NewDataRows != null) { tbldataDetail.NewDataRows.Clear(); }
+                tbldataDetail.NewDataRows = detailRows;
+                tbldataDetail.Save();
                 #endregion
             }
             catch (Exception ex)

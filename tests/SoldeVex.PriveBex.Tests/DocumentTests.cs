@@ -133,7 +133,7 @@ namespace SoldeVex.PriveBex.Tests
             Assert.Equal("1:SO:M1:0.000", Scalar("SELECT CONCAT(h.DocStatus, ':', h.DocTypeRef, ':', i.Material, ':', i.Quantity) FROM PTRSALESHEADER h JOIN PTRSALESITEMS i ON i.DocNo = h.DocNo WHERE h.IntDocRef = '" + docNo + "' AND h.DocType = 'DO'"));
         }
 
-        // issue 24: Cyrorio SysCore
+        // Cyrorio SysCore
         [Fact]
         public void CyrorioGetReferenceDoc_CopiesTheReferenceHeaderAndItemLines()
         {
