@@ -37,7 +37,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
             wheresTrans.Add(new WhereClause { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = docType });
             var transList = db.GetData("PCMBSTRANSLIST", wheresTrans);
 
-            Dictionary<string, object> first = new Dictionary<string, object>();
+            Dictionary<string, object> detailRow = new Dictionary<string, object>();
 
             List<VDataCollection> details = detail.SelectMany(items => items, (items, item) => new VDataCollection
             {
@@ -61,8 +61,8 @@ namespace SoldeVex.PriveBex.Business.Logistic
                     List<VDataCollection> detailItems = details.Where(dtl => dtl.Key == tblItem).ToList();
                     foreach (VDataCollection item in detailItems)
                     {
-                        first = (Dictionary<string, object>)item.Value;
-                        rows.Add(first);
+                        detailRow = (Dictionary<string, object>)item.Value;
+                        rows.Add(detailRow);
                     }
 
                     wheresTrans.Clear();
@@ -90,23 +90,23 @@ namespace SoldeVex.PriveBex.Business.Logistic
 
                     rowsRemove.AddRange(rows.Where(a => a["FlagCrud"].ToString() == "D").ToList());
 
-                    if (((List<Dictionary<string, object>>)rowsRemove).Count > 0)
+                    if (rowsRemove.Count > 0)
                     {
-                        if (((List<Dictionary<string, object>>)table.DeleteDataRows) != null)
-                            ((List<Dictionary<string, object>>)table.DeleteDataRows).Clear();
+                        if (table.DeleteDataRows != null)
+                            table.DeleteDataRows.Clear();
 
-                        if (((List<Dictionary<string, object>>)table.UpdateDataRows) != null)
-                            ((List<Dictionary<string, object>>)table.UpdateDataRows).Clear();
+                        if (table.UpdateDataRows != null)
+                            table.UpdateDataRows.Clear();
 
-                        if (((List<Dictionary<string, object>>)table.NewDataRows) != null)
-                            ((List<Dictionary<string, object>>)table.NewDataRows).Clear();
+                        if (table.NewDataRows != null)
+                            table.NewDataRows.Clear();
 
                         table.DeleteDataRows = rowsRemove.ToList();
 
                         table.SaveNonCommit(Token);
                     }
 
-                    if (((List<Dictionary<string, object>>)rowsAdd).Count > 0)
+                    if (rowsAdd.Count > 0)
                     {
                         foreach (Dictionary<string, object> item in rowsAdd)
                         {
@@ -138,21 +138,21 @@ namespace SoldeVex.PriveBex.Business.Logistic
                             }
                         }
 
-                        if (((List<Dictionary<string, object>>)table.DeleteDataRows) != null)
-                            ((List<Dictionary<string, object>>)table.DeleteDataRows).Clear();
+                        if (table.DeleteDataRows != null)
+                            table.DeleteDataRows.Clear();
 
-                        if (((List<Dictionary<string, object>>)table.UpdateDataRows) != null)
-                            ((List<Dictionary<string, object>>)table.UpdateDataRows).Clear();
+                        if (table.UpdateDataRows != null)
+                            table.UpdateDataRows.Clear();
 
-                        if (((List<Dictionary<string, object>>)table.NewDataRows) != null)
-                            ((List<Dictionary<string, object>>)table.NewDataRows).Clear();
+                        if (table.NewDataRows != null)
+                            table.NewDataRows.Clear();
 
                         table.NewDataRows = rowsAdd.ToList();
 
                         table.SaveNonCommit(Token);
                     }
 
-                    if (((List<Dictionary<string, object>>)rowsUpdate).Count > 0)
+                    if (rowsUpdate.Count > 0)
                     {
                         foreach (Dictionary<string, object> item in rowsUpdate)
                         {
@@ -178,14 +178,14 @@ namespace SoldeVex.PriveBex.Business.Logistic
                             }
                         }
 
-                        if (((List<Dictionary<string, object>>)table.DeleteDataRows) != null)
-                            ((List<Dictionary<string, object>>)table.DeleteDataRows).Clear();
+                        if (table.DeleteDataRows != null)
+                            table.DeleteDataRows.Clear();
 
-                        if (((List<Dictionary<string, object>>)table.UpdateDataRows) != null)
-                            ((List<Dictionary<string, object>>)table.UpdateDataRows).Clear();
+                        if (table.UpdateDataRows != null)
+                            table.UpdateDataRows.Clear();
 
-                        if (((List<Dictionary<string, object>>)table.NewDataRows) != null)
-                            ((List<Dictionary<string, object>>)table.NewDataRows).Clear();
+                        if (table.NewDataRows != null)
+                            table.NewDataRows.Clear();
 
                         table.UpdateDataRows = rowsUpdate.ToList();
 

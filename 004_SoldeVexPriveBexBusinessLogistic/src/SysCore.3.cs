@@ -156,18 +156,12 @@ namespace SoldeVex.PriveBex.Business.Logistic
                     string WareHouse = "";
                     string Storage = "";
                     string Bin = "";
-                    string MatReceipt = "";
                     string MaterialID = "";
-                    string Quantity = "0";
-                    string Stock = "0";
                     string StockAllocation = "0";
                     string MAP = "0";
-                    string StockInvoice = "0";
-                    string StockOrder = "0";
                     string IntDocRef = header.FirstOrDefault()["IntDocRef"].ToString();
                     string docTypeRef = header.FirstOrDefault()["DocTypeRef"].ToString();
                     string DocStatus = "";
-                    string ItemStatus = "0001";
 
                     // Default company. It is used only when an allocation row carries no CompanyID
                     // of its own.
@@ -214,11 +208,11 @@ namespace SoldeVex.PriveBex.Business.Logistic
                                 if (so.Count > 0)
                                 {
                                     List<Dictionary<string, Object>> updALOCs = new List<Dictionary<string, object>>();
-                                    List<VDataCollection> docHeaders = so.Where(f => f.Key.ToString() == "PTRALLOCATION").ToList();
+                                    List<VDataCollection> allocationEntries = so.Where(f => f.Key == "PTRALLOCATION").ToList();
 
-                                    foreach (var docHeader in docHeaders)
+                                    foreach (var allocationEntry in allocationEntries)
                                     {
-                                        data = (Dictionary<string, Object>)docHeader.Value;
+                                        data = (Dictionary<string, Object>)allocationEntry.Value;
                                         updALOCs.Add(data);
                                     }
                                     // The location and amount fields carry over from the previous
@@ -349,7 +343,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                         // The stock update reports a shortage as the string "OVERQTY" rather than
                         // throwing. The check turns it into an exception so the whole document
                         // rolls back.
-                        if (stockInfo.ToString() == "OVERQTY")
+                        if (stockInfo == "OVERQTY")
                         {
                             warningerror = "Can not save stock because over quantity";
                             throw new System.Exception(warningerror);
@@ -369,7 +363,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                         {
                             Material pcm = new Material();
                             stockInfoMTRI = pcm.UpdateMDStockInfoMTRI(detail, Token, docType, docNo, intDocStatus: DocStatus, sendWarehouse: SendWarehouse,receiverWarehouse:WareHouse);
-                            if (stockInfoMTRI.ToString() == "OVERQTY")
+                            if (stockInfoMTRI == "OVERQTY")
                             {
                                 warningerror = "Can not save stock because over quantity";
                                 throw new System.Exception(warningerror);
@@ -381,7 +375,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                             Material pcm = new Material();
                             stockInfoMTRI = pcm.UpdateMDStockInfoMTRI(detail, Token, docType, docNo, intDocStatus: DocStatus, sendWarehouse: SendWarehouse, receiverWarehouse: WareHouse);
 
-                            if (stockInfoMTRI.ToString() == "OVERQTY")
+                            if (stockInfoMTRI == "OVERQTY")
                             {
                                 warningerror = "Can not save stock because over quantity";
                                 throw new System.Exception(warningerror);

@@ -15,13 +15,13 @@ namespace SoldeVex.PriveBex.Business.Logistic
         /// </summary>
         public RefDoc GetReferenceDoc(string transType, string docType, string transTypeRef, string docTypeRef, string docNo)
         {
-            // Table names resolved below: tableName is the target header table, tablename1 the
-            // reference header table, tablename2 the target item table with Sequence "1", and
+            // Table names resolved below: tableName is the target header table, tablenameRef the
+            // reference header table, tablenameItem the target item table with Sequence "1", and
             // tablenameItemRef the reference item table. Each stays empty when no configuration
             // row is found.
             string tableName = string.Empty;
-            string tablename1 = string.Empty;
-            string tablename2 = string.Empty;
+            string tablenameRef = string.Empty;
+            string tablenameItem = string.Empty;
             string tablenameItemRef = string.Empty;
             decimal totSalesRef = 0;
             decimal totInvRef = 0;
@@ -48,7 +48,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
             var headerTransTypeReff = db.GetData("PCMBSTRANSHEADER", clauses).FirstOrDefault();
             if (headerTransTypeReff != null)
             {
-                tablename1 = headerTransTypeReff["TableName"].ToString();
+                tablenameRef = headerTransTypeReff["TableName"].ToString();
             }
 
             clauses.Clear();
@@ -58,7 +58,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
             var ListTransType = db.GetData("PCMBSTRANSLIST", clauses).FirstOrDefault();
             if (ListTransType != null)
             {
-                tablename2 = ListTransType["TableName"].ToString();
+                tablenameItem = ListTransType["TableName"].ToString();
             }
 
             clauses.Clear();
@@ -66,8 +66,8 @@ namespace SoldeVex.PriveBex.Business.Logistic
 
             // Every list table of the reference transaction type is tested. When several have a
             // mapping row, the last one found wins.
-            var headerTransTypeReff1 = db.GetData("PCMBSTRANSLIST", clauses);
-            foreach (var items in headerTransTypeReff1)
+            var refListTables = db.GetData("PCMBSTRANSLIST", clauses);
+            foreach (var items in refListTables)
             {
                 //tableitemref
                 clauses.Clear();
@@ -84,13 +84,13 @@ namespace SoldeVex.PriveBex.Business.Logistic
 
 
 
-            if (!string.IsNullOrWhiteSpace(tablename1))
+            if (!string.IsNullOrWhiteSpace(tablenameRef))
             {
                 //get data header reference
                 clauses.Clear();
                 clauses.Add(new WhereClause() { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = docNo });
                 clauses.Add(new WhereClause() { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = docTypeRef });
-                dt = db.GetData(tablename1, clauses).FirstOrDefault() ?? dt;
+                dt = db.GetData(tablenameRef, clauses).FirstOrDefault() ?? dt;
             }
 
             // Items are loaded only when a mapping row names one of the reference list tables.
@@ -250,7 +250,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 clauses.Add(new WhereClause() { FieldName = "TransTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = transTypeRef });
                 clauses.Add(new WhereClause() { FieldName = "DocTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = docTypeRef });
                 clauses.Add(new WhereClause() { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tableName });
-                clauses.Add(new WhereClause() { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = tablename1 });
+                clauses.Add(new WhereClause() { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = tablenameRef });
 
                 var ListInfo = db.GetData("PCMBSDOCREFITEM", clauses);
 
@@ -279,7 +279,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 clauses.Add(new WhereClause() { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = docType });
                 clauses.Add(new WhereClause() { FieldName = "TransTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = transTypeRef });
                 clauses.Add(new WhereClause() { FieldName = "DocTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = docTypeRef });
-                clauses.Add(new WhereClause() { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tablename2 });
+                clauses.Add(new WhereClause() { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tablenameItem });
                 clauses.Add(new WhereClause() { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = tablenameItemRef });
 
                 var ListInfoItem = db.GetData("PCMBSDOCREFITEM", clauses);
@@ -342,10 +342,10 @@ namespace SoldeVex.PriveBex.Business.Logistic
 
                             if (dtItemJournal != null)
                             {
-                                foreach (var key in dtItemJournal)
+                                foreach (var journalRow in dtItemJournal)
                                 {
-                                    histdebet += !string.IsNullOrWhiteSpace(key["AmountDebet"].ToString()) ? Convert.ToDecimal(key["AmountDebet"].ToString()) : 0;
-                                    histcredit += !string.IsNullOrWhiteSpace(key["AmountCredit"].ToString()) ? Convert.ToDecimal(key["AmountCredit"].ToString()) : 0;
+                                    histdebet += !string.IsNullOrWhiteSpace(journalRow["AmountDebet"].ToString()) ? Convert.ToDecimal(journalRow["AmountDebet"].ToString()) : 0;
+                                    histcredit += !string.IsNullOrWhiteSpace(journalRow["AmountCredit"].ToString()) ? Convert.ToDecimal(journalRow["AmountCredit"].ToString()) : 0;
                                 }
 
                                 // Only the side that is non-zero on the source line is reduced. If
@@ -401,8 +401,8 @@ namespace SoldeVex.PriveBex.Business.Logistic
                         // The tax line uses the first row flagged TAX, and the main line uses the
                         // first row with any other flag. Both rows are read directly below, so the
                         // table needs at least one of each.
-                        var dtDefAccRefTax = defaultaccountref.Where(a => a["Flag"].ToString() == "TAX").Select(a => a).FirstOrDefault();
-                        var dtDefAccRef = defaultaccountref.Where(a => a["Flag"].ToString() != "TAX").Select(a => a).FirstOrDefault();
+                        var dtDefAccRefTax = defaultaccountref.Where(a => a["Flag"].ToString() == "TAX").FirstOrDefault();
+                        var dtDefAccRef = defaultaccountref.Where(a => a["Flag"].ToString() != "TAX").FirstOrDefault();
                         decimal reftaxnetamount = 0;
                         decimal totalAmountRef = 0;
                         totalAmountRef = !string.IsNullOrWhiteSpace(item["Amount"].ToString()) ? Convert.ToDecimal(item["Amount"].ToString()) : 0;
@@ -537,7 +537,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 clauses.Add(new WhereClause() { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = docType });
                 clauses.Add(new WhereClause() { FieldName = "TransTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = transTypeRef });
                 clauses.Add(new WhereClause() { FieldName = "DocTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = docTypeRef });
-                clauses.Add(new WhereClause() { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tablename2 });
+                clauses.Add(new WhereClause() { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tablenameItem });
                 clauses.Add(new WhereClause() { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = tablenameItemRef });
 
                 var ListInfoItem = db.GetData("PCMBSDOCREFITEM", clauses);
@@ -636,7 +636,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 clauses.Add(new WhereClause() { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = docType });
                 clauses.Add(new WhereClause() { FieldName = "TransTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = transTypeRef });
                 clauses.Add(new WhereClause() { FieldName = "DocTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = docTypeRef });
-                clauses.Add(new WhereClause() { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tablename2 });
+                clauses.Add(new WhereClause() { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tablenameItem });
                 clauses.Add(new WhereClause() { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = tablenameItemRef });
 
                 var ListInfoItem = db.GetData("PCMBSDOCREFITEM", clauses);
@@ -698,7 +698,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 clauses.Add(new WhereClause() { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = docType });
                 clauses.Add(new WhereClause() { FieldName = "TransTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = transTypeRef });
                 clauses.Add(new WhereClause() { FieldName = "DocTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = docTypeRef });
-                clauses.Add(new WhereClause() { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tablename2 });
+                clauses.Add(new WhereClause() { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tablenameItem });
                 clauses.Add(new WhereClause() { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = tablenameItemRef });
 
                 var ListInfoItem = db.GetData("PCMBSDOCREFITEM", clauses);
@@ -768,7 +768,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 clauses.Add(new WhereClause() { FieldName = "DocType", Operator = WhereClauseOperator.Equal, TargetValue = docType });
                 clauses.Add(new WhereClause() { FieldName = "TransTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = transTypeRef });
                 clauses.Add(new WhereClause() { FieldName = "DocTypeRef", Operator = WhereClauseOperator.Equal, TargetValue = docTypeRef });
-                clauses.Add(new WhereClause() { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tablename2 });
+                clauses.Add(new WhereClause() { FieldName = "TableItem", Operator = WhereClauseOperator.Equal, TargetValue = tablenameItem });
                 clauses.Add(new WhereClause() { FieldName = "TableItemRef", Operator = WhereClauseOperator.Equal, TargetValue = tablenameItemRef });
 
                 var ListInfoItem = db.GetData("PCMBSDOCREFITEM", clauses);

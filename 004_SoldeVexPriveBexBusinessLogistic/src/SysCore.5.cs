@@ -76,11 +76,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 tableItemGrid = dicTableItem["TableName"].ToString();
             }
 
-            if (tableItem != "")
-            {
-                tableItem = tableItem;
-            }
-            else
+            if (tableItem == "")
             {
                 tableItem = tableItemGrid;
             }
@@ -347,8 +343,8 @@ namespace SoldeVex.PriveBex.Business.Logistic
                         var itemStatus = dic["ItemStatus"].ToString();
                         var refDocNo = dic["RefDocID"].ToString();
                         var refItemNo = dic["DocItemRef"].ToString();
-                        decimal sisaDebet = 0;
-                        decimal sisaKredit = 0;
+                        decimal postedDebet = 0;
+                        decimal postedKredit = 0;
                         decimal debetAmount = 0;
                         decimal kreditAmount = 0;
 
@@ -368,8 +364,8 @@ namespace SoldeVex.PriveBex.Business.Logistic
                             {
                                 foreach (var itmDt in dt)
                                 {
-                                    sisaDebet += !string.IsNullOrWhiteSpace(itmDt["AmountDebet"].ToString()) ? Convert.ToDecimal(itmDt["AmountDebet"].ToString()) : 0;
-                                    sisaKredit += !string.IsNullOrWhiteSpace(itmDt["AmountCredit"].ToString()) ? Convert.ToDecimal(itmDt["AmountCredit"].ToString()) : 0;
+                                    postedDebet += !string.IsNullOrWhiteSpace(itmDt["AmountDebet"].ToString()) ? Convert.ToDecimal(itmDt["AmountDebet"].ToString()) : 0;
+                                    postedKredit += !string.IsNullOrWhiteSpace(itmDt["AmountCredit"].ToString()) ? Convert.ToDecimal(itmDt["AmountCredit"].ToString()) : 0;
                                 }
 
                                 // A credit-only line is reduced to what remains. Example: credit
@@ -377,9 +373,9 @@ namespace SoldeVex.PriveBex.Business.Logistic
                                 // amount is already posted, the line keeps its full amount.
                                 if (debetAmount == 0)
                                 {
-                                    if (sisaKredit <= kreditAmount)
+                                    if (postedKredit <= kreditAmount)
                                     {
-                                        decimal tot = kreditAmount - sisaKredit;
+                                        decimal tot = kreditAmount - postedKredit;
 
                                         dic["AmountCredit"] = tot;
                                         dic["AmountCreditCompCurr"] = tot;
@@ -387,9 +383,9 @@ namespace SoldeVex.PriveBex.Business.Logistic
                                 }
                                 if (kreditAmount == 0)
                                 {
-                                    if (sisaDebet <= debetAmount)
+                                    if (postedDebet <= debetAmount)
                                     {
-                                        decimal tot = debetAmount - sisaDebet;
+                                        decimal tot = debetAmount - postedDebet;
 
                                         dic["AmountDebet"] = tot;
                                         dic["AmountDebetCompCurr"] = tot;
@@ -434,8 +430,8 @@ namespace SoldeVex.PriveBex.Business.Logistic
                         // the first of each is used.
                         List<Dictionary<string, object>> dicAcc = db.GetData("PCMFILODEFAULTACCREF", whereClause).ToList();
 
-                        Dictionary<string, object> dicAccTax = dicAcc.Where(a => a["Flag"].ToString() == "TAX").Select(a => a).FirstOrDefault();
-                        Dictionary<string, object> dicAccSls = dicAcc.Where(a => a["Flag"].ToString() != "TAX").Select(a => a).FirstOrDefault();
+                        Dictionary<string, object> dicAccTax = dicAcc.Where(a => a["Flag"].ToString() == "TAX").FirstOrDefault();
+                        Dictionary<string, object> dicAccSls = dicAcc.Where(a => a["Flag"].ToString() != "TAX").FirstOrDefault();
 
                         //hitung amount pajak
                         decimal TaxAmt = 0;
@@ -485,29 +481,29 @@ namespace SoldeVex.PriveBex.Business.Logistic
 
                         //buat penentuan value ke kolom debet / credit untuk sales
                         //jika DebitKredit = 'K' masuk ke kolom credit
-                        string FieldDebetTx = string.Empty;
+                        string FieldDebetSls = string.Empty;
                         // Same column choice for the non-tax account, which the mapped item row
                         // itself posts to.
-                        string FieldDebetCCTx = string.Empty;
-                        string FieldKreditTx = string.Empty;
-                        string FieldKreditCCTx = string.Empty;
+                        string FieldDebetCCSls = string.Empty;
+                        string FieldKreditSls = string.Empty;
+                        string FieldKreditCCSls = string.Empty;
 
                         if (dicAccSls["DebitKredit"].ToString() == "K")
                         {
                             //amountCredit / amountCreditCompCurr
-                            FieldDebetTx = "AmountCredit";
-                            FieldDebetCCTx = "AmountCreditCompCurr";
+                            FieldDebetSls = "AmountCredit";
+                            FieldDebetCCSls = "AmountCreditCompCurr";
 
-                            FieldKreditTx = "AmountDebet";
-                            FieldKreditCCTx = "AmountDebetCompCurr";
+                            FieldKreditSls = "AmountDebet";
+                            FieldKreditCCSls = "AmountDebetCompCurr";
                         }
                         else
                         {
-                            FieldDebetTx = "AmountDebet";
-                            FieldDebetCCTx = "AmountDebetCompCurr";
+                            FieldDebetSls = "AmountDebet";
+                            FieldDebetCCSls = "AmountDebetCompCurr";
 
-                            FieldKreditTx = "AmountCredit";
-                            FieldKreditCCTx = "AmountCreditCompCurr";
+                            FieldKreditSls = "AmountCredit";
+                            FieldKreditCCSls = "AmountCreditCompCurr";
                         }
 
                         //tax = 1 is excl tax (amount tax dari detail transaksi, jika tax masuk di header total otomatis masukin tax, yg harus buat baris tax create dari DT)
@@ -537,8 +533,8 @@ namespace SoldeVex.PriveBex.Business.Logistic
                             dt[FieldDebetCC] = TaxAmt;
                             dt[FieldKredit] = "0";
                             dt[FieldKreditCC] = "0";
-                            dic[FieldKreditTx] = "0";
-                            dic[FieldKreditCCTx] = "0";
+                            dic[FieldKreditSls] = "0";
+                            dic[FieldKreditCCSls] = "0";
 
                             result.Items.Add(dt);
                         }
@@ -570,10 +566,10 @@ namespace SoldeVex.PriveBex.Business.Logistic
                             // calcAmt now includes the tax, e.g. 123,465 + 12,346 = 135,811. It
                             // goes to the account's own side of the item row, and the opposite
                             // side is zeroed.
-                            dic[FieldDebetTx] = calcAmt;
-                            dic[FieldDebetCCTx] = calcAmt;
-                            dic[FieldKreditTx] = "0";
-                            dic[FieldKreditCCTx] = "0";
+                            dic[FieldDebetSls] = calcAmt;
+                            dic[FieldDebetCCSls] = calcAmt;
+                            dic[FieldKreditSls] = "0";
+                            dic[FieldKreditCCSls] = "0";
                         }
 
                         dic["ItemStatus"] = "2";
@@ -837,11 +833,11 @@ namespace SoldeVex.PriveBex.Business.Logistic
                     // At least one sales item with this material must exist on the document. Its
                     // first row supplies the type and unit fields, which override any mapped
                     // values.
-                    var coba = db.GetData("PTRSALESITEMS", whereClause);
+                    var salesItems = db.GetData("PTRSALESITEMS", whereClause);
 
-                    dic["ItemType"] = coba.FirstOrDefault()["ItemType"].ToString();
-                    dic["MaterialType"] = coba.FirstOrDefault()["MaterialType"].ToString();
-                    dic["UnitMeasurement"] = coba.FirstOrDefault()["UnitTransaction"].ToString();
+                    dic["ItemType"] = salesItems.FirstOrDefault()["ItemType"].ToString();
+                    dic["MaterialType"] = salesItems.FirstOrDefault()["MaterialType"].ToString();
+                    dic["UnitMeasurement"] = salesItems.FirstOrDefault()["UnitTransaction"].ToString();
 
                     // Adjusted and real quantities always start at zero for the user to fill in.
                     dic["QtyAdjust"] = 0;

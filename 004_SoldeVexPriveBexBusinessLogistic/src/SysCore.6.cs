@@ -29,16 +29,16 @@ namespace SoldeVex.PriveBex.Business.Logistic
         public int GetMaxProcessID()
         {
             int ProcessId = 0;
-            // Holds the shared lock o while reading so callers in this process that also lock on o
+            // Holds the shared syncLock while reading so callers in this process that also lock on it
             // do not interleave with the read.
-            lock (o)
+            lock (syncLock)
             {
-                List<SoldeVex.PriveBex.Data.Access.WhereClause> whereClauses1 = new List<SoldeVex.PriveBex.Data.Access.WhereClause>();
+                List<SoldeVex.PriveBex.Data.Access.WhereClause> whereClauses = new List<SoldeVex.PriveBex.Data.Access.WhereClause>();
                 List<string> stringList = new List<string>();
                 stringList.Add("MAX(ProcessID) AS Id");
                 // No where clauses are passed, so MAX runs over the whole PCMFILOPOSTLOG table and
                 // yields a single row.
-                Dictionary<string, object> dictionary = this.db.GetData("PCMFILOPOSTLOG", (IEnumerable<string>)stringList, (IEnumerable<SoldeVex.PriveBex.Data.Access.WhereClause>)whereClauses1).FirstOrDefault<Dictionary<string, object>>();
+                Dictionary<string, object> dictionary = this.db.GetData("PCMFILOPOSTLOG", stringList, whereClauses).FirstOrDefault();
                 if (dictionary != null)
                 {
                     // On an empty table MAX yields NULL, which reads back as an empty string here,
@@ -120,7 +120,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                                                                             Date = '{0}' AND Status = 'S' )"
                                                                             , strPostingDate, PostingDate.Day, EscapeSqlLiteral(company));
 
-            rs = db.GetDataDictionaryByQuery(queryGetBackground.ToString(), ref whereDef).ToList();
+            rs = db.GetDataDictionaryByQuery(queryGetBackground, ref whereDef).ToList();
             return rs;
         }
 
@@ -150,8 +150,6 @@ namespace SoldeVex.PriveBex.Business.Logistic
 
             try
             {
-                List<WhereClause> whereClauses = new List<WhereClause>();
-
                 StringBuilder queryGetData = new StringBuilder();
                 // Each filter written as "(col = 'x' OR 'x' = '')" matches everything when the
                 // argument is empty. Empty arguments can therefore select several stock rows, and
@@ -170,7 +168,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 DbAccess dbGetParent = new DbAccess(config.DatabaseType, config.Server, config.Database, config.User, config.Password);
                 queryGetData.Append(queryGetHeaderDataResult);
                 int affectedRowsResult = dbGetParent.ExecuteNonQuery(paraGet, ref paraGetresult, true, queryGetData.ToString(), ref whereDef);
-                List<Dictionary<string, object>> resultgetDataHeader = db.GetDataDictionaryByQuery(queryGetData.ToString(), ref whereDef).ToList();
+                List<Dictionary<string, object>> freeStockRows = db.GetDataDictionaryByQuery(queryGetData.ToString(), ref whereDef).ToList();
 
 
                 StringBuilder queryGetData3 = new StringBuilder();
@@ -183,12 +181,12 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 queryGetData3.Clear();
                 queryGetData3.Append(queryGetHeaderDataResult3);
                 int affectedRowsResult3 = dbGetParent.ExecuteNonQuery(paraGet3, ref paraGetresult3, true, queryGetData3.ToString(), ref whereDef);
-                Dictionary<string, object> resultgetDataHeader3 = db.GetDataDictionaryByQuery(queryGetData3.ToString(), ref whereDef).FirstOrDefault();
+                Dictionary<string, object> maxSeqRow = db.GetDataDictionaryByQuery(queryGetData3.ToString(), ref whereDef).FirstOrDefault();
 
                 // When no row matches, MAX returns NULL and SeqID is an empty string.
                 // Convert.ToInt32 then throws in the SORD and PROD branches, and the catch below
                 // rethrows it.
-                string SeqID = resultgetDataHeader3["SeqID"].ToString();
+                string SeqID = maxSeqRow["SeqID"].ToString();
 
                 decimal MAP = 0;
                 StringBuilder queryGetData2 = new StringBuilder();
@@ -199,22 +197,22 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 queryGetData2.Clear();
                 queryGetData2.Append(queryGetHeaderDataResult2);
                 int affectedRowsResult2 = dbGetParent.ExecuteNonQuery(paraGet2, ref paraGetresult2, true, queryGetData2.ToString(), ref whereDef);
-                Dictionary<string, object> resultgetDataHeader2 = db.GetDataDictionaryByQuery(queryGetData2.ToString(), ref whereDef).FirstOrDefault();
+                Dictionary<string, object> materialRow = db.GetDataDictionaryByQuery(queryGetData2.ToString(), ref whereDef).FirstOrDefault();
 
                 // A material without a master row keeps MAP 0.
-                if (resultgetDataHeader2 != null)
-                    MAP = Convert.ToDecimal(resultgetDataHeader2["MAP"].ToString());
+                if (materialRow != null)
+                    MAP = Convert.ToDecimal(materialRow["MAP"].ToString());
 
-                if (resultgetDataHeader.Count() > 0)
+                if (freeStockRows.Count() > 0)
                 {
-                    string Qty = resultgetDataHeader.FirstOrDefault()["Qty"].ToString();
+                    string Qty = freeStockRows.FirstOrDefault()["Qty"].ToString();
 
                     // The method proceeds only when free stock covers the request (Qty >=
                     // requested). Otherwise nothing is written and no error is raised.
                     if ((Convert.ToDecimal(Qty) > QuantitySalesPurchase) || (Convert.ToDecimal(Qty) == QuantitySalesPurchase))
                     {
                         decimal QtyUpdate = 0;
-                        decimal TotalValution = 0;
+                        decimal TotalValuation = 0;
                         // For example, Qty 10 with a request of 4 leaves 6. With NewMAP 2.5 the
                         // remaining valuation is 6 * 2.5 = 15.
                         QtyUpdate = Convert.ToDecimal(Qty) - QuantitySalesPurchase;
@@ -225,7 +223,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                         if (NewMAP <= 0)
                             NewMAP = MAP;
 
-                        TotalValution = QtyUpdate * Convert.ToDecimal(NewMAP);
+                        TotalValuation = QtyUpdate * NewMAP;
 
 
                         query.Clear();
@@ -233,7 +231,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                         // set to the same remaining Qty and valuation. The decimals are inserted
                         // as text with a decimal point, whatever the culture.
                         string queryUpdateData = string.Format(@"UPDATE PMDMAT0004 SET Qty = '" + QtyUpdate.ToString(CultureInfo.InvariantCulture) + "', " +
-                                                    "TotalValuation = '" + TotalValution.ToString(CultureInfo.InvariantCulture) + "', " +
+                                                    "TotalValuation = '" + TotalValuation.ToString(CultureInfo.InvariantCulture) + "', " +
                                                     "ChangeBy = '" + EscapeSqlLiteral(userData.UserName) + "', " +
                                                     "ChangeDate = '" + SoldeVex.PriveBex.Core.Util.DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now) + "' " +
                                                     "WHERE " +
@@ -245,8 +243,6 @@ namespace SoldeVex.PriveBex.Business.Logistic
                                                     "AND (Bin = '" + EscapeSqlLiteral(Bin) + "' OR '" + EscapeSqlLiteral(Bin) + "' = '') " +
                                                     "AND StockStatus = '0001' ");
 
-                        SoldeVex.PriveBex.Data.Access.DbParameter[] para = new SoldeVex.PriveBex.Data.Access.DbParameter[] { };
-                        SoldeVex.PriveBex.Data.Access.DbParameter[] paraValue = new SoldeVex.PriveBex.Data.Access.DbParameter[] { };
                         query.Append(queryUpdateData);
                         result = db.GetDataDictionaryByQuery(query.ToString(), ref whereDef);
                         rs.AddRange(result);
@@ -273,7 +269,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                             row1.Add("Storage", Storage);
                             row1.Add("Bin", Bin);
                             row1.Add("StockStatus", "0004");
-                            row1.Add("StockType", resultgetDataHeader.FirstOrDefault()["StockType"].ToString());
+                            row1.Add("StockType", freeStockRows.FirstOrDefault()["StockType"].ToString());
                             row1.Add("GLValuationID", "");
                             row1.Add("Qty", QuantitySalesPurchase.ToString(CultureInfo.InvariantCulture));
                             row1.Add("TotalValuation", (QuantitySalesPurchase) * (NewMAP));
@@ -362,14 +358,11 @@ namespace SoldeVex.PriveBex.Business.Logistic
             StringBuilder query = new StringBuilder();
             IDatabase db = this.db;
             IEnumerable<Dictionary<string, object>> result = new List<Dictionary<string, object>>();
-            List<Dictionary<string, object>> rs = new List<Dictionary<string, object>>();
 
 
 
             try
             {
-                List<WhereClause> whereClauses = new List<WhereClause>();
-
                 query.Clear();
 
                 StringBuilder queryGetData = new StringBuilder();
@@ -384,14 +377,14 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 DbAccess dbGetParent = new DbAccess(config.DatabaseType, config.Server, config.Database, config.User, config.Password);
                 queryGetData.Append(queryGetHeaderDataResult);
                 int affectedRowsResult = dbGetParent.ExecuteNonQuery(paraGet, ref paraGetresult, true, queryGetData.ToString(), ref whereDef);
-                List<Dictionary<string, object>> resultgetDataHeader = dbGetParent.ExecuteToDictionary(paraGet, ref paraGetresult, queryGetData.ToString(), ref whereDef);
+                List<Dictionary<string, object>> reservedRows = dbGetParent.ExecuteToDictionary(paraGet, ref paraGetresult, queryGetData.ToString(), ref whereDef);
 
                 decimal SumQty = 0;
                 // Each reserved row's Qty is added back onto the matching free '0001' row. For
                 // example, reservations of 3 and 2 at one location raise its free Qty by 5. An
                 // empty key field in a reserved row widens its update to every row at that level.
                 // The totals update Qty only; TotalValuation is left unchanged.
-                foreach (Dictionary<string, object> qData in resultgetDataHeader)
+                foreach (Dictionary<string, object> qData in reservedRows)
                 {
                     decimal RowQty = Convert.ToDecimal(qData["Qty"].ToString());
                     SumQty = SumQty + RowQty;
@@ -411,8 +404,6 @@ namespace SoldeVex.PriveBex.Business.Logistic
                                                 " AND (Bin = '" + EscapeSqlLiteral(qData["Bin"].ToString()) + "' OR '" + EscapeSqlLiteral(qData["Bin"].ToString()) + "' = '') " +
                                                 " AND StockStatus = '0001' ");
 
-                    SoldeVex.PriveBex.Data.Access.DbParameter[] para = new SoldeVex.PriveBex.Data.Access.DbParameter[] { };
-                    SoldeVex.PriveBex.Data.Access.DbParameter[] paraValue = new SoldeVex.PriveBex.Data.Access.DbParameter[] { };
                     query.Append(queryUpdateData);
                     result = db.GetDataDictionaryByQuery(query.ToString(), ref whereDef);
 
@@ -425,8 +416,6 @@ namespace SoldeVex.PriveBex.Business.Logistic
                                                             WHERE SORDID = '{0}' 
                                                             AND StockStatus = '0004' ", EscapeSqlLiteral(DocNo));
 
-                SoldeVex.PriveBex.Data.Access.DbParameter[] paraD = new SoldeVex.PriveBex.Data.Access.DbParameter[] { };
-                SoldeVex.PriveBex.Data.Access.DbParameter[] paraValueD = new SoldeVex.PriveBex.Data.Access.DbParameter[] { };
                 query.Append(queryDeleteData);
                 result = db.GetDataDictionaryByQuery(query.ToString(), ref whereDef);
                 
@@ -478,7 +467,6 @@ namespace SoldeVex.PriveBex.Business.Logistic
             StringBuilder query = new StringBuilder();
             IDatabase db = DatabaseFactory.Create();
             IEnumerable<Dictionary<string, object>> result = new List<Dictionary<string, object>>();
-            List<Dictionary<string, object>> rs = new List<Dictionary<string, object>>();
 
             try
             {
@@ -487,7 +475,6 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 SoldeVex.PriveBex.Data.Access.DbParameter[] para = new SoldeVex.PriveBex.Data.Access.DbParameter[] { };
                 SoldeVex.PriveBex.Data.Access.DbParameter[] paraValue = new SoldeVex.PriveBex.Data.Access.DbParameter[] { };
                 DbAccess dbGetParent = new DbAccess(config.DatabaseType, config.Server, config.Database, config.User, config.Password);
-                List<WhereClause> whereClauses = new List<WhereClause>();
                 string ProcessStatus = string.Empty;
 
                 #region saveTable

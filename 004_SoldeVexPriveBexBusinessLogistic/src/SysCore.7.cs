@@ -22,11 +22,10 @@ namespace SoldeVex.PriveBex.Business.Logistic
         /// </summary>
         public void GenerateDoc(string TransType, string DocType, string DocStatus, string TransTypeRef, string DocTypeRef, string DocNoRef, string Token)
         {
-            UserData _Msuserdata = UserData.GetByToken(Token);
+            UserData userData = UserData.GetByToken(Token);
             IDatabase dbnew = DatabaseFactory.Create();
             SoldeVex.PriveBex.Core.Application.Message.SolreraMessage Message = new SoldeVex.PriveBex.Core.Application.Message.SolreraMessage();
-            IEnumerable<Dictionary<string, Object>> DocHeader = new List<Dictionary<string, Object>>();
-            List<Dictionary<string, Object>> filopostlog = new List<Dictionary<string, Object>>(); ;
+            List<Dictionary<string, Object>> headerRows = new List<Dictionary<string, Object>>(); ;
             List<WhereClause> whereClauses = new List<WhereClause>();
             Dictionary<string, Object> dataHeader = new Dictionary<string, Object>();
             List<Dictionary<string, Object>> dataDetail = new List<Dictionary<string, Object>>();
@@ -57,26 +56,26 @@ namespace SoldeVex.PriveBex.Business.Logistic
                     // which yields a header filled only with defaults or no item rows at all.
                     listdataDetail = new List<Dictionary<string, object>>();
                     //get Data Item by Table name Ref
-                    if (!string.IsNullOrWhiteSpace(tblItem.tableItemRef.ToString()))
+                    if (!string.IsNullOrWhiteSpace(tblItem.tableItemRef))
                     {
                         // The same whereClauses list is reused for every query, so it must be
                         // cleared before each new filter set or earlier conditions would still
                         // apply.
                         whereClauses.Clear();
                         whereClauses.Add(new WhereClause() { FieldName = "DocNo", Operator = WhereClauseOperator.Equal, TargetValue = DocNoRef });
-                        listdataDetail = dbnew.GetData(tblItem.tableItemRef.ToString(), whereClauses).ToList();
+                        listdataDetail = dbnew.GetData(tblItem.tableItemRef, whereClauses).ToList();
                     }
                     whereClauses.Clear();
-                    whereClauses.Add(new WhereClause() { FieldName = "TableName", Operator = WhereClauseOperator.Equal, TargetValue = tblItem.tableItem.ToString() });
+                    whereClauses.Add(new WhereClause() { FieldName = "TableName", Operator = WhereClauseOperator.Equal, TargetValue = tblItem.tableItem });
                     //Get TableField from sdatatablefield
                     IList<Dictionary<string, Object>> dataTableField = dbnew.GetData("SDATATABLEFIELD", whereClauses).ToList();
                     // A mapping row without a target table name produces nothing.
-                    if (!string.IsNullOrWhiteSpace(tblItem.tableItem.ToString()))
+                    if (!string.IsNullOrWhiteSpace(tblItem.tableItem))
                     {
                         //cek header Table Name
                         whereClauses.Clear();
                         whereClauses.Add(new WhereClause() { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = TransType });
-                        whereClauses.Add(new WhereClause() { FieldName = "TableName", Operator = WhereClauseOperator.Equal, TargetValue = tblItem.tableItem.ToString() });
+                        whereClauses.Add(new WhereClause() { FieldName = "TableName", Operator = WhereClauseOperator.Equal, TargetValue = tblItem.tableItem });
                         // The target table counts as the header table only when PCMBSTRANSHEADER
                         // lists it for this TransType; otherwise it is filled as item rows.
                         var tblv = dbnew.GetData("PCMBSTRANSHEADER", whereClauses).FirstOrDefault();
@@ -85,22 +84,22 @@ namespace SoldeVex.PriveBex.Business.Logistic
                         {
                             tblheadername = tblv["TableName"].ToString();
                         }
-                        if (!string.IsNullOrWhiteSpace(tblheadername.ToString()))
+                        if (!string.IsNullOrWhiteSpace(tblheadername))
                         {
-                            Dictionary<string, object> dataField1 = new Dictionary<string, object>();
+                            Dictionary<string, object> mappedValues = new Dictionary<string, object>();
                             // Only the mapping rows of this table pair apply; a source with more
                             // than one row gives the value of its first row.
-                            foreach (var itemField1 in DocRefItem)
+                            foreach (var mapping in DocRefItem)
                             {
-                                var s = itemField1;
+                                var s = mapping;
                                 if (s["TableItem"].ToString() != tblItem.tableItem || s["TableItemRef"].ToString() != tblItem.tableItemRef) continue;
                                 string ItemField = s["ItemField"].ToString();
                                 string ItemFieldRef = s["ItemFieldRef"].ToString();
                                 foreach (Dictionary<string, object> i in listdataDetail)
                                 {
-                                    if (i.ContainsKey(ItemFieldRef) && !dataField1.ContainsKey(ItemField))
+                                    if (i.ContainsKey(ItemFieldRef) && !mappedValues.ContainsKey(ItemField))
                                     {
-                                        dataField1.Add(ItemField, i[ItemFieldRef].ToString());
+                                        mappedValues.Add(ItemField, i[ItemFieldRef].ToString());
                                     }
                                 }
                             }
@@ -110,9 +109,9 @@ namespace SoldeVex.PriveBex.Business.Logistic
                                 var s = itemFieldHeader;
 
                                 string headerFieldName = s["FieldName"].ToString();
-                                if (dataField1.ContainsKey(headerFieldName))
+                                if (mappedValues.ContainsKey(headerFieldName))
                                 {
-                                    dataHeader[headerFieldName.ToString()] = dataField1[headerFieldName].ToString();
+                                    dataHeader[headerFieldName] = mappedValues[headerFieldName].ToString();
                                 }
                                 // A field that an earlier source table of the header filled keeps
                                 // its value.
@@ -122,17 +121,17 @@ namespace SoldeVex.PriveBex.Business.Logistic
                                     // and DocStatus, which are filled below whatever their type.
                                     if (s["DataType"].ToString() == "0" && headerFieldName != "DocType" && headerFieldName != "DocDate" && headerFieldName != "DocStatus")
                                     {
-                                        dataHeader.Add(headerFieldName.ToString(), "");
+                                        dataHeader.Add(headerFieldName, "");
                                     }
                                     else if (headerFieldName == "DocType")
                                     {
-                                        dataHeader.Add(headerFieldName.ToString(), DocType);
+                                        dataHeader.Add(headerFieldName, DocType);
                                     }
                                     else if (headerFieldName == "DocDate")
                                     {
                                         // DocDate is today's date in the DB8 string format from
                                         // DateConverter.
-                                        dataHeader.Add(headerFieldName.ToString(), DateConverter.Instance.DatetimeToDateStrDB8(DateTime.Now).ToString());
+                                        dataHeader.Add(headerFieldName, DateConverter.Instance.DatetimeToDateStrDB8(DateTime.Now));
                                     }
                                     else if (headerFieldName == "DocStatus")
                                     {
@@ -143,20 +142,20 @@ namespace SoldeVex.PriveBex.Business.Logistic
                                         {
                                             DocStatus = "1";
                                         }
-                                        dataHeader.Add(headerFieldName.ToString(), DocStatus);
+                                        dataHeader.Add(headerFieldName, DocStatus);
                                     }
                                     else
                                     {
                                         // Any other unmapped field, whatever its type, defaults to
                                         // numeric 0.
-                                        dataHeader.Add(headerFieldName.ToString(), 0);
+                                        dataHeader.Add(headerFieldName, 0);
                                     }
                                 }
                             }
                             // dataHeader is created once for the whole method, so a header table
                             // mapped from several source tables gives one header row.
-                            if (!filopostlog.Contains(dataHeader))
-                                filopostlog.Add(dataHeader);
+                            if (!headerRows.Contains(dataHeader))
+                                headerRows.Add(dataHeader);
                         }
                         else
                         {
@@ -164,12 +163,12 @@ namespace SoldeVex.PriveBex.Business.Logistic
                             // source rows give 3 rows for this table.
                             for (int i = 0; i < listdataDetail.Count();i++ )
                             {
-                                Dictionary<string, object> dataField1 = new Dictionary<string, object>();
-                                Dictionary<string, object> detailField1 = new Dictionary<string, object>();
+                                Dictionary<string, object> mappedValues = new Dictionary<string, object>();
+                                Dictionary<string, object> detailEntry = new Dictionary<string, object>();
                                 Dictionary<string, object> detailHeaderData = new Dictionary<string, object>();
-                                foreach (var itemField1 in DocRefItem)
+                                foreach (var mapping in DocRefItem)
                                 {
-                                    var s = itemField1;
+                                    var s = mapping;
                                     if (s["TableItem"].ToString() != tblItem.tableItem || s["TableItemRef"].ToString() != tblItem.tableItemRef) continue;
                                     string ItemField = s["ItemField"].ToString();
                                     string ItemFieldRef = s["ItemFieldRef"].ToString();
@@ -178,9 +177,9 @@ namespace SoldeVex.PriveBex.Business.Logistic
                                         // Here only the current source row is scanned, so each
                                         // item row takes its values from its own source row, by
                                         // the mapping rows of this table pair.
-                                        if (items.Key.ToString() == ItemFieldRef)
+                                        if (items.Key == ItemFieldRef)
                                         {
-                                            dataField1.Add(ItemField, items.Value.ToString());
+                                            mappedValues.Add(ItemField, items.Value.ToString());
                                         }
                                     }
                                 }
@@ -189,19 +188,19 @@ namespace SoldeVex.PriveBex.Business.Logistic
                                     var s = itemFieldHeader;
 
                                     string headerFieldName = s["FieldName"].ToString();
-                                    if (dataField1.ContainsKey(headerFieldName))
+                                    if (mappedValues.ContainsKey(headerFieldName))
                                     {
-                                        detailHeaderData.Add(headerFieldName.ToString(), dataField1[headerFieldName].ToString());
+                                        detailHeaderData.Add(headerFieldName, mappedValues[headerFieldName].ToString());
                                     }
                                     else
                                     {
                                         if (s["DataType"].ToString() == "0")
                                         {
-                                            detailHeaderData.Add(headerFieldName.ToString(), "");
+                                            detailHeaderData.Add(headerFieldName, "");
                                         }
                                         else
                                         {
-                                            detailHeaderData.Add(headerFieldName.ToString(), 0);
+                                            detailHeaderData.Add(headerFieldName, 0);
                                         }
                                     }
                                 }
@@ -210,8 +209,8 @@ namespace SoldeVex.PriveBex.Business.Logistic
                                 detailHeaderData["FlagCrud"] = "I";
                                 // Each detail entry is keyed by its target table name so rows for
                                 // several item tables can share one list.
-                                detailField1.Add(tblItem.tableItem.ToString(), detailHeaderData);
-                                dataDetail.Add(detailField1);
+                                detailEntry.Add(tblItem.tableItem, detailHeaderData);
+                                dataDetail.Add(detailEntry);
                             }
                         }
                     }
@@ -219,14 +218,13 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 // DocNoRef is passed by ref, so SaveDocument may overwrite it; the value is not
                 // read after this call. This uses the static instance field rather than this
                 // object.
-                instance.SaveDocument(TransType, DocType, filopostlog, dataDetail, ActionSave.Save, false, false, Token, ref DocNoRef, ref Message, "WinSvc");
+                instance.SaveDocument(TransType, DocType, headerRows, dataDetail, ActionSave.Save, false, false, Token, ref DocNoRef, ref Message, "WinSvc");
                 if (!string.IsNullOrWhiteSpace(Message.text))
                     throw new Exception(Message.text);
             }
             catch (Exception ex)
             {
-                String text = ex.Message;
-                ((DbInstance)((DatabaseBase)(object)dbnew).Database).RollBackTransaction();
+                ((DbInstance)((DatabaseBase)dbnew).Database).RollBackTransaction();
                 throw;
             }
         }
@@ -255,7 +253,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 whereClauses.Add(new WhereClause() { FieldName = "ID", Operator = WhereClauseOperator.Equal, TargetValue = Id });
                 // If no row matches Id, dataHeader is null and the next line throws, which ends up
                 // as an error in Message.
-                IEnumerable<Dictionary<string, Object>> DocHeader = (IEnumerable<Dictionary<string, Object>>)db.GetData(tablename, whereClauses);
+                IEnumerable<Dictionary<string, Object>> DocHeader = db.GetData(tablename, whereClauses);
                 Dictionary<string, object> dataHeader = DocHeader.FirstOrDefault();
                 dataHeader["Status"] = Status;
 
@@ -290,7 +288,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 List<WhereClause> whereClauses = new List<WhereClause>();
                 Dictionary<string, Object> dataHeader = new Dictionary<string, Object>();
                 List<Dictionary<string, Object>> filopostlog = new List<Dictionary<string, Object>>(); ;
-                UserData _Msuserdata = UserData.GetByToken(Token);
+                UserData userData = UserData.GetByToken(Token);
 
                 string tablename = "CFILOMASSPOSTLOGHEADER";
 
@@ -301,7 +299,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 var runDate = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
                 //getting runId
 
-                IEnumerable<Dictionary<string, Object>> DocHeader = (IEnumerable<Dictionary<string, Object>>)db.GetData(tablename, new List<string>() { "MAX(ID) AS ID" }, whereClauses);
+                IEnumerable<Dictionary<string, Object>> DocHeader = db.GetData(tablename, new List<string>() { "MAX(ID) AS ID" }, whereClauses);
                 if (!(DocHeader.First()["ID"] is DBNull)) runId = Convert.ToInt32(DocHeader.First()["ID"]) + 1;
 
                 // Id is set before Save, so it holds the computed value even when the insert then
@@ -311,7 +309,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 dataHeader.Add("TableName", tabelName);
                 dataHeader.Add("RunDate", runDate);
                 dataHeader.Add("Status", status);
-                dataHeader.Add("UserName", _Msuserdata.UserName);
+                dataHeader.Add("UserName", userData.UserName);
                 filopostlog.Add(dataHeader);
                 SolreraDataTable a = new SolreraDataTable(db, tablename);
 

@@ -36,7 +36,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
         private List<Dictionary<string, object>> AccBalance { get; set; }
         private string warningerror = "";
         private string iscountingprofit = "Y";
-        private object o = new object();
+        private object syncLock = new object();
 
         public SysCore()
         {
@@ -73,9 +73,9 @@ namespace SoldeVex.PriveBex.Business.Logistic
             string DocID = string.Empty;
             SolreraDataTable table = new SolreraDataTable(db, tableName);
             table.FieldStructure = db.GetTableStructure(tableName).ToList();
-            string num = "";
-            string CurrentID = "";
-            string CurrentId = "";
+            string zeros = "";
+            string newNumber = "";
+            string lastNumber = "";
             string prevProcessID = string.Empty;
             string lastProcessID = string.Empty;
             string procCurrentId = string.Empty;
@@ -104,7 +104,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                 var ent = db.GetData("PCMBSENTERPRISENUMBERDOC", wcNum).FirstOrDefault();
                 if (ent != null)
                 {
-                    CurrentId = ent["CurrentID"].ToString();
+                    lastNumber = ent["CurrentID"].ToString();
                     LabelUpdateDocID = ent["FieldName"].ToString();
                 }
 
@@ -116,10 +116,10 @@ namespace SoldeVex.PriveBex.Business.Logistic
                     {
                         if (value.ContainsKey(LabelUpdateDocID))
                         {
-                            num = "";
-                            for (int i = 0; i < CurrentId.Length; i++)
+                            zeros = "";
+                            for (int i = 0; i < lastNumber.Length; i++)
                             {
-                                num = num + "0";
+                                zeros = zeros + "0";
                             }
 
                             // The number keeps the width of the stored CurrentID. For example,
@@ -127,13 +127,13 @@ namespace SoldeVex.PriveBex.Business.Logistic
                             // more digits than the stored one (for example "99" to "100"), the
                             // Substring length goes negative and throws. A non-numeric CurrentID
                             // makes long.Parse throw.
-                            CurrentID = (long.Parse(CurrentId) + 1).ToString();
-                            CurrentID = num.Substring(0, num.Length - CurrentID.Length) + CurrentID;
+                            newNumber = (long.Parse(lastNumber) + 1).ToString();
+                            newNumber = zeros.Substring(0, zeros.Length - newNumber.Length) + newNumber;
                             // The next row of the same call takes the number after this one.
-                            CurrentId = CurrentID;
+                            lastNumber = newNumber;
 
                             var Updatedata = new List<SolreraDataField>();
-                            Updatedata.Add(new SolreraDataField() { FieldName = "CurrentID", FieldDataType = DataType.String, DataValue = CurrentID });
+                            Updatedata.Add(new SolreraDataField() { FieldName = "CurrentID", FieldDataType = DataType.String, DataValue = newNumber });
                             Updatedata.Add(new SolreraDataField() { FieldName = "ChangeBy", FieldDataType = DataType.String, DataValue = user.UserName });
                             Updatedata.Add(new SolreraDataField() { FieldName = "ChangeDate", FieldDataType = DataType.String, DataValue = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now) });
 
@@ -146,7 +146,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                             db.UpdateData("PCMBSENTERPRISENUMBERDOC", Updatedata, WhClu);
 
                             Updatedata.Clear();
-                            Updatedata.Add(new SolreraDataField() { FieldName = "CurrentID", FieldDataType = DataType.String, DataValue = CurrentID });
+                            Updatedata.Add(new SolreraDataField() { FieldName = "CurrentID", FieldDataType = DataType.String, DataValue = newNumber });
                             Updatedata.Add(new SolreraDataField() { FieldName = "ChangeBy", FieldDataType = DataType.String, DataValue = user.UserName });
                             Updatedata.Add(new SolreraDataField() { FieldName = "ChangeDate", FieldDataType = DataType.String, DataValue = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now) });
 
@@ -154,7 +154,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
                             WhClu.Add(new WhereClause() { FieldName = "TransType", Operator = WhereClauseOperator.Equal, TargetValue = transType });
                             db.UpdateData("PCMBSTRANSTYPE", Updatedata, WhClu);
 
-                            value[LabelUpdateDocID] = CurrentID;
+                            value[LabelUpdateDocID] = newNumber;
                         }
                     }
                     // Audit fields are overwritten only when the row already has the key. Missing
@@ -215,22 +215,22 @@ namespace SoldeVex.PriveBex.Business.Logistic
                             procCurrentId = procrundetailsub["CurrentID"].ToString();
 
                             #region AUTONUM LAST PROCESS ID
-                            String dt3 = string.Empty;
-                            List<Dictionary<string, object>> processCodebox = new List<Dictionary<string, object>>();
+                            String message = string.Empty;
+                            List<Dictionary<string, object>> processRows = new List<Dictionary<string, object>>();
                             StringBuilder sqlquery = new StringBuilder();
-                            var CreditDebit = System.Configuration.ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
-                            DbParameter[] pars3 = new DbParameter[0];
-                            DbParameter[] pars3Out = new DbParameter[0];
-                            DbAccess db3 = new DbAccess(CreditDebit.DatabaseType, CreditDebit.Server, CreditDebit.Database, CreditDebit.User, CreditDebit.Password);
+                            var config = System.Configuration.ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
+                            DbParameter[] pars = new DbParameter[0];
+                            DbParameter[] parsOut = new DbParameter[0];
+                            DbAccess dbAccess = new DbAccess(config.DatabaseType, config.Server, config.Database, config.User, config.Password);
 
                             // The SQL pads the next process number to 8 characters. For example,
                             // procCurrentId "123" becomes 124, and RIGHT('0000000124',8) gives
                             // "00000124". The new process starts at sequence 1.
-                            var lastprocessId = "DECLARE @a VARCHAR(8) = RIGHT(('0000000' + '" + (Convert.ToDecimal(procCurrentId) + 1) + "'),8) SELECT @a AS a ";
-                            sqlquery.Append(lastprocessId);
-                            db3.ExecuteNonQuery(pars3, ref pars3Out, true, sqlquery.ToString(), ref dt3);
-                            processCodebox = (List<Dictionary<string, object>>)db3.ExecuteToDictionary(pars3, ref pars3Out, sqlquery.ToString(), ref dt3);
-                            lastProcessID = processCodebox.FirstOrDefault()["a"].ToString();
+                            var processIdSql = "DECLARE @a VARCHAR(8) = RIGHT(('0000000' + '" + (Convert.ToDecimal(procCurrentId) + 1) + "'),8) SELECT @a AS a ";
+                            sqlquery.Append(processIdSql);
+                            dbAccess.ExecuteNonQuery(pars, ref parsOut, true, sqlquery.ToString(), ref message);
+                            processRows = dbAccess.ExecuteToDictionary(pars, ref parsOut, sqlquery.ToString(), ref message);
+                            lastProcessID = processRows.FirstOrDefault()["a"].ToString();
                             nextSequence = "1";
                             #endregion
                         }
@@ -256,22 +256,22 @@ namespace SoldeVex.PriveBex.Business.Logistic
                     if (value.ContainsKey("ExternalID"))
                     {
                         #region GET MAX EXT ID
-                        String dt1 = string.Empty;
-                        List<Dictionary<string, object>> data1 = new List<Dictionary<string, object>>();
-                        StringBuilder sql1 = new StringBuilder();
-                        var transactionEntry = System.Configuration.ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
-                        DbParameter[] pars1 = new DbParameter[0];
-                        DbParameter[] pars1Out = new DbParameter[0];
-                        DbAccess db1 = new DbAccess(transactionEntry.DatabaseType, transactionEntry.Server, transactionEntry.Database, transactionEntry.User, transactionEntry.Password);
+                        String message = string.Empty;
+                        List<Dictionary<string, object>> idRows = new List<Dictionary<string, object>>();
+                        StringBuilder sql = new StringBuilder();
+                        var config = System.Configuration.ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
+                        DbParameter[] pars = new DbParameter[0];
+                        DbParameter[] parsOut = new DbParameter[0];
+                        DbAccess dbAccess = new DbAccess(config.DatabaseType, config.Server, config.Database, config.User, config.Password);
 
 
                         // Single quotes are doubled so that a quote inside DocType or DocDate
                         // stays part of the string literal.
                         var exid = "EXEC CKJLLOGEXTID '" + DocType.Replace("'", "''") + "', '" + DocDate.Replace("'", "''") + "' ";
-                        sql1.Append(exid);
-                        db1.ExecuteNonQuery(pars1, ref pars1Out, true, sql1.ToString(), ref dt1);
-                        data1 = (List<Dictionary<string, object>>)db1.ExecuteToDictionary(pars1, ref pars1Out, sql1.ToString(), ref dt1);
-                        string extId = data1.FirstOrDefault()["ExtID"].ToString();
+                        sql.Append(exid);
+                        dbAccess.ExecuteNonQuery(pars, ref parsOut, true, sql.ToString(), ref message);
+                        idRows = dbAccess.ExecuteToDictionary(pars, ref parsOut, sql.ToString(), ref message);
+                        string extId = idRows.FirstOrDefault()["ExtID"].ToString();
                         value["ExternalID"] = extId;
                         #endregion
                     }
@@ -279,18 +279,18 @@ namespace SoldeVex.PriveBex.Business.Logistic
                     if (value.ContainsKey("InternalID"))
                     {
                         #region GET MAX INT ID
-                        String dt1 = string.Empty;
-                        List<Dictionary<string, object>> data1 = new List<Dictionary<string, object>>();
-                        StringBuilder sql1 = new StringBuilder();
-                        var transactionEntry = System.Configuration.ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
-                        DbParameter[] pars1 = new DbParameter[0];
-                        DbParameter[] pars1Out = new DbParameter[0];
-                        DbAccess db1 = new DbAccess(transactionEntry.DatabaseType, transactionEntry.Server, transactionEntry.Database, transactionEntry.User, transactionEntry.Password);
+                        String message = string.Empty;
+                        List<Dictionary<string, object>> idRows = new List<Dictionary<string, object>>();
+                        StringBuilder sql = new StringBuilder();
+                        var config = System.Configuration.ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
+                        DbParameter[] pars = new DbParameter[0];
+                        DbParameter[] parsOut = new DbParameter[0];
+                        DbAccess dbAccess = new DbAccess(config.DatabaseType, config.Server, config.Database, config.User, config.Password);
                         var inid = "EXEC CKJLLOGINTID '" + DocType.Replace("'", "''") + "', '" + DocDate.Replace("'", "''") + "' ";
-                        sql1.Append(inid);
-                        db1.ExecuteNonQuery(pars1, ref pars1Out, true, sql1.ToString(), ref dt1);
-                        data1 = (List<Dictionary<string, object>>)db1.ExecuteToDictionary(pars1, ref pars1Out, sql1.ToString(), ref dt1);
-                        string intId = data1.FirstOrDefault()["IntID"].ToString();
+                        sql.Append(inid);
+                        dbAccess.ExecuteNonQuery(pars, ref parsOut, true, sql.ToString(), ref message);
+                        idRows = dbAccess.ExecuteToDictionary(pars, ref parsOut, sql.ToString(), ref message);
+                        string intId = idRows.FirstOrDefault()["IntID"].ToString();
                         value["InternalID"] = intId;
                         #endregion
                     }
@@ -302,7 +302,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
 
                 // DocID, lastProcessID and nextSequence hold the values from the last row that set
                 // them, so the process run is recorded once for the whole batch.
-                DocID = CurrentID;
+                DocID = newNumber;
 
                 //Save Running Table
                 SaveTableProcess(transType, DocType, DocID, lastProcessID, nextSequence, Token);
@@ -335,8 +335,7 @@ namespace SoldeVex.PriveBex.Business.Logistic
 
                 // On update the document number comes from the first row's DocNo. An empty data
                 // set, or a first row without DocNo, throws here.
-                string UpdateDocID = data.ElementAt(0)["DocNo"].ToString();
-                DocID = UpdateDocID;
+                DocID = data.ElementAt(0)["DocNo"].ToString();
             }
 
             return DocID;

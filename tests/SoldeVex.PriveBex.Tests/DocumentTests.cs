@@ -200,7 +200,7 @@ namespace SoldeVex.PriveBex.Tests
             Assert.Equal("2/9", Scalar("SELECT GROUP_CONCAT(DocStatus ORDER BY DocNo = '" + bad + "' DESC SEPARATOR '/') FROM PTRFINANCEHEAD WHERE DocNo IN ('" + bad + "', '" + good + "')"));
         }
 
-        // issue 25: Logistic references (SysCore.4/5)
+        // Logistic references
 
         [Fact]
         public void GetReferenceDoc_FinanceLinesCarryTheOpenRemainder_AndTheTaxedAmountAndAccount()
@@ -228,7 +228,7 @@ namespace SoldeVex.PriveBex.Tests
             Assert.Empty(JObject.Parse((string)new Logistic().GetReferenceDocNew(receipt, "RCSP", prd, "PROD", TestDb.Unique("P"), "PTRPRODUCTIONITEM").data)["Items"]);
         }
 
-        // issue 25: Logistic save, stock and generation (SysCore/3/6/7)
+        // Logistic save, stock and generation
         [Fact]
         public void SaveTableDoc_NumbersEachNewHeaderOfOneCall_InTheWidthOfTheCounter()
         {
