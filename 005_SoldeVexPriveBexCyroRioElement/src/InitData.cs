@@ -72,7 +72,7 @@ namespace SoldeVex.PriveBex.CyroRio.Element
             {
                 // The action text must parse as an integer, or Convert.ToInt32 throws. The number
                 // is cast to ActionSave without a range check.
-                _Action = (ActionSave)Convert.ToInt32(action.ToString());
+                _Action = (ActionSave)Convert.ToInt32(action);
                 SaveTableDoc(transType, docType, headerDictionary, detailDictionary, _Action, forceAction, simulate, Token, ref docNo, ref errorMessage);
             }
             else
@@ -146,16 +146,12 @@ namespace SoldeVex.PriveBex.CyroRio.Element
 
         public RefDoc GetReferenceDoc(string transType, string docType, string transTypeRef, string docTypeRef, string docNo)
         {
-            RefDoc _RefData = new RefDoc();
-            _RefData = SysCore.Instance.GetReferenceDoc(transType, docType, transTypeRef, docTypeRef, docNo);
-            return _RefData;
+            return SysCore.Instance.GetReferenceDoc(transType, docType, transTypeRef, docTypeRef, docNo);
         }
 
         public RefDoc GetReferenceDocNew(string transType, string docType, string transTypeRef, string docTypeRef, string docNo, string tableItem)
         {
-            RefDoc _RefData = new RefDoc();
-            _RefData = SysCore.Instance.GetReferenceDocNew(transType, docType, transTypeRef, docTypeRef, docNo, tableItem);
-            return _RefData;
+            return SysCore.Instance.GetReferenceDocNew(transType, docType, transTypeRef, docTypeRef, docNo, tableItem);
         }
 
         public void GenerateDoc(string transType, string docType, string docStatus, string transTypeRef, string docTypeRef, string docNo, string Token)
@@ -167,7 +163,7 @@ namespace SoldeVex.PriveBex.CyroRio.Element
         {
             IDatabase database = DatabaseFactory.Create();
             ActionSave _Action = ActionSave.NoAction;
-            SolreraMessage _info = new SolreraMessage();
+            SolreraMessage logMessage = new SolreraMessage();
             string docType = string.Empty;
             string headerDocNo = string.Empty;
             string statusLog = "1";
@@ -187,12 +183,12 @@ namespace SoldeVex.PriveBex.CyroRio.Element
 
             if (!string.IsNullOrWhiteSpace(action))
             {
-                _Action = (ActionSave)Convert.ToInt32(action.ToString());
+                _Action = (ActionSave)Convert.ToInt32(action);
 
-                int iterasi = 0;
-                // iterasi is set by the header log call. The same value links every detail log
+                int runId = 0;
+                // runId is set by the header log call. The same value links every detail log
                 // entry and the final UpdateHeader to this run.
-                SysCore.Instance.SaveHeaderLogPosting(tabelName, "Started", Token, ref iterasi, ref _info);
+                SysCore.Instance.SaveHeaderLogPosting(tabelName, "Started", Token, ref runId, ref logMessage);
 
                 foreach (var dictHeader in headerDictionary)
                 {
@@ -220,7 +216,7 @@ namespace SoldeVex.PriveBex.CyroRio.Element
                     // A DocNo with no stored row gets a "0" log entry and the batch goes on.
                     if (dictParamHeader == null)
                     {
-                        SysCore.Instance.SaveDetailLogPosting(headerDocNo, docType, "0", GetMessage.GetMessageWithParam("000005", "EN", "Unknown document " + headerDocNo).text, ref iterasi, ref _info);
+                        SysCore.Instance.SaveDetailLogPosting(headerDocNo, docType, "0", GetMessage.GetMessageWithParam("000005", "EN", "Unknown document " + headerDocNo).text, ref runId, ref logMessage);
                         continue;
                     }
                     // Only the first six characters of PostingDate are compared with FiscalYear
@@ -318,12 +314,12 @@ namespace SoldeVex.PriveBex.CyroRio.Element
                     }
 
                     // Each document gets exactly one detail log entry, whichever branch ran.
-                    SysCore.Instance.SaveDetailLogPosting(headerDocNo, docType, statusLog, errLog, ref iterasi, ref _info);
+                    SysCore.Instance.SaveDetailLogPosting(headerDocNo, docType, statusLog, errLog, ref runId, ref logMessage);
                 }
 
                 // Called once after all headers are processed. An empty header list still gives a
                 // Started and a Finish entry.
-                SysCore.Instance.UpdateHeader(iterasi, "Finish", ref _info);
+                SysCore.Instance.UpdateHeader(runId, "Finish", ref logMessage);
             }
             else
             {

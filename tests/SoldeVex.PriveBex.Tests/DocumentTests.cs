@@ -180,7 +180,7 @@ namespace SoldeVex.PriveBex.Tests
             Assert.Equal("JV", Scalar("SELECT GROUP_CONCAT(DocType) FROM PTRFINANCEHEAD WHERE Notes = '" + mark + "'"));
         }
 
-        // issue 26: InitData
+        // InitData
         [Fact]
         public void MassPosting_LogsEachDocumentOnItsOwn_AndFinishesTheRunPastMissingOnes()
         {
