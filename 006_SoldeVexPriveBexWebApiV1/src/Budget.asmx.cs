@@ -25,40 +25,40 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         public SolreraResult MPPHeadCount(string now,string ObjectClass,string ObjectID)
         {
             SoldeVex.PriveBex.Business.Budget.MPP mpp = new SoldeVex.PriveBex.Business.Budget.MPP();
-            SolreraResult result_ = new SolreraResult();
-            SolreraMessage message_ = new SolreraMessage();
-            result_.success = true;
+            SolreraResult result = new SolreraResult();
+            SolreraMessage message = new SolreraMessage();
+            result.success = true;
 
             IEnumerable<Dictionary<string, object>> records = mpp.MPPHeadCount(now, ObjectClass, ObjectID);
-            if(!string.IsNullOrWhiteSpace(message_.text))
+            if(!string.IsNullOrWhiteSpace(message.text))
             {
-                result_.success = false;
-                return result_;
+                result.success = false;
+                return result;
             }
 
-            result_.data = JsonConvert.SerializeObject(records);
+            result.data = JsonConvert.SerializeObject(records);
 
-            return result_;
+            return result;
         }
 
         [WebMethod]
         public SoldeVex.PriveBex.Core.Application.Message.SolreraResult MPPVacant(string now, string ObjectClass, string ObjectID)
         {
             SoldeVex.PriveBex.Business.Budget.MPP mpp = new SoldeVex.PriveBex.Business.Budget.MPP();
-            SolreraResult result_ = new SolreraResult();
-            SolreraMessage message_ = new SolreraMessage();
-            result_.success = true;
+            SolreraResult result = new SolreraResult();
+            SolreraMessage message = new SolreraMessage();
+            result.success = true;
 
             IEnumerable<Dictionary<string, object>> records = mpp.MPPVacant(now, ObjectClass, ObjectID);
-            if (!string.IsNullOrWhiteSpace(message_.text))
+            if (!string.IsNullOrWhiteSpace(message.text))
             {
-                result_.success = false;
-                return result_;
+                result.success = false;
+                return result;
             }
 
-            result_.data = JsonConvert.SerializeObject(records);
+            result.data = JsonConvert.SerializeObject(records);
 
-            return result_;
+            return result;
         }
 
         /// <summary>
@@ -78,22 +78,22 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             string Scenario = paramOnJSON["Scenario"].ToString();
             string StartDate = paramOnJSON["StartDate"].ToString();
             string EndDate = paramOnJSON["EndDate"].ToString();
-            string ObjectType = paramOnJSON["ObjectType"].ToString();
+            string ObjectTypeCode = paramOnJSON["ObjectType"].ToString();
             string CostObjectID1 = paramOnJSON["CostObjectID1"].ToString();
             string CostObjectID2 = paramOnJSON["CostObjectID2"].ToString();
 
             BudgetCalculation calculate = new BudgetCalculation(logUser, Scenario, StartDate, EndDate);
 
             ObjectType objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.NONE;
-            if (ObjectType == "CC")
+            if (ObjectTypeCode == "CC")
             {
                 objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.COST;
             }
-            else if (ObjectType == "O")
+            else if (ObjectTypeCode == "O")
             {
                 objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.OUTPUT;
             }
-            else if (ObjectType == "P")
+            else if (ObjectTypeCode == "P")
             {
                 objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.POSITION;
             }
@@ -132,18 +132,18 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             string Scenario = paramOnJSON["Scenario"].ToString();
             string StartDate = paramOnJSON["StartDate"].ToString();
             string EndDate = paramOnJSON["EndDate"].ToString();
-            string ObjectType = paramOnJSON["ObjectType"].ToString();
+            string ObjectTypeCode = paramOnJSON["ObjectType"].ToString();
 
             ObjectType objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.NONE;
-            if(ObjectType == "CC")
+            if(ObjectTypeCode == "CC")
             {
                 objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.COST;
             }
-            else if(ObjectType == "O")
+            else if(ObjectTypeCode == "O")
             {
                 objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.OUTPUT;
             }
-            else if (ObjectType == "P")
+            else if (ObjectTypeCode == "P")
             {
                 objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.POSITION;
             }

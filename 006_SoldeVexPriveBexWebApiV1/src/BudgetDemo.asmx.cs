@@ -36,7 +36,7 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             string Scenario = paramOnJSON["Scenario"].ToString();
             string StartDate = paramOnJSON["StartDate"].ToString();
             string EndDate = paramOnJSON["EndDate"].ToString();
-            string ObjectType = paramOnJSON["ObjectType"].ToString();
+            string ObjectTypeCode = paramOnJSON["ObjectType"].ToString();
             string CostObjectID1 = paramOnJSON["CostObjectID1"].ToString();
             string CostObjectID2 = paramOnJSON["CostObjectID2"].ToString();
 
@@ -44,15 +44,15 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             BudgetCalculation calculate = new BudgetCalculation(logUser, Scenario, StartDate, EndDate);
 
             ObjectType objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.NONE;
-            if (ObjectType == "CC")
+            if (ObjectTypeCode == "CC")
             {
                 objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.COST;
             }
-            else if (ObjectType == "O")
+            else if (ObjectTypeCode == "O")
             {
                 objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.OUTPUT;
             }
-            else if (ObjectType == "P")
+            else if (ObjectTypeCode == "P")
             {
                 objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.POSITION;
             }
@@ -88,18 +88,18 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             string Scenario = paramOnJSON["Scenario"].ToString();
             string StartDate = paramOnJSON["StartDate"].ToString();
             string EndDate = paramOnJSON["EndDate"].ToString();
-            string ObjectType = paramOnJSON["ObjectType"].ToString();
+            string ObjectTypeCode = paramOnJSON["ObjectType"].ToString();
 
             ObjectType objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.NONE;
-            if (ObjectType == "CC")
+            if (ObjectTypeCode == "CC")
             {
                 objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.COST;
             }
-            else if (ObjectType == "O")
+            else if (ObjectTypeCode == "O")
             {
                 objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.OUTPUT;
             }
-            else if (ObjectType == "P")
+            else if (ObjectTypeCode == "P")
             {
                 objecttype = SoldeVex.PriveBex.Business.Budget.ObjectType.POSITION;
             }

@@ -31,17 +31,16 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         [WebMethod]
         public SolreraResult GetMobileMenu(string langId, string menutype, string UserName, string OutputType)
         {
-            SolreraResult result = new SolreraResult();
-            string ds = Business.Development.DevelopmentMenu.Instance.GetMobileMenu(langId, menutype, UserName);
+            string menuJson = Business.Development.DevelopmentMenu.Instance.GetMobileMenu(langId, menutype, UserName);
             string data = "";
 
             switch (OutputType)
             {
                 case "JSON":
-                    data = Common.JSONHelper.objectToJson(ds);
+                    data = Common.JSONHelper.objectToJson(menuJson);
                     break;
                 case "XML":
-                    data = Common.XMLHelper.Serialize(ds).data.ToString();
+                    data = Common.XMLHelper.Serialize(menuJson).data.ToString();
                     break;
             }
             SolreraResult hasil = new SolreraResult();
@@ -53,17 +52,16 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         [WebMethod]
         public SolreraResult GetWidget(string Token, string isMobile, string OutputType)
         {
-            SolreraResult result = new SolreraResult();
-            string ds = Business.Development.DevelopmentMenu.Instance.GetWidget(Token, isMobile);
+            string widgetJson = Business.Development.DevelopmentMenu.Instance.GetWidget(Token, isMobile);
             string data = "";
 
             switch (OutputType)
             {
                 case "JSON":
-                    data = Common.JSONHelper.objectToJson(ds);
+                    data = Common.JSONHelper.objectToJson(widgetJson);
                     break;
                 case "XML":
-                    data = Common.XMLHelper.Serialize(ds).data.ToString();
+                    data = Common.XMLHelper.Serialize(widgetJson).data.ToString();
                     break;
             }
             SolreraResult hasil = new SolreraResult();
@@ -75,17 +73,16 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         [WebMethod]
         public SolreraResult GetMenuBottom(string Token, string OutputType)
         {
-            SolreraResult result = new SolreraResult();
-            string ds = Business.Development.DevelopmentMenu.Instance.GetMenuBottom(Token);
+            string menuJson = Business.Development.DevelopmentMenu.Instance.GetMenuBottom(Token);
             string data = "";
 
             switch (OutputType)
             {
                 case "JSON":
-                    data = Common.JSONHelper.objectToJson(ds);
+                    data = Common.JSONHelper.objectToJson(menuJson);
                     break;
                 case "XML":
-                    data = Common.XMLHelper.Serialize(ds).data.ToString();
+                    data = Common.XMLHelper.Serialize(menuJson).data.ToString();
                     break;
             }
             SolreraResult hasil = new SolreraResult();
@@ -97,17 +94,16 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         [WebMethod]
         public SolreraResult GetWidgetHomeDesktop(string Token, string isMobile, string OutputType)
         {
-            SolreraResult result = new SolreraResult();
-            string ds = Business.Development.DevelopmentMenu.Instance.GetWidgetHomeDesktop(Token);
+            string widgetJson = Business.Development.DevelopmentMenu.Instance.GetWidgetHomeDesktop(Token);
             string data = "";
 
             switch (OutputType)
             {
                 case "JSON":
-                    data = Common.JSONHelper.objectToJson(ds);
+                    data = Common.JSONHelper.objectToJson(widgetJson);
                     break;
                 case "XML":
-                    data = Common.XMLHelper.Serialize(ds).data.ToString();
+                    data = Common.XMLHelper.Serialize(widgetJson).data.ToString();
                     break;
             }
             SolreraResult hasil = new SolreraResult();

@@ -100,9 +100,9 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         public SolreraResult CreateMatrix(string ParamMA, string ParamE)
         {
             SolreraResult result = new SolreraResult();
-            var ListKey = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, object>>(ParamMA);
-            var ParErs = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, object>>(ParamE);
-            result = SoldeVex.PriveBex.Business.Talent.MatrixAnalysis.Instance.MatrixNB(ListKey, ParErs);
+            var matrixParam = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, object>>(ParamMA);
+            var employeeParam = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, object>>(ParamE);
+            result = SoldeVex.PriveBex.Business.Talent.MatrixAnalysis.Instance.MatrixNB(matrixParam, employeeParam);
             return result;
         }
 
@@ -110,9 +110,9 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         public SolreraResult GetDetailEmployeeQuadrant(string ParamMA, string ParamE, string Quadrant)
         {
             SolreraResult result = new SolreraResult();
-            var ListKey = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, object>>(ParamMA);
-            var ParErs = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, object>>(ParamE);
-            result = SoldeVex.PriveBex.Business.Talent.MatrixAnalysis.Instance.GetDetailEmployeeQuadrant(ListKey, ParErs, Quadrant);
+            var matrixParam = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, object>>(ParamMA);
+            var employeeParam = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, object>>(ParamE);
+            result = SoldeVex.PriveBex.Business.Talent.MatrixAnalysis.Instance.GetDetailEmployeeQuadrant(matrixParam, employeeParam, Quadrant);
             return result;
         }
 

@@ -75,27 +75,25 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         [WebMethod]
         public SolreraResult GetReferenceDoc(string transType, string docType, string transTypeRef, string docTypeRef, string docNo)
         {
-            SolreraResult result = new SolreraResult();
             RefDoc refdoc = InitData.Instance.GetReferenceDoc(transType, docType, transTypeRef, docTypeRef, docNo);
             string jsRef = JSONHelper.objectToJson(refdoc);
-            SolreraResult result2 = new SolreraResult();
-            result2.success = true;
-            result2.data = jsRef;
+            SolreraResult result = new SolreraResult();
+            result.success = true;
+            result.data = jsRef;
 
-            return result2;
+            return result;
         }
 
         [WebMethod]
        public SolreraResult GetReferenceDocNew(string transType, string docType, string transTypeRef, string docTypeRef, string docNo, string tableItem)
        {
-           SolreraResult result = new SolreraResult();
            RefDoc refdoc = InitData.Instance.GetReferenceDocNew(transType, docType, transTypeRef, docTypeRef, docNo, tableItem);
            string jsRef = JSONHelper.objectToJson(refdoc);
-           SolreraResult result2 = new SolreraResult();
-           result2.success = true;
-           result2.data = jsRef;
+           SolreraResult result = new SolreraResult();
+           result.success = true;
+           result.data = jsRef;
 
-           return result2;
+           return result;
        }
 
         [WebMethod]

@@ -90,8 +90,8 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
 
             List<Dictionary<string, object>> DT = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(data);
 
-            SolreraResult MP = bn.MassUpdateClaimStatus(ClaimStatus, DT, Token);
-            result.data = JSONHelper.objectToJson(MP);
+            SolreraResult updateResult = bn.MassUpdateClaimStatus(ClaimStatus, DT, Token);
+            result.data = JSONHelper.objectToJson(updateResult);
 
             return result;
         }

@@ -21,10 +21,10 @@ namespace SoldeVex.PriveBex.Web.Api.V._1 {
             SolreraResult result = new SolreraResult();
             Token = Token.Replace(" ", "+");
 
-            SoldeVex.PriveBex.Service.Core.OrgChart pmsSvc = new SoldeVex.PriveBex.Service.Core.OrgChart();
-            result = pmsSvc.GenerateItemChart(StartDate, EndDate, ObjectID, Template, Token, param_layer, Staff);
+            SoldeVex.PriveBex.Service.Core.OrgChart orgChartSvc = new SoldeVex.PriveBex.Service.Core.OrgChart();
+            result = orgChartSvc.GenerateItemChart(StartDate, EndDate, ObjectID, Template, Token, param_layer, Staff);
             
-            pmsSvc = null;
+            orgChartSvc = null;
 
             return result;
         }
@@ -34,10 +34,10 @@ namespace SoldeVex.PriveBex.Web.Api.V._1 {
         {
             SolreraResult result = new SolreraResult();
             Token = Token.Replace(" ", "+");
-            SoldeVex.PriveBex.Service.Core.OrgChart pmsSvc = new SoldeVex.PriveBex.Service.Core.OrgChart();
-            result = pmsSvc.DownloadChart(StartDate, EndDate, ObjectID, Template, Token, param_layer, Staff);
+            SoldeVex.PriveBex.Service.Core.OrgChart orgChartSvc = new SoldeVex.PriveBex.Service.Core.OrgChart();
+            result = orgChartSvc.DownloadChart(StartDate, EndDate, ObjectID, Template, Token, param_layer, Staff);
 
-            pmsSvc = null;
+            orgChartSvc = null;
 
             return result;
         }

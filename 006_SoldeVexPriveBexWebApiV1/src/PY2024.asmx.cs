@@ -201,9 +201,9 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             SolreraResult Result = new SolreraResult();
             Result.success = true;
 
-            SoldeVex.PriveBex.Business.PY.PY O = new Business.PY.PY();
+            SoldeVex.PriveBex.Business.PY.PY py = new Business.PY.PY();
 
-            Result.data = JSONHelper.objectToJson(O.GetXML(EmployeeID, RunPeriodMonth, RunPeriodYear));
+            Result.data = JSONHelper.objectToJson(py.GetXML(EmployeeID, RunPeriodMonth, RunPeriodYear));
 
             return Result;
         }
@@ -231,8 +231,8 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             {
                 vForceRetro_bool = true;
                 string RetroDate = dict["RetroDate"] as string;
-                vForceRetroMonth = RetroDate.Substring(4, 2).ToString();
-                vForceRetroYear = RetroDate.Substring(0, 4).ToString();
+                vForceRetroMonth = RetroDate.Substring(4, 2);
+                vForceRetroYear = RetroDate.Substring(0, 4);
             }
             PayrollProcessParam.Add("forceRetro", vForceRetro_bool);
             PayrollProcessParam.Add("forceRetroMonth", vForceRetroMonth);

@@ -47,7 +47,6 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             Result.success = true;
             try
             {
-                int Output = 0;
                 string ResultValue = SoldeVex.PriveBex.Data.Element.GetData.Instance.GetPaySlipPassword(EmployeeID, Kode);
                 if (string.IsNullOrEmpty(ResultValue))
                 {

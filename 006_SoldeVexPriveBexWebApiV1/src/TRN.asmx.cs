@@ -25,7 +25,6 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         {
             var training = new Business.TRN.Training();
             var result = new SolreraResult();
-            var message = new SolreraMessage();
 
             result.success = true;
             training.ActionTrainingEvent(ObjectID, Parent, ObjectType, StartDate, EndDate, statusAction, Token, ref result);

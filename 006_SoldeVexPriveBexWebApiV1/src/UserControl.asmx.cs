@@ -29,7 +29,6 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         public SolreraResult ChangePassword(string UserName, string Password, string CreateBy)
         {
             var regResult = new SolreraResult();
-            var msgParam = new SolreraMessage();
             var users = new UserFactory();
             SolreraResult Result = users.ChangePassword(UserName, Password, CreateBy);
             regResult.success = Result.success;
@@ -117,7 +116,6 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         public SolreraResult GenerateMassUser(string ClientID, string UserData, string CreateBy, string Token)
         {
             var users = JsonConvert.DeserializeObject<IEnumerable<Dictionary<string, object>>>(UserData);
-            var currdate = string.Empty;
             var regResult = new SolreraResult();
 
             var userFactory = new UserFactory();

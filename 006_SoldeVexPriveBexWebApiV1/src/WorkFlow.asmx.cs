@@ -116,13 +116,13 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             var realToken = Token.Replace(" ", "+");
             var workFlow = new Service.Core.WorkFlow();
             Dictionary<string, object> requestParam = new Dictionary<string, object>();
-            string[] dictParams = paramKey.Split(new[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries);
-            if (dictParams.Count() > 0)
+            string[] paramPairs = paramKey.Split(new[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries);
+            if (paramPairs.Count() > 0)
             {
-                foreach (string dictParam in dictParams)
+                foreach (string paramPair in paramPairs)
                 {
-                    string[] keyparams = dictParam.Split(new[] { ':' }, 2);
-                    requestParam[keyparams[0]] = keyparams.Length > 1 ? keyparams[1] : "";
+                    string[] keyValue = paramPair.Split(new[] { ':' }, 2);
+                    requestParam[keyValue[0]] = keyValue.Length > 1 ? keyValue[1] : "";
                 }
             }
             var result = workFlow.ExecuteDataQuery(requestParam, realToken);

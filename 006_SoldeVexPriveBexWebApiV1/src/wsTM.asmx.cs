@@ -117,15 +117,13 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             string PayrollGrade = dict["PayrollGrade"] as string;
             string WorkScheduleType = dict["WorkScheduleType"] as string;
             string Variant = dict["Variant"] as string;
-            string MenuID = string.Empty;
-            string Token2 = Token;
             var mr = new SolreraResult();
-            var message2 = "";
-            var cm = new SoldeVex.PriveBex.Business.TM.TMToPY();
+            var errorMessage = "";
+            var tmToPY = new SoldeVex.PriveBex.Business.TM.TMToPY();
 
-            cm.DeleteRecordMdToPayroll(FromDate, ToDate, CompanyID, EmployeeArea, EmployeeOffice, EmployeeType, EmployeeSubType, EmployeeStatus, EmployeeIDFrom, EmployeeIDTo, PayrollDate, PayrollGroup, PayrollType, PayrollArea, PayrollClass, PayrollGrade, WorkScheduleType, Variant, Token, ref message2);
-            mr.success = String.IsNullOrWhiteSpace(message2);
-            mr.message.text = message2;
+            tmToPY.DeleteRecordMdToPayroll(FromDate, ToDate, CompanyID, EmployeeArea, EmployeeOffice, EmployeeType, EmployeeSubType, EmployeeStatus, EmployeeIDFrom, EmployeeIDTo, PayrollDate, PayrollGroup, PayrollType, PayrollArea, PayrollClass, PayrollGrade, WorkScheduleType, Variant, Token, ref errorMessage);
+            mr.success = String.IsNullOrWhiteSpace(errorMessage);
+            mr.message.text = errorMessage;
 
             return mr;
         }
@@ -154,19 +152,17 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             string PayrollGrade = dict["PayrollGrade"] as string;
             string WorkScheduleType = dict["WorkScheduleType"] as string;
             string Variant = dict["Variant"] as string;
-            string MenuID = string.Empty;
-            string Token2 = Token;
             var mr = new SolreraResult();
             mr.success = true;
-            var message2 = "";
-            var cm = new SoldeVex.PriveBex.Business.TM.TMToPY();
+            var errorMessage = "";
+            var tmToPY = new SoldeVex.PriveBex.Business.TM.TMToPY();
 
-            cm.Get_Execute_MD_To_Payroll(FromDate, ToDate, CompanyID, EmployeeArea, EmployeeOffice, EmployeeType, EmployeeSubType, EmployeeStatus, EmployeeIDFrom, EmployeeIDTo, PayrollDate, PayrollGroup, PayrollType, PayrollArea, PayrollClass, PayrollGrade, WorkScheduleType, Variant, Token, ref message2);
+            tmToPY.Get_Execute_MD_To_Payroll(FromDate, ToDate, CompanyID, EmployeeArea, EmployeeOffice, EmployeeType, EmployeeSubType, EmployeeStatus, EmployeeIDFrom, EmployeeIDTo, PayrollDate, PayrollGroup, PayrollType, PayrollArea, PayrollClass, PayrollGrade, WorkScheduleType, Variant, Token, ref errorMessage);
 
-            if (!string.IsNullOrWhiteSpace(message2))
+            if (!string.IsNullOrWhiteSpace(errorMessage))
             {
                 mr.success = false;
-                mr.message.text = message2;
+                mr.message.text = errorMessage;
             }
 
             return mr;
@@ -197,23 +193,18 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             string Variant = dict["Variant"] as string;
             string Payroll = dict["Payroll"] as string;
             string AbsenceneQuota = dict["AbsenceneQuota"] as string;
-            string MenuID = string.Empty;
-            string Token2 = Token;
-            string ExecDate = "";
-            string ExecTime = "";
-            Int64 TransacID = 0;
 
             var mr = new SolreraResult();
-            var message2 = "";
+            var errorMessage = "";
             mr.success = true;
-            var cm = new SoldeVex.PriveBex.Business.TM.TMToPY();
+            var tmToPY = new SoldeVex.PriveBex.Business.TM.TMToPY();
 
-            cm.UpdateMDToPayroll(FromDate, ToDate, CompanyID, EmployeeArea, EmployeeOffice, EmployeeType, EmployeeSubType, EmployeeStatus, EmployeeIDFrom, EmployeeIDTo, PayrollDate, PayrollGroup, PayrollType, PayrollArea, PayrollClass, PayrollGrade, WorkScheduleType, Token, ref message2);
+            tmToPY.UpdateMDToPayroll(FromDate, ToDate, CompanyID, EmployeeArea, EmployeeOffice, EmployeeType, EmployeeSubType, EmployeeStatus, EmployeeIDFrom, EmployeeIDTo, PayrollDate, PayrollGroup, PayrollType, PayrollArea, PayrollClass, PayrollGrade, WorkScheduleType, Token, ref errorMessage);
 
-            if (!String.IsNullOrWhiteSpace(message2))
+            if (!String.IsNullOrWhiteSpace(errorMessage))
             {
                 mr.success = false;
-                mr.message.text = message2;
+                mr.message.text = errorMessage;
             }
 
 
@@ -244,23 +235,20 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             string PayrollGrade = dict["PayrollGrade"] as string;
             string WorkScheduleType = dict["WorkScheduleType"] as string;
             string Variant = dict["Variant"] as string;
-            string MenuID = string.Empty;
-            string Token2 = Token;
             string ExecDate = "";
             string ExecTime = "";
             Int64 TransacID = 0;
 
             var mr = new SolreraResult();
-            var message2 = "";
-            var message = new SolreraMessage();
+            var errorMessage = "";
             mr.success = true;
-            var cm = new SoldeVex.PriveBex.Business.TM.TMToPY();
-            ArrayList data = cm.Get_View_MD_to_Payroll(ExecDate, ExecTime, FromDate, ToDate, CompanyID, EmployeeArea, EmployeeOffice, EmployeeType, EmployeeSubType, EmployeeStatus, EmployeeIDFrom, EmployeeIDTo, PayrollDate, PayrollGroup, PayrollType, PayrollArea, PayrollClass, PayrollGrade, WorkScheduleType, Variant, ref message2, ref TransacID);
+            var tmToPY = new SoldeVex.PriveBex.Business.TM.TMToPY();
+            ArrayList data = tmToPY.Get_View_MD_to_Payroll(ExecDate, ExecTime, FromDate, ToDate, CompanyID, EmployeeArea, EmployeeOffice, EmployeeType, EmployeeSubType, EmployeeStatus, EmployeeIDFrom, EmployeeIDTo, PayrollDate, PayrollGroup, PayrollType, PayrollArea, PayrollClass, PayrollGrade, WorkScheduleType, Variant, ref errorMessage, ref TransacID);
 
-            if (!String.IsNullOrWhiteSpace(message2))
+            if (!String.IsNullOrWhiteSpace(errorMessage))
             {
                 mr.success = false;
-                mr.message.text = message2;
+                mr.message.text = errorMessage;
                 return mr;
             }
 
@@ -294,18 +282,13 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             string PayrollGrade = dict["PayrollGrade"] as string;
             string WorkScheduleType = dict["WorkScheduleType"] as string;
             string Variant = dict["Variant"] as string;
-            string MenuID = string.Empty;
-            string Token2 = Token;
-            string ExecDate = "";
-            string ExecTime = "";
             Int64 TransacID = 0;
 
             var mr = new SolreraResult();
-            var message2 = "";
 
-            var cm = new SoldeVex.PriveBex.Business.TM.TMToPY();
+            var tmToPY = new SoldeVex.PriveBex.Business.TM.TMToPY();
 
-            cm.SaveToPayroll(FromDate, ToDate, CompanyID, EmployeeArea, EmployeeOffice, EmployeeType, EmployeeSubType, EmployeeStatus, EmployeeIDFrom, EmployeeIDTo, PayrollDate, PayrollGroup, PayrollType, PayrollArea, PayrollClass, PayrollGrade, WorkScheduleType, Variant, Token, ref TransacID, ref mr);
+            tmToPY.SaveToPayroll(FromDate, ToDate, CompanyID, EmployeeArea, EmployeeOffice, EmployeeType, EmployeeSubType, EmployeeStatus, EmployeeIDFrom, EmployeeIDTo, PayrollDate, PayrollGroup, PayrollType, PayrollArea, PayrollClass, PayrollGrade, WorkScheduleType, Variant, Token, ref TransacID, ref mr);
 
             return mr;
         }
@@ -333,18 +316,18 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         {
 
             SoldeVex.PriveBex.Core.Application.Message.SolreraResult mr = new SoldeVex.PriveBex.Core.Application.Message.SolreraResult();
-            SoldeVex.PriveBex.Core.Application.Message.SolreraMessage SolreraMessage = new SoldeVex.PriveBex.Core.Application.Message.SolreraMessage();
+            SoldeVex.PriveBex.Core.Application.Message.SolreraMessage message = new SoldeVex.PriveBex.Core.Application.Message.SolreraMessage();
             mr.success = true;
 
             Token = Token.Replace(" ", "+");
             var element = new SoldeVex.PriveBex.Data.Element.InsertData();
-            element.SaveAbsenQuota(TableName, Data, Token, ref SolreraMessage);
+            element.SaveAbsenQuota(TableName, Data, Token, ref message);
 
 
-            if (!String.IsNullOrWhiteSpace(SolreraMessage.text))
+            if (!String.IsNullOrWhiteSpace(message.text))
             {
                 mr.success = false;
-                mr.message = SolreraMessage;
+                mr.message = message;
             }
             return mr;
 
@@ -360,14 +343,14 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         public SolreraResult ClockIn(string Token, string AttType)
         {
             SolreraResult mr = new SolreraResult();
-            SolreraMessage SolreraMessage = new SolreraMessage();
+            SolreraMessage message = new SolreraMessage();
             mr.success = true;
             TimeManagement tm = new TimeManagement();
-            tm.ClockInAttendance(Token, AttType, ref SolreraMessage);
-            if (!String.IsNullOrEmpty(SolreraMessage.text))
+            tm.ClockInAttendance(Token, AttType, ref message);
+            if (!String.IsNullOrEmpty(message.text))
             {
                 mr.success = false;
-                mr.message = SolreraMessage;
+                mr.message = message;
             }
             return mr;
         }
@@ -376,14 +359,14 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         public SolreraResult getatttype(string Token, string AttType)
         {
             SolreraResult mr = new SolreraResult();
-            SolreraMessage SolreraMessage = new SolreraMessage();
+            SolreraMessage message = new SolreraMessage();
             mr.success = true;
             TimeManagement tm = new TimeManagement();
-            mr.data = tm.GetAttendanceType(Token, ref SolreraMessage);
-            if (!String.IsNullOrEmpty(SolreraMessage.text))
+            mr.data = tm.GetAttendanceType(Token, ref message);
+            if (!String.IsNullOrEmpty(message.text))
             {
                 mr.success = false;
-                mr.message = SolreraMessage;
+                mr.message = message;
             }
             return mr;
         }
@@ -397,14 +380,14 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         public SolreraResult ClockOut(string Token, string AttType)
         {
             SolreraResult mr = new SolreraResult();
-            SolreraMessage SolreraMessage = new SolreraMessage();
+            SolreraMessage message = new SolreraMessage();
             mr.success = true;
             TimeManagement tm = new TimeManagement();
-            tm.ClockOutAttendance(Token, AttType, ref SolreraMessage);
-            if (!String.IsNullOrEmpty(SolreraMessage.text))
+            tm.ClockOutAttendance(Token, AttType, ref message);
+            if (!String.IsNullOrEmpty(message.text))
             {
                 mr.success = false;
-                mr.message = SolreraMessage;
+                mr.message = message;
             }
             return mr;
         }

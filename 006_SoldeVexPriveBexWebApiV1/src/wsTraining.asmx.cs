@@ -29,7 +29,6 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         {
             var TrainingEvent = new SoldeVex.PriveBex.Business.TRN.Training();
             var mr = new SolreraResult();
-            var SolreraMessage = new SolreraMessage();
 
             mr.success = true;
 
@@ -43,7 +42,6 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         {
             var TrainingEvent = new SoldeVex.PriveBex.Business.TRN.Training();
             var mr = new SolreraResult();
-            var SolreraMessage = new SolreraMessage();
 
             mr.success = true;
 
@@ -57,7 +55,6 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
         {
             var TrainingEvent = new SoldeVex.PriveBex.Business.TRN.Training();
             var mr = new SolreraResult();
-            var SolreraMessage = new SolreraMessage();
 
             mr.success = true;
 
@@ -73,7 +70,6 @@ namespace SoldeVex.PriveBex.Web.Api.V._1
             var CourseH = new List<Dictionary<string, object>>();
             var CourseD = new List<Dictionary<string, object>>();
             var CourseM = new List<Dictionary<string, object>>();
-            var SolreraMessage = new SolreraMessage();
 
             mr.success = true;
 
