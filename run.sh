@@ -5,7 +5,7 @@
 set -euo pipefail
 ROOT="$(cd "$(dirname "$0")" && pwd)"
 RUN="$ROOT/.run"
-WEB="$ROOT/006_SoldeVexPriveBexWebApiV1"
+WEB="$ROOT/SoldeVex.PriveBex.Web.Api.V1"
 TESTS="$ROOT/tests/SoldeVex.PriveBex.Tests"
 PORT="${PORT:-8080}"
 export MONO_IOMAP=all DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
